@@ -1,0 +1,9 @@
+namespace ZALVOLOR.Licensing
+{
+    public enum LicenseType
+    {
+        Full,
+        Trial,
+        Demo
+    }
+}

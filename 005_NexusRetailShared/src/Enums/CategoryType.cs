@@ -1,0 +1,11 @@
+namespace Nexus.Retail.Shared.Enums;
+
+/// <summary>
+/// Default value is BinarySelection.
+/// </summary>
+public enum CategoryType
+{
+    BinarySelection,
+    QuantitySelection,
+    SliderSelection
+}

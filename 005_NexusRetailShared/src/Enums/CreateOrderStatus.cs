@@ -1,0 +1,10 @@
+namespace Nexus.Retail.Shared.Enums;
+
+/// <summary>
+/// Default value is OrderNotCreated.
+/// </summary>
+public enum CreateOrderStatus
+{
+    OrderNotCreated,
+    OrderCreated
+}

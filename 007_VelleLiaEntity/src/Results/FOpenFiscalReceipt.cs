@@ -1,0 +1,14 @@
+using System.Xml.Serialization;
+
+namespace VelleLia.Entity.Results
+{
+    /// <summary>
+    /// Number of the opened fiscal receipt.
+    /// </summary>
+    [XmlRoot("RequestLine")]
+    public class FOpenFiscalReceipt
+    {
+        [XmlElement("ReceiptNo")]
+        public string receipt_no { get; set; }
+    }
+}
