@@ -288,14 +288,14 @@ namespace LoggerrStandard
         {
             DateTime dt = DateTime.Now;
             string s = dt.ToString("yyyyMMdd");
-            return LogUrl + @"\" + AppName + "_" + s + ".log";
+            return LogUrl + @"/" + AppName + "_" + s + ".log";
         }
         //---------------------------------------------------------------------
         string GetLogFileName(int i)
         {
             DateTime dt = DateTime.Now;
             string s = dt.ToString("yyyyMMdd");
-            return LogUrl + @"\" + AppName + "_" + s + "_" + i.ToString() + ".log";
+            return LogUrl + @"/" + AppName + "_" + s + "_" + i.ToString() + ".log";
         }
         //---------------------------------------------------------------------
         bool DateCheck()
