@@ -34,7 +34,7 @@ namespace PelreRex
 			try
 			{
 				var tableSetariTask = Sql.ExecuteQuery(@"SELECT dir_salvari, nr_salvari, salvare_dif, login, parola, mail_cli, replicare_email FROM xecutive.dbo.tasks WHERE id = @id",
-					new SqlParameter("@id", _taskInfo.Id));
+					[new SqlParameter("@id", _taskInfo.Id)]);
 
 				var toateSocietatiSelectate = (bool)tableSetariTask.Rows[0]["replicare_email"];
 				if (toateSocietatiSelectate)
@@ -48,7 +48,7 @@ namespace PelreRex
 					_tableSocietati = Sql.ExecuteQuery(@"SELECT denumire 
                                                         FROM xecutive.dbo.tasks_societati_view 
                                                         WHERE id_task = @id_task AND DB_ID(denumire) IS NOT NULL",
-						new SqlParameter("@id_task", _taskInfo.Id));
+						[new SqlParameter("@id_task", _taskInfo.Id)]);
 				}
 				_log.Information("Am gasit {count} societati pentru salvare", _tableSocietati.Rows.Count);
 
@@ -199,7 +199,7 @@ namespace PelreRex
                                     WHERE a.type = 'D' AND a.name LIKE 'NexusTasks Full Backup-%' AND a.database_name = @datatabase_name
                                     ORDER BY a.backup_set_id DESC";
 
-				string? denFullBackup = Sql.ExecuteScalar<string>(sqlDenumireSalvare, new SqlParameter("@datatabase_name", denSocietate));
+				string? denFullBackup = Sql.ExecuteScalar<string>(sqlDenumireSalvare, [new SqlParameter("@datatabase_name", denSocietate)]);
 				// With no earlier full backup recorded in msdb, a differential has no base, so a
 				// full backup is made instead. The flag is cleared for the rest of the run, so
 				// every later company in this run also gets a full backup.

@@ -104,7 +104,7 @@ namespace PelreRex
                     parola = r.Field<string>("ftp_parola").Trim()
                 }).Select(r => new ServerInfo()
                 {
-                    Server = r.ftp_tip == 1 ? $@"ftp://203.0.113.10/{codClient}/{r.id_magazin.ToString().Trim()}" : r.server,
+                    Server = r.ftp_tip == 1 ? $@"{Program.Config["url-ftp-nexus"]}/{codClient}/{r.id_magazin.ToString().Trim()}" : r.server,
                     Ssl = r.ssl,
                     User = r.ftp_tip == 1 ? @"FTP_USER_PLACEHOLDER" : r.user,
                     Parola = r.ftp_tip == 1 ? @"FTP_PASSWORD_PLACEHOLDER" : r.parola,

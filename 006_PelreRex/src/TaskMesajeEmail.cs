@@ -6,7 +6,6 @@ using System.Data;
 using System.IO;
 using System.Security.Authentication;
 using System.Text;
-using static PelreRex.Serilog;
 
 namespace PelreRex;
 

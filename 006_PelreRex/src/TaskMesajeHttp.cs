@@ -3,7 +3,6 @@ using System.Data;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
-using static PelreRex.Serilog;
 
 namespace PelreRex;
 

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Web;
-using static PelreRex.Serilog;
 
 namespace PelreRex;
 
