@@ -148,14 +148,15 @@ public class FrequentlyBoughtTogetherRepository
     // For products that are not in current assoc table
     public async Task<List<FrequentlyBoughtTogether>> GetFrequentlyBoughtTogetherForProductListAsync(List<(short PunctLucru, decimal ProdusId)> products, short gestPunctLucru, decimal gestId)
     {
-        // The product list is sent as part of the query, so a very long list makes a larger
-        // statement; an empty list returns nothing.
-        var query = _context.FrequentlyBoughtTogether
+        // A list of composite keys does not translate to SQL: the gest's pairs are loaded and
+        // matched to the product list in memory; an empty list returns nothing.
+        var query = (await _context.FrequentlyBoughtTogether
             .Where(f => f.GestPunctLucru == gestPunctLucru && f.GestId == gestId)
+            .ToListAsync())
             .Where(f => products.Any(p => p.PunctLucru == f.MainPunctLucru && p.ProdusId == f.MainProductId))
             .OrderByDescending(f => f.Score);
 
-        return await query.ToListAsync();
+        return query.ToList();
     }
     #endregion
 }

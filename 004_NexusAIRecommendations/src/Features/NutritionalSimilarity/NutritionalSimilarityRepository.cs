@@ -18,7 +18,7 @@ namespace Nexus.AI.Recommendations.Features.NutritionalSimilarity
         /// All dictionary keys are flattened together and only the six-part key decides duplicates;
         /// when two entries share that key, the first one met is kept, along with its score.
         /// </summary>
-        public async Task SaveNutritionalSimilaritiesAsync(Dictionary<decimal, List<Infrastructure.Data.NutritionalSimilarity>> nutritionalSimilarities)
+        public async Task SaveNutritionalSimilaritiesAsync(Dictionary<decimal, List<NutritionalSimilarity>> nutritionalSimilarities)
         {
             // Start a transaction to ensure atomicity
             using var transaction = await _context.Database.BeginTransactionAsync();
@@ -55,7 +55,7 @@ namespace Nexus.AI.Recommendations.Features.NutritionalSimilarity
                 throw; // Re-throw the exception after logging
             }
         }
-        public async Task<List<Infrastructure.Data.NutritionalSimilarity>> GetNutritionalSimilaritiesAsync()
+        public async Task<List<NutritionalSimilarity>> GetNutritionalSimilaritiesAsync()
         {
             return await _context.NutritionalSimilarities.ToListAsync();
         }
@@ -117,11 +117,13 @@ namespace Nexus.AI.Recommendations.Features.NutritionalSimilarity
 
         public async Task<Dictionary<decimal, string>> GetProductNamesAsync(List<decimal> validProductIds)
         {
-            // ToDictionaryAsync throws if two Nomen3 rows share an Id under different PunctLucru
-            // values, because only Id is used as the key.
-            return await _context.Nomen3
+            // Only Id is used as the key: when two Nomen3 rows share an Id under different
+            // PunctLucru values, the first name is kept.
+            return (await _context.Nomen3
                 .Where(n => validProductIds.Contains(n.Id))
-                .ToDictionaryAsync(n => n.Id, n => n.Denumire);
+                .ToListAsync())
+                .DistinctBy(n => n.Id)
+                .ToDictionary(n => n.Id, n => n.Denumire);
         }
 
         public async Task<int> GetProductGestCountAsync()
@@ -146,7 +148,7 @@ namespace Nexus.AI.Recommendations.Features.NutritionalSimilarity
             return matchingNomen != null;
         }
 
-        public async Task<List<Infrastructure.Data.NutritionalSimilarity>> GetTopNutritionalSimilaritiesAsync(short productPunctLucru, decimal productId, short gestPunctLucru, decimal gestId, int topCount = 5)
+        public async Task<List<NutritionalSimilarity>> GetTopNutritionalSimilaritiesAsync(short productPunctLucru, decimal productId, short gestPunctLucru, decimal gestId, int topCount = 5)
         {
             // Rows are matched on both the main product and the stock point, then the highest
             // scores are taken; with topCount 5 and 12 matching rows, the 5 best come back.

@@ -22,7 +22,7 @@ namespace Nexus.AI.Recommendations.Features.NutritionalSimilarity
             var validProductIds = await _repository.GetValidProductIdsAsync();
 
             // (b) Preia produsele (ProductGest) care au Productid si ProductPunctLucru validate
-            var validProductIdsList = validProductIds.Select(x => x.ProductId).ToList();
+            var validProductIdsList = validProductIds.Select(x => x.Id).ToList();
             var productGestCount = await _repository.GetProductGestCountAsync();
             Console.WriteLine($"Total number of records in ProductGest table: {productGestCount}");
 

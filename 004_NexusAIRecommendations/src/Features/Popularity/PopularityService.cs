@@ -44,7 +44,7 @@ public class PopularityService
                 s.PunctLucru,
                 s.ProductName,
                 s.GestId,
-                HourInterval = s.Hour.Hour
+                HourInterval = s.OrderTime.Hour
             });
 
         foreach (var group in groupedData)

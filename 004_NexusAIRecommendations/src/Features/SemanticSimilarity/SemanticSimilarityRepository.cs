@@ -81,7 +81,7 @@ public class SemanticSimilarityRepository
         return componentNames.Any() ? string.Join(", ", componentNames) : null;
     }
 
-    public async Task<(short,decimal)?> GetGestForProductAsync(short punctLucru, decimal productId)
+    public async Task<(short PunctLucru, decimal GestId)?> GetGestForProductAsync(short punctLucru, decimal productId)
     {
         var productGest = await _context.ProductGest
             .FirstOrDefaultAsync(pg => pg.ProductPunctLucru == punctLucru && pg.ProductId == productId);
@@ -130,10 +130,12 @@ public class SemanticSimilarityRepository
     public async Task<Dictionary<(short, decimal), List<SemanticSimilarity>>> GetSimilaritiesForProductListAsync(
         List<(short, decimal)> products, short gestPunctLucru, decimal gestId)
     {
-        var similarities = await _context.SemanticSimilarities
-            .Where(s => s.GestPunctLucru == gestPunctLucru && s.GestId == gestId &&
-                        products.Any(p => p.Item1 == s.MainPunctLucru && p.Item2 == s.MainId))
-            .ToListAsync();
+        // A list of composite keys does not translate to SQL: the gest's rows are loaded and
+        // matched to the product list in memory.
+        var similarities = (await _context.SemanticSimilarities
+            .Where(s => s.GestPunctLucru == gestPunctLucru && s.GestId == gestId)
+            .ToListAsync())
+            .Where(s => products.Any(p => p.Item1 == s.MainPunctLucru && p.Item2 == s.MainId));
 
         return similarities
             .GroupBy(s => (s.MainPunctLucru, s.MainId))
@@ -155,12 +157,14 @@ public class SemanticSimilarityRepository
     public async Task<List<SemanticSimilarity>> GetTopSimilarProductsForListAsync(List<(short, decimal)> products,
     short gestPunctLucru, decimal gestId, int topCount = 5)
     {
-        return await _context.SemanticSimilarities
+        return (await _context.SemanticSimilarities
             .Where(s => s.GestPunctLucru == gestPunctLucru &&
-                        s.GestId == gestId && products.Any(p => p.Item1 == s.MainPunctLucru && p.Item2 == s.MainId))
+                        s.GestId == gestId)
+            .ToListAsync())
+            .Where(s => products.Any(p => p.Item1 == s.MainPunctLucru && p.Item2 == s.MainId))
             .OrderByDescending(s => s.Score)
                 .Take(topCount * products.Count)
-            .ToListAsync();
+            .ToList();
     }
 
     public async Task<List<decimal>> GetTopSimilarProductIdsAsync(short punctLucru, decimal productId, int topCount = 5)
