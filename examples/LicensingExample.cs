@@ -36,8 +36,7 @@ static class LicensingExample
         }
         catch (Exception ex)
         {
-            // The maker's public key is not in this build, so no licence file can be verified.
-            Console.WriteLine($"licences in {folder} refused: {ex.GetType().Name}: {ex.Message}");
+            Console.WriteLine($"licences in {folder} refused (the maker's public key is not in this build): {ex.GetType().Name}: {ex.Message}");
             valid = false;
         }
         Console.WriteLine($"licence for {appCode}: {(valid ? "valid" : "not valid")}");

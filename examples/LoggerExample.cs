@@ -12,7 +12,6 @@ static class LoggerExample
         // 0.001 MB: a new file every kilobyte or so.
         var logger = new LoggerClass("Example", 30, 0.001, 4) { LogUrl = folder, LogToConsole = false };
         Directory.CreateDirectory(folder);
-        logger.OnLog = line => Console.Write("OnLog: " + line);
 
         for (int i = 1; i <= 12; i++)
             logger.StringLogger($"line {i}: the quick brown fox jumps over the lazy dog");
