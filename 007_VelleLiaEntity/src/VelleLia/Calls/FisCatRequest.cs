@@ -1145,10 +1145,10 @@ namespace VelleLia.Calls
             // the result.
             ReceiptModeEnum receiptMode = ReceiptModeEnum.Sale;
 
-            FReadReceiptFileContent o = await CommandAsync<FReadReceiptFileContent>($"rfr\t{receiptMode.GetHashCode()}\t{zcount}\t{receiptnum}");
+            FReadReceiptResult o = await CommandAsync<FReadReceiptResult>($"rfr\t{receiptMode.GetHashCode()}\t{zcount}\t{receiptnum}");
 
 
-            return new ReadReceiptInvoice(o.Invoice);
+            return new ReadReceiptInvoice(o.Content.Invoice);
 
         }
 
