@@ -354,18 +354,20 @@ public sealed class Device
         var voids = today.Where(r => r.Kind == "S").ToList();
         var returns = today.Where(r => r.Kind == "V" && !r.Bottle).ToList();
         var lines = sales.SelectMany(r => r.Lines).ToList();
+        // Void and refund receipts count by their size, whichever sign their lines were sent with.
+        static decimal Size(IEnumerable<Receipt> rs) => rs.Sum(r => Math.Abs(r.Total));
         decimal grand = journal.Where(r => r.Closed && (r.Kind == "NY" || r.Kind == "SZ")).Sum(r => r.Total);
         return Row(E("ZNum", day), VatRates.Keys.Select(v => E("TaxAbleAmount", Num(sales.Sum(r => VatOf(r, v))))),
-            E("NetAmount", Num(sales.Sum(r => r.Total) - voids.Sum(r => r.Total) - returns.Sum(r => r.Total))),
+            E("NetAmount", Num(sales.Sum(r => r.Total) - Size(voids) - Size(returns))),
             E("SurchargeAmount", Num(lines.Where(l => l.Type == "I").Sum(l => l.Amount))),
             E("VoidAmount", Num(-lines.Where(l => l.Type == "" && l.Price < 0).Sum(l => l.Amount))),
             E("DiscountAmount", Num(-lines.Where(l => l.Type == "D").Sum(l => l.Amount))),
-            E("BottleBackAmount", Num(today.Where(r => r.Bottle).Sum(r => r.Total))),
+            E("BottleBackAmount", Num(Size(today.Where(r => r.Bottle)))),
             E("ReceiptCount", sales.Count(r => r.Kind == "NY")), E("InvoiceCount", sales.Count(r => r.Kind == "SZ")),
             E("TotalReceiptCount", today.Count(r => r.Kind is "NY" or "SZ" or "S" or "V")),
             E("InteruptCount", journal.Count(r => r.Day == day && r.Cancelled)),
-            E("StronoCount", voids.Count), E("StronoAmount", Num(voids.Sum(r => r.Total))),
-            E("ReturnCount", returns.Count), E("ReturnAmount", Num(returns.Sum(r => r.Total))), E("SaleTotal", Num(grand)));
+            E("StronoCount", voids.Count), E("StronoAmount", Num(Size(voids))),
+            E("ReturnCount", returns.Count), E("ReturnAmount", Num(Size(returns))), E("SaleTotal", Num(grand)));
     }
 
     // Money by payment code for one CashFlowTypesEnum: 1 day opening, 2 receipt payments (cash less
