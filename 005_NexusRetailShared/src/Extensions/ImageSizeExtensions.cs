@@ -57,21 +57,21 @@ namespace Nexus.Retail.Shared.Extensions
             return (width, height);
         }
 
-        public static void BuildProductSrcSets(string? imageUrl,
+        public static void BuildProductSrcSets(this string? imageUrl,
             out Dictionary<int,string>? variants,
             out Dictionary<Nexus.Shared.Enums.ScreenSize,int>? slots)
         {
             BuildSrcSetsInternal(imageUrl, sizeEnum => sizeEnum.GetDimensions().Width, out variants, out slots);
         }
 
-        public static void BuildProductThumbnailSrcSets(string? imageUrl,
+        public static void BuildProductThumbnailSrcSets(this string? imageUrl,
             out Dictionary<int,string>? variants,
             out Dictionary<Nexus.Shared.Enums.ScreenSize,int>? slots)
         {
             BuildSrcSetsInternal(imageUrl, sizeEnum => sizeEnum.GetThumbnailDimensions().ThumbWidth, out variants, out slots);
         }
 
-        public static void BuildOptionSrcSets(string? imageUrl,
+        public static void BuildOptionSrcSets(this string? imageUrl,
             out Dictionary<int,string>? variants,
             out Dictionary<Nexus.Shared.Enums.ScreenSize,int>? slots)
         {

@@ -34,11 +34,7 @@ namespace Nexus.Retail.Shared.Extensions
         private static readonly HashSet<string> IgnoredOptionProperties = new HashSet<string>
         {
             nameof(Option.Name),
-            nameof(Option.Description),
-            nameof(Option.Title),
-            nameof(Option.LocalizedName),
-            nameof(Option.LocalizedDescription),
-            nameof(Option.LocalizedTitle)
+            nameof(Option.Description)
         };
 
         // Shared JSON serialization settings - optimized for complex nested object graphs

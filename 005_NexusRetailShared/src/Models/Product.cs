@@ -49,7 +49,7 @@ public partial class Product
         CultureInfo.CurrentCulture.TwoLetterISOLanguageName,
         t => t.CountryCode,
         t => t.Name,
-        defaultKey: "RO");
+        fallbackCountryCode: "RO");
 
     [MemoryPackIgnore]
     [NotMapped]
@@ -57,7 +57,7 @@ public partial class Product
         CultureInfo.CurrentCulture.TwoLetterISOLanguageName,
         t => t.CountryCode,
         t => t.Description,
-        defaultKey: "RO");
+        fallbackCountryCode: "RO");
 
     /// <summary>
     /// Excluded from serialization, so image bytes never travel with the product.
@@ -89,12 +89,12 @@ public partial class Product
             cultureName,
             t => t.CountryCode,
             t => t.Name,
-            defaultKey: "RO");
+            fallbackCountryCode: "RO");
 
     public string GetLocalizedDescription(string cultureName)
         => ProductTexts.GetLocalizedValue(
             cultureName,
             t => t.CountryCode,
             t => t.Description,
-            defaultKey: "RO");
+            fallbackCountryCode: "RO");
 }

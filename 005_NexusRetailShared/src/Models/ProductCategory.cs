@@ -44,15 +44,15 @@ namespace Nexus.Retail.Shared.Models
         /// </summary>
         [MemoryPackIgnore]
         [NotMapped]
-        public string Name => ProductCategoryTexts.GetLocalizedValue(CultureInfo.CurrentCulture.TwoLetterISOLanguageName, t => t.CountryCode, t => t.Name, defaultCode: "RO");
+        public string Name => ProductCategoryTexts.GetLocalizedValue(CultureInfo.CurrentCulture.TwoLetterISOLanguageName, t => t.CountryCode, t => t.Name, fallbackCountryCode: "RO");
 
         [MemoryPackIgnore]
         [NotMapped]
-        public string KioskName => ProductCategoryTexts.GetLocalizedValue(CultureInfo.CurrentCulture.TwoLetterISOLanguageName, t => t.CountryCode, t => t.KioskName, defaultCode: "RO");
+        public string KioskName => ProductCategoryTexts.GetLocalizedValue(CultureInfo.CurrentCulture.TwoLetterISOLanguageName, t => t.CountryCode, t => t.KioskName, fallbackCountryCode: "RO");
 
         [MemoryPackIgnore]
         [NotMapped]
-        public string Description => ProductCategoryTexts.GetLocalizedValue(CultureInfo.CurrentCulture.TwoLetterISOLanguageName, t => t.CountryCode, t => t.Description, defaultCode: "RO");
+        public string Description => ProductCategoryTexts.GetLocalizedValue(CultureInfo.CurrentCulture.TwoLetterISOLanguageName, t => t.CountryCode, t => t.Description, fallbackCountryCode: "RO");
 
         /// <summary>
         /// Products missing a matching link row sort last (int.MaxValue); OrderBy is stable, so

@@ -78,7 +78,7 @@ public partial class OptionCategoryViewModel : ObservableObject
             IsActive = true,
             MinOptions = 0,
             MaxOptions = long.MaxValue,
-            Classification = selectedOptions?.Any(o => o.IsBundleOption) == true ? CategoryClassification.Bundle : CategoryClassification.Fundamental,
+            Classification = selectedOptions?.Any(o => o.IsBundleOption) == true ? CategoryClassification.BundleProduct : CategoryClassification.Fundamental,
             Type = CategoryType.QuantitySelection,
             OptionCategoryTexts = new List<OptionCategoryText>
             {

@@ -599,7 +599,7 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
                     effectiveCultureCode,
                     t => t.CountryCode,
                     t => t.Name,
-                    defaultCulture: "RO"))
+                    fallbackCountryCode: "RO"))
                 .Where(name => !string.IsNullOrWhiteSpace(name))
             ?? Enumerable.Empty<string>());
 

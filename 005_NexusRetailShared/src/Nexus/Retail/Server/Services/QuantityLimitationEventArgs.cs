@@ -1,10 +1,6 @@
-using Nexus.Retail.Server.Extensions;
-using Nexus.Retail.Server.Interfaces;
-using Nexus.Retail.Server.Models;
 using Nexus.Retail.Shared.Enums;
 using Nexus.Retail.Shared.Extensions;
 using Nexus.Retail.Shared.Interfaces;
-using Nexus.Retail.Shared.MagicOnion;
 using Nexus.Retail.Shared.Models;
 using Nexus.Retail.Shared.Utils;
 using Nexus.Retail.Shared.ViewModels;
