@@ -45,7 +45,7 @@ namespace Nexus.Retail.Shared.Extensions
             TypeNameHandling = TypeNameHandling.All,
             ObjectCreationHandling = ObjectCreationHandling.Replace,
             ContractResolver = new ProductViewModelContractResolver(),
-            FloatParseHandling = FloatParseHandling.Double,
+            FloatParseHandling = FloatParseHandling.Decimal,
             Formatting = Formatting.None,
             StringEscapeHandling = StringEscapeHandling.Default,
             DateFormatHandling = DateFormatHandling.IsoDateFormat,

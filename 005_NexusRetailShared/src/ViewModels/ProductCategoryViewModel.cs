@@ -94,7 +94,7 @@ namespace Nexus.Retail.Shared.ViewModels
             HasImage = ImageService.CategoryFileExists(id);
             var productViewModels = new List<ProductViewModel>();
 
-            var cartKeys = await CartService.GetCartKeysAsync(User!.Id).ConfigureAwait(false);
+            var cartKeys = await CartService.GetCartKeysAsync(User!.Id).ConfigureAwait(false) ?? new();
 
             if (productCategory.Products is not null && productCategory.Products.Any())
             {
@@ -129,8 +129,8 @@ namespace Nexus.Retail.Shared.ViewModels
                         if (existingViewModels.TryGetValue(guid, out var existingVm))
                         {
                             productViewModel = existingVm;
-                            productViewModel.UpdateTotalPrice();
                             productViewModel.UpdateDisplayPriceWithOption();
+                            productViewModel.UpdateTotalPrice();
                         }
                         else
                         {

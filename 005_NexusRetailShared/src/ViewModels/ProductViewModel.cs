@@ -330,9 +330,9 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
     public void IncrementQuantity()
     {
         Quantity++;
-        UpdateTotalPrice(false);
         UpdateFullPriceWithOption();
         UpdateDisplayPriceWithOption();
+        UpdateTotalPrice(false);
         if (FixedDiscount > 0)
         {
             ApplyFixedDiscount(FixedDiscount);
@@ -346,8 +346,8 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
         if (Quantity > 0)
         {
             Quantity--;
-            UpdateTotalPrice(false);
             UpdateDisplayPriceWithOption();
+            UpdateTotalPrice(false);
             UpdateFullPriceWithOption();
             if (FixedDiscount > 0)
             {
@@ -1615,10 +1615,9 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
         FullPrice = salePricWithVat ?? GetProductPrice(Product);
 
         UpdateDisplayPrice();
-        // Total is computed before DisplayPriceWithOption, and that method then replaces
-        // TotalPrice with an unweighed, unrounded value.
-        UpdateTotalPrice();
+        // Total is computed after DisplayPriceWithOption, so the weighed, rounded value is kept.
         UpdateDisplayPriceWithOption();
+        UpdateTotalPrice();
         UpdateFullPriceWithOption();
     }
 
