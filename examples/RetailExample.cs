@@ -168,7 +168,7 @@ static class RetailExample
         public ValueTask<bool> UpdateOptionCategoryOrderAsync(Dictionary<decimal, int> optionCategoryOrder) => throw Unused;
         public ValueTask<bool> UpdateOptionCategoryOptionOrderAsync(Dictionary<decimal, int> optionOrder, decimal categoryId) => throw Unused;
         public ValueTask<bool> DeactivateAllOptionCategoriesAsync() => throw Unused;
-        public ValueTask<Option> CreateOptionAsync(Option option, ManagementView? management) => throw Unused;
+        public ValueTask<Option> CreateOptionAsync(Option option, ManagementView management) => throw Unused;
         public ValueTask<Option> UpdateOptionAsync(Option option) => throw Unused;
         public ValueTask<List<Option>> GetAllOptionsAsync(bool isBundle = false) => throw Unused;
         public ValueTask<bool> DeleteOptionAsync(decimal optionId) => throw Unused;
