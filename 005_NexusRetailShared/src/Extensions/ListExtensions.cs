@@ -34,11 +34,7 @@ namespace Nexus.Retail.Shared.Extensions
         private static readonly HashSet<string> IgnoredOptionProperties = new HashSet<string>
         {
             nameof(Option.Name),
-            nameof(Option.Description),
-            nameof(Option.Title),
-            nameof(Option.LocalizedName),
-            nameof(Option.LocalizedDescription),
-            nameof(Option.LocalizedTitle)
+            nameof(Option.Description)
         };
 
         // Shared JSON serialization settings - optimized for complex nested object graphs
@@ -49,7 +45,7 @@ namespace Nexus.Retail.Shared.Extensions
             TypeNameHandling = TypeNameHandling.All,
             ObjectCreationHandling = ObjectCreationHandling.Replace,
             ContractResolver = new ProductViewModelContractResolver(),
-            FloatParseHandling = FloatParseHandling.Double,
+            FloatParseHandling = FloatParseHandling.Decimal,
             Formatting = Formatting.None,
             StringEscapeHandling = StringEscapeHandling.Default,
             DateFormatHandling = DateFormatHandling.IsoDateFormat,
