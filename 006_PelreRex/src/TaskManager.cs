@@ -18,6 +18,9 @@ namespace PelreRex
         public Task StartAsync(CancellationToken cancellationToken)
         {
             _stopToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            // Runs before the loop starts so task rows left in a running state by a previous
+            // process do not block scheduling.
+            Sql.ExecuteNonQuery(@"UPDATE xecutive.dbo.tasks SET status = 0", null);
 
             _executingTask = Work();
             // Work yields at the first timer wait, so this branch only returns when Work has
@@ -94,11 +97,6 @@ namespace PelreRex
             // above, and share the stop token with the loop.
             if (!_taskuriPermanentePornite)
             {
-                // Runs before the first pass schedules anything, so task rows left in a running
-                // state by a previous process do not block scheduling. It runs on the first tick
-                // that reaches the database, so a service started before SQL Server keeps
-                // running and retries on the next tick.
-                Sql.ExecuteNonQuery(@"UPDATE xecutive.dbo.tasks SET status = 0", null);
                 StartTaskuriPermanente(dataStart);
                 _taskuriPermanentePornite = true;
             }

@@ -60,8 +60,8 @@ partial class TaskMesajeUpload : TaskMain
                                       select r).ToList())
             {
                 // Rows whose server starts with "@nexus" are rewritten in memory to the FTP
-                // host of url-ftp-nexus (PelreRex.ini), with the folder built from codAct and destinatar; every '#' becomes a
-                // space and the result is trimmed. For codAct "A1" and destinatar "#X", the folder
+                // host of url-ftp-nexus (PelreRex.ini), with the folder built from codAct and
+                // destinatar; every '#' becomes a space and the result is trimmed. For codAct "A1" and destinatar "#X", the folder
                 // part becomes "A1/X". This must run before the Select calls so that these rows
                 // are grouped with the other "ftp" servers.
                 item["server"] = Program.Config["url-ftp-nexus"] + "/" + codAct + "/" + item["destinatar"].ToString()!.Replace('#', ' ').Trim();
