@@ -2,7 +2,7 @@
 // patch server, cloud storage, SMS/WhatsApp gateways, EDI partners, HTTP receivers): an HTTP proxy on
 // 127.0.0.1 that answers every request itself, by host and path, from the handlers under Services/.
 // Run PelreRex with HTTPS_PROXY/HTTP_PROXY=http://127.0.0.1:<port> and NO_PROXY=localhost,127.0.0.1.
-//   WebServices [--port 3128] [--data DIR] [--ca DIR]   serve until stopped
+//   WebServices [--port 3128[,443...]] [--data DIR] [--ca DIR]   serve until stopped (more ports share the state)
 //   WebServices ca [--ca DIR]                            make the CA if missing, print its PEM's path
 namespace WebServices;
 
@@ -17,8 +17,10 @@ public static class Program
             Console.WriteLine(new Ca(caDir).PemPath);
             return;
         }
-        using var proxy = new Proxy(int.Parse(Arg("--port") ?? "3128"), Arg("--data"), caDir).Start();
-        Console.WriteLine($"WebServices listening on 127.0.0.1:{proxy.Port}; CA {proxy.CaPem}; data {Arg("--data") ?? "(memory only)"}");
+        var ports = (Arg("--port") ?? "3128").Split(',').Select(int.Parse).ToArray();
+        using var proxy = new Proxy(ports[0], Arg("--data"), caDir).Start();
+        foreach (var port in ports.Skip(1)) proxy.Listen(port);
+        Console.WriteLine($"WebServices listening on 127.0.0.1:{string.Join(",", ports)}; CA {proxy.CaPem}; data {Arg("--data") ?? "(memory only)"}");
         var stop = new TaskCompletionSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
         AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
