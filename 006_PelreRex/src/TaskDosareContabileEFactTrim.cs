@@ -41,7 +41,7 @@ namespace PelreRex
                 // Selects users whose token is within the last 7 days of its validity window.
                 // 129600 minutes is 90 days, so a token dated on day 0 is picked from day 83 until
                 // day 90 and not after that.
-                DataTable refreshToken = Sql.ExecuteQuery(@"SELECT id, nume, spv_token_refresh_efact = CAST(DecryptByPassPhrase('YOUR_ENCRYPTION_PASSPHRASE', spv_token_refresh_efact) AS VARCHAR(4000)) 
+                DataTable refreshToken = Sql.ExecuteQuery(@"SELECT id, nume, spv_token_refresh_efact = CAST(DecryptByPassPhrase('PASSPHRASE_PLACEHOLDER', spv_token_refresh_efact) AS VARCHAR(4000)) 
                                                                     FROM xecutive..utilizatori
                                                                     WHERE spv_token_efact IS NOT NULL AND GETDATE() BETWEEN DATEADD(DAY, -7, DATEADD(MINUTE, 129600, spv_token_date_efact)) AND DATEADD(MINUTE, 129600, spv_token_date_efact)");
 
@@ -58,7 +58,7 @@ namespace PelreRex
                 // either are skipped this pass.
                 DataTable actualizDosare = Sql.ExecuteQuery(@"IF EXISTS(SELECT 1 FROM [XECUTIVE].dbo.dosare_contabile WITH (NOLOCK) WHERE valid = 1 AND activ = 1 AND trim_auto_efact = 1/* AND detrimis_efact = 1*/)
                                                                 SELECT d.id AS id_dosar, TRIM(s.denumire) AS societate, d.cif, d.e_fact_testare, 
-		                                                                CAST(DecryptByPassPhrase('YOUR_ENCRYPTION_PASSPHRASE', u.spv_token_efact) AS VARCHAR(4000)) AS spv_token_efact        
+		                                                                CAST(DecryptByPassPhrase('PASSPHRASE_PLACEHOLDER', u.spv_token_efact) AS VARCHAR(4000)) AS spv_token_efact        
                                                                     FROM [XECUTIVE].dbo.dosare_contabile d
 	                                                                INNER JOIN [XECUTIVE].dbo.societati s WITH (NOLOCK) ON d.db_guid = s.db_guid AND s.updating = 0
 	                                                                INNER JOIN [XECUTIVE].dbo.utilizatori u WITH (NOLOCK) ON d.utilizator_e_factura = u.nume AND u.spv_token_efact IS NOT NULL
@@ -293,7 +293,7 @@ namespace PelreRex
                             new SqlParameter("@spv_token_date", DateTime.Now),
                             new SqlParameter("@refreshToken", refreshCode)
                             ];
-                    Sql.ExecuteNonQuery("UPDATE xecutive..utilizatori SET spv_token_efact = EncryptByPassPhrase('YOUR_ENCRYPTION_PASSPHRASE', @token), \r\n                                                                                spv_token_date_efact = @spv_token_date,\r\n                                                                                spv_token_refresh_efact = EncryptByPassPhrase('YOUR_ENCRYPTION_PASSPHRASE', @refreshToken)\r\n                                                WHERE id = @id_user", arrParams);
+                    Sql.ExecuteNonQuery("UPDATE xecutive..utilizatori SET spv_token_efact = EncryptByPassPhrase('PASSPHRASE_PLACEHOLDER', @token), \r\n                                                                                spv_token_date_efact = @spv_token_date,\r\n                                                                                spv_token_refresh_efact = EncryptByPassPhrase('PASSPHRASE_PLACEHOLDER', @refreshToken)\r\n                                                WHERE id = @id_user", arrParams);
 
                     _log.Information("A fost reinoit automat tokenul e-Factura pentru utilizatorul {nume}, data obtinere  {spv_token_date_efact}", row["nume"].ToString(), DateTime.Now.ToString("dd.MM.yyyy HH:mm"));
                 }

@@ -45,7 +45,7 @@ namespace PelreRex
                 DataTable dosareTable = Sql.ExecuteQuery(@"IF EXISTS(SELECT 1 FROM [XECUTIVE].dbo.dosare_contabile WITH (NOLOCK) WHERE valid = 1 AND activ = 1 AND desc_auto_etransp = 1)
                                                     SELECT d.id, TRIM(s.denumire) AS societate, d.cif, d.cif_tva, d.e_transp_testare, 
                                                             IIF(d.min_desc_etransp < 1, 1, d.min_desc_etransp) AS min_desc_etransp,
-		                                                    CAST(DecryptByPassPhrase('YOUR_ENCRYPTION_PASSPHRASE', u.spv_token_etransp) AS VARCHAR(4000)) AS spv_token_etransp,        
+		                                                    CAST(DecryptByPassPhrase('PASSPHRASE_PLACEHOLDER', u.spv_token_etransp) AS VARCHAR(4000)) AS spv_token_etransp,        
 		                                                    IIF(d.ult_desc_etransp IS NOT NULL AND d.ult_desc_etransp = CAST(GETDATE() AS DATE), 1, DATEDIFF(DAY, ISNULL(d.ult_desc_etransp, DATEADD(DAY, -180, GETDATE()) + 1), GETDATE())) AS nr_zile
                                                         FROM [XECUTIVE].dbo.dosare_contabile d
 	                                                    INNER JOIN [XECUTIVE].dbo.societati s ON d.db_guid = s.db_guid AND s.updating = 0

@@ -323,7 +323,9 @@ sealed partial class Session
         if (!t[0].Is("CREATE") || t[1].Is("OR")) Raw($"DROP VIEW IF EXISTS \"{schema}\".\"{name}\"");
         var rw = new Rewrite(this, c.Sc, c.Db) { ViewDb = c.Db };
         var body = rw.Run(t.GetRange(asAt + 1, t.Count - asAt - 1));
-        RunSql($"CREATE VIEW \"{schema}\".\"{name}\" AS {body}", rw, c, w, null);
+        try { RunSql($"CREATE VIEW \"{schema}\".\"{name}\" AS {body}", rw, c, w, null); }
+        catch (SqlError e) when (e.Message.Contains("cannot reference objects in database")) { KeepCrossView(c.Db, name, t.GetRange(asAt + 1, t.Count - asAt - 1)); return; }
+        ViewTakesUpdate(schema, name);
     }
 
     // ---- SQL statements --------------------------------------------------------------------------------------

@@ -60,6 +60,9 @@ static class Functions
         ["ERROR_STATE"] = (s, a) => (long?)s.CaughtError?.State,
         ["ERROR_PROCEDURE"] = (s, a) => s.CaughtError?.Proc,
         ["ERROR_LINE"] = (s, a) => (long?)s.CaughtError?.Line,
+        // a value encrypted under a passphrase (AES, key SHA-256 of it; its bytes as CAST gives them); another passphrase decrypts to NULL
+        ["ENCRYPTBYPASSPHRASE"] = (s, a) => a[0] == null || a[1] == null ? null : PassPhrase(Str(a[0]), SqlType.ToBytes(a[1]), true),
+        ["DECRYPTBYPASSPHRASE"] = (s, a) => a[0] == null || a[1] is not byte[] b ? null : PassPhrase(Str(a[0]), b, false),
         ["HOST_NAME"] = (s, a) => Environment.MachineName,
         ["APP_NAME"] = (s, a) => "",
         ["SUSER_SNAME"] = (s, a) => "sa",
@@ -76,6 +79,20 @@ static class Functions
                 catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException or OverflowException)
                 { throw new InvalidOperationException($"§8116§Argument data type is invalid for function ({e.Message})."); }
             }, false);
+    }
+
+    static byte[] PassPhrase(string pass, byte[] data, bool encrypt)
+    {
+        using var aes = System.Security.Cryptography.Aes.Create();
+        aes.Key = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(pass));
+        if (encrypt)
+            return [.. aes.IV, .. aes.EncryptCbc((byte[])[.. "PPH1"u8, .. data], aes.IV)];
+        try
+        {
+            var plain = data.Length < 32 ? [] : aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16));
+            return plain.AsSpan().StartsWith("PPH1"u8) ? plain[4..] : null;
+        }
+        catch (System.Security.Cryptography.CryptographicException) { return null; }
     }
 
     static object Cast(object[] a, bool tryOnly)

@@ -24,7 +24,7 @@ sealed class Rewrite
     public static readonly Dictionary<string, string> Renames = new(StringComparer.OrdinalIgnoreCase)
     {
         ["ISNULL"] = "IFNULL", ["CEILING"] = "CEIL", ["LEFT"] = "__left", ["RIGHT"] = "__right", ["SUBSTRING"] = "substr",
-        ["SCOPE_IDENTITY"] = "last_insert_rowid", ["TRY_CAST"] = "__trycast", ["TRY_CONVERT"] = "__trycast",
+        ["SCOPE_IDENTITY"] = "last_insert_rowid", ["TRY_CAST"] = "__trycast", ["TRY_CONVERT"] = "__trycast", ["JSON_VALUE"] = "json_extract",
     };
 
     /// <summary>Token passes, in order. Each gets the rewrite (context, outputs) and the token list.</summary>
@@ -38,6 +38,7 @@ sealed class Rewrite
         ("top", (r, t) => Top(t)),
         ("output", (r, t) => Output(t)),
         ("selectlist", (r, t) => r.SelectLists(t)),
+        ("dateplus", (r, t) => DatePlus(t)),
         ("concat", (r, t) => r.Concat(t)),
         ("datepart", (r, t) => DatePartWords(t)),
         ("cast", (r, t) => Casts(t)),
@@ -185,6 +186,7 @@ sealed class Rewrite
 
     List<Tok> Qualified(string db, string name)
     {
+        if (S.CrossView(db, name) is { } view) return view;
         if (ViewDb != null && db.Equals(ViewDb, StringComparison.OrdinalIgnoreCase)) return [new(TK.Quoted, name)];
         return [new(TK.Quoted, S.SchemaOf(db, name)), new(TK.Dot, "."), new(TK.Quoted, name)];
     }
@@ -237,6 +239,22 @@ sealed class Rewrite
     {
         for (int i = 0; i + 1 < t.Count; i++)
             if (t[i].Is("WITH") && t[i + 1].K == TK.LP) { int c = Lexer.Close(t, i + 1); t.RemoveRange(i, c - i + 1); i--; }
+    }
+
+    /// <summary>A date function's value plus or minus a number: that many days later or earlier (GETDATE() + 1 is tomorrow).</summary>
+    static void DatePlus(List<Tok> t)
+    {
+        for (int i = 1; i + 1 < t.Count; i++)
+        {
+            if (!(t[i].IsOp("+") || t[i].IsOp("-")) || t[i - 1].K != TK.RP) continue;
+            int s = UnitStart(t, i - 1), e = UnitEnd(t, i + 1);
+            if (t[s].K != TK.Word || t[s].U is not ("GETDATE" or "SYSDATETIME" or "GETUTCDATE" or "DATEADD")) continue;
+            List<Tok> rep = [new(TK.Word, "DATEADD"), new(TK.LP, "("), new(TK.Word, "day"), new(TK.Comma, ","), new(TK.Op, t[i].T), new(TK.LP, "("),
+                .. t.GetRange(i + 1, e - i), new(TK.RP, ")"), new(TK.Comma, ","), .. t.GetRange(s, i - s), new(TK.RP, ")")];
+            t.RemoveRange(s, e - s + 1);
+            t.InsertRange(s, rep);
+            i = s;
+        }
     }
 
     static void DatePartWords(List<Tok> t)
