@@ -60,6 +60,7 @@ static class Functions
         ["ERROR_STATE"] = (s, a) => (long?)s.CaughtError?.State,
         ["ERROR_PROCEDURE"] = (s, a) => s.CaughtError?.Proc,
         ["ERROR_LINE"] = (s, a) => (long?)s.CaughtError?.Line,
+        ["__dbfile"] = (s, a) => s.Server.Databases.TryGetValue(Str(a[0]), out var f) ? f : null,
         ["HOST_NAME"] = (s, a) => Environment.MachineName,
         ["APP_NAME"] = (s, a) => "",
         ["SUSER_SNAME"] = (s, a) => "sa",

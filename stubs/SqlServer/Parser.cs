@@ -142,6 +142,7 @@ sealed class Parser(List<Tok> t)
             if (d > 0) continue;
             if (k.K == TK.Semi) break;
             if (k.Is("CASE")) { cases++; continue; }
+            if (kind == "INSERT" && k.Is("VALUES")) { body = true; continue; }
             if (k.K != TK.Word || !Starts.Contains(k.T)) continue;
             var u = k.U;
             var prev = _i > 0 ? t[_i - 1] : default;

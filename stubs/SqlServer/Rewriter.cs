@@ -17,7 +17,7 @@ sealed class Rewrite
         (new(@"\b(TEXTIMAGE_ON|ON)\s+\[?PRIMARY\]?(?!\s+KEY)", RegexOptions.IgnoreCase), ""),
         (new(@"\b(NON)?CLUSTERED\b", RegexOptions.IgnoreCase), ""),
         (new(@"\bNOT\s+FOR\s+REPLICATION\b|\bROWGUIDCOL\b", RegexOptions.IgnoreCase), ""),
-        (new(@"\bOPTION\s*\(\s*RECOMPILE\s*\)", RegexOptions.IgnoreCase), ""),
+        (new(@"\bOPTION\s*\([^()]*\)", RegexOptions.IgnoreCase), ""),
     ];
 
     /// <summary>T-SQL function name → SQLite function name (functions the stand-in registers keep their name).</summary>

@@ -95,14 +95,27 @@ public sealed class Server : IDisposable
             }
             SqliteConnection.ClearAllPools();
             Databases[name] = file;
+            LoadCatalog(name);
         }
     }
+
+    /// <summary>Catalog views each database gets (sys.x is read as sys_x); {0} is the database's name. Add one by adding a row.</summary>
+    internal static readonly List<(string name, string select)> SystemViews =
+    [
+        ("sys_database_files", "SELECT 0 AS type, 1 AS file_id, '{0}' AS name, __dbfile('{0}') AS physical_name"),
+    ];
 
     void LoadCatalog(string db)
     {
         using var c = new SqliteConnection("Data Source=" + Databases[db]);
         c.Open();
         using var cmd = c.CreateCommand();
+        c.CreateFunction("__dbfile", (string n) => Databases.TryGetValue(n, out var f) ? f : null);
+        foreach (var (name, select) in SystemViews)
+        {
+            cmd.CommandText = $"CREATE VIEW IF NOT EXISTS \"{name}\" AS " + string.Format(select, db.Replace("'", "''"));
+            cmd.ExecuteNonQuery();
+        }
         cmd.CommandText = "SELECT definition FROM __modules";
         using (var r = cmd.ExecuteReader())
             while (r.Read())
