@@ -60,6 +60,7 @@ static class Functions
         ["ERROR_STATE"] = (s, a) => (long?)s.CaughtError?.State,
         ["ERROR_PROCEDURE"] = (s, a) => s.CaughtError?.Proc,
         ["ERROR_LINE"] = (s, a) => (long?)s.CaughtError?.Line,
+        ["__dbfile"] = (s, a) => s.Server.Databases.TryGetValue(Str(a[0]), out var f) ? f : null,
         // a value encrypted under a passphrase (AES, key SHA-256 of it; its bytes as CAST gives them); another passphrase decrypts to NULL
         ["ENCRYPTBYPASSPHRASE"] = (s, a) => a[0] == null || a[1] == null ? null : PassPhrase(Str(a[0]), SqlType.ToBytes(a[1]), true),
         ["DECRYPTBYPASSPHRASE"] = (s, a) => a[0] == null || a[1] is not byte[] b ? null : PassPhrase(Str(a[0]), b, false),
