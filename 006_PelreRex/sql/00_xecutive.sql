@@ -205,7 +205,28 @@ CREATE TABLE dbo.dosare_contabile (
     db_guid UNIQUEIDENTIFIER NOT NULL,
     valid BIT NOT NULL DEFAULT 1,
     activ BIT NOT NULL DEFAULT 1,
-    deprocesat BIT NOT NULL DEFAULT 0
+    deprocesat BIT NOT NULL DEFAULT 0,
+    -- DOS, TRA, DEF, DET (13_dosare_emag.sql): the file's CIF (and VAT CIF, 0 = none), the users whose tokens
+    -- (utilizatori) it uses, test or production service, automatic sending and downloading, the minutes
+    -- between downloads, the last downloads (data_ult_desc_efact_modif: set by hand, kept once), and a
+    -- folder that also keeps each downloaded message
+    cif NVARCHAR(20) NOT NULL DEFAULT '',
+    cif_tva NUMERIC(18,0) NOT NULL DEFAULT 0,
+    utilizator_e_factura NVARCHAR(100) NOT NULL DEFAULT '',
+    utilizator_e_transport NVARCHAR(100) NOT NULL DEFAULT '',
+    e_fact_testare BIT NOT NULL DEFAULT 0,
+    e_transp_testare BIT NOT NULL DEFAULT 0,
+    trim_auto_efact BIT NOT NULL DEFAULT 0,
+    trim_auto_etransp BIT NOT NULL DEFAULT 0,
+    desc_auto_efact BIT NOT NULL DEFAULT 0,
+    desc_auto_etransp BIT NOT NULL DEFAULT 0,
+    min_desc_efact INT NOT NULL DEFAULT 60,
+    min_desc_etransp INT NOT NULL DEFAULT 60,
+    data_ult_desc_efact DATETIME NULL,
+    data_ult_desc_efact_cui_tva DATETIME NULL,
+    data_ult_desc_efact_modif BIT NOT NULL DEFAULT 0,
+    ult_desc_etransp DATE NULL,
+    storage NVARCHAR(500) NOT NULL DEFAULT ''
 )
 GO
 
