@@ -4,6 +4,7 @@ switch (args.FirstOrDefault())
 {
     case "logger": LoggerExample.Run(rest); break;
     case "licensing": LicensingExample.Run(rest); break;
+    case "scale": ScaleExample.Run(rest); break;
     default:
         Console.WriteLine("usage: dotnet run --project examples -- <logger|licensing|scale|retail|fiscal> [arguments]");
         return 1;
