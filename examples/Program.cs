@@ -6,6 +6,7 @@ switch (args.FirstOrDefault())
     case "licensing": LicensingExample.Run(rest); break;
     case "fiscal": FiscalExample.Run(rest); break;
     case "retail": RetailExample.Run(rest).GetAwaiter().GetResult(); break;
+    case "scale": ScaleExample.Run(rest); break;
     default:
         Console.WriteLine("usage: dotnet run --project examples -- <logger|licensing|scale|retail|fiscal> [arguments]");
         return 1;
