@@ -32,6 +32,7 @@ sealed class Rewrite
     [
         ("names", (r, t) => r.Names(t)),
         ("sysvars", (r, t) => r.SysVars(t)),
+        ("apply", (r, t) => Apply.Run(t)),
         ("hints", (r, t) => DropWithGroups(t)),
         ("createtable", (r, t) => r.CreateTable(t)),
         ("createindex", (r, t) => CreateIndex(t)),
