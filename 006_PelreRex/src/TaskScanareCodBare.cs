@@ -71,7 +71,7 @@ namespace PelreRex
         async Task StartServerAsync()
         {
             List<TcpClient>? clienti = null;
-            TcpListener server;
+            TcpListener? server = null;
             try
             {
                 server = new TcpListener(IPAddress.Any, _port);
@@ -121,6 +121,8 @@ namespace PelreRex
             }
             finally
             {
+                // A stop while waiting for a terminal ends the accept with an exception: the port is closed here too.
+                server?.Stop();
                 if (clienti != null)
                 {
                     foreach (var client in clienti)
