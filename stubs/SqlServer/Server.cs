@@ -62,16 +62,19 @@ public sealed class Server : IDisposable
     }
 
     /// <summary>Runs a script file batch by batch (split on lines holding only GO), as a client batch would run.</summary>
-    public bool RunScript(string path)
+    public bool RunScript(string path) => RunText(File.ReadAllText(path), Path.GetFileName(path));
+
+    /// <summary>Runs T-SQL text (batches split on GO) in master; errors go to Log. False when a batch failed.</summary>
+    public bool RunText(string text, string name = "batch")
     {
         using var s = new Session(this, 0) { Script = true };
         bool ok = true;
-        var batches = System.Text.RegularExpressions.Regex.Split(File.ReadAllText(path), @"^\s*GO\s*;?\s*$", System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var batches = System.Text.RegularExpressions.Regex.Split(text, @"^\s*GO\s*;?\s*$", System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         foreach (var b in batches)
         {
             if (string.IsNullOrWhiteSpace(b)) continue;
             var w = new TdsWriter();
-            w.OnError = e => { ok = false; Log.WriteLine($"{Path.GetFileName(path)}: Msg {e.Number}: {e.Message}\n  in: {b.Trim().Split('\n')[0].Trim()}"); };
+            w.OnError = e => { ok = false; Log.WriteLine($"{name}: Msg {e.Number}: {e.Message}\n  in: {b.Trim().Split('\n')[0].Trim()}"); };
             s.RunBatch(b, w);
         }
         return ok;
