@@ -109,9 +109,11 @@ sealed partial class Session : IDisposable
                 {
                     var msg = await _pending;
                     if (msg == null) break;
-                    _pending = msg.Type == 0x06 ? null : TdsIo.ReadMessage(_net, ct);
-                    if (msg.Type == 0x06) { await Answer(w => w.Done(0xFD, TdsWriter.DoneAttn, 0, 0)); _pending = TdsIo.ReadMessage(_net, ct); continue; }
+                    if (msg.Type == 0x06) { _attention = false; _pending = TdsIo.ReadMessage(_net, ct); await Answer(w => w.Done(0xFD, TdsWriter.DoneAttn, 0, 0)); continue; }
+                    // an attention while the request runs interrupts SQLite and is answered instead of the results
                     _attention = false;
+                    _pending = TdsIo.ReadMessage(_net, ct);
+                    _ = _pending.ContinueWith(t => { if (t.IsCompletedSuccessfully && t.Result?.Type == 0x06) { _attention = true; raw.sqlite3_interrupt(Db); } });
                     if ((msg.Status & 0x18) != 0) ResetConnection((msg.Status & 0x10) != 0);
                     var w = new TdsWriter();
                     try
@@ -125,10 +127,10 @@ sealed partial class Session : IDisposable
                         }
                     }
                     catch (SqlError e) { w.Error(e); w.Done(0xFD, TdsWriter.DoneError, 0, 0); }
-                    if (_attention || _pending.IsCompleted && _pending.Result?.Type == 0x06)
+                    if (_attention)
                     {
                         // the client cancelled: it waits for DONE with the attention bit and drops everything else
-                        if (!_attention) _pending = TdsIo.ReadMessage(_net, ct);
+                        _pending = TdsIo.ReadMessage(_net, ct);
                         _attention = false;
                         await Answer(x => x.Done(0xFD, TdsWriter.DoneAttn, 0, 0));
                         continue;
@@ -143,14 +145,7 @@ sealed partial class Session : IDisposable
     }
 
     /// <summary>True when an attention arrived while a request runs (checked between statements and rows).</summary>
-    public bool Cancelled
-    {
-        get
-        {
-            if (!_attention && _pending is { IsCompleted: true } p && p.Result?.Type == 0x06) { _attention = true; _pending = TdsIo.ReadMessage(_net); }
-            return _attention;
-        }
-    }
+    public bool Cancelled => _attention;
 
     async Task Answer(Action<TdsWriter> f) { var w = new TdsWriter(); f(w); await TdsIo.WriteMessage(_net, 0x04, w.Buf.ToArray(), _packetSize); }
 
