@@ -69,9 +69,9 @@ namespace PelreRex
             {
                 log.Information("Initializare trimitere/primire mesaje pe portul: {portClient}", portClient.ToString());
 
-                // Pause before the next pass: 1000 ms when the queue is empty, 3000 ms while the
-                // database is updating, 0 ms right after a message so the queue drains back to
-                // back.
+                // Pause before the next pass: 1000 ms when the queue is empty or a send failed, 3000 ms
+                // while the database is updating, 0 ms right after a message so the queue drains back
+                // to back.
                 int timpAsteptare = 1000;
 
                 using SqlConnection taskConnection = new(Sql.ConnectionString);
@@ -160,6 +160,7 @@ namespace PelreRex
                     catch (Exception ex)
                     {
                         log.Error(ex, "{V}", ex.Message);
+                        timpAsteptare = 1000;
 
                         Utile.Notificare(_taskInfo, "Eroare Evenimente hotel", ex.Message, TipLog.Error, societate, "", true);
                     }

@@ -120,8 +120,11 @@ INSERT INTO xecutive.dbo.tasks_societati (id_task, id_soc) SELECT t.id, s.id FRO
         var run = TaskMain.Run<TaskMonitorizareAcces>(info, CancellationToken.None);
         try
         {
-            // no controller yet: the command stays unanswered and the failed connection is logged
-            Wait(() => _standIn.Messages("MON Usi").Any(m => m.Contains("Conectare nereusita la 127.0.0.1:27016")), f => f);
+            // no controller yet: the command stays unanswered; the failed connection is logged and tried again a second later
+            int Failures() => _standIn.Messages("MON Usi").Count(m => m.Contains("Conectare nereusita la 127.0.0.1:27016"));
+            Wait(Failures, n => n > 0);
+            Thread.Sleep(1500);
+            Assert.InRange(Failures(), 1, 3);
             Assert.Null(Raspuns(STX + "OPEN;102" + ETX));
 
             // a controller that answers in two pieces: the reply is read on to ETX
