@@ -794,9 +794,9 @@ namespace ZALVOLOR.CS300Communication
             }
         }
         /// <summary>
-        /// The message is the constant polynomial 1, multiplied by p3. The remainder after division
-        /// by sdpP2 is then added back, and the result's coefficients are returned one per bit as 0
-        /// or 1.
+        /// The message polynomial (coefficients highest degree first, so x^16) is multiplied by p3.
+        /// The remainder after division by sdpP2 is then added back, and the result's coefficients
+        /// are returned one per bit as 0 or 1.
         /// </summary>
         private int[] CalculateCheckSum()
         {
@@ -805,7 +805,7 @@ namespace ZALVOLOR.CS300Communication
 
             //message polynomial 1x^0;
             int[] messageCoefficients = new int[17];
-            // Only the x^0 coefficient is set, so sdpP1 is the constant 1 and firstMul equals p3.
+            // Only the first (highest) of the 17 coefficients is set, so firstMul is p3 shifted by 16.
             messageCoefficients[0] = 1;
             GF2nPolynomial sdpP1 = new GF2nPolynomial(g, messageCoefficients);
 
