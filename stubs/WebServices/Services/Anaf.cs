@@ -7,7 +7,8 @@
 // invoice naming its buyer's CIF one in the buyer's list too); descarcare gives a zip of the stored
 // document and a signature file. Messages are listed by their time (yyyyMMddHHmm) and CIF, pages of
 // ANAF_MESAJE_PAGINA (environment, 500 if unset). An e-transport document is checked when its state is
-// asked: an eTransport root with a declaration, and a UIT that exists where one is named.
+// asked: an eTransport root with a declaration, and a UIT that exists where one is named. FacturaPrimita
+// puts in an invoice a supplier sent earlier (a run that finds messages already there).
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
@@ -15,7 +16,7 @@ using System.Xml.Linq;
 
 namespace WebServices.Services;
 
-sealed class Anaf : IService
+public sealed class Anaf : IService
 {
     sealed record Mesaj(long Id, string Cif, long Index, string Tip, string Detalii, DateTime Data, bool Transport);
     sealed record Document(long Index, string Cif, byte[] Xml, string? Uit);
@@ -28,9 +29,13 @@ sealed class Anaf : IService
     readonly int _pagina = int.TryParse(Environment.GetEnvironmentVariable("ANAF_MESAJE_PAGINA"), out var p) && p > 0 ? p : 500;
     Registry _registry = null!;
 
+    /// <summary>The one the last proxy started.</summary>
+    public static Anaf? Ultima { get; private set; }
+
     public void Register(Registry registry)
     {
         _registry = registry;
+        Ultima = this;
         registry.Map("logincert.anaf.ro", "/anaf-oauth2/v1/token", Token);
         foreach (var env in new[] { "/test", "/prod" })
         {
@@ -81,6 +86,18 @@ sealed class Anaf : IService
 
     void Adauga(string cif, long index, string tip, string detalii, bool transport) =>
         _mesaje.Add(new Mesaj(++_id, cif, index, tip, detalii, DateTime.Now, transport));
+
+    /// <summary>An invoice from cifEmitent to cifBeneficiar, processed at the given time: kept and listed for both.</summary>
+    public void FacturaPrimita(string cifEmitent, string cifBeneficiar, byte[] xml, DateTime data)
+    {
+        lock (_registry)
+        {
+            var doc = Pastreaza(cifEmitent, xml, null, "FCTEL");
+            var detalii = $"Factura cu id_incarcare={doc.Index} emisa de cif_emitent={cifEmitent} pentru cif_beneficiar={cifBeneficiar}";
+            _mesaje.Add(new Mesaj(++_id, cifEmitent, doc.Index, "FACTURA TRIMISA", detalii, data, false));
+            _mesaje.Add(new Mesaj(++_id, cifBeneficiar, doc.Index, "FACTURA PRIMITA", detalii, data, false));
+        }
+    }
 
     Response UploadFactura(Request q)
     {
