@@ -1,5 +1,6 @@
-// Stand-in for SQL Server: views as SQL Server has them, where SQLite's differ. A view whose first source
-// is a table takes UPDATE (an INSTEAD OF trigger made with it writes that table by its key). A view that
+// Stand-in for SQL Server: views as SQL Server has them, where SQLite's differ. A view of all the columns
+// of one table (SELECT * FROM t [WHERE …]) takes UPDATE (an INSTEAD OF trigger made with it writes that
+// table by its key). A view that
 // names another database can only be a TEMP view in SQLite, one connection's: its T-SQL is kept in its
 // database (table __views) and made on each connection that names it, as temp."db.view".
 using System.Collections.Concurrent;
@@ -64,19 +65,19 @@ sealed partial class Session
         return [new(TK.Word, "temp"), new(TK.Dot, "."), new(TK.Quoted, temp)];
     }
 
-    /// <summary>An INSTEAD OF UPDATE trigger on the view when its first source is a table whose key the view shows.</summary>
+    /// <summary>An INSTEAD OF UPDATE trigger on a view SELECT * FROM one table (with a one-column key) [WHERE …].</summary>
     void ViewTakesUpdate(string schema, string view)
     {
         var sql = Query($"SELECT sql FROM \"{schema}\".sqlite_master WHERE type = 'view' AND name = ?", view).FirstOrDefault()?[0] as string ?? "";
-        var m = Regex.Match(sql, @"\bFROM\s+(?:""((?:[^""]|"""")+)""\s*\.\s*)?""((?:[^""]|"""")+)""", RegexOptions.IgnoreCase);
+        var m = Regex.Match(sql, @"\bAS\s+SELECT\s+\*\s+FROM\s+(?:""((?:[^""]|"""")+)""\s*\.\s*)?""((?:[^""]|"""")+)""\s*(?:WHERE\b|;?\s*$)", RegexOptions.IgnoreCase);
         if (!m.Success) return;
         var (baseSchema, table) = (m.Groups[1].Success ? m.Groups[1].Value.Replace("\"\"", "\"") : schema, m.Groups[2].Value.Replace("\"\"", "\""));
         static string Q(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
         var cols = Query($"PRAGMA {Q(baseSchema)}.table_info({Q(table)})");
         var key = cols.Where(c => (string)c[5] == "1").Select(c => (string)c[1]).ToList();
         var shown = Query($"PRAGMA {Q(schema)}.table_info({Q(view)})").Select(c => (string)c[1]).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        if (key.Count != 1 || !shown.Contains(key[0])) return;
-        var set = cols.Select(c => (string)c[1]).Where(c => c != key[0] && shown.Contains(c)).Select(c => $"{Q(c)} = NEW.{Q(c)}");
+        var set = cols.Select(c => (string)c[1]).Where(c => key.Count == 1 && c != key[0] && shown.Contains(c)).Select(c => $"{Q(c)} = NEW.{Q(c)}").ToList();
+        if (set.Count == 0) return;
         Raw($"CREATE TRIGGER IF NOT EXISTS {Q(schema)}.{Q(view + "__update")} INSTEAD OF UPDATE ON {Q(view)} BEGIN " +
             $"UPDATE {Q(table)} SET {string.Join(", ", set)} WHERE {Q(key[0])} = OLD.{Q(key[0])}; END");
     }

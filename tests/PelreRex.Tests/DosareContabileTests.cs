@@ -41,13 +41,13 @@ public sealed class ServiciiAnaf : IDisposable
 }
 
 /// <summary>
-/// DOS, TRA, DEF and DET through TaskMain.Run, as TaskManager starts them, for the accounting file of company p13_dosar
+/// DOS, TRA, DEF and DET through TaskMain.Run, as TaskManager starts them, for the accounting file of company p13
 /// (CIF 12345678, user ana) against the SQL Server and web services stand-ins.
 /// </summary>
 [Collection("PelreRex")]
 public class DosareContabileTests : IClassFixture<ServiciiAnaf>
 {
-    const string Soc = "p13_dosar", Cif = "12345678";
+    const string Soc = "p13", Cif = "12345678";
     readonly ServiciiAnaf _web;
 
     public DosareContabileTests(StandIn standIn, ServiciiAnaf web)

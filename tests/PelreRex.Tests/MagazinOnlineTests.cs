@@ -8,13 +8,13 @@ using Xunit;
 namespace PelreRex.Tests;
 
 /// <summary>
-/// EMG (TaskMagazinOnline) through TaskMain.Run, as the scheduler runs it, for a shop of company p13_magazin on an FTP
+/// EMG (TaskMagazinOnline) through TaskMain.Run, as the scheduler runs it, for a shop of company p13 on an FTP
 /// server (Debian's pyftpdlib, on a free port, user pelrerex), and UPL sending what the export queued.
 /// </summary>
 [Collection("PelreRex")]
 public sealed class MagazinOnlineTests : IDisposable
 {
-    const string Soc = "p13_magazin";
+    const string Soc = "p13";
     readonly string _dir = Directory.CreateTempSubdirectory("pelrerex-emg-").FullName, _magazin;
     readonly Process _ftp;
     readonly int _task;
