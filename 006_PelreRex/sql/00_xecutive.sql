@@ -110,71 +110,8 @@ CREATE TABLE dbo.log_operare (
 )
 GO
 
--- the message queue (e-mail, SMS, HTTP, WhatsApp, uploads) and its attachments
-IF OBJECT_ID('dbo.mesaje') IS NULL
-CREATE TABLE dbo.mesaje (
-    id NUMERIC(18,0) IDENTITY(1,1) PRIMARY KEY,
-    tip CHAR(3) NOT NULL,
-    expeditor NVARCHAR(200) NOT NULL DEFAULT '',
-    destinatar NVARCHAR(MAX) NOT NULL DEFAULT '',
-    cc NVARCHAR(MAX) NOT NULL DEFAULT '',
-    bcc NVARCHAR(MAX) NOT NULL DEFAULT '',
-    subiect NVARCHAR(500) NOT NULL DEFAULT '',
-    mesaj NVARCHAR(MAX) NOT NULL DEFAULT '',
-    server NVARCHAR(200) NOT NULL DEFAULT '',
-    port INT NOT NULL DEFAULT 0,
-    ssl BIT NOT NULL DEFAULT 0,
-    auth BIT NOT NULL DEFAULT 0,
-    [user] NVARCHAR(200) NOT NULL DEFAULT '',
-    parola NVARCHAR(200) NOT NULL DEFAULT '',
-    societate NVARCHAR(128) NOT NULL DEFAULT '',
-    checksum BIGINT NOT NULL DEFAULT 0,
-    data_cr DATETIME NOT NULL DEFAULT GETDATE(),
-    eroare NVARCHAR(MAX) NOT NULL DEFAULT ''
-)
-GO
+-- the message queue (mesaje, mesaje_atasamente) and the views its workers poll: 09_mesaje.sql
 
-IF OBJECT_ID('dbo.mesaje_atasamente') IS NULL
-CREATE TABLE dbo.mesaje_atasamente (
-    id NUMERIC(18,0) IDENTITY(1,1) PRIMARY KEY,
-    id_mesaj NUMERIC(18,0) NOT NULL,
-    denumire NVARCHAR(260) NOT NULL DEFAULT '',
-    continut VARBINARY(MAX) NULL,
-    cale NVARCHAR(500) NOT NULL DEFAULT ''
-)
-GO
-
--- what the permanent workers poll, in its plainest form: empty queues with the columns the workers read
-CREATE OR ALTER VIEW dbo.tasks_mesaje_email_view AS
-SELECT CAST(NULL AS NUMERIC(18,0)) AS id, CAST(NULL AS NVARCHAR(200)) AS server, CAST(NULL AS INT) AS port, CAST(NULL AS BIT) AS ssl,
-       CAST(NULL AS BIT) AS auth, CAST(NULL AS NVARCHAR(200)) AS [user], CAST(NULL AS NVARCHAR(200)) AS parola, CAST(NULL AS INT) AS nr_destinatari,
-       CAST(NULL AS NVARCHAR(200)) AS expeditor, CAST(NULL AS NVARCHAR(200)) AS den_expeditor, CAST(NULL AS NVARCHAR(MAX)) AS destinatar,
-       CAST(NULL AS NVARCHAR(MAX)) AS cc, CAST(NULL AS NVARCHAR(MAX)) AS bcc, CAST(NULL AS NVARCHAR(500)) AS subiect, CAST(NULL AS NVARCHAR(MAX)) AS mesaj,
-       CAST(NULL AS NVARCHAR(MAX)) AS headers, CAST(NULL AS BIT) AS fara_txtfin, CAST(NULL AS DATETIME) AS data_cr
- WHERE 1 = 0
-GO
-CREATE OR ALTER VIEW dbo.tasks_mesaje_upload_view AS
-SELECT CAST(NULL AS NUMERIC(18,0)) AS id, CAST(NULL AS NVARCHAR(MAX)) AS destinatar, CAST(NULL AS NVARCHAR(200)) AS server, CAST(NULL AS BIT) AS ssl,
-       CAST(NULL AS NVARCHAR(200)) AS [user], CAST(NULL AS NVARCHAR(200)) AS parola, CAST(NULL AS NVARCHAR(500)) AS cale_cheie_privata,
-       CAST(NULL AS NVARCHAR(260)) AS numeAtasament, CAST(NULL AS NVARCHAR(500)) AS caleAtasament, CAST(NULL AS NVARCHAR(50)) AS file_encoding,
-       CAST(NULL AS NVARCHAR(MAX)) AS eroare
- WHERE 1 = 0
-GO
-CREATE OR ALTER VIEW dbo.tasks_mesaje_sms_view AS
-SELECT CAST(NULL AS NUMERIC(18,0)) AS id, CAST(NULL AS NVARCHAR(200)) AS server, CAST(NULL AS NVARCHAR(200)) AS [user], CAST(NULL AS NVARCHAR(200)) AS parola,
-       CAST(NULL AS NVARCHAR(200)) AS expeditor, CAST(NULL AS NVARCHAR(MAX)) AS destinatar, CAST(NULL AS NVARCHAR(MAX)) AS mesaj
- WHERE 1 = 0
-GO
-CREATE OR ALTER VIEW dbo.tasks_mesaje_http_view AS
-SELECT CAST(NULL AS NUMERIC(18,0)) AS id, CAST(NULL AS NVARCHAR(500)) AS server, CAST(NULL AS NVARCHAR(MAX)) AS mesaj
- WHERE 1 = 0
-GO
-CREATE OR ALTER VIEW dbo.tasks_mesaje_wapp_view AS
-SELECT CAST(NULL AS NUMERIC(18,0)) AS id, CAST(NULL AS NVARCHAR(50)) AS nr_telefon, CAST(NULL AS NVARCHAR(MAX)) AS mesaj,
-       CAST(NULL AS NVARCHAR(200)) AS business_name, CAST(NULL AS NVARCHAR(100)) AS customer_code, CAST(NULL AS NVARCHAR(200)) AS verification_key,
-       CAST(NULL AS NVARCHAR(260)) AS numeAtasament, CAST(NULL AS VARBINARY(MAX)) AS atasament, CAST(NULL AS INT) AS linii_atasamente
- WHERE 1 = 0
-GO
 CREATE OR ALTER VIEW dbo.tasks_erpreports_view AS
 SELECT CAST(NULL AS NUMERIC(18,0)) AS id, CAST(NULL AS NUMERIC(18,0)) AS id_grup
  WHERE 1 = 0
