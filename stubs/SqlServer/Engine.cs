@@ -191,6 +191,7 @@ sealed partial class Session
             case "RAISERROR" or "THROW": Raise(s, c, w); return Flow.Next;
             case "PRINT": w.Message(false, 0, 1, 0, SqlType.ToStr(Eval(s.T, c) ?? ""), c.Proc ?? ""); return Flow.Next;
             case "EXEC": Exec(s.T, c, w); return Flow.Next;
+            case "KILL": Server.Killed[(int)SqlType.ToLong(Eval(s.T, c))] = true; return Flow.Next;
             case "MODULE": CreateModule(s.T, c); return Flow.Next;
             case "VIEW": CreateView(s.T, c, w); return Flow.Next;
             default: return Flow.Next;

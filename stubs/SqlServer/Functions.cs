@@ -64,7 +64,7 @@ static class Functions
         ["HOST_NAME"] = (s, a) => Environment.MachineName,
         ["APP_NAME"] = (s, a) => "",
         ["SUSER_SNAME"] = (s, a) => "sa",
-        ["USER_NAME"] = (s, a) => "dbo",
+        ["USER_NAME"] = (s, a) => s.AppRoleCookie != null ? s.AppRoleName : "dbo",
     };
 
     public static void Register(Session s, SqliteConnection c)

@@ -17,7 +17,7 @@ sealed class Parser(List<Tok> t)
     static readonly HashSet<string> Starts = new(StringComparer.OrdinalIgnoreCase)
     {
         "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "RETURN", "EXEC", "EXECUTE",
-        "RAISERROR", "THROW", "WHILE", "PRINT", "USE", "MERGE", "COMMIT", "ROLLBACK", "BREAK", "CONTINUE", "GRANT", "DENY", "REVOKE", "SAVE", "GOTO"
+        "RAISERROR", "THROW", "WHILE", "PRINT", "USE", "MERGE", "COMMIT", "ROLLBACK", "BREAK", "CONTINUE", "GRANT", "DENY", "REVOKE", "SAVE", "GOTO", "KILL"
     };
 
     public static List<Stmt> ParseBatch(List<Tok> toks)
@@ -68,7 +68,7 @@ sealed class Parser(List<Tok> t)
                 if (_i < t.Count && t[_i].K == TK.Var) return new Stmt { Kind = "SETVAR", T = SqlUntilEnd("SET") };
                 return new Stmt { Kind = "SETOPT", T = SqlUntilEnd("SETOPT") };
             case "RETURN": _i++; return new Stmt { Kind = "RETURN", T = _i < t.Count && !StartAtDepth0(t[_i], 0) && t[_i].K != TK.Semi ? SqlUntilEnd("RETURN") : [] };
-            case "RAISERROR" or "THROW" or "PRINT" or "USE" or "GRANT" or "DENY" or "REVOKE" or "GOTO":
+            case "RAISERROR" or "THROW" or "PRINT" or "USE" or "GRANT" or "DENY" or "REVOKE" or "GOTO" or "KILL":
                 _i++; return new Stmt { Kind = k.U is "GRANT" or "DENY" or "REVOKE" or "GOTO" ? "NOOP" : k.U, T = SqlUntilEnd(k.U) };
             case "EXEC" or "EXECUTE": _i++; return new Stmt { Kind = "EXEC", T = SqlUntilEnd("EXEC") };
             case "COMMIT" or "ROLLBACK" or "SAVE":

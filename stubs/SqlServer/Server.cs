@@ -18,6 +18,7 @@ public sealed class Server : IDisposable
     internal readonly ConcurrentDictionary<string, Module> Modules = new(StringComparer.OrdinalIgnoreCase);    // "db|name"
     internal readonly ConcurrentDictionary<string, string> IdentityTypes = new(StringComparer.OrdinalIgnoreCase); // "db|table|column" → type
     internal readonly ConcurrentDictionary<string, byte[]> AppRoleCookies = new();
+    internal readonly ConcurrentDictionary<int, bool> Killed = new(); // KILL spid: sessions to drop at their next request
     internal readonly object DdlLock = new();
     TcpListener _listener;
     readonly CancellationTokenSource _stop = new();

@@ -21,6 +21,7 @@ sealed partial class Session : IDisposable
     public bool NoCount;
     public SqlError CaughtError;          // ERROR_MESSAGE() and friends inside CATCH
     public byte[] AppRoleCookie;
+    public string AppRoleName;            // USER_NAME() while the application role is set
     readonly SqliteConnection _conn;
     readonly HashSet<string> _attached = new(StringComparer.OrdinalIgnoreCase);
     Stream _net;
@@ -114,10 +115,16 @@ sealed partial class Session : IDisposable
                     _attention = false;
                     _pending = TdsIo.ReadMessage(_net, ct);
                     _ = _pending.ContinueWith(t => { if (t.IsCompletedSuccessfully && t.Result?.Type == 0x06) { _attention = true; raw.sqlite3_interrupt(Db); } });
-                    if ((msg.Status & 0x18) != 0) ResetConnection((msg.Status & 0x10) != 0);
                     var w = new TdsWriter();
+                    // a session ended by KILL answers its next request with error 596 and is dropped
+                    if (Server.Killed.TryRemove(Spid, out _))
+                    {
+                        await Answer(x => { x.Error(new SqlError(596, "Cannot continue the execution because the session is in the kill state.", 21)); x.Done(0xFD, TdsWriter.DoneError, 0, 0); });
+                        break;
+                    }
                     try
                     {
+                        if ((msg.Status & 0x18) != 0) ResetConnection((msg.Status & 0x10) != 0);
                         switch (msg.Type)
                         {
                             case 0x01: { var r = new TdsReader(msg.Data); r.SkipAllHeaders(); RunBatch(Encoding.Unicode.GetString(msg.Data, r.Pos, msg.Data.Length - r.Pos), w); break; }
@@ -200,7 +207,9 @@ sealed partial class Session : IDisposable
     void ResetConnection(bool keepTran)
     {
         if (!keepTran && TranCount > 0) { Raw("ROLLBACK"); TranCount = 0; }
-        Database = LoginDatabase; NoCount = false; AppRoleCookie = null;
+        Database = LoginDatabase; NoCount = false;
+        // as on SQL Server, a pooled session still in an application role can't be reset: it is dropped
+        if (AppRoleCookie != null) { AppRoleCookie = null; throw new SqlError(18059, "The connection has been dropped because the principal that opened it subsequently assumed a new security context, and then tried to reset the connection under its impersonated security context.", 20); }
         var temps = new List<string>();
         var st = Prepare("SELECT name, type FROM temp.sqlite_master WHERE type IN ('table','view')", out _);
         while (raw.sqlite3_step(st) == raw.SQLITE_ROW) temps.Add((raw.sqlite3_column_text(st, 1).utf8_to_string() == "view" ? "VIEW" : "TABLE") + " temp.\"" + raw.sqlite3_column_text(st, 0).utf8_to_string().Replace("\"", "\"\"") + "\"");

@@ -18,6 +18,7 @@ static class SystemProcs
             if (Get(a, "@rolename", 0)?.Value == null) throw new SqlError(201, "Procedure or function 'sp_setapprole' expects parameter '@rolename', which was not supplied.", 16);
             if (s.AppRoleCookie != null) throw new SqlError(15422, "Application roles can only be activated at the ad hoc level.", 16);
             s.AppRoleCookie = RandomNumberGenerator.GetBytes(36);
+            s.AppRoleName = SqlType.ToStr(Get(a, "@rolename", 0).Value);
             var cookie = Get(a, "@cookie", 4);
             if (cookie != null && SqlType.ToLong(Get(a, "@fCreateCookie", 3)?.Value ?? 0L) != 0) cookie.Value = s.AppRoleCookie;
             return 0;
