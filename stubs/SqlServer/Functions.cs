@@ -64,7 +64,7 @@ static class Functions
         ["HOST_NAME"] = (s, a) => Environment.MachineName,
         ["APP_NAME"] = (s, a) => "",
         ["SUSER_SNAME"] = (s, a) => "sa",
-        ["USER_NAME"] = (s, a) => "dbo",
+        ["USER_NAME"] = (s, a) => s.AppRoleCookie != null ? s.AppRoleName : "dbo",
         ["COL_LENGTH"] = (s, a) => a[0] == null || a[1] == null ? null : ColLength(s, Str(a[0]), Str(a[1])),
     };
 
