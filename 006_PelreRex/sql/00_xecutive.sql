@@ -42,7 +42,8 @@ CREATE TABLE dbo.tasks (
     replicare_email BIT NOT NULL DEFAULT 0,
     nivel_log TINYINT NOT NULL DEFAULT 0,
     id_leg NUMERIC(18,0) NULL,
-    mail_usr BIT NOT NULL DEFAULT 0
+    mail_usr BIT NOT NULL DEFAULT 0,
+    cod_licenta NVARCHAR(50) NULL
 )
 GO
 
@@ -96,12 +97,12 @@ GO
 
 -- the activation code of the installation (empty: no licence, the patch and upload workers wait)
 IF OBJECT_ID('dbo.codact') IS NULL
-CREATE TABLE dbo.codact (cod NVARCHAR(100) NULL)
+CREATE TABLE dbo.codact (id INT NOT NULL DEFAULT 1 PRIMARY KEY, cod NVARCHAR(100) NULL)
 GO
 
 IF OBJECT_ID('dbo.log_operare') IS NULL
 CREATE TABLE dbo.log_operare (
-    id NUMERIC(18,0) IDENTITY(1,1) PRIMARY KEY,
+    id BIGINT IDENTITY(1,1) PRIMARY KEY,
     data DATETIME NOT NULL DEFAULT GETDATE(),
     modul NVARCHAR(100) NOT NULL DEFAULT '',
     operatie NVARCHAR(200) NOT NULL DEFAULT '',

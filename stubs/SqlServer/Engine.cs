@@ -22,8 +22,9 @@ sealed class Scope
 sealed class Ctx
 {
     public string Db, Proc;
-    public bool InProc;
+    public bool InProc, Func;
     public int Status;
+    public object Ret;           // a scalar function's RETURN value
     public Scope Sc = new();
 }
 
@@ -119,6 +120,18 @@ sealed partial class Session
         return ctx.Status;
     }
 
+    /// <summary>A scalar function run statement by statement (its body is more than one RETURN): its RETURN value.</summary>
+    internal object CallFunction(string db, string name, object[] args)
+    {
+        var m = Server.FindModule(db, name) ?? throw new SqlError(4121, $"Cannot find the user-defined function \"{name}\".", 16);
+        var ctx = new Ctx { Db = m.Db, InProc = true, Func = true, Proc = m.Name };
+        for (int k = 0; k < m.Params.Count; k++) ctx.Sc.Declare(m.Params[k].Name, m.Params[k].Type, m.Params[k].Type.ToStorage(k < args.Length ? args[k] : null));
+        m.Parsed ??= Parser.ParseBatch(m.Body);
+        try { RunList(m.Parsed, ctx, null); }
+        finally { DropTableVars(ctx.Sc); }
+        return ctx.Ret;
+    }
+
     // ---- statements ---------------------------------------------------------------------------------------
 
     Flow RunList(List<Stmt> list, Ctx c, TdsWriter w)
@@ -152,6 +165,7 @@ sealed partial class Session
                 return Flow.Next;
             case "BREAK": return Flow.Break;
             case "CONTINUE": return Flow.Continue;
+            case "RETURN" when c.Func: c.Ret = s.T.Count > 0 ? Eval(s.T, c) : null; return Flow.Return;
             case "RETURN": c.Status = s.T.Count > 0 ? (int)SqlType.ToLong(Eval(s.T, c) ?? 0L) : 0; return Flow.Return;
             case "DECLARE": Declare(s.T, c); return Flow.Next;
             case "SETVAR":

@@ -53,7 +53,7 @@ static class Functions
         ["DB_NAME"] = (s, a) => a.Length == 0 || a[0] == null ? s.Database : DbNames(s).ElementAtOrDefault((int)SqlType.ToLong(a[0]) - 1),
         ["OBJECT_ID"] = (s, a) => a[0] == null ? null : ObjectId(s, Str(a[0])),
         ["SCHEMA_ID"] = (s, a) => a.Length == 0 || a[0] == null || Str(a[0]).Equals("dbo", StringComparison.OrdinalIgnoreCase) ? 1L : null,
-        ["SERVERPROPERTY"] = (s, a) => Str(a[0])?.ToUpperInvariant() switch { "ENGINEEDITION" => 3L, "PRODUCTVERSION" => "16.0.1000.6", "EDITION" => "Developer Edition (64-bit)", "SERVERNAME" or "MACHINENAME" => "STANDIN", _ => null },
+        ["SERVERPROPERTY"] = (s, a) => Str(a[0])?.ToUpperInvariant() switch { "ENGINEEDITION" => 3L, "PRODUCTVERSION" => "16.0.1000.6", "EDITION" => "Developer Edition (64-bit)", "SERVERNAME" or "MACHINENAME" => "STANDIN", "INSTANCEDEFAULTBACKUPPATH" => s.Server.DataDir, _ => null },
         ["ERROR_MESSAGE"] = (s, a) => s.CaughtError?.Message,
         ["ERROR_NUMBER"] = (s, a) => (long?)s.CaughtError?.Number,
         ["ERROR_SEVERITY"] = (s, a) => (long?)s.CaughtError?.Class,
@@ -65,7 +65,14 @@ static class Functions
         ["APP_NAME"] = (s, a) => "",
         ["SUSER_SNAME"] = (s, a) => "sa",
         ["USER_NAME"] = (s, a) => "dbo",
+        ["QUOTENAME"] = (s, a) => a[0] == null ? null : a.Length > 1 && Str(a[1]) == "'" ? Lexer.Quote(Str(a[0])) : "[" + Str(a[0]).Replace("]", "]]") + "]",
+        ["STRING_ESCAPE"] = (s, a) => a[0] == null ? null : System.Text.Json.JsonSerializer.Serialize(Str(a[0]), JsonText)[1..^1],
+        ["COL_LENGTH"] = (s, a) => a[0] == null || a[1] == null ? null : ColLength(s, Str(a[0]), Str(a[1])),
+        // a scalar function whose body is more than one RETURN (Module.InlineBody): run statement by statement
+        ["__udf"] = (s, a) => s.CallFunction(Str(a[0]), Str(a[1]), a[2..]),
     };
+
+    static readonly System.Text.Json.JsonSerializerOptions JsonText = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static void Register(Session s, SqliteConnection c)
     {
@@ -142,6 +149,24 @@ static class Functions
         if (name.StartsWith('[') && name.EndsWith(']')) name = name[1..^1];
         if (!s.Server.Databases.ContainsKey(name) && name != "model") return null;
         return (long)(DbNames(s).FindIndex(n => n.Equals(name, StringComparison.OrdinalIgnoreCase)) + 1);
+    }
+
+    /// <summary>The bytes a column of the table takes (-1 for MAX), else NULL.</summary>
+    static object ColLength(Session s, string table, string column)
+    {
+        var parts = Lexer.Lex(table).Where(k => k.IsName).Select(k => k.T).ToList();
+        var db = parts.Count >= 3 ? parts[^3] : s.Database;
+        if (!s.Server.Databases.ContainsKey(db)) return null;
+        var st = s.Prepare($"SELECT type FROM pragma_table_info(?, ?) WHERE name = ? COLLATE NOCASE", out _);
+        try
+        {
+            raw.sqlite3_bind_text(st, 1, parts[^1]); raw.sqlite3_bind_text(st, 2, s.SchemaOf(db)); raw.sqlite3_bind_text(st, 3, column);
+            if (raw.sqlite3_step(st) != raw.SQLITE_ROW) return null;
+            var t = SqlType.Parse(raw.sqlite3_column_text(st, 0).utf8_to_string()) ?? SqlType.BigInt;
+            return t.IsString || t.IsBinary ? (t.Len < 0 ? -1L : t.Len * (t.Name.StartsWith('N') ? 2L : 1L))
+                : t.Name switch { "TINYINT" or "BIT" => 1L, "SMALLINT" => 2L, "INT" or "REAL" => 4L, "DATE" => 3L, "UNIQUEIDENTIFIER" => 16L, "DECIMAL" => t.Prec <= 9 ? 5L : t.Prec <= 19 ? 9L : t.Prec <= 28 ? 13L : 17L, _ => 8L };
+        }
+        finally { raw.sqlite3_finalize(st); }
     }
 
     static long Id(string s) { uint h = 2166136261; foreach (var ch in s.ToLowerInvariant()) h = (h ^ ch) * 16777619; return h & 0x7FFFFFFF; }

@@ -17,7 +17,7 @@ sealed class Parser(List<Tok> t)
     static readonly HashSet<string> Starts = new(StringComparer.OrdinalIgnoreCase)
     {
         "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "RETURN", "EXEC", "EXECUTE",
-        "RAISERROR", "THROW", "WHILE", "PRINT", "USE", "MERGE", "COMMIT", "ROLLBACK", "BREAK", "CONTINUE", "GRANT", "DENY", "REVOKE", "SAVE", "GOTO"
+        "RAISERROR", "THROW", "WHILE", "PRINT", "USE", "MERGE", "COMMIT", "ROLLBACK", "BREAK", "CONTINUE", "GRANT", "DENY", "REVOKE", "SAVE", "GOTO", "BACKUP"
     };
 
     public static List<Stmt> ParseBatch(List<Tok> toks)
@@ -133,7 +133,7 @@ sealed class Parser(List<Tok> t)
     {
         int st = _i, d = 0, cases = 0;
         bool body = false, set = false;
-        if (kind is "SELECT" or "INSERT" or "UPDATE" or "DELETE" or "MERGE" or "WITH" or "DROP" or "ALTER" or "CREATE" or "TRUNCATE") _i++;
+        if (kind is "SELECT" or "INSERT" or "UPDATE" or "DELETE" or "MERGE" or "WITH" or "DROP" or "ALTER" or "CREATE" or "TRUNCATE" or "BACKUP") _i++;
         for (; _i < t.Count; _i++)
         {
             var k = t[_i];
@@ -232,6 +232,8 @@ sealed class Module
         int s = 0, e = b.Count;
         if (b.Count > 0 && b[0].Is("BEGIN")) { s = 1; e = b.FindLastIndex(k => k.Is("END")); }
         while (s < e && b[s].K == TK.Semi) s++;
+        if (s < e && !b[s].Is("RETURN") && Kind == "FUNCTION" && ReturnType is not null and not "TABLE")
+            return Lexer.Lex($"CAST(__udf({Lexer.Quote(Db)}, {Lexer.Quote(Name)}{string.Concat(Params.Select(p => ", " + p.Name))}) AS {ReturnType})");
         if (s >= e || !b[s].Is("RETURN")) throw new SqlError(102, $"Function '{Name}': only a body that is one RETURN is supported by the stand-in.", 15);
         s++;
         while (e > s && b[e - 1].K == TK.Semi) e--;

@@ -18,6 +18,8 @@ sealed class Rewrite
         (new(@"\b(NON)?CLUSTERED\b", RegexOptions.IgnoreCase), ""),
         (new(@"\bNOT\s+FOR\s+REPLICATION\b|\bROWGUIDCOL\b", RegexOptions.IgnoreCase), ""),
         (new(@"\bOPTION\s*\([^()]*\)", RegexOptions.IgnoreCase), ""),
+        // an APPLY whose subquery names nothing of the rows before it is a join
+        (new(@"\bCROSS\s+APPLY\b", RegexOptions.IgnoreCase), "CROSS JOIN"),
     ];
 
     /// <summary>T-SQL function name → SQLite function name (functions the stand-in registers keep their name).</summary>
@@ -30,7 +32,9 @@ sealed class Rewrite
     /// <summary>Token passes, in order. Each gets the rewrite (context, outputs) and the token list.</summary>
     public static readonly List<(string name, Action<Rewrite, List<Tok>> pass)> Passes =
     [
+        ("dbname", (r, t) => { for (int i = 0; i + 2 < t.Count; i++) if (t[i].Is("DB_NAME") && t[i + 1].K == TK.LP && t[i + 2].K == TK.RP) { t.RemoveRange(i, 3); t.Insert(i, new(TK.Str, Lexer.Quote(r.Db))); } }),
         ("names", (r, t) => r.Names(t)),
+        ("maintenance", (r, t) => r.Maintenance(t)),
         ("sysvars", (r, t) => r.SysVars(t)),
         ("hints", (r, t) => DropWithGroups(t)),
         ("createtable", (r, t) => r.CreateTable(t)),
@@ -70,13 +74,13 @@ sealed class Rewrite
         var strs = new List<string>();
         var masked = new List<Tok>(toks.Count);
         foreach (var k in toks)
-            if (k.K == TK.Str) { masked.Add(new(TK.Word, "§" + strs.Count + "§")); strs.Add(k.T); }
+            if (k.K == TK.Str) { masked.Add(new(TK.Word, "__mask" + strs.Count + "__")); strs.Add(k.T); }
             else masked.Add(k);
         var text = string.Join(" ", masked.Select(k => k.K switch { TK.Quoted => "[" + k.T.Replace("]", "]]") + "]", _ => k.T }));
         var orig = text;
         foreach (var (p, rep) in Regexes) text = p.Replace(text, rep);
         if (text == orig) return new List<Tok>(toks);
-        return Lexer.Lex(text).Select(k => k.K == TK.Word && k.T.StartsWith('§') ? new Tok(TK.Str, strs[int.Parse(k.T[1..^1])]) : k).ToList();
+        return Lexer.Lex(text).Select(k => k.K == TK.Word && k.T.StartsWith("__mask") ? new Tok(TK.Str, strs[int.Parse(k.T[6..^2])]) : k).ToList();
     }
 
     static readonly HashSet<string> Keywords = new(StringComparer.OrdinalIgnoreCase)
@@ -229,6 +233,32 @@ sealed class Rewrite
                 "@@FETCH_STATUS" => new(TK.Num, "-1"),
                 _ => throw new SqlError(137, $"Must declare the scalar variable \"{t[i].T}\".", 15)
             };
+        }
+    }
+
+    /// <summary>
+    /// ALTER INDEX ALL ON t REBUILD → REINDEX t; BACKUP DATABASE db TO DISK = path [WITH …] → VACUUM db INTO path, a copy of
+    /// the database in a new file (one there already is replaced, as WITH INIT does).
+    /// </summary>
+    void Maintenance(List<Tok> t)
+    {
+        if (t.Count > 5 && t[0].Is("ALTER") && t[1].Is("INDEX") && t[2].Is("ALL") && t[3].Is("ON"))
+        {
+            var parts = t.Skip(4).TakeWhile(k => !k.Is("REBUILD") && !k.Is("REORGANIZE")).Where(k => k.IsName).Select(k => k.T).ToList();
+            var (db, schema, name) = Split(parts);
+            t.Clear();
+            t.AddRange([new(TK.Word, "REINDEX"), .. Qualified(db ?? Db, schema == null ? name : schema + "_" + name)]);
+        }
+        else if (t.Count > 5 && t[0].Is("BACKUP") && t[1].Is("DATABASE"))
+        {
+            var db = t[2].K == TK.Var ? SqlType.ToStr(Sc.Get(t[2].T)?.Value ?? "") : t[2].T;
+            int eq = t.FindIndex(k => k.IsOp("="));
+            int with = t.FindIndex(eq, k => k.Is("WITH"));
+            var path = t.GetRange(eq + 1, (with < 0 ? t.Count : with) - eq - 1);
+            var file = path is [{ K: TK.Var } v] ? SqlType.ToStr(Sc.Get(v.T)?.Value ?? "") : path is [{ K: TK.Str } p] ? Lexer.Unquote(p.T) : null;
+            if (file != null && File.Exists(file)) File.Delete(file);
+            t.Clear();
+            t.AddRange([new(TK.Word, "VACUUM"), new(TK.Quoted, S.SchemaOf(db)), new(TK.Word, "INTO"), .. path]);
         }
     }
 

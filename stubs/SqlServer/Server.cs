@@ -106,6 +106,7 @@ public sealed class Server : IDisposable
     internal static readonly List<(string name, string select)> SystemViews =
     [
         ("sys_database_files", "SELECT 0 AS type, 1 AS file_id, '{0}' AS name, __dbfile('{0}') AS physical_name"),
+        ("sys_tables", "SELECT name, 1 AS schema_id FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%' AND name NOT LIKE '\\_\\_%' ESCAPE '\\'"),
     ];
 
     void LoadCatalog(string db)
