@@ -232,7 +232,7 @@ sealed class Module
         int s = 0, e = b.Count;
         if (b.Count > 0 && b[0].Is("BEGIN")) { s = 1; e = b.FindLastIndex(k => k.Is("END")); }
         while (s < e && b[s].K == TK.Semi) s++;
-        if (s < e && !b[s].Is("RETURN") && Kind == "FUNCTION" && ReturnType is not null and not "TABLE")
+        if (s < e && !b[s].Is("RETURN") && Kind == "FUNCTION" && SqlType.Parse(ReturnType) != null)
             return Lexer.Lex($"CAST(__udf({Lexer.Quote(Db)}, {Lexer.Quote(Name)}{string.Concat(Params.Select(p => ", " + p.Name))}) AS {ReturnType})");
         if (s >= e || !b[s].Is("RETURN")) throw new SqlError(102, $"Function '{Name}': only a body that is one RETURN is supported by the stand-in.", 15);
         s++;
