@@ -151,24 +151,6 @@ static class Functions
         return (long)(DbNames(s).FindIndex(n => n.Equals(name, StringComparison.OrdinalIgnoreCase)) + 1);
     }
 
-    /// <summary>The bytes a column of the table takes (-1 for MAX), else NULL.</summary>
-    static object ColLength(Session s, string table, string column)
-    {
-        var parts = Lexer.Lex(table).Where(k => k.IsName).Select(k => k.T).ToList();
-        var db = parts.Count >= 3 ? parts[^3] : s.Database;
-        if (!s.Server.Databases.ContainsKey(db)) return null;
-        var st = s.Prepare($"SELECT type FROM pragma_table_info(?, ?) WHERE name = ? COLLATE NOCASE", out _);
-        try
-        {
-            raw.sqlite3_bind_text(st, 1, parts[^1]); raw.sqlite3_bind_text(st, 2, s.SchemaOf(db)); raw.sqlite3_bind_text(st, 3, column);
-            if (raw.sqlite3_step(st) != raw.SQLITE_ROW) return null;
-            var t = SqlType.Parse(raw.sqlite3_column_text(st, 0).utf8_to_string()) ?? SqlType.BigInt;
-            return t.IsString || t.IsBinary ? (t.Len < 0 ? -1L : t.Len * (t.Name.StartsWith('N') ? 2L : 1L))
-                : t.Name switch { "TINYINT" or "BIT" => 1L, "SMALLINT" => 2L, "INT" or "REAL" => 4L, "DATE" => 3L, "UNIQUEIDENTIFIER" => 16L, "DECIMAL" => t.Prec <= 9 ? 5L : t.Prec <= 19 ? 9L : t.Prec <= 28 ? 13L : 17L, _ => 8L };
-        }
-        finally { raw.sqlite3_finalize(st); }
-    }
-
     static long Id(string s) { uint h = 2166136261; foreach (var ch in s.ToLowerInvariant()) h = (h ^ ch) * 16777619; return h & 0x7FFFFFFF; }
 
     /// <summary>An id for a table, view or module that exists (a stable number made from its name), else NULL.</summary>
@@ -191,6 +173,25 @@ static class Functions
         {
             raw.sqlite3_bind_text(st, 1, obj);
             return raw.sqlite3_step(st) == raw.SQLITE_ROW ? Id(schema + "|" + obj) : null;
+        }
+        finally { raw.sqlite3_finalize(st); }
+    }
+
+    /// <summary>The length in bytes of a column that exists (-1 for MAX, 8 for a type without one), else NULL.</summary>
+    static object ColLength(Session s, string table, string column)
+    {
+        if (ObjectId(s, table) == null) return null;
+        var parts = Lexer.Lex(table).Where(k => k.IsName).Select(k => k.T).ToList();
+        var db = parts.Count >= 3 ? parts[^3] : s.Database;
+        var name = (parts.Count >= 2 && !parts[^2].Equals("dbo", StringComparison.OrdinalIgnoreCase) ? parts[^2] + "_" : "") + parts[^1];
+        var st = s.Prepare($"SELECT type FROM pragma_table_info(?, '{s.SchemaOf(db)}') WHERE name = ? COLLATE NOCASE", out _);
+        try
+        {
+            raw.sqlite3_bind_text(st, 1, name);
+            raw.sqlite3_bind_text(st, 2, column);
+            if (raw.sqlite3_step(st) != raw.SQLITE_ROW) return null;
+            var t = SqlType.Parse(raw.sqlite3_column_text(st, 0).utf8_to_string());
+            return t == null || !(t.IsString || t.IsBinary) ? 8L : t.Len == -1 ? -1L : (long)(t.Name.StartsWith('N') ? 2 * t.Len : t.Len);
         }
         finally { raw.sqlite3_finalize(st); }
     }

@@ -18,8 +18,6 @@ sealed class Rewrite
         (new(@"\b(NON)?CLUSTERED\b", RegexOptions.IgnoreCase), ""),
         (new(@"\bNOT\s+FOR\s+REPLICATION\b|\bROWGUIDCOL\b", RegexOptions.IgnoreCase), ""),
         (new(@"\bOPTION\s*\([^()]*\)", RegexOptions.IgnoreCase), ""),
-        // an APPLY whose subquery names nothing of the rows before it is a join
-        (new(@"\bCROSS\s+APPLY\b", RegexOptions.IgnoreCase), "CROSS JOIN"),
     ];
 
     /// <summary>T-SQL function name → SQLite function name (functions the stand-in registers keep their name).</summary>
@@ -36,6 +34,7 @@ sealed class Rewrite
         ("names", (r, t) => r.Names(t)),
         ("maintenance", (r, t) => r.Maintenance(t)),
         ("sysvars", (r, t) => r.SysVars(t)),
+        ("apply", (r, t) => Apply.Run(t)),
         ("hints", (r, t) => DropWithGroups(t)),
         ("createtable", (r, t) => r.CreateTable(t)),
         ("createindex", (r, t) => CreateIndex(t)),
