@@ -57,8 +57,8 @@ static class Apply
                     if (types.TryGetValue(col, out var type))
                         value = [new(TK.Word, "CAST"), new(TK.LP, "("), .. value, new(TK.Word, "AS"), .. Lexer.Lex(type), new(TK.RP, ")")];
                     r.AddRange(value);
-                    // a select item that is the bare reference keeps the column's name
-                    if (InSelectList(t, k) && (k + 3 >= t.Count || t[k + 3].K is TK.Comma or TK.RP or TK.Semi || t[k + 3].Is("FROM") || t[k + 3].Is("INTO")))
+                    // a select item that is the bare reference keeps the column's name (alias = alias.col has its own)
+                    if (InSelectList(t, k) && !(k > 0 && t[k - 1].IsOp("=")) && (k + 3 >= t.Count || t[k + 3].K is TK.Comma or TK.RP or TK.Semi || t[k + 3].Is("FROM") || t[k + 3].Is("INTO")))
                         r.AddRange([new(TK.Word, "AS"), new(TK.Quoted, col)]);
                     k += 2;
                     continue;

@@ -53,7 +53,7 @@ static class Functions
         ["DB_NAME"] = (s, a) => a.Length == 0 || a[0] == null ? s.Database : DbNames(s).ElementAtOrDefault((int)SqlType.ToLong(a[0]) - 1),
         ["OBJECT_ID"] = (s, a) => a[0] == null ? null : ObjectId(s, Str(a[0])),
         ["SCHEMA_ID"] = (s, a) => a.Length == 0 || a[0] == null || Str(a[0]).Equals("dbo", StringComparison.OrdinalIgnoreCase) ? 1L : null,
-        ["SERVERPROPERTY"] = (s, a) => Str(a[0])?.ToUpperInvariant() switch { "ENGINEEDITION" => 3L, "PRODUCTVERSION" => "16.0.1000.6", "EDITION" => "Developer Edition (64-bit)", "SERVERNAME" or "MACHINENAME" => "STANDIN", _ => null },
+        ["SERVERPROPERTY"] = (s, a) => Str(a[0])?.ToUpperInvariant() switch { "ENGINEEDITION" => 3L, "PRODUCTVERSION" => "16.0.1000.6", "EDITION" => "Developer Edition (64-bit)", "SERVERNAME" or "MACHINENAME" => "STANDIN", "INSTANCEDEFAULTBACKUPPATH" => s.Server.DataDir, _ => null },
         ["ERROR_MESSAGE"] = (s, a) => s.CaughtError?.Message,
         ["ERROR_NUMBER"] = (s, a) => (long?)s.CaughtError?.Number,
         ["ERROR_SEVERITY"] = (s, a) => (long?)s.CaughtError?.Class,
@@ -67,9 +67,15 @@ static class Functions
         ["HOST_NAME"] = (s, a) => Environment.MachineName,
         ["APP_NAME"] = (s, a) => "",
         ["SUSER_SNAME"] = (s, a) => "sa",
-        ["USER_NAME"] = (s, a) => "dbo",
+        ["USER_NAME"] = (s, a) => s.AppRoleCookie != null ? s.AppRoleName : "dbo",
+        ["QUOTENAME"] = (s, a) => a[0] == null ? null : a.Length > 1 && Str(a[1]) == "'" ? Lexer.Quote(Str(a[0])) : "[" + Str(a[0]).Replace("]", "]]") + "]",
+        ["STRING_ESCAPE"] = (s, a) => a[0] == null ? null : System.Text.Json.JsonSerializer.Serialize(Str(a[0]), JsonText)[1..^1],
         ["COL_LENGTH"] = (s, a) => a[0] == null || a[1] == null ? null : ColLength(s, Str(a[0]), Str(a[1])),
+        // a scalar function whose body is more than one RETURN (Module.InlineBody): run statement by statement
+        ["__udf"] = (s, a) => s.CallFunction(Str(a[0]), Str(a[1]), a[2..]),
     };
+
+    static readonly System.Text.Json.JsonSerializerOptions JsonText = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static void Register(Session s, SqliteConnection c)
     {
