@@ -24,6 +24,7 @@ sealed partial class Session : IDisposable
     public string AppRoleName;            // USER_NAME() while the application role is set
     readonly SqliteConnection _conn;
     readonly HashSet<string> _attached = new(StringComparer.OrdinalIgnoreCase);
+    readonly List<string> _named = [];   // databases by when a statement last named them, longest ago first
     Stream _net;
     int _packetSize = 4096;
     long _tranId;
@@ -49,9 +50,17 @@ sealed partial class Session : IDisposable
 
     void Attach(string db)
     {
+        _named.Remove(db);
+        _named.Add(db);
         if (_attached.Contains(db)) return;
-        if (_attached.Count >= 9) throw new SqlError(945, $"Database '{db}' cannot be opened: the stand-in attaches at most 9 databases to one connection.", 14);
         if (raw.sqlite3_get_autocommit(Db) == 0) throw new SqlError(945, $"Database '{db}' cannot be opened inside a transaction that started before it existed.", 14);
+        // SQLite attaches at most 10 databases to a connection: the one named longest ago makes room
+        if (_attached.Count >= 9)
+        {
+            var old = _named.First(_attached.Contains);
+            Raw($"DETACH DATABASE \"{old.Replace("\"", "\"\"")}\"");
+            _attached.Remove(old);
+        }
         Raw($"ATTACH DATABASE '{Server.Databases[db].Replace("'", "''")}' AS \"{db.Replace("\"", "\"\"")}\"");
         _attached.Add(db);
     }

@@ -56,9 +56,9 @@ sealed partial class Session
         }
         if (!CrossViews.TryGetValue(file + "|" + name, out var text)) return null;
         var temp = SchemaOf(db) + "." + name;
+        var body = new Rewrite(this, new Scope(), SchemaOf(db)).Run(Lexer.Lex(text)); // attaches the databases it names
         if (Query("SELECT 1 FROM temp.sqlite_master WHERE type = 'view' AND name = ? COLLATE NOCASE", temp).Count == 0)
         {
-            var body = new Rewrite(this, new Scope(), SchemaOf(db)).Run(Lexer.Lex(text));
             Raw($"CREATE TEMP VIEW \"{temp.Replace("\"", "\"\"")}\" AS {body}");
             ViewTakesUpdate("temp", temp);
         }
