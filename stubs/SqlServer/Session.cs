@@ -23,7 +23,7 @@ sealed partial class Session : IDisposable
     public byte[] AppRoleCookie;
     public string AppRoleName;            // USER_NAME() while the application role is set
     readonly SqliteConnection _conn;
-    readonly HashSet<string> _attached = new(StringComparer.OrdinalIgnoreCase);
+    readonly List<string> _attached = [];     // attached databases, least recently used first
     Stream _net;
     int _packetSize = 4096;
     long _tranId;
@@ -49,9 +49,18 @@ sealed partial class Session : IDisposable
 
     void Attach(string db)
     {
-        if (_attached.Contains(db)) return;
-        if (_attached.Count >= 9) throw new SqlError(945, $"Database '{db}' cannot be opened: the stand-in attaches at most 9 databases to one connection.", 14);
-        if (raw.sqlite3_get_autocommit(Db) == 0) throw new SqlError(945, $"Database '{db}' cannot be opened inside a transaction that started before it existed.", 14);
+        if (_attached.Remove(db)) { _attached.Add(db); return; }
+        bool inTran = raw.sqlite3_get_autocommit(Db) == 0;
+        if (inTran) throw new SqlError(945, $"Database '{db}' cannot be opened inside a transaction that started before it existed.", 14);
+        // SQLite attaches at most 10 databases (the in-memory main one included): outside a transaction the
+        // least recently used one, other than the current database, is detached to make room
+        if (_attached.Count >= 9)
+        {
+            var old = _attached.FirstOrDefault(d => !d.Equals(Database, StringComparison.OrdinalIgnoreCase))
+                ?? throw new SqlError(945, $"Database '{db}' cannot be opened: the stand-in attaches at most 9 databases to one connection.", 14);
+            Raw($"DETACH DATABASE \"{old.Replace("\"", "\"\"")}\"");
+            _attached.Remove(old);
+        }
         Raw($"ATTACH DATABASE '{Server.Databases[db].Replace("'", "''")}' AS \"{db.Replace("\"", "\"\"")}\"");
         _attached.Add(db);
     }
