@@ -25,11 +25,13 @@ sealed class Rewrite
     {
         ["ISNULL"] = "IFNULL", ["CEILING"] = "CEIL", ["LEFT"] = "__left", ["RIGHT"] = "__right", ["SUBSTRING"] = "substr",
         ["SCOPE_IDENTITY"] = "last_insert_rowid", ["TRY_CAST"] = "__trycast", ["TRY_CONVERT"] = "__trycast",
+        ["JSON_VALUE"] = "json_extract", ["STRING_AGG"] = "group_concat",
     };
 
     /// <summary>Token passes, in order. Each gets the rewrite (context, outputs) and the token list.</summary>
     public static readonly List<(string name, Action<Rewrite, List<Tok>> pass)> Passes =
     [
+        ("updatefrom", (r, t) => UpdateFrom(t)),
         ("names", (r, t) => r.Names(t)),
         ("sysvars", (r, t) => r.SysVars(t)),
         ("hints", (r, t) => DropWithGroups(t)),
@@ -233,6 +235,60 @@ sealed class Rewrite
     }
 
     /// <summary>Drops table hints and index options: WITH (NOLOCK), WITH (PAD_INDEX = OFF, …).</summary>
+    /// <summary>UPDATE a SET a.c = … FROM t a [INNER] JOIN u b ON x … WHERE w → UPDATE t AS a SET c = … FROM u b, … WHERE (x) AND … (w)
+    /// (SQLite's UPDATE … FROM; inner joins only).</summary>
+    static void UpdateFrom(List<Tok> t)
+    {
+        if (t.Count < 6 || !t[0].Is("UPDATE") || !t[1].IsName || !t[2].Is("SET")) return;
+        var alias = t[1].T;
+        int depth = 0, from = -1, where = t.Count;
+        for (int i = 3; i < t.Count; i++)
+        {
+            if (t[i].K == TK.LP) depth++;
+            else if (t[i].K == TK.RP) depth--;
+            else if (depth == 0 && from < 0 && t[i].Is("FROM")) from = i;
+            else if (depth == 0 && from > 0 && t[i].Is("WHERE")) { where = i; break; }
+        }
+        if (from < 0) return;
+        int Name(int a) { int e = a + 1; while (e < where && (t[e].K == TK.Dot || t[e].IsName && t[e - 1].K == TK.Dot)) e++; return e; }
+        int end = Name(from + 1), at = end < where && t[end].Is("AS") ? end + 1 : end;
+        if (at >= where || !t[at].IsName || !t[at].T.Equals(alias, StringComparison.OrdinalIgnoreCase)) return;
+        var joined = new List<Tok>();
+        var conds = new List<List<Tok>>();
+        int k = at + 1;
+        while (k < where)
+        {
+            if (t[k].Is("INNER")) k++;
+            if (!t[k].Is("JOIN")) return;
+            int n = Name(k + 1), on = n < where && t[n].Is("AS") ? n + 2 : n + 1;
+            if (on >= where || !t[on].Is("ON")) return;
+            if (joined.Count > 0) joined.Add(new(TK.Comma, ","));
+            joined.AddRange(t.GetRange(k + 1, on - k - 1));
+            int c = on + 1;
+            for (int d = 0; c < where && !(d == 0 && (t[c].Is("INNER") || t[c].Is("JOIN") || t[c].Is("LEFT") || t[c].Is("RIGHT") || t[c].Is("CROSS") || t[c].Is("FULL"))); c++)
+                d += t[c].K == TK.LP ? 1 : t[c].K == TK.RP ? -1 : 0;
+            conds.Add(t.GetRange(on + 1, c - on - 1));
+            k = c;
+        }
+        if (where < t.Count) conds.Add(t.GetRange(where + 1, t.Count - where - 1));
+        var r = new List<Tok> { t[0] };
+        r.AddRange(t.GetRange(from + 1, end - from - 1));
+        r.Add(new(TK.Word, "AS"));
+        r.Add(t[1]);
+        r.Add(t[2]);
+        for (int i = 3; i < from; i++)
+            if (i + 2 < from && t[i].IsName && t[i].T.Equals(alias, StringComparison.OrdinalIgnoreCase) && t[i + 1].K == TK.Dot && (i == 3 || t[i - 1].K == TK.Comma)) i++;
+            else r.Add(t[i]);
+        if (joined.Count > 0) { r.Add(new(TK.Word, "FROM")); r.AddRange(joined); }
+        for (int i = 0; i < conds.Count; i++)
+        {
+            r.Add(new(TK.Word, i == 0 ? "WHERE" : "AND"));
+            r.Add(new(TK.LP, "(")); r.AddRange(conds[i]); r.Add(new(TK.RP, ")"));
+        }
+        t.Clear();
+        t.AddRange(r);
+    }
+
     static void DropWithGroups(List<Tok> t)
     {
         for (int i = 0; i + 1 < t.Count; i++)
