@@ -798,11 +798,11 @@ namespace PelreRex
 					})
 				};
 				var dirSyncResults = await ftp.DownloadDirectory(caleDownload, uri.AbsolutePath,
-					FluentFTP.FtpFolderSyncMode.Mirror,
+					FluentFTP.FtpFolderSyncMode.Update,
 					FluentFTP.FtpLocalExists.Skip,
 					FluentFTP.FtpVerify.None,
 					rules);
-				var downloadedFiles = dirSyncResults.Where(f => f.IsDownload).ToArray();
+				var downloadedFiles = dirSyncResults.Where(f => f.IsDownload && !f.IsSkippedByRule).ToArray();
 				_log.Information("Am descarcat {count} fisiere de pe '{AbsolutePath}' cu masca '{masca}' in directorul '{caleDownload}'", downloadedFiles.Length, uri.AbsolutePath, masca, caleDownload);
 
 				foreach (var file in downloadedFiles)
@@ -2057,7 +2057,7 @@ namespace PelreRex
 						throw new Exception("Versiunea noua de catalog nu este valida!");
 					}
 
-					using var response2 = await http.PostAsync($"catalogVersion/{newVer}/confirm", null);
+					using var response2 = await http.PostAsync($"{uriLink}catalogVersion/{newVer}/confirm", null);
 					response2.EnsureSuccessStatusCode();
 
 					string resp = await response2.Content.ReadAsStringAsync();

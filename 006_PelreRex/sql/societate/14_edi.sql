@@ -213,7 +213,7 @@ CREATE TABLE dbo.ht_tipcamera_disponibilitate (
     id_tipcamera INT NOT NULL,
     pl_cladire INT NOT NULL DEFAULT 0,
     id_cladire INT NOT NULL DEFAULT 0,
-    [data] DATE NOT NULL,
+    [data] DATETIME NOT NULL,
     disponibil INT NOT NULL DEFAULT 0,
     pret DECIMAL(18,2) NOT NULL DEFAULT 0,
     data_mod DATETIME NOT NULL DEFAULT GETDATE(),
