@@ -2211,7 +2211,7 @@ namespace PelreRex
 
 		void Import_SQL_(string cale, string masca, string proceduraImport, int idEdi)
 		{
-			this.ImportaContinutStream<string>(null, proceduraImport, "mssql", idEdi);
+			this.ImportaContinutStream<string>(new MemoryStream(), proceduraImport, "mssql", idEdi);
 		}
 
 		bool ImportaContinutString(string fileContent, string proceduraImport, string cale, int idEdi)
