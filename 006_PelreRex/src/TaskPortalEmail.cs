@@ -98,7 +98,7 @@ namespace PelreRex
                     await client.AuthenticateAsync(emailDeInterogat, passEmail);
                     var messageCount = await client.GetMessageCountAsync();
 
-                    for (var i = 1; i <= messageCount; i++)
+                    for (var i = 0; i < messageCount; i++)
                     {
                         var mail = await client.GetMessageAsync(i);
 
@@ -144,11 +144,12 @@ namespace PelreRex
                             atasament = result;
                         }
 
-                        Utile.InregistrareEmail(_taskInfo, "Fluturasi salarii - EmailPortal.NexusERP", mail.From.Mailboxes.First().Address,
-                            emailDeInterogat, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string mime)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
+                        Utile.InregistrareEmail(_taskInfo, "Fluturasi salarii - EmailPortal.NexusERP", emailDeInterogat,
+                            mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string mime)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
 
                         await client.DeleteMessageAsync(i);
                     }
+                    await client.DisconnectAsync(true);
                 }
             }
             catch (Exception E)
@@ -168,7 +169,7 @@ namespace PelreRex
                     await client.AuthenticateAsync(emailDeInterogat, passEmail);
                     var messageCount = await client.GetMessageCountAsync();
 
-                    for (var i = 1; i <= messageCount; i++)
+                    for (var i = 0; i < messageCount; i++)
                     {
                         var mail = await client.GetMessageAsync(i);
 
@@ -188,11 +189,12 @@ namespace PelreRex
                         {
                             _log.Information("emailRaspuns={emailRaspuns}", emailRaspuns);
                         }
-                        Utile.InregistrareEmail(_taskInfo, "Service CRM - EmailPortal.NexusERP", mail.From.Mailboxes.First().Address,
-                            emailDeInterogat, "", "", emailRaspuns, null, "", null, 0L, _log);
+                        Utile.InregistrareEmail(_taskInfo, "Service CRM - EmailPortal.NexusERP", emailDeInterogat,
+                            mail.From.Mailboxes.First().Address, "", "", emailRaspuns, null, "", null, 0L, _log);
 
                         await client.DeleteMessageAsync(i);
                     }
+                    await client.DisconnectAsync(true);
                 }
             }
             catch (Exception E)
@@ -212,7 +214,7 @@ namespace PelreRex
                     await client.AuthenticateAsync(emailDeInterogat, passEmail);
                     var messageCount = await client.GetMessageCountAsync();
 
-                    for (var i = 1; i <= messageCount; i++)
+                    for (var i = 0; i < messageCount; i++)
                     {
                         var mail = await client.GetMessageAsync(i);
 
@@ -257,11 +259,12 @@ namespace PelreRex
                             atasament = result;
                         }
 
-                        Utile.InregistrareEmail(_taskInfo, "Fisa Client - EmailPortal.NexusERP", mail.From.Mailboxes.First().Address,
-                            emailDeInterogat, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string mime)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
+                        Utile.InregistrareEmail(_taskInfo, "Fisa Client - EmailPortal.NexusERP", emailDeInterogat,
+                            mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string mime)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
 
                         await client.DeleteMessageAsync(i);
                     }
+                    await client.DisconnectAsync(true);
                 }
             }
             catch (Exception E)
@@ -281,7 +284,7 @@ namespace PelreRex
                     await client.AuthenticateAsync(emailDeInterogat, passEmail);
                     var messageCount = await client.GetMessageCountAsync();
 
-                    for (var i = 1; i <= messageCount; i++)
+                    for (var i = 0; i < messageCount; i++)
                     {
                         var mail = await client.GetMessageAsync(i);
 
@@ -327,11 +330,12 @@ namespace PelreRex
                             atasament = result;
                         }
 
-                        Utile.InregistrareEmail(_taskInfo, "Fisa Furnizor - EmailPortal.NexusERP", mail.From.Mailboxes.First().Address,
-                            emailDeInterogat, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string mime)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
+                        Utile.InregistrareEmail(_taskInfo, "Fisa Furnizor - EmailPortal.NexusERP", emailDeInterogat,
+                            mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string mime)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
 
                         await client.DeleteMessageAsync(i);
                     }
+                    await client.DisconnectAsync(true);
                 }
             }
             catch (Exception E)
@@ -357,7 +361,7 @@ namespace PelreRex
 
                     if (messageCount == 0) return;
 
-                    for (var i = 1; i <= messageCount; i++)
+                    for (var i = 0; i < messageCount; i++)
                     {
                         var mail = await client.GetMessageAsync(i);
                         DataSet ds = null!;
@@ -424,6 +428,7 @@ namespace PelreRex
                         }
 
                     }
+                    await client.DisconnectAsync(true);
                 }
             }
             catch (Exception E)

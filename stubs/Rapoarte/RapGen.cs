@@ -1,7 +1,9 @@
 // Stand-in for the maker's report engine Rapoarte.RapService, which is not served: RapPrm and
 // RapGen.Genereaza as PelreRex calls them. It reads no report definition; it renders a small
 // document in the asked format (PDF, HTML, XML, CSV or TXT) from the RapPrm values. The e-mail
-// addresses a report would find are taken from the email, emailcc and emailbcc keys of keyvals.
+// addresses a report would find are taken from the email, emailcc and emailbcc keys of keyvals. Its records
+// are the keyvals values: with none, and ret_rap_gol not set, the report comes back empty. With arh_salvare
+// the document is archived in the company's arhiva table (den_soc) on the server _ambient names.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,6 +12,7 @@ using System.Linq;
 using System.Security;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.Data.SqlClient;
 using Serilog;
 
 namespace Rapoarte.RapService
@@ -41,7 +44,7 @@ namespace Rapoarte.RapService
         /// <summary>
         /// Returns the document and the To, Cc and Bcc addresses found for it.
         /// </summary>
-        public static Task<(byte[], string, string, string)> Genereaza(RapPrm prm, ILogger log, string _ambient)
+        public static async Task<(byte[], string, string, string)> Genereaza(RapPrm prm, ILogger log, string _ambient)
         {
             var valori = (prm.keyvals ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
                 .Select(kv => kv.Split('=', 2))
@@ -67,10 +70,33 @@ namespace Rapoarte.RapService
                 "TXT" => Encoding.UTF8.GetBytes(string.Concat(linii.Select(l => $"{l.Item1}: {l.Item2}\r\n"))),
                 _ => throw new NotSupportedException($"Formatul de raport '{prm.format}' nu este cunoscut"),
             };
+            if (valori.Count == 0 && !prm.ret_rap_gol)
+                document = [];
             log.Information("Raport {id_rap} generat in format {format} ({lungime} octeti)", prm.id_rap, format, document.Length);
+            if (prm.arh_salvare && document.Length > 0)
+                await Arhiveaza(prm, format, document, _ambient);
 
             string Adresa(string cheie) => valori.TryGetValue(cheie, out var adresa) ? adresa : "";
-            return Task.FromResult((document, Adresa("email"), Adresa("emailcc"), Adresa("emailbcc")));
+            return (document, Adresa("email"), Adresa("emailcc"), Adresa("emailbcc"));
+        }
+
+        private static async Task Arhiveaza(RapPrm prm, string format, byte[] document, string server)
+        {
+            var csb = new SqlConnectionStringBuilder { DataSource = server, InitialCatalog = prm.den_soc, UserID = prm.user ?? "", TrustServerCertificate = true };
+            await using var conn = new SqlConnection(csb.ConnectionString);
+            await conn.OpenAsync();
+            await using var cmd = new SqlCommand(@"INSERT INTO dbo.arhiva (tip_leg, al_leg, pl_leg, id_leg, denumire, extensie, tip_doc, data_doc, descriere, bin, sursa)
+    VALUES (@tip_leg, @al_leg, @pl_leg, @id_leg, @denumire, @extensie, 'Raport', GETDATE(), @descriere, @bin, @sursa)", conn);
+            cmd.Parameters.AddWithValue("@tip_leg", prm.arh_tip_leg ?? "");
+            cmd.Parameters.AddWithValue("@al_leg", prm.arh_al_leg ?? "");
+            cmd.Parameters.AddWithValue("@pl_leg", (object)prm.arh_pl_leg ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("@id_leg", (object)prm.arh_id_leg ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("@denumire", "Raport " + prm.id_rap.ToString(CultureInfo.InvariantCulture));
+            cmd.Parameters.AddWithValue("@extensie", format.ToLowerInvariant());
+            cmd.Parameters.AddWithValue("@descriere", prm.keyvals ?? "");
+            cmd.Parameters.AddWithValue("@bin", document);
+            cmd.Parameters.AddWithValue("@sursa", prm.arh_sursa ?? "");
+            await cmd.ExecuteNonQueryAsync();
         }
 
         /// <summary>
