@@ -38,7 +38,7 @@ CREATE TABLE dbo.tasks_erpreports (
     nr_copii INT NULL,
     sursa NVARCHAR(50) NOT NULL DEFAULT '',
     tip_leg NVARCHAR(50) NOT NULL DEFAULT '',
-    al_leg NVARCHAR(50) NOT NULL DEFAULT '',
+    al_leg INT NOT NULL DEFAULT 0,
     pl_leg SMALLINT NULL,
     id_leg NUMERIC(18,0) NULL,
     checksum BIGINT NOT NULL DEFAULT 0,

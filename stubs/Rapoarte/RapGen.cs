@@ -86,9 +86,9 @@ namespace Rapoarte.RapService
             await using var conn = new SqlConnection(csb.ConnectionString);
             await conn.OpenAsync();
             await using var cmd = new SqlCommand(@"INSERT INTO dbo.arhiva (tip_leg, al_leg, pl_leg, id_leg, denumire, extensie, tip_doc, data_doc, descriere, bin, sursa)
-    VALUES (@tip_leg, @al_leg, @pl_leg, @id_leg, @denumire, @extensie, 'Raport', GETDATE(), @descriere, @bin, @sursa)", conn);
+    VALUES (@tip_leg, @al_leg, ISNULL(@pl_leg, 0), ISNULL(@id_leg, 0), @denumire, @extensie, 'Raport', GETDATE(), @descriere, @bin, @sursa)", conn);
             cmd.Parameters.AddWithValue("@tip_leg", prm.arh_tip_leg ?? "");
-            cmd.Parameters.AddWithValue("@al_leg", prm.arh_al_leg ?? "");
+            cmd.Parameters.AddWithValue("@al_leg", string.IsNullOrWhiteSpace(prm.arh_al_leg) ? "0" : prm.arh_al_leg);
             cmd.Parameters.AddWithValue("@pl_leg", (object)prm.arh_pl_leg ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@id_leg", (object)prm.arh_id_leg ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@denumire", "Raport " + prm.id_rap.ToString(CultureInfo.InvariantCulture));
