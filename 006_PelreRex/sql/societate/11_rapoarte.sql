@@ -1,6 +1,11 @@
 -- ERP reports (RAP, TaskErpReports) and portal e-mail requests (MPO, TaskPortalEmail): the objects of a
 -- company database, in their plainest working form. Run in that database (USE <company> first).
 
+-- the company's settings (Mail*: the account and SMTP server its reports are e-mailed from, else XECUTIVE's)
+IF OBJECT_ID('dbo.setari') IS NULL
+CREATE TABLE dbo.setari (usr_id INT NOT NULL DEFAULT 0, par NVARCHAR(50) NOT NULL, [set] NVARCHAR(MAX) NULL, PRIMARY KEY (usr_id, par))
+GO
+
 -- the printers the device service reaches (url-serviciu-device<nr_disp> in PelreRex.ini)
 IF OBJECT_ID('dbo.ecr_disp_print') IS NULL
 CREATE TABLE dbo.ecr_disp_print (
