@@ -112,11 +112,7 @@ CREATE TABLE dbo.log_operare (
 GO
 
 -- the message queue (mesaje, mesaje_atasamente) and the views its workers poll: 09_mesaje.sql
-
-CREATE OR ALTER VIEW dbo.tasks_erpreports_view AS
-SELECT CAST(NULL AS NUMERIC(18,0)) AS id, CAST(NULL AS NUMERIC(18,0)) AS id_grup
- WHERE 1 = 0
-GO
+-- the report queue (tasks_erpreports and its view): 11_rapoarte.sql
 
 -- note collection (COL): a company is queued when data_start is set; the worker clears it when done
 IF OBJECT_ID('dbo.tasks_colectare_nc') IS NULL
