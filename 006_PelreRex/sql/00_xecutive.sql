@@ -215,7 +215,7 @@ CREATE TABLE dbo.tasks_arhiva (
     id NUMERIC(18,0) IDENTITY(1,1) PRIMARY KEY,
     operatie NVARCHAR(50) NOT NULL,
     den_soc NVARCHAR(128) NOT NULL,
-    id_arh NUMERIC(18,0) NULL,
+    id_arh BIGINT NULL,
     tip_leg NVARCHAR(50) NULL,
     den_soc_noua NVARCHAR(128) NULL
 )

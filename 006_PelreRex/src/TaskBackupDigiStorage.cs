@@ -307,7 +307,7 @@ ORDER BY denumire
             DirectoryInfo di = new DirectoryInfo(arhDir);
             foreach (FileInfo fi in di.EnumerateFiles("*", SearchOption.AllDirectories))
             {
-                string entryPath = Path.GetRelativePath(arhDir + @"\..", fi.FullName);
+                string entryPath = Path.GetRelativePath(Path.Combine(arhDir, ".."), fi.FullName);
                 zarh.CreateEntryFromFile(fi.FullName, entryPath, CompressionLevel.Optimal);
             }
         }

@@ -136,7 +136,7 @@ sealed partial class Session
     {
         switch (s.Kind)
         {
-            case "SQL": if (s.T[0].Is("MERGE")) Merge(s.T, c, w); else Sql(s.T, c, w); return Flow.Next;
+            case "SQL": if (s.T[0].Is("MERGE")) Merge(s.T, c, w); else if (s.T[0].Is("BACKUP")) Backup(s.T, c); else Sql(s.T, c, w); return Flow.Next;
             case "BLOCK": return RunList(s.Body, c, w);
             case "IF":
                 if (Cond(s.T, c)) return Run(s.A, c, w);

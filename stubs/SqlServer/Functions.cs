@@ -65,6 +65,7 @@ static class Functions
         ["APP_NAME"] = (s, a) => "",
         ["SUSER_SNAME"] = (s, a) => "sa",
         ["USER_NAME"] = (s, a) => "dbo",
+        ["COL_LENGTH"] = (s, a) => a[0] == null || a[1] == null ? null : ColLength(s, Str(a[0]), Str(a[1])),
     };
 
     public static void Register(Session s, SqliteConnection c)
@@ -166,6 +167,25 @@ static class Functions
         {
             raw.sqlite3_bind_text(st, 1, obj);
             return raw.sqlite3_step(st) == raw.SQLITE_ROW ? Id(schema + "|" + obj) : null;
+        }
+        finally { raw.sqlite3_finalize(st); }
+    }
+
+    /// <summary>The length in bytes of a column that exists (-1 for MAX, 8 for a type without one), else NULL.</summary>
+    static object ColLength(Session s, string table, string column)
+    {
+        if (ObjectId(s, table) == null) return null;
+        var parts = Lexer.Lex(table).Where(k => k.IsName).Select(k => k.T).ToList();
+        var db = parts.Count >= 3 ? parts[^3] : s.Database;
+        var name = (parts.Count >= 2 && !parts[^2].Equals("dbo", StringComparison.OrdinalIgnoreCase) ? parts[^2] + "_" : "") + parts[^1];
+        var st = s.Prepare($"SELECT type FROM pragma_table_info(?, '{s.SchemaOf(db)}') WHERE name = ? COLLATE NOCASE", out _);
+        try
+        {
+            raw.sqlite3_bind_text(st, 1, name);
+            raw.sqlite3_bind_text(st, 2, column);
+            if (raw.sqlite3_step(st) != raw.SQLITE_ROW) return null;
+            var t = SqlType.Parse(raw.sqlite3_column_text(st, 0).utf8_to_string());
+            return t == null || !(t.IsString || t.IsBinary) ? 8L : t.Len == -1 ? -1L : (long)(t.Name.StartsWith('N') ? 2 * t.Len : t.Len);
         }
         finally { raw.sqlite3_finalize(st); }
     }

@@ -37,6 +37,7 @@ public sealed class Server : IDisposable
             Databases[Path.GetFileNameWithoutExtension(f)] = f;
         foreach (var db in new[] { "master", "msdb", "tempdb" }) if (!Databases.ContainsKey(db)) CreateDatabase(db);
         foreach (var db in Databases.Keys) LoadCatalog(db);
+        RunText(Session.BackupHistory, "msdb");
     }
 
     /// <summary>Starts listening on 127.0.0.1 (port 0: a free port, see Port).</summary>
