@@ -1,5 +1,5 @@
 -- Backups and the archive folder (BAK: TaskBackup, TaskBackupDigiStorage; AOM: TaskBackupAomei; ARH: TaskOperatiiArhiva):
--- the task settings they read beyond the scheduler's. The company databases' archive rows: company/12_arhiva.sql.
+-- the task settings they read beyond the scheduler's. The company databases' archive rows: societate/12_arhiva.sql.
 USE xecutive
 GO
 -- BAK: salvare_dif = differential backups on top of the task's last full one; mail_cli = also zip the company's
@@ -12,7 +12,4 @@ IF COL_LENGTH('dbo.tasks', 'parola_zip') IS NULL ALTER TABLE dbo.tasks ADD parol
 GO
 -- AOM: the drives to image, "C1,D0,E1" (letter, then 1 = back up)
 IF COL_LENGTH('dbo.tasks', 'text') IS NULL ALTER TABLE dbo.tasks ADD text NVARCHAR(MAX) NOT NULL DEFAULT ''
-GO
--- the cloud backup reads the activation code of row 1
-IF COL_LENGTH('dbo.codact', 'id') IS NULL ALTER TABLE dbo.codact ADD id INT NOT NULL DEFAULT 1
 GO

@@ -1,4 +1,4 @@
-// Stand-in for SQL Server: BACKUP DATABASE db TO DISK = path [WITH …]. Writes a copy of that database's SQLite file
+// Stand-in for SQL Server: BACKUP DATABASE db|@db TO DISK = path [WITH …]. Writes a copy of that database's SQLite file
 // to the path (SQLite's VACUUM INTO, a consistent copy while others write), replacing a file already there, and
 // records the backup in msdb.dbo.backupset (type D full, I differential; is_copy_only; NAME = …). As on SQL Server a
 // differential needs a full backup (not COPY_ONLY) of the database before it; its copy is still the whole database.
@@ -36,7 +36,7 @@ CREATE TABLE msdb.dbo.backupset (
                 else if (t[a].Is("COPY_ONLY")) copyOnly = true;
                 else if (t[a].Is("NAME") && b - a > 2) name = SqlType.ToStr(Eval(t.GetRange(a + 2, b - a - 2), c));
             }
-        var db = SchemaOf(t[2].T);
+        var db = SchemaOf(t[2].K == TK.Var ? SqlType.ToStr(c.Sc.Get(t[2].T)?.Value ?? "") : t[2].T);
         var msdb = SchemaOf("msdb");
         if (differential)
         {

@@ -30,8 +30,11 @@ sealed class Rewrite
     /// <summary>Token passes, in order. Each gets the rewrite (context, outputs) and the token list.</summary>
     public static readonly List<(string name, Action<Rewrite, List<Tok>> pass)> Passes =
     [
+        ("dbname", (r, t) => { for (int i = 0; i + 2 < t.Count; i++) if (t[i].Is("DB_NAME") && t[i + 1].K == TK.LP && t[i + 2].K == TK.RP) { t.RemoveRange(i, 3); t.Insert(i, new(TK.Str, Lexer.Quote(r.Db))); } }),
         ("names", (r, t) => r.Names(t)),
+        ("maintenance", (r, t) => r.Maintenance(t)),
         ("sysvars", (r, t) => r.SysVars(t)),
+        ("apply", (r, t) => Apply.Run(t)),
         ("hints", (r, t) => DropWithGroups(t)),
         ("createtable", (r, t) => r.CreateTable(t)),
         ("createindex", (r, t) => CreateIndex(t)),
@@ -70,13 +73,13 @@ sealed class Rewrite
         var strs = new List<string>();
         var masked = new List<Tok>(toks.Count);
         foreach (var k in toks)
-            if (k.K == TK.Str) { masked.Add(new(TK.Word, "§" + strs.Count + "§")); strs.Add(k.T); }
+            if (k.K == TK.Str) { masked.Add(new(TK.Word, "__mask" + strs.Count + "__")); strs.Add(k.T); }
             else masked.Add(k);
         var text = string.Join(" ", masked.Select(k => k.K switch { TK.Quoted => "[" + k.T.Replace("]", "]]") + "]", _ => k.T }));
         var orig = text;
         foreach (var (p, rep) in Regexes) text = p.Replace(text, rep);
         if (text == orig) return new List<Tok>(toks);
-        return Lexer.Lex(text).Select(k => k.K == TK.Word && k.T.StartsWith('§') ? new Tok(TK.Str, strs[int.Parse(k.T[1..^1])]) : k).ToList();
+        return Lexer.Lex(text).Select(k => k.K == TK.Word && k.T.StartsWith("__mask") ? new Tok(TK.Str, strs[int.Parse(k.T[6..^2])]) : k).ToList();
     }
 
     static readonly HashSet<string> Keywords = new(StringComparer.OrdinalIgnoreCase)
@@ -229,6 +232,18 @@ sealed class Rewrite
                 "@@FETCH_STATUS" => new(TK.Num, "-1"),
                 _ => throw new SqlError(137, $"Must declare the scalar variable \"{t[i].T}\".", 15)
             };
+        }
+    }
+
+    /// <summary>ALTER INDEX ALL ON t REBUILD → REINDEX t. (BACKUP DATABASE is a statement of its own: Backup.cs.)</summary>
+    void Maintenance(List<Tok> t)
+    {
+        if (t.Count > 5 && t[0].Is("ALTER") && t[1].Is("INDEX") && t[2].Is("ALL") && t[3].Is("ON"))
+        {
+            var parts = t.Skip(4).TakeWhile(k => !k.Is("REBUILD") && !k.Is("REORGANIZE")).Where(k => k.IsName).Select(k => k.T).ToList();
+            var (db, schema, name) = Split(parts);
+            t.Clear();
+            t.AddRange([new(TK.Word, "REINDEX"), .. Qualified(db ?? Db, schema == null ? name : schema + "_" + name)]);
         }
     }
 

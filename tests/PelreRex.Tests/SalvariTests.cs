@@ -35,7 +35,7 @@ public class SalvariTests : IDisposable
 GO
 USE {Soc}
 GO
-{File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "company", "12_arhiva.sql"))}
+{File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "societate", "12_arhiva.sql"))}
 IF OBJECT_ID('dbo.produse') IS NULL CREATE TABLE dbo.produse (id INT PRIMARY KEY, denumire NVARCHAR(50))
 GO
 DELETE FROM dbo.produse
@@ -156,7 +156,7 @@ SELECT @id;", [new SqlParameter("@name", name), new SqlParameter("@type", type),
     public async Task CloudBackupUploadsZipsEncryptedWithParolaZipAndKeepsNrSalvari()
     {
         Arhiva($"{Soc}/ARHIVA/x7", "document 7");
-        Sql.ExecuteNonQuery("INSERT INTO xecutive.dbo.codact (id, cod) VALUES (1, 'TEST-SALVARI')");
+        Sql.ExecuteNonQuery("IF NOT EXISTS (SELECT 1 FROM xecutive.dbo.codact WHERE id = 1) INSERT INTO xecutive.dbo.codact (id, cod) VALUES (1, 'TEST-SALVARI')");
         var date = Directory.CreateDirectory(Path.Combine(_dir, "cloud")).FullName;
         using var proxy = new WebServices.Proxy(0, date).Start();
         var services = new ServiceCollection();
