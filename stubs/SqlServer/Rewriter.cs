@@ -239,10 +239,7 @@ sealed class Rewrite
         }
     }
 
-    /// <summary>
-    /// ALTER INDEX ALL ON t REBUILD → REINDEX t; BACKUP DATABASE db TO DISK = path [WITH …] → VACUUM db INTO path, a copy of
-    /// the database in a new file (one there already is replaced, as WITH INIT does).
-    /// </summary>
+    /// <summary>ALTER INDEX ALL ON t REBUILD → REINDEX t. (BACKUP DATABASE is a statement of its own: Backup.cs.)</summary>
     void Maintenance(List<Tok> t)
     {
         if (t.Count > 5 && t[0].Is("ALTER") && t[1].Is("INDEX") && t[2].Is("ALL") && t[3].Is("ON"))
@@ -251,17 +248,6 @@ sealed class Rewrite
             var (db, schema, name) = Split(parts);
             t.Clear();
             t.AddRange([new(TK.Word, "REINDEX"), .. Qualified(db ?? Db, schema == null ? name : schema + "_" + name)]);
-        }
-        else if (t.Count > 5 && t[0].Is("BACKUP") && t[1].Is("DATABASE"))
-        {
-            var db = t[2].K == TK.Var ? SqlType.ToStr(Sc.Get(t[2].T)?.Value ?? "") : t[2].T;
-            int eq = t.FindIndex(k => k.IsOp("="));
-            int with = t.FindIndex(eq, k => k.Is("WITH"));
-            var path = t.GetRange(eq + 1, (with < 0 ? t.Count : with) - eq - 1);
-            var file = path is [{ K: TK.Var } v] ? SqlType.ToStr(Sc.Get(v.T)?.Value ?? "") : path is [{ K: TK.Str } p] ? Lexer.Unquote(p.T) : null;
-            if (file != null && File.Exists(file)) File.Delete(file);
-            t.Clear();
-            t.AddRange([new(TK.Word, "VACUUM"), new(TK.Quoted, S.SchemaOf(db)), new(TK.Word, "INTO"), .. path]);
         }
     }
 
