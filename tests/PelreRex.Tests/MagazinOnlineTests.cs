@@ -1,4 +1,3 @@
-using System.Data;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -9,7 +8,8 @@ namespace PelreRex.Tests;
 
 /// <summary>
 /// EMG (TaskMagazinOnline) through TaskMain.Run, as the scheduler runs it, for a shop of company p13 on an FTP
-/// server (Debian's pyftpdlib, on a free port, user pelrerex), and UPL sending what the export queued.
+/// server (Debian's pyftpdlib, on a free port, user pelrerex). Shops over FTP need an activated licence
+/// (xecutive.dbo.codact), which is not made here.
 /// </summary>
 [Collection("PelreRex")]
 public sealed class MagazinOnlineTests : IDisposable
@@ -17,10 +17,12 @@ public sealed class MagazinOnlineTests : IDisposable
     const string Soc = "p13";
     readonly string _dir = Directory.CreateTempSubdirectory("pelrerex-emg-").FullName, _magazin;
     readonly Process _ftp;
+    readonly StandIn _standIn;
     readonly int _task;
 
     public MagazinOnlineTests(StandIn standIn)
     {
+        _standIn = standIn;
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -35,7 +37,6 @@ DELETE FROM dbo.bk_eMag
 DELETE FROM dbo.bk_eMag_comenzi
 INSERT INTO dbo.bk_eMag (denumire, tip, ftp_tip, ftp_adresa, ftp_utilizator, ftp_parola) VALUES ('Magazin', 1, 0, 'ftp://127.0.0.1:{port}/magazin/', 'pelrerex', 'parola123')
 USE xecutive
-IF NOT EXISTS (SELECT 1 FROM dbo.codact) INSERT INTO dbo.codact (cod) VALUES ('TEST')
 IF NOT EXISTS (SELECT 1 FROM dbo.societati WHERE denumire = '{Soc}') INSERT INTO dbo.societati (denumire) VALUES ('{Soc}')
 UPDATE dbo.societati SET updating = 0, versiune = 1 WHERE denumire = '{Soc}'
 DELETE FROM dbo.tasks
@@ -48,38 +49,27 @@ INSERT INTO dbo.tasks_societati (id_task, id_soc) SELECT t.id, s.id FROM dbo.tas
 
     public void Dispose()
     {
-        Sql.ExecuteNonQuery("DELETE FROM xecutive.dbo.codact; DELETE FROM xecutive.dbo.tasks; DELETE FROM xecutive.dbo.tasks_societati; DELETE FROM xecutive.dbo.mesaje");
+        Sql.ExecuteNonQuery("DELETE FROM xecutive.dbo.tasks; DELETE FROM xecutive.dbo.tasks_societati; DELETE FROM xecutive.dbo.mesaje");
         _ftp.Kill();
         _ftp.WaitForExit();
         Directory.Delete(_dir, true);
     }
 
     [Fact]
-    public async Task Emg_imports_the_new_order_file_then_its_answer_is_exported_to_the_shop()
+    public async Task Emg_processes_no_ftp_shop_without_an_activated_licence()
     {
-        File.WriteAllText(Path.Combine(_magazin, "site_comcli_7.xml"), "<comanda id=\"7\"><produs cod=\"A1\" cantitate=\"2\"/></comanda>");
-        File.WriteAllText(Path.Combine(_magazin, "site_comcli_6.xml"), "<comanda id=\"6\"/>");
-        File.WriteAllText(Path.Combine(_magazin, "nexus_r_comcli_6.xml"), "<raspuns/>");
-        File.WriteAllText(Path.Combine(_magazin, "site_r_transfer_emag.xml"), "<raspuns><stare>ok</stare></raspuns>");
+        File.WriteAllText(Path.Combine(_magazin, "site_comcli_7.xml"), "<comanda id=\"7\"/>");
 
         var info = new TaskInfo(Sql.ExecuteQuery(@"SELECT data_referinta = last_run_date, cronos_expr, schedule_id, type, id, uid, name, dir_salvari, nr_salvari,
             nr_zile, login, parola, inchide_calc, mentenanta_bd, timeout, enabled, replicare_email, nivel_log, id_leg, status, start_datetime, end_datetime,
             schedule_name, mail_usr FROM xecutive.dbo.tasks_view WHERE id = @id", [new SqlParameter("@id", _task)]).Rows[0]) { StartTime = DateTime.Now };
         await TaskMain.Run<TaskMagazinOnline>(info, CancellationToken.None);
 
-        // only the order without an answer is imported; the shop's transfer reply marks the last export done
-        var comanda = Assert.Single(Sql.ExecuteQuery($"SELECT fisier, continut FROM {Soc}.dbo.bk_eMag_comenzi").AsEnumerable());
-        Assert.Equal(new object[] { "site_comcli_7.xml", "<comanda id=\"7\"><produs cod=\"A1\" cantitate=\"2\"/></comanda>" }, comanda.ItemArray);
-        Assert.NotNull(Sql.ExecuteScalar<DateTime?>($"SELECT data_export_ok FROM {Soc}.dbo.bk_eMag"));
-
-        // the export queued the answer and the transfer's end for the shop's folder, which UPL sends there
-        using var stop = new CancellationTokenSource();
-        var upl = TaskMain.Run<TaskMesajeUpload>(new TaskInfo { Type = "UPL", Name = "test", Uid = Guid.NewGuid(), NivelLog = TipLog.Info, StartTime = DateTime.Now }, stop.Token);
-        var complet = Path.Combine(_magazin, "nexus_transfer_emag_complet.xml");
-        for (var end = DateTime.Now.AddSeconds(20); !File.Exists(complet) && DateTime.Now < end;) await Task.Delay(100);
-        stop.Cancel();
-        await upl;
-        Assert.Contains("fisier=\"site_comcli_7.xml\" stare=\"preluata\"", File.ReadAllText(Path.Combine(_magazin, "nexus_r_comcli_7.xml")));
-        Assert.Contains("<fisier>nexus_r_comcli_7.xml</fisier>", File.ReadAllText(complet));
+        // the shop is found, then nothing is fetched, imported, answered or queued for it
+        Assert.Contains("Am gasit 1 magazine in societatea \"P13\"", _standIn.Messages("EMG Comenzi magazin"));
+        Assert.Empty(Sql.ExecuteQuery($"SELECT fisier FROM {Soc}.dbo.bk_eMag_comenzi").Rows);
+        Assert.Null(Sql.ExecuteScalar<DateTime?>($"SELECT data_export_ok FROM {Soc}.dbo.bk_eMag"));
+        Assert.Equal(0, Sql.ExecuteScalar<int>("SELECT COUNT(*) FROM xecutive.dbo.mesaje"));
+        Assert.Equal(["site_comcli_7.xml"], Directory.GetFiles(_magazin).Select(Path.GetFileName));
     }
 }

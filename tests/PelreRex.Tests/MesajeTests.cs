@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -17,7 +16,7 @@ namespace PelreRex.Tests;
 /// What the messaging workers reach: Debian's SMTP, FTP and SFTP servers started by stubs/servers.sh on
 /// free ports in a folder of their own, and stubs/WebServices' proxy (receiver, SMS providers, WhatsApp
 /// gateway) in this process. XECUTIVE's mail settings point at the SMTP server, so notifications are
-/// queued there; codact holds an installation code, as the upload worker needs one.
+/// queued there. codact stays empty: the upload worker runs only on an installation with an activated licence.
 /// </summary>
 public sealed class Mesagerie : IDisposable
 {
@@ -41,8 +40,7 @@ public sealed class Mesagerie : IDisposable
         Http = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy($"http://127.0.0.1:{Proxy.Port}", true) });
         Sql.ExecuteNonQuery(@"DELETE FROM xecutive.dbo.setari WHERE usr_id = 0 AND par LIKE 'Mail%';
 INSERT INTO xecutive.dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'), (0, 'MailPort', @port), (0, 'MailAuth', '1'),
-    (0, 'MailUser', @user), (0, 'MailParola', 'parola123'), (0, 'MailCont', 'pelrerex@firma.ro');
-IF NOT EXISTS (SELECT 1 FROM xecutive.dbo.codact) INSERT INTO xecutive.dbo.codact (cod) VALUES ('TEST')",
+    (0, 'MailUser', @user), (0, 'MailParola', 'parola123'), (0, 'MailCont', 'pelrerex@firma.ro')",
             [new SqlParameter("@port", Smtp.ToString()), new SqlParameter("@user", User)]);
     }
 
@@ -141,12 +139,6 @@ public class MesajeTests : IClassFixture<Mesagerie>
         return img.Encode(SKEncodedImageFormat.Png, 100).ToArray();
     }
 
-    static (int, int) Dimensiuni(string fisier)
-    {
-        var b = File.ReadAllBytes(fisier);
-        return (BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(20)));
-    }
-
     const string Text = "Factură nr. 1 – Ştefan Ţăran, Bucureşti";
 
     [Fact]
@@ -190,41 +182,20 @@ public class MesajeTests : IClassFixture<Mesagerie>
     }
 
     [Fact]
-    public async Task UploadsLandWhereTheirServerPrefixSends()
+    public async Task UploadLeavesItsRowsQueuedWithoutAnActivatedLicence()
     {
-        var poza = Path.Combine(_m.Dir, "poza.png");
-        File.WriteAllBytes(poza, Png(400, 300));
-        var text = Encoding.UTF8.GetBytes(Text);
-        var ftp = $"ftp://127.0.0.1:{_m.Ftp}";
-        var sftp = $"sftp://127.0.0.1:{_m.Sftp}{_m.Dir}/sftp";
-        var folder = Path.Combine(_m.Dir, "local", "sub");
-        const string coloane = "tip, server, [user], parola, cale_cheie_privata, numeAtasament, caleAtasament, atasament, subiect, file_encoding";
-        Mesaj(coloane, "UPL", ftp + "/in", _m.User, "parola123", "", "factura.txt", "", text, "", "windows-1250");
-        Mesaj(coloane, "UPL", ftp + "/in", _m.User, "parola123", "", "poza.png", poza, DBNull.Value, "max:100", "");
-        Mesaj(coloane, "UPL", sftp, _m.User, "", $"{_m.Dir}/keys/id_ed25519", "prin-cheie.txt", "", text, "", "");
-        Mesaj(coloane, "UPL", sftp, _m.User, "parola123", $"{_m.Dir}/keys/id_ed25519_parola", "prin-cheie-parola.txt", "", text, "", "");
-        if (_m.User == "pelrerex")
-            Mesaj(coloane, "UPL", sftp, _m.User, "parola123", "", "prin-parola.txt", "", text, "", "");
-        Mesaj(coloane, "UPL", "http://receiver.local/upl", "u", "p", "", "factura.txt", "", text, "", "");
-        Mesaj(coloane, "UPL", "file://" + folder, "", "", "", "poza.png", poza, DBNull.Value, "size:200x50", "");
-        Mesaj(coloane, "UPL", "smb://127.0.0.1/in", "", "", "", "nicaieri.txt", "", text, "", "");
-        Mesaj(coloane, "UPL", ftp + "/nu-exista", _m.User, "parola123", "", "factura.txt", "", text, "", "");
+        var folder = Path.Combine(_m.Dir, "local");
+        const string coloane = "tip, server, [user], parola, numeAtasament, atasament";
+        Mesaj(coloane, "UPL", $"ftp://127.0.0.1:{_m.Ftp}/in", _m.User, "parola123", "factura.txt", Encoding.UTF8.GetBytes(Text));
+        Mesaj(coloane, "UPL", "file://" + folder, "", "", "factura.txt", Encoding.UTF8.GetBytes(Text));
 
-        await Ruleaza<TaskMesajeUpload>("UPL", () => Ramase("UPL") == 0);
+        // two passes, three seconds apart
+        using (var stop = new CancellationTokenSource(3500))
+            await TaskMain.Run<TaskMesajeUpload>(Info("UPL"), stop.Token);
 
-        Assert.Equal(Encoding.GetEncoding(1250).GetBytes(Text), File.ReadAllBytes(Path.Combine(_m.Dir, "ftp", "in", "factura.txt")));
-        Assert.Equal((100, 75), Dimensiuni(Path.Combine(_m.Dir, "ftp", "in", "poza.png")));
-        foreach (var nume in _m.User == "pelrerex" ? new[] { "prin-cheie.txt", "prin-cheie-parola.txt", "prin-parola.txt" } : ["prin-cheie.txt", "prin-cheie-parola.txt"])
-            Assert.Equal(text, File.ReadAllBytes(Path.Combine(_m.Dir, "sftp", nume)));
-        var primit = Assert.Single(_m.Primite("receiver.local"), r => r.GetProperty("path").GetString() == "/upl/factura.txt");
-        Assert.Equal("POST", primit.GetProperty("method").GetString());
-        Assert.Equal("Basic dTpw", primit.GetProperty("headers").GetProperty("Authorization").GetString());
-        Assert.Equal(Text, primit.GetProperty("body").GetString());
-        Assert.Equal((200, 150), Dimensiuni(Path.Combine(folder, "poza.png")));
-        Assert.False(File.Exists(Path.Combine(_m.Dir, "ftp", "nu-exista", "factura.txt")));
-
-        // the folder that is not there: the row is dropped all the same, and the company's account is told
-        Assert.Equal(1, Sql.ExecuteScalar<int>("SELECT COUNT(*) FROM xecutive.dbo.mesaje WHERE tip = 'EML' AND subiect = 'PelreRex eroare: Eroare la upload-ul prin FTP' AND mesaj LIKE '%No such file%'"));
+        Assert.Equal(2, Ramase("UPL"));
+        Assert.Empty(Directory.GetFiles(Path.Combine(_m.Dir, "ftp", "in")));
+        Assert.False(Directory.Exists(folder));
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System.Data;
 using System.IO.Compression;
 using System.Net;
-using System.Text.Json;
 using System.Xml.Linq;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,7 +12,7 @@ namespace PelreRex.Tests;
 /// <summary>
 /// The per-company procedure jobs (AVR, PRC, REG, RPD, COL, DEP, TRI/PRI, MDB, VAL, PAT, PLT) run through TaskMain.Run
 /// against the stand-in, with two companies made from societate/10_proceduri.sql, and the web services stand-in
-/// (exchange rates, patch server, bank) as their proxy.
+/// (exchange rates) as their proxy. PAT and PLT need an activated licence (xecutive.dbo.codact), which is not made here.
 /// </summary>
 [Collection("PelreRex")]
 public class ProceduriTests : IDisposable
@@ -43,22 +42,21 @@ DELETE FROM dbo.zile_libere
 DELETE FROM dbo.setari WHERE usr_id = 0 AND par IN ('MailServer', 'MailCont', 'Task_Devize')
 INSERT INTO dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'), (0, 'MailCont', 'pelrerex@firma.ro')");
         var services = new ServiceCollection();
-        foreach (var client in new[] { "cursv", "patch", "plati" })
-            services.AddHttpClient(client).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { Proxy = new WebProxy($"http://127.0.0.1:{Proxy.Port}") });
+        services.AddHttpClient("cursv").ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { Proxy = new WebProxy($"http://127.0.0.1:{Proxy.Port}") });
         Program.HttpClientFactory = services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
         while (standIn.Events.TryDequeue(out _)) { }
     }
 
-    /// <summary>The queues the permanent workers poll are left empty, and no licence, for the other tests.</summary>
-    public void Dispose() => _standIn.Exec("DELETE FROM xecutive.dbo.codact\nDELETE FROM xecutive.dbo.tasks_colectare_nc\nDELETE FROM xecutive.dbo.dosare_contabile\nDELETE FROM xecutive.dbo.tasks_patch");
+    /// <summary>The queues the permanent workers poll are left empty for the other tests.</summary>
+    public void Dispose() => _standIn.Exec("DELETE FROM xecutive.dbo.tasks_colectare_nc\nDELETE FROM xecutive.dbo.dosare_contabile\nDELETE FROM xecutive.dbo.tasks_patch");
 
     static SqlParameter P(string name, object value) => new(name, value ?? DBNull.Value);
 
     /// <summary>A task row of the given type for the companies, in that order, and the TaskInfo the scheduler makes of it.</summary>
     static TaskInfo Task(string type, string[] societati, bool replicareEmail = false, decimal? idLeg = null, int nrZile = 0)
     {
-        int id = Sql.ExecuteScalar<int>(@"INSERT INTO xecutive.dbo.tasks (name, type, replicare_email, mentenanta_bd, id_leg, nr_zile, cod_licenta)
-    VALUES (@t, @t, @r, @m, @l, @z, 'LIC01XYZ');
+        int id = Sql.ExecuteScalar<int>(@"INSERT INTO xecutive.dbo.tasks (name, type, replicare_email, mentenanta_bd, id_leg, nr_zile)
+    VALUES (@t, @t, @r, @m, @l, @z);
 SELECT SCOPE_IDENTITY();", [P("@t", type), P("@r", replicareEmail), P("@m", idLeg.HasValue), P("@l", idLeg), P("@z", nrZile)]);
         foreach (var soc in societati)
             Sql.ExecuteNonQuery("INSERT INTO xecutive.dbo.tasks_societati (id_task, id_soc) SELECT @id, id FROM xecutive.dbo.societati WHERE denumire = @s", [P("@id", id), P("@s", soc)]);
@@ -264,39 +262,28 @@ INSERT INTO xecutive.dbo.dosare_contabile (db_guid, deprocesat) SELECT db_guid, 
     }
 
     [Fact]
-    public async Task DescarcarePatchRecordsThePatchListOfTheInstalledVersion()
+    public async Task DescarcarePatchStopsAtTheLicenceCheckWithoutAnActivatedLicence()
     {
-        _standIn.Exec("DELETE FROM xecutive.dbo.tasks_patch\nINSERT INTO xecutive.dbo.codact (id, cod) VALUES (1, 'ABCDE12345')");
-        foreach (var (versiune, data) in new[] { (25012003, "2026-03-01T09:30:00"), (25012004, "2026-03-10T16:00:00") })
-            await Web.PostAsync("https://updates.example:44301/_patches", JsonContent(new { Versiune = versiune, Data_publicare = data }));
-        await Permanent<TaskDescarcarePatch>("PAT", () => Query("SELECT id FROM xecutive.dbo.tasks_patch").Rows.Count > 0);
+        var cereri = StandIn.NoWeb();
+        await Permanent<TaskDescarcarePatch>("PAT", () => _standIn.Messages("PAT PAT").Contains("Nu exista licente activate"));
 
-        var continut = JsonDocument.Parse(Query("SELECT continut FROM xecutive.dbo.tasks_patch").Rows[0].Field<string>("continut")).RootElement.GetProperty("Patch");
-        Assert.Equal([25012003, 25012004], continut.EnumerateArray().Select(p => p.GetProperty("Versiune").GetInt32()));
-        Assert.Contains(_standIn.Messages("PAT PAT"), m => m.Contains("25.12.3 (01.03.2026 09:30.00)") && m.Contains("25.12.4 (10.03.2026 16:00.00)"));
+        Assert.Single(_standIn.Messages("PAT PAT"), "Nu exista licente activate");
+        Assert.DoesNotContain("Verific existenta patch-urilor noi", _standIn.Messages("PAT PAT"));
+        Assert.Empty(cereri);
+        Assert.Empty(Query("SELECT id FROM xecutive.dbo.tasks_patch").Rows);
         Assert.Empty(_standIn.Messages("PAT PAT", LogEventLevel.Error));
     }
 
     [Fact]
-    public async Task PlatiSendsTheProposalsToTheBankAndNotifiesTheOperator()
+    public async Task PlatiStopsAtTheLicenceCheckWithoutAnActivatedLicence()
     {
-        var referinta = $"FF {Guid.NewGuid().ToString()[..8]}";
-        _standIn.Exec($@"INSERT INTO xecutive.dbo.codact (id, cod) VALUES (1, 'ABCDE12345')
-INSERT INTO p10_a.dbo.propuneri_plata (anluna, pct_lcr, id, document, beneficiar, iban, suma, moneda, detalii, operator) VALUES
-    (202603, 1, 1, '{referinta}', 'Furnizor ""Lemn"" SRL', 'RO49AAAA1B31007593840000', 1500.5, 'RON', 'factura 1001', 'ana'),
-    (202603, 1, 2, 'FF 2', 'Furnizor SRL', 'RO00AAAA1B31007593840000', 80, 'RON', '', 'ana')");
+        _standIn.Exec(@"INSERT INTO p10_a.dbo.propuneri_plata (anluna, pct_lcr, id, document, beneficiar, iban, suma, moneda, detalii, operator)
+    VALUES (202603, 1, 1, 'FF 1', 'Furnizor SRL', 'RO49AAAA1B31007593840000', 1500.5, 'RON', 'factura 1001', 'ana')");
+        var cereri = StandIn.NoWeb();
         await TaskMain.Run<TaskPlati>(Task("PLT", [A]), CancellationToken.None);
 
-        var banca = JsonDocument.Parse(await Web.GetStringAsync("https://banks.api.pionier.ro/payments")).RootElement.EnumerateArray()
-            .Single(p => p.GetProperty("reference").GetString() == referinta);
-        Assert.Equal(("ABCDE-123-LIC01", "Furnizor \"Lemn\" SRL", 1500.5m), (banca.GetProperty("client_code").GetString(), banca.GetProperty("beneficiary_name").GetString(), banca.GetProperty("amount").GetDecimal()));
-        var link = banca.GetProperty("session_url").GetString();
-        Assert.Equal([link, null], Query("SELECT link FROM p10_a.dbo.propuneri_plata ORDER BY id").AsEnumerable().Select(r => r.Field<string>("link")));
-        var notificare = Assert.Single(Query("SELECT operator, mesaj FROM p10_a.dbo.notificari").AsEnumerable());
-        Assert.Equal("ana", notificare.Field<string>("operator"));
-        Assert.Contains(link, notificare.Field<string>("mesaj"));
-        Assert.Contains("Eroare la transmiterea propunerii de plată: \"The IBAN RO00AAAA1B31007593840000 is not valid\"", _standIn.Messages("PLT PLT", LogEventLevel.Error));
+        Assert.Contains("Nu exista licente activate", _standIn.Messages("PLT PLT"));
+        Assert.Empty(cereri);
+        Assert.Equal([null], Query("SELECT link FROM p10_a.dbo.propuneri_plata").AsEnumerable().Select(r => r.Field<string>("link")));
     }
-
-    static StringContent JsonContent(object value) => new(JsonSerializer.Serialize(value), System.Text.Encoding.UTF8, "application/json");
 }

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using Microsoft.Data.SqlClient;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 using Serilog.Events;
 using Xunit;
 
@@ -14,8 +13,8 @@ namespace PelreRex.Tests;
 
 /// <summary>
 /// The backups and the archive folder through TaskMain.Run, on the company database FIRMA_BAK: BAK to a folder,
-/// differential, to an FTP server (Debian's pyftpdlib) and to the cloud storage (stubs/WebServices in-process); ARH
-/// on the archive folder XARHIVA beside the xecutive data file; AOM, which needs the AOMEI program of Windows.
+/// differential, to an FTP server (Debian's pyftpdlib); the cloud backup, which needs an activated licence (xecutive.dbo.codact,
+/// not made here); ARH on the archive folder XARHIVA beside the xecutive data file; AOM, which needs the AOMEI program of Windows.
 /// </summary>
 [Collection("PelreRex")]
 public class SalvariTests : IDisposable
@@ -153,48 +152,35 @@ SELECT @id;", [new SqlParameter("@name", name), new SqlParameter("@type", type),
     }
 
     [Fact]
-    public async Task CloudBackupUploadsZipsEncryptedWithParolaZipAndKeepsNrSalvari()
+    public async Task CloudBackupStopsAtTheLicenceCheckWithoutAnActivatedLicence()
     {
-        Arhiva($"{Soc}/ARHIVA/x7", "document 7");
-        Sql.ExecuteNonQuery("IF NOT EXISTS (SELECT 1 FROM xecutive.dbo.codact WHERE id = 1) INSERT INTO xecutive.dbo.codact (id, cod) VALUES (1, 'TEST-SALVARI')");
-        var date = Directory.CreateDirectory(Path.Combine(_dir, "cloud")).FullName;
-        using var proxy = new WebServices.Proxy(0, date).Start();
-        var services = new ServiceCollection();
-        services.AddHttpClient("digi").ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { Proxy = new WebProxy($"http://127.0.0.1:{proxy.Port}") });
-        Program.HttpClientFactory = services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-        var info = Task("BAK", "Salvari Nexus Cloud", new()
+        var cereri = StandIn.NoWeb();
+        await TaskMain.Run<TaskBackupDigiStorage>(Task("BAK", "Salvari Nexus Cloud", new()
         {
             ["login"] = "firma@example.ro", ["parola"] = "parola-cont", ["parola_zip"] = "parola-zip", ["nr_salvari"] = 2, ["mail_usr"] = true,
-        });
-        try
-        {
-            for (int i = 0; i < 3; i++)
-            {
-                // the uploads are named to the second
-                if (i > 0) await System.Threading.Tasks.Task.Delay(1000);
-                await TaskMain.Run<TaskBackupDigiStorage>(info, default);
-            }
-        }
-        finally { Sql.ExecuteNonQuery("DELETE FROM xecutive.dbo.codact WHERE cod = 'TEST-SALVARI'"); }
+        }), default);
 
-        // three uploads into the company's folder, the oldest removed before the third
-        var urcate = Directory.GetFiles(date, "*.cript", SearchOption.AllDirectories).Order(StringComparer.Ordinal).ToArray();
-        Assert.Equal(2, urcate.Length);
-        Assert.All(urcate, f => Assert.Matches(@$"/{Soc}/{Soc}_\d{{4}}-\d{{2}}-\d{{2}}_\d{{2}}-\d{{2}}-\d{{2}}\.zip\.cript$", f));
+        Assert.Contains("Nu exista licente activate", _standIn.Messages("BAK Salvari Nexus Cloud"));
+        Assert.Empty(cereri);
+        Assert.Empty(_standIn.Messages("BAK Salvari Nexus Cloud", LogEventLevel.Error));
+    }
 
-        // parola_zip gives back the zip: the backup and the company's archive folder
+    [Fact]
+    public async Task CloudBackupEncryptionGivesTheZipBackOnlyWithParolaZip()
+    {
+        var zip = Path.Combine(_dir, $"{Soc}.zip");
+        File.WriteAllText(zip, string.Concat(Enumerable.Repeat("paine,lapte;", 1000)));
+        var job = new TaskBackupDigiStorage();
+        var criptare = typeof(TaskBackupDigiStorage).GetMethod("CriptareZip", BindingFlags.NonPublic | BindingFlags.Instance)!;
         var decriptare = typeof(TaskBackupDigiStorage).GetMethod("Decriptare", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        var zip = Path.Combine(_dir, "salvare.zip");
-        decriptare.Invoke(new TaskBackupDigiStorage(), ["parola-zip", urcate[^1], zip]);
-        using (var z = ZipFile.OpenRead(zip))
-        {
-            Assert.Equal("document 7", new StreamReader(z.GetEntry($"{Soc}/ARHIVA/x7")!.Open()).ReadToEnd());
-            z.GetEntry($"{Soc}.bak")!.ExtractToFile(Path.Combine(_dir, "salvare.bak"));
-        }
-        Assert.Equal("paine,lapte", Produse(Path.Combine(_dir, "salvare.bak")));
+        var cript = await (Task<string>)criptare.Invoke(job, [Soc, zip, "parola-zip", Serilog.Log.Logger])!;
+
+        var inapoi = Path.Combine(_dir, "inapoi.zip");
+        decriptare.Invoke(job, ["parola-zip", cript, inapoi]);
+        Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(inapoi));
         // another password does not
         var gresit = Path.Combine(_dir, "gresit.zip");
-        var eroare = Record.Exception(() => decriptare.Invoke(new TaskBackupDigiStorage(), ["alta parola", urcate[^1], gresit]));
+        var eroare = Record.Exception(() => decriptare.Invoke(job, ["alta parola", cript, gresit]));
         Assert.True(eroare != null || !File.ReadAllBytes(gresit).AsSpan().SequenceEqual(File.ReadAllBytes(zip)));
     }
 

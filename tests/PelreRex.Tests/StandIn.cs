@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Microsoft.Extensions.DependencyInjection;
 using PelreRex;
 using Serilog;
 using Serilog.Core;
@@ -41,6 +42,24 @@ public sealed class StandIn : IDisposable, ILogEventSink
         [.. Events.Where(e => e.Level >= min && (task == null || e.Properties.TryGetValue("Task", out var t) && t.ToString() == $"\"{task}\"")).Select(e => e.RenderMessage())];
 
     public void Emit(LogEvent logEvent) => Events.Enqueue(logEvent);
+
+    /// <summary>PelreRex's HTTP clients for a job that must reach no outside service: each request is kept in the list and refused.</summary>
+    public static List<Uri> NoWeb()
+    {
+        var cereri = new List<Uri>();
+        Program.HttpClientFactory = new ServiceCollection().AddHttpClient().ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() => new Refuz(cereri)))
+            .BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        return cereri;
+    }
+
+    sealed class Refuz(List<Uri> cereri) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            lock (cereri) cereri.Add(request.RequestUri!);
+            throw new HttpRequestException("no outside service here");
+        }
+    }
 
     public void Dispose()
     {
