@@ -1,5 +1,5 @@
 -- Backups and the archive folder (BAK: TaskBackup, TaskBackupDigiStorage; AOM: TaskBackupAomei; ARH: TaskOperatiiArhiva):
--- the task settings they read beyond the scheduler's. The company databases' archive rows: societate/12_arhiva.sql.
+-- the task settings they read beyond the scheduler's. The company databases' archive rows: arhiva in societate/00_societate.sql.
 USE xecutive
 GO
 -- BAK: salvare_dif = differential backups on top of the task's last full one; mail_cli = also zip the company's

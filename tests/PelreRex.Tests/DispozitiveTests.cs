@@ -23,7 +23,7 @@ public class DispozitiveTests
     {
         _standIn = standIn;
         standIn.Exec("IF DB_ID('hotel_test') IS NULL CREATE DATABASE hotel_test\nGO\nUSE hotel_test\nGO\n"
-            + File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "societate", "15_dispozitive.sql")) + @"
+            + StandIn.Societate("15_dispozitive.sql") + @"
 GO
 DELETE FROM hotel_test.dbo.ht_online_msg
 DELETE FROM hotel_test.dbo.ht_online_events

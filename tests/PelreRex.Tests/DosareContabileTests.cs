@@ -54,7 +54,7 @@ public class DosareContabileTests : IClassFixture<ServiciiAnaf>
     {
         _web = web;
         standIn.Exec($"IF DB_ID('{Soc}') IS NULL CREATE DATABASE {Soc}\nGO\nUSE {Soc}\nGO\n"
-            + File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "societate", "13_dosare_emag.sql")) + $@"
+            + StandIn.Societate("13_dosare_emag.sql") + $@"
 GO
 DELETE FROM dbo.dosar_contabil_solicitari
 DELETE FROM dbo.dosar_contabil_mesaje_anaf

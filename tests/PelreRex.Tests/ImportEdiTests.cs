@@ -33,7 +33,7 @@ USE {Firma}
 GO
 CREATE OR ALTER FUNCTION dbo.fVersiune() RETURNS TABLE AS RETURN (SELECT 1 AS versiune)
 GO
-{File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "societate", "14_edi.sql"))}
+{StandIn.Societate("14_edi.sql")}
 GO
 DELETE FROM EdiProviders; DELETE FROM EdiProviders_Fisiere; DELETE FROM edi_importuri; DELETE FROM edi_exporturi; DELETE FROM metro_documente;
 DELETE FROM setari; DELETE FROM date_soc; DELETE FROM ecr_disp_fisc; DELETE FROM esl; DELETE FROM esl_lin; DELETE FROM ht_tipcamera; DELETE FROM ht_tipcamera_disponibilitate

@@ -31,7 +31,7 @@ public sealed class MagazinOnlineTests : IDisposable
         _ftp = Process.Start("bash", ["-c", $"exec /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p {port} -d '{_dir}' -u pelrerex -P parola123 -w 2>'{_dir}/ftp.log'"]);
         for (int i = 0; i < 100 && !System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port); i++) Thread.Sleep(100);
         standIn.Exec($"IF DB_ID('{Soc}') IS NULL CREATE DATABASE {Soc}\nGO\nUSE {Soc}\nGO\n"
-            + File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "societate", "13_dosare_emag.sql")) + $@"
+            + StandIn.Societate("13_dosare_emag.sql") + $@"
 GO
 DELETE FROM dbo.bk_eMag
 DELETE FROM dbo.bk_eMag_comenzi

@@ -11,7 +11,7 @@ namespace PelreRex.Tests;
 
 /// <summary>
 /// The per-company procedure jobs (AVR, PRC, REG, RPD, COL, DEP, TRI/PRI, MDB, VAL, PAT, PLT) run through TaskMain.Run
-/// against the stand-in, with two companies made from societate/10_proceduri.sql, and the web services stand-in
+/// against the stand-in, with two companies made from societate/00_societate.sql and 10_proceduri.sql, and the web services stand-in
 /// (exchange rates) as their proxy. PAT and PLT need an activated licence (xecutive.dbo.codact), which is not made here.
 /// </summary>
 [Collection("PelreRex")]
@@ -25,7 +25,7 @@ public class ProceduriTests : IDisposable
     public ProceduriTests(StandIn standIn)
     {
         _standIn = standIn;
-        var script = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "societate", "10_proceduri.sql"));
+        var script = StandIn.Societate("10_proceduri.sql");
         foreach (var soc in new[] { A, B })
             standIn.Exec($"IF DB_ID('{soc}') IS NULL CREATE DATABASE {soc}\nGO\nUSE {soc}\nGO\n{script}\nGO\n" +
                 string.Concat(new[] { "tasks_executii", "tasks_proceduri", "operatii", "note_contabile", "replicari", "curs_valutar", "propuneri_plata", "notificari", "arhiva", "date_soc", "plucru" }.Select(t => $"DELETE FROM dbo.{t}\n")) +

@@ -15,7 +15,7 @@ namespace PelreRex.Tests;
 /// The report jobs through TaskMain.Run: RAP (TaskErpReports) renders the queued reports with the Rapoarte
 /// stand-in, prints through the device service (the WebServices receiver at url-serviciu-device1), archives and
 /// queues e-mails; MPO (TaskPortalEmail) answers the requests in a POP3 mailbox (dovecot, stubs/servers.sh).
-/// The company r11_firma is made from societate/11_rapoarte.sql.
+/// The company r11_firma is made from societate/00_societate.sql and 11_rapoarte.sql.
 /// </summary>
 [Collection("PelreRex")]
 public class RapoarteTests : IClassFixture<RapoarteTests.ServereMail>, IDisposable
@@ -30,7 +30,7 @@ public class RapoarteTests : IClassFixture<RapoarteTests.ServereMail>, IDisposab
     {
         _standIn = standIn;
         _servere = servere;
-        var script = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "societate", "11_rapoarte.sql"));
+        var script = StandIn.Societate("11_rapoarte.sql");
         standIn.Exec($@"IF DB_ID('{Soc}') IS NULL CREATE DATABASE {Soc}
 GO
 USE {Soc}

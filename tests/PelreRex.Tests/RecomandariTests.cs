@@ -33,7 +33,7 @@ public class RecomandariTests
     public RecomandariTests(StandIn standIn)
     {
         _standIn = standIn;
-        var script = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "societate", "07_recomandari.sql"));
+        var script = StandIn.Societate("07_recomandari.sql");
         standIn.Exec($"IF DB_ID('{Db}') IS NULL CREATE DATABASE {Db}\nGO\nUSE {Db}\nGO\n{script}\nGO\n" + @"
 DELETE FROM dbo.nomen3
 INSERT INTO dbo.nomen3 (pct_lcr, id, denumire, descriere) VALUES " + string.Join(", ", Names.Select(n => $"(1, {n.Key}, '{n.Value}', NULL)")) + @"

@@ -34,7 +34,7 @@ public class SalvariTests : IDisposable
 GO
 USE {Soc}
 GO
-{File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "societate", "12_arhiva.sql"))}
+{StandIn.Societate()}
 IF OBJECT_ID('dbo.produse') IS NULL CREATE TABLE dbo.produse (id INT PRIMARY KEY, denumire NVARCHAR(50))
 GO
 DELETE FROM dbo.produse

@@ -37,6 +37,10 @@ public sealed class StandIn : IDisposable, ILogEventSink
         if (!Server.RunText(tsql)) throw new InvalidOperationException(_errors.ToString());
     }
 
+    /// <summary>A company database's objects: sql/societate/00_societate.sql, then the group scripts named (none: 00 alone).</summary>
+    public static string Societate(params string[] scripturi) =>
+        string.Join("\nGO\n", new[] { "00_societate.sql" }.Concat(scripturi).Select(s => File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", "societate", s))));
+
     /// <summary>The rendered log messages, optionally only those of one task ("PRC name").</summary>
     public List<string> Messages(string task = null, LogEventLevel min = LogEventLevel.Verbose) =>
         [.. Events.Where(e => e.Level >= min && (task == null || e.Properties.TryGetValue("Task", out var t) && t.ToString() == $"\"{task}\"")).Select(e => e.RenderMessage())];

@@ -6,18 +6,7 @@ GO
 IF SCHEMA_ID('kiosk') IS NULL EXEC('CREATE SCHEMA kiosk')
 GO
 
--- products (also read by 004: pct_lcr, id, denumire, descriere); cod_ext is the barcode, puv_tva the list price with VAT
-IF OBJECT_ID('dbo.nomen3') IS NULL
-CREATE TABLE dbo.nomen3 (
-    pct_lcr SMALLINT NOT NULL,
-    id NUMERIC(18,0) NOT NULL,
-    denumire NVARCHAR(200) NOT NULL,
-    descriere NVARCHAR(MAX) NULL,
-    cod_ext VARCHAR(50) NULL,
-    puv_tva NUMERIC(18,2) NOT NULL DEFAULT 0,
-    PRIMARY KEY (pct_lcr, id)
-)
-GO
+-- products: nomen3 (00_societate.sql, run before this)
 CREATE OR ALTER VIEW dbo.produse AS
 SELECT pct_lcr, id, denumire FROM dbo.nomen3
 GO

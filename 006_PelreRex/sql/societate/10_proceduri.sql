@@ -1,21 +1,7 @@
 -- PelreRex's per-company procedure jobs (AVR, PRC, REG, RPD, COL, DEP, TRI/PRI, VAL, PLT, MDB's archive): the objects
 -- of a company's database, in their plainest working form. Run in that database (USE <company> first); the company
 -- is the row of xecutive.dbo.societati whose denumire is the database's name. Re-running is harmless.
-
--- the company's data: its working point (id_pct, a row of plucru), its code and its type (M: rates of the National
--- Bank of Moldova, else of rates.example); columns other job groups need are added beside these
-IF OBJECT_ID('dbo.date_soc') IS NULL
-CREATE TABLE dbo.date_soc (id INT IDENTITY(1,1) PRIMARY KEY, denumire NVARCHAR(200) NOT NULL DEFAULT '')
-GO
-IF COL_LENGTH('dbo.date_soc', 'id_pct') IS NULL ALTER TABLE dbo.date_soc ADD id_pct INT NOT NULL DEFAULT 1
-GO
-IF COL_LENGTH('dbo.date_soc', 'cod_soc') IS NULL ALTER TABLE dbo.date_soc ADD cod_soc INT NOT NULL DEFAULT 1
-GO
-IF COL_LENGTH('dbo.date_soc', 'tipsoc') IS NULL ALTER TABLE dbo.date_soc ADD tipsoc CHAR(1) NOT NULL DEFAULT 'R'
-GO
-IF OBJECT_ID('dbo.setari') IS NULL
-CREATE TABLE dbo.setari (usr_id INT NOT NULL DEFAULT 0, par NVARCHAR(50) NOT NULL, [set] NVARCHAR(MAX) NULL, PRIMARY KEY (usr_id, par))
-GO
+-- date_soc, setari and arhiva (MDB keeps its old operation logs there) are in 00_societate.sql, run before this.
 
 -- working points; id 1 is head office, replicare_email = 1 sends its data to head office by e-mail (TRI)
 IF OBJECT_ID('dbo.plucru') IS NULL
@@ -225,20 +211,3 @@ BEGIN
 END
 GO
 
--- the company's archive (MDB keeps its old operation logs here; ARH writes the files out)
-IF OBJECT_ID('dbo.arhiva') IS NULL
-CREATE TABLE dbo.arhiva (
-    id BIGINT IDENTITY(1,1) PRIMARY KEY,
-    tip_leg NVARCHAR(50) NOT NULL DEFAULT '',
-    al_leg INT NOT NULL DEFAULT 0,
-    pl_leg INT NOT NULL DEFAULT 0,
-    id_leg NUMERIC(18,0) NOT NULL DEFAULT 0,
-    denumire NVARCHAR(260) NOT NULL DEFAULT '',
-    extensie NVARCHAR(20) NOT NULL DEFAULT '',
-    tip_doc NVARCHAR(100) NOT NULL DEFAULT '',
-    data_doc DATETIME NULL,
-    descriere NVARCHAR(MAX) NOT NULL DEFAULT '',
-    bin VARBINARY(MAX) NULL,
-    sursa NVARCHAR(100) NOT NULL DEFAULT ''
-)
-GO

@@ -1,10 +1,6 @@
 -- ERP reports (RAP, TaskErpReports) and portal e-mail requests (MPO, TaskPortalEmail): the objects of a
--- company database, in their plainest working form. Run in that database (USE <company> first).
-
--- the company's settings (Mail*: the account and SMTP server its reports are e-mailed from, else XECUTIVE's)
-IF OBJECT_ID('dbo.setari') IS NULL
-CREATE TABLE dbo.setari (usr_id INT NOT NULL DEFAULT 0, par NVARCHAR(50) NOT NULL, [set] NVARCHAR(MAX) NULL, PRIMARY KEY (usr_id, par))
-GO
+-- company database, in their plainest working form. Run in that database (USE <company> first), after 00_societate.sql
+-- (setari: Mail*, the account and SMTP server its reports are e-mailed from; arhiva, where reports are archived).
 
 -- the printers the device service reaches (url-serviciu-device<nr_disp> in PelreRex.ini)
 IF OBJECT_ID('dbo.ecr_disp_print') IS NULL
@@ -22,24 +18,6 @@ CREATE TABLE dbo.ecr_disp_print (
     com_parity NVARCHAR(10) NOT NULL DEFAULT '',
     com_protocol NVARCHAR(20) NOT NULL DEFAULT '',
     com_terminator NVARCHAR(20) NOT NULL DEFAULT ''
-)
-GO
-
--- the company's archive of documents; a report is archived by the report engine when its row has a sursa
-IF OBJECT_ID('dbo.arhiva') IS NULL
-CREATE TABLE dbo.arhiva (
-    id BIGINT IDENTITY(1,1) PRIMARY KEY,
-    tip_leg NVARCHAR(50) NOT NULL DEFAULT '',
-    al_leg INT NOT NULL DEFAULT 0,
-    pl_leg INT NOT NULL DEFAULT 0,
-    id_leg NUMERIC(18,0) NOT NULL DEFAULT 0,
-    denumire NVARCHAR(260) NOT NULL DEFAULT '',
-    extensie NVARCHAR(20) NOT NULL DEFAULT '',
-    tip_doc NVARCHAR(100) NOT NULL DEFAULT '',
-    data_doc DATETIME NULL,
-    descriere NVARCHAR(MAX) NOT NULL DEFAULT '',
-    bin VARBINARY(MAX) NULL,
-    sursa NVARCHAR(100) NOT NULL DEFAULT ''
 )
 GO
 

@@ -2,26 +2,9 @@
 -- working form. Run in the company database. What a provider brings is handed to its procedura_import with
 -- @numeFisier, @continutFisier and @id_EdiProvider; EDI_Import_Fisier stores it in edi_importuri as given.
 
--- company data and settings the EDI formats read (gln 0: the fiscal code identifies the company)
-IF OBJECT_ID('dbo.date_soc') IS NULL
-CREATE TABLE dbo.date_soc (
-    id INT IDENTITY(1,1) PRIMARY KEY,
-    denumire NVARCHAR(200) NOT NULL DEFAULT '',
-    cod_fiscal NVARCHAR(20) NOT NULL DEFAULT '',
-    gln NUMERIC(13,0) NOT NULL DEFAULT 0,
-    cod_locatie NVARCHAR(50) NOT NULL DEFAULT ''
-)
-GO
+-- company data and settings the EDI formats read (date_soc and setari: 00_societate.sql, run before this)
 CREATE OR ALTER VIEW dbo.date_soc_view AS
 SELECT id, denumire, cod_fiscal, gln, cod_locatie FROM dbo.date_soc
-GO
-IF OBJECT_ID('dbo.setari') IS NULL
-CREATE TABLE dbo.setari (
-    usr_id INT NOT NULL DEFAULT 0,
-    par NVARCHAR(50) NOT NULL,
-    [set] NVARCHAR(MAX) NULL,
-    PRIMARY KEY (usr_id, par)
-)
 GO
 -- a setting of the user (0: all users), or the default
 CREATE OR ALTER FUNCTION dbo.cit_set(@par NVARCHAR(50), @implicit NVARCHAR(MAX), @usr_id INT, @nivel INT) RETURNS NVARCHAR(MAX) AS

@@ -1,5 +1,5 @@
 -- Door controllers (MON, TaskMonitorizareAcces) and price-check terminals (SCN, TaskScanareCodBare): the objects
--- they use in a company database. Run in the company database; re-running is harmless.
+-- they use in a company database. Run in the company database, after 00_societate.sql (nomen3); re-running is harmless.
 
 -- door controllers: ip is where their commands go (port 27016); id_ctrl stays NULL until the version is read
 IF OBJECT_ID('dbo.ht_online_disp') IS NULL
@@ -55,19 +55,6 @@ BEGIN
     ELSE IF NOT EXISTS (SELECT 1 FROM dbo.ht_online_msg WHERE id_ctrl = @id_ctrl AND mesaj = CHAR(2) + 'VER' + CHAR(3))
         INSERT INTO dbo.ht_online_msg (id_ctrl, mesaj) VALUES (@id_ctrl, CHAR(2) + 'VER' + CHAR(3))
 END
-GO
-
--- products (also read by 004: pct_lcr, id, denumire, descriere); cod_ext is the barcode, puv_tva the list price with VAT
-IF OBJECT_ID('dbo.nomen3') IS NULL
-CREATE TABLE dbo.nomen3 (
-    pct_lcr SMALLINT NOT NULL,
-    id NUMERIC(18,0) NOT NULL,
-    denumire NVARCHAR(200) NOT NULL,
-    descriere NVARCHAR(MAX) NULL,
-    cod_ext VARCHAR(50) NULL,
-    puv_tva NUMERIC(18,2) NOT NULL DEFAULT 0,
-    PRIMARY KEY (pct_lcr, id)
-)
 GO
 
 -- a product's further codes: descriere 'Cod origine' is another barcode of the product
