@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Data.SqlClient;
-using Microsoft.Extensions.DependencyInjection;
 using WebServices;
 using WebServices.Services;
 using Xunit;
@@ -67,10 +66,7 @@ DELETE FROM dbo.dosare_contabile
 INSERT INTO dbo.dosare_contabile (db_guid, cif, utilizator_e_factura, utilizator_e_transport, trim_auto_efact, trim_auto_etransp, desc_auto_efact, desc_auto_etransp)
 SELECT db_guid, '{Cif}', 'ana', 'ana', 1, 1, 1, 1 FROM dbo.societati WHERE denumire = '{Soc}'");
         Utilizator("ana", 85, 10);
-        var services = new ServiceCollection();
-        services.AddHttpClient().ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() =>
-            new SocketsHttpHandler { Proxy = new WebProxy($"http://127.0.0.1:{web.Proxy.Port}", true) }));
-        Program.HttpClientFactory = services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        Servere.ClientiHttp(web.Proxy.Port);
     }
 
     /// <summary>A user whose e-Factura and e-Transport tokens (acces-/refresh-{nume}[-t]) are that many days old.</summary>

@@ -1,10 +1,8 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
-using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
 using SkiaSharp;
 using WebServices;
@@ -18,23 +16,13 @@ namespace PelreRex.Tests;
 /// gateway) in this process. XECUTIVE's mail settings point at the SMTP server, so notifications are
 /// queued there. codact stays empty: the upload worker runs only on an installation with an activated licence.
 /// </summary>
-public sealed class Mesagerie : IDisposable
+public sealed class Mesagerie : Servere
 {
-    public readonly string Dir = Directory.CreateTempSubdirectory("pelrerex-mesaje-").FullName;
-    public readonly int Smtp = PortLiber(), Ftp = PortLiber(), Sftp = PortLiber();
-    /// <summary>servers.sh's user: pelrerex as root (password and key), else the current user (SFTP by key only).</summary>
-    public readonly string User = Environment.UserName == "root" ? "pelrerex" : Environment.UserName;
     public readonly Proxy Proxy;
     public readonly HttpClient Http;
-    readonly string _servers;
 
-    public Mesagerie()
+    public Mesagerie() : base("pelrerex-mesaje-")
     {
-        var radacina = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(radacina, "stubs", "servers.sh"))) radacina = Path.GetDirectoryName(radacina)!;
-        _servers = Path.Combine(radacina, "stubs", "servers.sh");
-        var pasiv = PortLiber();
-        Bash("\"$0\" \"$1\" > \"$1/servers.out\" 2>&1", ("SMTP_PORT", Smtp), ("FTP_PORT", Ftp), ("FTP_PASV", $"{pasiv}-{pasiv + 9}"), ("SFTP_PORT", Sftp), ("POP3_PORT", PortLiber()), ("IMAP_PORT", PortLiber()));
         Directory.CreateDirectory(Path.Combine(Dir, "ftp", "in"));
         Proxy = new Proxy(0, Path.Combine(Dir, "web")).Start();
         Http = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy($"http://127.0.0.1:{Proxy.Port}", true) });
@@ -44,33 +32,6 @@ INSERT INTO xecutive.dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '1
             [new SqlParameter("@port", Smtp.ToString()), new SqlParameter("@user", User)]);
     }
 
-    static int PortLiber()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    void Bash(string comanda, params (string, object)[] env)
-    {
-        var psi = new ProcessStartInfo("bash") { ArgumentList = { "-c", comanda, _servers, Dir } };
-        foreach (var (k, v) in env) psi.Environment[k] = v.ToString();
-        using var p = Process.Start(psi)!;
-        p.WaitForExit();
-        if (p.ExitCode != 0) throw new InvalidOperationException("servers.sh: " + File.ReadAllText(Path.Combine(Dir, "servers.out")));
-    }
-
-    /// <summary>Program's HTTP clients, going through the proxy as HTTPS_PROXY/HTTP_PROXY would take them (NO_PROXY 127.0.0.1).</summary>
-    public void ClientiHttp(int proxy)
-    {
-        var services = new ServiceCollection();
-        services.AddHttpClient().ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() =>
-            new SocketsHttpHandler { Proxy = new WebProxy($"http://127.0.0.1:{proxy}", true) }));
-        Program.HttpClientFactory = services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-    }
-
     /// <summary>What a stand-in host lists at /_received.</summary>
     public List<JsonElement> Primite(string host) =>
         [.. JsonDocument.Parse(Http.GetStringAsync($"https://{host}/_received").Result).RootElement.EnumerateArray()];
@@ -78,13 +39,12 @@ INSERT INTO xecutive.dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '1
     /// <summary>The mails the SMTP server received (Maildir).</summary>
     public List<MimeMessage> Mailuri() => [.. Directory.GetFiles(Path.Combine(Dir, "mail", "sent", "new")).Select(f => MimeMessage.Load(f))];
 
-    public void Dispose()
+    public override void Dispose()
     {
         Sql.ExecuteNonQuery("DELETE FROM xecutive.dbo.setari WHERE usr_id = 0 AND par LIKE 'Mail%'; DELETE FROM xecutive.dbo.mesaje; DELETE FROM xecutive.dbo.mesaje_atasamente");
         Http.Dispose();
         Proxy.Dispose();
-        Bash("\"$0\" stop \"$1\"");
-        Directory.Delete(Dir, true);
+        base.Dispose();
     }
 }
 
@@ -102,7 +62,7 @@ public class MesajeTests : IClassFixture<Mesagerie>
     {
         (_standIn, _m) = (standIn, m);
         standIn.Exec("DELETE FROM xecutive.dbo.mesaje\nDELETE FROM xecutive.dbo.mesaje_atasamente\nDELETE FROM xecutive.dbo.tasks_emailuri_trimise");
-        m.ClientiHttp(m.Proxy.Port);
+        Servere.ClientiHttp(m.Proxy.Port);
         while (standIn.Events.TryDequeue(out _)) { }
     }
 
@@ -262,7 +222,7 @@ public class MesajeTests : IClassFixture<Mesagerie>
     public async Task WhatsAppMessageStaysQueuedWhileTheGatewayCannotBeReached()
     {
         Mesaj("tip, expeditor, destinatar, [user], parola, mesaj", "WAP", "Firma SRL", "0722123456", "CLIENT1", "cheie", "Mai tarziu");
-        _m.ClientiHttp(1); // nothing listens there
+        Servere.ClientiHttp(1); // nothing listens there
 
         await Ruleaza<TaskMesajeWhatsApp>("WAP", () => _standIn.Messages("WAP test").Any(m => m.Contains("Connection refused")));
 

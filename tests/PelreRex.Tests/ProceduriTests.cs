@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Net;
 using System.Xml.Linq;
 using Microsoft.Data.SqlClient;
-using Microsoft.Extensions.DependencyInjection;
 using Serilog.Events;
 using Xunit;
 
@@ -41,9 +40,7 @@ DELETE FROM dbo.log_operare
 DELETE FROM dbo.zile_libere
 DELETE FROM dbo.setari WHERE usr_id = 0 AND par IN ('MailServer', 'MailCont', 'Task_Devize')
 INSERT INTO dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'), (0, 'MailCont', 'pelrerex@firma.ro')");
-        var services = new ServiceCollection();
-        services.AddHttpClient("cursv").ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { Proxy = new WebProxy($"http://127.0.0.1:{Proxy.Port}") });
-        Program.HttpClientFactory = services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        Servere.ClientiHttp(Proxy.Port);
         while (standIn.Events.TryDequeue(out _)) { }
     }
 

@@ -1,7 +1,4 @@
 using System.Data;
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
@@ -224,50 +221,18 @@ INSERT INTO dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'
     }
 
     /// <summary>stubs/servers.sh on free ports (its POP3 mailbox is the portal's), stopped at the end.</summary>
-    public sealed class ServereMail : IDisposable
+    public sealed class ServereMail() : Servere("rapoarte-servere-")
     {
-        readonly string _dir = Directory.CreateTempSubdirectory("rapoarte-servere-").FullName;
-        readonly string _script;
-        public readonly int Pop3;
-
-        public ServereMail()
-        {
-            var radacina = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(radacina.FullName, "stubs", "servers.sh"))) radacina = radacina.Parent;
-            _script = Path.Combine(radacina.FullName, "stubs", "servers.sh");
-            var porturi = Enumerable.Range(0, 6).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
-            porturi.ForEach(l => l.Start());
-            var p = porturi.Select(l => ((IPEndPoint)l.LocalEndpoint).Port).ToArray();
-            porturi.ForEach(l => l.Stop());
-            Pop3 = p[4];
-            Bash($"{_script} {_dir}", new() { ["SMTP_PORT"] = $"{p[0]}", ["FTP_PORT"] = $"{p[1]}", ["FTP_PASV"] = $"{p[2]}-{p[2]}", ["SFTP_PORT"] = $"{p[3]}", ["POP3_PORT"] = $"{p[4]}", ["IMAP_PORT"] = $"{p[5]}" });
-        }
-
-        string Cutie => Directory.GetDirectories(Path.Combine(_dir, "mail")).Single(d => Path.GetFileName(d) != "sent");
-
         /// <summary>A request e-mail delivered to the portal mailbox.</summary>
         public void Cerere(string de, string subiect, string text) =>
-            File.WriteAllText(Path.Combine(Cutie, "new", $"{Guid.NewGuid():N}.rapoarte"),
+            File.WriteAllText(Path.Combine(Mailbox, "new", $"{Guid.NewGuid():N}.rapoarte"),
                 $"From: {de}\r\nTo: pelrerex@firma.ro\r\nSubject: {subiect}\r\nMessage-ID: <{Guid.NewGuid():N}@exemplu.ro>\r\nDate: {DateTime.Now:R}\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n{text}\r\n");
 
-        public int Necitite() => Directory.GetFiles(Path.Combine(Cutie, "new")).Length + Directory.GetFiles(Path.Combine(Cutie, "cur")).Length;
+        public int Necitite() => Directory.GetFiles(Path.Combine(Mailbox, "new")).Length + Directory.GetFiles(Path.Combine(Mailbox, "cur")).Length;
 
         public void Goleste()
         {
-            foreach (var f in Directory.GetFiles(Path.Combine(Cutie, "new")).Concat(Directory.GetFiles(Path.Combine(Cutie, "cur")))) File.Delete(f);
+            foreach (var f in Directory.GetFiles(Path.Combine(Mailbox, "new")).Concat(Directory.GetFiles(Path.Combine(Mailbox, "cur")))) File.Delete(f);
         }
-
-        static void Bash(string args, Dictionary<string, string> env = null)
-        {
-            var psi = new ProcessStartInfo("bash", args) { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var (k, v) in env ?? []) psi.Environment[k] = v;
-            using var p = Process.Start(psi);
-            var err = p.StandardError.ReadToEndAsync();
-            p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            if (p.ExitCode != 0) throw new InvalidOperationException($"servers.sh: {err.Result}");
-        }
-
-        public void Dispose() => Bash($"{_script} stop {_dir}");
     }
 }
