@@ -34,9 +34,14 @@ static class LicensingExample
             Console.WriteLine($"{licences.NumberOfLicenses} licence file(s) loaded from {folder}");
             valid = licences.IsLicenseValid(appCode);
         }
-        catch (Exception ex)
+        catch (ArgumentNullException ex) when (typeof(LicenseFile).Assembly.GetManifestResourceInfo("ZALVOLOR.Licensing.PublicKey.xml") == null)
         {
             Console.WriteLine($"licences in {folder} refused (the maker's public key is not in this build): {ex.GetType().Name}: {ex.Message}");
+            valid = false;
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"licences in {folder} not read: {ex.GetType().Name}: {ex.Message}");
             valid = false;
         }
         Console.WriteLine($"licence for {appCode}: {(valid ? "valid" : "not valid")}");

@@ -5,18 +5,19 @@ using ZALVOLOR.CS300Communication;
 // 003: weighs two items on the CS300 scale (price; price, tare and name), prints the kilograms and
 // switches the scale's version display on and off. Given no port, it starts a socat pty pair with
 // the scale's stand-in (stubs/Scale, 1.250 kg on its plate) on the far end. This build has no
-// licence, so the library sends the scale a random price, as it does when unlicensed.
+// licence, so the library sends the scale a random price, as it does when unlicensed. The pty
+// pair's folder is removed at the end.
 static class ScaleExample
 {
     public static void Run(string[] args)
     {
         Process socat = null, scale = null;
-        string port = args.Length > 0 ? args[0] : null;
+        string folder = null, port = args.Length > 0 ? args[0] : null;
         try
         {
             if (port == null)
             {
-                string folder = Directory.CreateTempSubdirectory("scale-example").FullName;
+                folder = Directory.CreateTempSubdirectory("scale-example").FullName;
                 port = Path.Combine(folder, "pos");
                 string scalePort = Path.Combine(folder, "scale");
                 socat = Process.Start("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={scalePort}");
@@ -41,6 +42,8 @@ static class ScaleExample
         {
             scale?.Kill();
             socat?.Kill();
+            socat?.WaitForExit();
+            if (folder != null) Directory.Delete(folder, true);
         }
     }
 }
