@@ -795,7 +795,9 @@ namespace PelreRex
 					new FluentFTP.Rules.FtpFileNameRegexRule(true, new List<string>(1)
 					{
 						pattern
-					})
+					}),
+					// only the folder's own files, as the import reads them: any folder name past the folder's path excludes
+					new FluentFTP.Rules.FtpFolderRegexRule(false, new List<string>(1) { ".+" }, uri.Segments.Length)
 				};
 				var dirSyncResults = await ftp.DownloadDirectory(caleDownload, uri.AbsolutePath,
 					FluentFTP.FtpFolderSyncMode.Update,
@@ -1319,6 +1321,7 @@ namespace PelreRex
 						director = row["cale"].ToString().Trim();
 						var uri = director.StartsWith("ftp://") || director.StartsWith("ftps://") ? new Uri(director) : new Uri(protocol + "://" + director);
 						identificator = Path.GetFileNameWithoutExtension(row["masca"].ToString().Trim()).Replace("*", "");
+						masca = row["masca"].ToString().Trim();
 						ordine = Convert.ToInt16(row["ordine"]);
 
 						var files = await FtpListFilesAsync(uri, utilizator, parola);
@@ -1332,7 +1335,8 @@ namespace PelreRex
 							.Replace(@"\?", ".") + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 						var filesToImport = files.Where(file => regexMask.IsMatch(file)).ToArray();
 
-						numeFisierPrincipal = filesToImport.FirstOrDefault();
+						if (row == tableProviders.Rows[0])
+							numeFisierPrincipal = filesToImport.FirstOrDefault();
 
 						_log.Information("Au fost gasite {length} comenzi pentru import in locatia {uri}", filesToImport.Length, uri);
 
@@ -1382,6 +1386,7 @@ namespace PelreRex
 						foreach (DataRow row in tableProviders.Rows)
 						{
 							uri = row["cale"].ToString().StartsWith("ftp://") || row["cale"].ToString().StartsWith("ftps://") ? new Uri(row["cale"].ToString()) : new Uri(protocol + "://" + row["cale"].ToString());
+							masca = row["masca"].ToString().Trim();
 							var files = await FtpListFilesAsync(uri, utilizator, parola);
 
 							if (masca == "")

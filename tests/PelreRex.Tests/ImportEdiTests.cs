@@ -85,6 +85,7 @@ INSERT INTO tasks (name, type) VALUES ('Import EDI', 'DOC')");
         Scrie(Path.Combine(ftp, "in", "F12.xml"), "<f12/>");
         Scrie(Path.Combine(ftp, "in", "F1.txt"), "f1");
         Scrie(Path.Combine(ftp, "ins", "S1.XML"), "<s1/>");
+        Scrie(Path.Combine(ftp, "in", "vechi", "F3.xml"), "<f3/>");
         Furnizor(("denumire", "ftp"), ("format", "XML"), ("protocol", "ftp"), ("cale", $"ftp://127.0.0.1:{_srv.Ftp}/in"), ("utilizator", _srv.User), ("parola", "parola123"),
             ("masca", "F?.xml"), ("procedura_import", "EDI_Import_Fisier"), ("cale_download", dl));
         // ftps: the address without its scheme; an empty mask is *.xml, in any case
@@ -96,6 +97,9 @@ INSERT INTO tasks (name, type) VALUES ('Import EDI', 'DOC')");
         Assert.Equal(["F1.xml=<f1/>", "S1.XML=<s1/>"], Importate());
         Assert.Equal(["F1.txt", "F12.xml"], Fisiere(Path.Combine(ftp, "in")));
         Assert.Empty(Fisiere(Path.Combine(ftp, "ins")));
+        // a subfolder's files are not the folder's: they stay on the server
+        Assert.Equal(["F3.xml"], Fisiere(Path.Combine(ftp, "in", "vechi")));
+        Assert.DoesNotContain(Log(), m => m.Contains("Eroare la stergerea"));
         Assert.Equal(["F1.xml"], Fisiere(Path.Combine(dl, "importate")));
         Assert.Equal(["S1.XML"], Fisiere(Path.Combine(dls, "importate")));
 
@@ -183,6 +187,31 @@ INSERT INTO tasks (name, type) VALUES ('Import EDI', 'DOC')");
         Assert.Equal(2, Importate().Count);
         Assert.Equal(["ANT8.xml"], Fisiere(Path.Combine(ant, "Neimportate")));
         Assert.Contains(Log(), m => m.Contains("Acestea sunt obligatorii!"));
+    }
+
+    [Fact]
+    public async Task PachetDateOverFtp_ImportsEachFolderByItsOwnMaskInOneCallWithTheMainFileName()
+    {
+        string ant = Path.Combine(_srv.Dir, "ftp", "pachet", "ant"), lin = Path.Combine(_srv.Dir, "ftp", "pachet", "lin");
+        Scrie(Path.Combine(ant, "ANT50.xml"), "<antet nr='50'/>");
+        Scrie(Path.Combine(lin, "LIN50.csv"), "50;1");
+        int id = Furnizor(("denumire", "pachet"), ("format", "CustomFn-PachetDate"), ("protocol", "ftp"), ("cale", $"ftp://127.0.0.1:{_srv.Ftp}/pachet/ant/"),
+            ("utilizator", _srv.User), ("parola", "parola123"), ("masca", "ANT*.xml"), ("procedura_import", "EDI_Import_PachetDate"));
+        Sql.ExecuteNonQuery($"INSERT INTO {Firma}.dbo.EdiProviders_Fisiere (id_edi, denumire, cale, masca, ordine, obligatoriu) VALUES (@id, 'linii', @cale, 'LIN*.csv', 2, 1)",
+            [new SqlParameter("@id", id), new SqlParameter("@cale", $"ftp://127.0.0.1:{_srv.Ftp}/pachet/lin/")]);
+
+        await Ruleaza();
+
+        Assert.Equal(["ANT:1:ANT50.xml=<antet nr='50'/>", "LIN:2:LIN50.csv=50;1"], Importate("identificator + ':' + CAST(ordine AS VARCHAR(3)) + ':' + denumire + '=' + continut"));
+        Assert.Contains(Log(), m => m.Contains("Import fisier \"ANT50.xml\" finalizat"));
+        Assert.Equal(["ANT50.xml"], Fisiere(Path.Combine(ant, "Importate")));
+        Assert.Equal(["LIN50.csv"], Fisiere(Path.Combine(lin, "Importate")));
+
+        Scrie(Path.Combine(ant, "ANT51.xml"), "<antet nr='51'/>");
+        await Ruleaza();
+        Assert.Equal(2, Importate().Count);
+        Assert.Equal(["ANT51.xml"], Fisiere(Path.Combine(ant, "Neimportate")));
+        Assert.Contains(Log(), m => m.Contains("Pachetul ANT51.xml este incomplet"));
     }
 
     static byte[] Semnat(X509Certificate2 cert, string xml)
