@@ -178,24 +178,29 @@ VALUES (@s, @tip, @tt, 202412, @pl, @id, @d, @uit, NULLIF(@uit, ''))",
     }
 
     [Fact]
-    public async Task Tra_keeps_the_errors_of_a_refused_upload_and_of_the_state_reply()
+    public async Task Tra_keeps_the_errors_of_the_state_reply_and_of_a_refused_upload_or_deletion_without_uit()
     {
         Port443();
-        // a confirmation naming a UIT the tax authority never gave: the upload is taken, its state is an error
+        // an upload index the tax authority never gave: its state is an error
         Cerere("T", "Notificare", "cli", 1, 7, "", "NECUNOSCUT");
-        Sql.ExecuteNonQuery($"UPDATE {Soc}.dbo.dosar_contabil_solicitari SET procesat = 1");
+        await Ruleaza<TaskDosareContabileETranspTrim>(() => (bool)Cereri().Rows[0]["procesat"]);
+        Assert.Equal("Nu exista niciun document cu index_incarcare=NECUNOSCUT", Cereri().Rows[0]["erori"]);
+        Assert.Equal("Nu exista niciun document cu index_incarcare=NECUNOSCUT", Assert.Single(Mesaje("T").AsEnumerable())["detalii"]);
+
+        // a confirmation naming a UIT the tax authority never gave, and a deletion of a document with no UIT: refused, nothing accepted or asked
         Cerere("T", "Mesaj infirmare", "cli", 1, 7, "Marfa refuzata, Referinta: factura 7");
-        await Ruleaza<TaskDosareContabileETranspTrim>(() => Cereri().Rows[1]["cod_uit"] as string != "");
-        await Ruleaza<TaskDosareContabileETranspTrim>(() => (bool)Cereri().Rows[1]["procesat"]);
-        Assert.Equal("UIT NECUNOSCUT nu exista", Cereri().Rows[1]["erori"]);
-        Assert.Equal("UIT NECUNOSCUT nu exista", Assert.Single(Mesaje("T").AsEnumerable())["detalii"]);
+        Cerere("T", "Stergere", "ntc", 1, 12);
+        await Ruleaza<TaskDosareContabileETranspTrim>(() => Cereri().AsEnumerable().All(r => r["erori"] as string != ""));
+        Assert.Equal(["Eroare: UIT NECUNOSCUT nu exista", "Eroare: Fisierul transmis nu este un XML valid"], Cereri().AsEnumerable().Skip(1).Select(r => r["erori"]));
+        Assert.All(Cereri().AsEnumerable().Skip(1), r => Assert.Equal((DBNull.Value, ""), (r["id_solicitare"], r["cod_uit"])));
+        Assert.Single(Mesaje("T").AsEnumerable());
 
         // a file whose CIF is not a number: the upload is refused with a list of errors, kept on the request
         Sql.ExecuteNonQuery("UPDATE xecutive.dbo.dosare_contabile SET cif = 'RO12345678'");
         Cerere("T", "Notificare", "ntc", 1, 8);
-        await Ruleaza<TaskDosareContabileETranspTrim>(() => Cereri().Rows[2]["erori"] as string != "");
-        Assert.Equal("Eroare: CIF introdus= RO12345678 nu este un numar", Cereri().Rows[2]["erori"]);
-        Assert.Equal(DBNull.Value, Cereri().Rows[2]["id_solicitare"]);
+        await Ruleaza<TaskDosareContabileETranspTrim>(() => Cereri().Rows[3]["erori"] as string != "");
+        Assert.Equal("Eroare: CIF introdus= RO12345678 nu este un numar", Cereri().Rows[3]["erori"]);
+        Assert.Equal(DBNull.Value, Cereri().Rows[3]["id_solicitare"]);
     }
 
     [Fact]

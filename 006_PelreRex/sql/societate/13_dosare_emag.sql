@@ -164,7 +164,8 @@ END
 GO
 
 -- the e-Transport declaration of a document (tip_tabel): a notification (a correction once the document has a
--- UIT), its deletion or its confirmation (tipConfirmare 10, 20 partial, 30 rejected), under the file's CIF
+-- UIT), its deletion or its confirmation (tipConfirmare 10, 20 partial, 30 rejected), under the file's CIF;
+-- without a UIT, a confirmation gives the message in erori, a deletion in its one column (the worker sends what it holds)
 CREATE OR ALTER PROCEDURE dbo.dosar_contabil_etransport_xml @tip_tabel NVARCHAR(30), @declaratie NVARCHAR(20), @anluna INT, @pl_doc INT,
     @id_doc NUMERIC(18,0), @post_avarie BIT = 0, @tipConfirmare INT = NULL, @observatii NVARCHAR(MAX) = NULL
 AS
@@ -186,7 +187,7 @@ BEGIN
                 + REPLACE(REPLACE(REPLACE(ISNULL(@observatii, N''), N'&', N'&amp;'), N'<', N'&lt;'), N'"', N'&quot;') + N'"/>'
           END + N'</eTransport>'
     IF @declaratie = N'stergere'
-        SELECT @xml AS xmldoc
+        SELECT IIF(@uit IS NULL, N'Documentul ' + @ref + N' nu are UIT', @xml) AS xmldoc
     ELSE
         SELECT IIF(@declaratie = N'confirmare' AND @uit IS NULL, N'Documentul ' + @ref + N' nu are UIT', N'') AS erori, @xml AS xmldoc, @cif AS cif
 END

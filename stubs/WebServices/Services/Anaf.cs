@@ -6,8 +6,9 @@
 // Each upload is kept (also under the data folder), gets an index and a message in its CIF's list (an
 // invoice naming its buyer's CIF one in the buyer's list too); descarcare gives a zip of the stored
 // document and a signature file. Messages are listed by their time (yyyyMMddHHmm) and CIF, pages of
-// ANAF_MESAJE_PAGINA (environment, 500 if unset). An e-transport document is checked when its state is
-// asked: an eTransport root with a declaration, and a UIT that exists where one is named. FacturaPrimita
+// ANAF_MESAJE_PAGINA (environment, 500 if unset). An e-transport upload is refused unless it is a
+// declaration: an eTransport root with one, and a UIT the service gave for a deletion or confirmation
+// (or wherever one is named); the state of one taken is ok. FacturaPrimita
 // puts in an invoice a supplier sent earlier (a run that finds messages already there).
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -183,7 +184,7 @@ public sealed class Anaf : IService
         var xml = Xml(q.Body);
         var eroare = parti.Length < 3 || parti[^3] != "ETRANSP" || parti[^1] != "2" ? "Standardul sau versiunea nu sunt permise"
             : cif.Length == 0 || !cif.All(char.IsDigit) ? $"CIF introdus= {cif} nu este un numar"
-            : xml == null ? "Fisierul transmis nu este un XML valid" : null;
+            : xml == null ? "Fisierul transmis nu este un XML valid" : Declaratie(xml);
         if (eroare != null)
             return Response.Json(new { dateResponse = Acum, ExecutionStatus = 1, Errors = new[] { new { errorMessage = eroare } }, trace_id = Guid.NewGuid() });
         var uit = xml!.Root!.Elements().Select(e => (string?)e.Attribute("uit")).FirstOrDefault(u => u != null);
@@ -202,15 +203,20 @@ public sealed class Anaf : IService
         var id = q.Path.Split('/', StringSplitOptions.RemoveEmptyEntries).Last();
         if (!long.TryParse(id, out var index) || !_documente.TryGetValue(index, out var doc) || doc.Uit == null)
             return Response.Json(new { dateResponse = Acum, ExecutionStatus = 1, Errors = new[] { new { errorMessage = $"Nu exista niciun document cu index_incarcare={id}" } }, trace_id = Guid.NewGuid() });
-        var root = Xml(doc.Xml)!.Root!;
+        return Response.Json(new { stare = "ok", dateResponse = Acum, ExecutionStatus = 0, trace_id = Guid.NewGuid() });
+    }
+
+    /// <summary>Why an uploaded document is no e-transport declaration: an eTransport root with codDeclarant and a
+    /// declaration, a deletion or confirmation naming a UIT the service gave (null when it is one).</summary>
+    string? Declaratie(XDocument xml)
+    {
+        var root = xml.Root!;
         var declaratie = root.Elements().FirstOrDefault(e => e.Name.LocalName is "notificare" or "stergere" or "confirmare" or "corectie");
-        var eroare = root.Name.LocalName != "eTransport" ? "Elementul radacina trebuie sa fie eTransport"
+        var uit = (string?)declaratie?.Attribute("uit") ?? (declaratie?.Name.LocalName is "stergere" or "confirmare" ? "" : null);
+        return root.Name.LocalName != "eTransport" ? "Elementul radacina trebuie sa fie eTransport"
             : string.IsNullOrEmpty((string?)root.Attribute("codDeclarant")) ? "Lipseste codDeclarant"
             : declaratie == null ? "Documentul nu contine o declaratie (notificare, stergere, confirmare, corectie)"
-            : declaratie.Attribute("uit") is { } u && !_uit.Contains(u.Value) ? $"UIT {u.Value} nu exista" : null;
-        return eroare == null
-            ? Response.Json(new { stare = "ok", dateResponse = Acum, ExecutionStatus = 0, trace_id = Guid.NewGuid() })
-            : Response.Json(new { stare = "nok", dateResponse = Acum, ExecutionStatus = 0, Errors = new[] { new { errorMessage = eroare } }, trace_id = Guid.NewGuid() });
+            : uit != null && !_uit.Contains(uit) ? $"UIT {uit} nu exista" : null;
     }
 
     Response ListaTransport(Request q)
