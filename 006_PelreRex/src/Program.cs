@@ -49,6 +49,7 @@ namespace PelreRex
             catch (Exception ex)
             {
                 Log.Fatal(ex, "PelreRex s-a oprit: {V}", ex.Message);
+                Environment.ExitCode = 1;
             }
             finally
             {
