@@ -1,45 +1,7 @@
-using Microsoft.Data.SqlClient;
-using System.Data;
-
 namespace PelreRex
 {
     /// <summary>
     /// For each company of the task, runs its procedure Tasks_Reges in the company database.
     /// </summary>
-    internal class TaskReges : TaskMain
-    {
-        protected override Task Run()
-        {
-            DataTable dtSocietati = _taskInfo.GetSocietatiTask();
-            if (dtSocietati.Rows.Count == 0)
-            {
-                _log.Information("Nu exista societati selectate.");
-                return Task.CompletedTask;
-            }
-
-            foreach (DataRow rowSocietate in dtSocietati.Rows)
-            {
-                if (_token.IsCancellationRequested)
-                {
-                    break;
-                }
-                string denSoc = rowSocietate.Field<string>("denumire").Trim();
-                ILogger log = _log.ForContext("Societate", denSoc);
-                try
-                {
-                    if (Utile.IsUpdatingOrNotUpdated(denSoc, log)) { continue; }
-
-                    SqlParameter[] pars = [new("@id_task", _taskInfo.Id)];
-                    Sql.ExecuteNonQuery($"[{denSoc.Replace("]", "]]")}].dbo.Tasks_Reges", pars, CommandType.StoredProcedure);
-                }
-                catch (Exception ex)
-                {
-                    // A failing company is logged and notified, and the next one still runs.
-                    log.Error(ex, "{V}", ex.Message);
-                    Utile.Notificare(_taskInfo, "Eroare Reges", ex.Message, TipLog.Error, denSoc, "", true);
-                }
-            }
-            return Task.CompletedTask;
-        }
-    }
+    internal class TaskReges() : TaskProceduraSocietati("Tasks_Reges", "Eroare Reges");
 }
