@@ -150,10 +150,9 @@ namespace Nexus.AI.Recommendations.Features.FrequentlyBoughtTogether
 
         public async Task SaveFrequentlyBoughtTogetherAsync(List<FrequentlyBoughtTogether> frequentlyBoughtTogether)
         {
-            // Groups ignore GestPunctLucru, so two locations sharing GestId merge and keep only
-            // their combined best five.
+            // Groups follow the full location key, so each location keeps its own best five.
             var limitedResults = frequentlyBoughtTogether
-                .GroupBy(f => new { f.GestId, f.MainProductId })
+                .GroupBy(f => new { f.GestId, f.GestPunctLucru, f.MainProductId })
                 .SelectMany(g => g.OrderByDescending(f => f.Score).Take(5))
                 .ToList();
 
