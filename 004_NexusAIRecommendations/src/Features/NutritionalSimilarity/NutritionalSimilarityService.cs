@@ -47,9 +47,9 @@ namespace Nexus.AI.Recommendations.Features.NutritionalSimilarity
             var productIdCheckCount = await _repository.CheckProductIdMatchAsync();
 
             // Facem grupări, calcule etc.
-            foreach (var productGroup in products.GroupBy(p => p.GestId))
+            foreach (var productGroup in products.GroupBy(p => new { p.GestId, p.GestPunctLucru }))
             {
-                var gestId = productGroup.Key;
+                var gestId = productGroup.Key.GestId;
                 var productsInGroup = productGroup.ToList();
 
                 // Produse unice în "gest"
@@ -106,8 +106,11 @@ namespace Nexus.AI.Recommendations.Features.NutritionalSimilarity
                     );
                 }
                 // Keyed by GestId only; groups from different GestPunctLucru values with the same
-                // GestId share one key and the later group overwrites the earlier one.
-                result[gestId] = similarities;
+                // GestId share one key and their rows are appended to the same list.
+                if (result.TryGetValue(gestId, out var existingSimilarities))
+                    existingSimilarities.AddRange(similarities);
+                else
+                    result[gestId] = similarities;
             }
             return result;
         }
