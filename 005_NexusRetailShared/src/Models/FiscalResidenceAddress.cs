@@ -9,7 +9,7 @@ public partial class FiscalResidenceAddress {
 	/// JSON names must match the registry response exactly, including the extra leading letters;
 	/// renaming them silently leaves properties null.
 	/// </summary>
-	[JsonPropertyName("denumire_Strada")]
+	[JsonPropertyName("ddenumire_Strada")]
 	public string? StreetName {
 		get;
 		set;
