@@ -159,6 +159,7 @@ public partial class OptionCategoryViewModel : ObservableObject
             return;
         }
 
+        OptionCategory = optionCategory;
         await InitializeViewModel(optionCategory, id, discount, fixedDiscount, selectedOptions, cultureCode);
     }
     /// <summary>
