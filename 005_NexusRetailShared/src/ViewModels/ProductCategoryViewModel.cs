@@ -87,6 +87,7 @@ namespace Nexus.Retail.Shared.ViewModels
             }
 
             _productCategory = productCategory;
+            ProductCategory = productCategory;
 
             Id = id;
             // HasImage controls ImageSrc. ImageSrc stays null until initialization has loaded the
