@@ -20,16 +20,19 @@ namespace PelreRex
                 return Task.CompletedTask;
             }
 
-            // Only the first selected company is handled, even when more than one is selected.
-            string denSoc = dtSocietati.Rows[0].Field<string>("denumire").Trim();
-            _log = _log.ForContext("Societate", denSoc);
-            // The call is skipped when the company's database is updating or not updated.
-            if (Utile.IsUpdatingOrNotUpdated(denSoc, _log)) { return Task.CompletedTask; }
+            // Every selected company is handled in turn.
+            foreach (DataRow row in dtSocietati.Rows)
+            {
+                string denSoc = row.Field<string>("denumire").Trim();
+                ILogger log = _log.ForContext("Societate", denSoc);
+                // The call is skipped when the company's database is updating or not updated.
+                if (Utile.IsUpdatingOrNotUpdated(denSoc, log)) { continue; }
 
-            SqlParameter[] pars = [new("@id_task", _taskInfo.Id)];
-            // The procedure is looked up in the company's own database, with any ']' in the name
-            // doubled.
-            Sql.ExecuteNonQuery($"[{denSoc.Replace("]", "]]")}].dbo.Tasks_GenereazaAvertizari", pars, CommandType.StoredProcedure);
+                SqlParameter[] pars = [new("@id_task", _taskInfo.Id)];
+                // The procedure is looked up in the company's own database, with any ']' in the name
+                // doubled.
+                Sql.ExecuteNonQuery($"[{denSoc.Replace("]", "]]")}].dbo.Tasks_GenereazaAvertizari", pars, CommandType.StoredProcedure);
+            }
 
             return Task.CompletedTask;
         }

@@ -80,17 +80,17 @@ SELECT SCOPE_IDENTITY();", [P("@t", type), P("@r", replicareEmail), P("@m", idLe
     static DataTable Query(string sql, params SqlParameter[] parameters) => Sql.ExecuteQuery(sql, parameters);
 
     [Fact]
-    public async Task AvertizariRunOnlyForTheFirstCompanyAndNotWhileItIsUpdating()
+    public async Task AvertizariRunForEachCompanyAndNotForOneThatIsUpdating()
     {
         var task = Task("AVR", [A, B]);
         await TaskMain.Run<TaskAvertizari>(task, CancellationToken.None);
         Assert.Equal([("Tasks_GenereazaAvertizari", (int?)task.Id, "")], Executii(A));
-        Assert.Empty(Executii(B));
+        Assert.Equal([("Tasks_GenereazaAvertizari", (int?)task.Id, "")], Executii(B));
 
         Societate(A, updating: true);
         await TaskMain.Run<TaskAvertizari>(Task("AVR", [A, B]), CancellationToken.None);
         Assert.Single(Executii(A));
-        Assert.Empty(Executii(B));
+        Assert.Equal(2, Executii(B).Count);
         Assert.Contains("Baza de date \"p10_a\" este in curs de actualizare", _standIn.Messages("AVR AVR"));
     }
 
