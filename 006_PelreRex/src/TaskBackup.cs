@@ -89,7 +89,7 @@ namespace PelreRex
 				else if (_uriDirectorSalvari.Scheme == Uri.UriSchemeFtp || _uriDirectorSalvari.Scheme == Uri.UriSchemeFtps)
 				{
 					_ftp = new AsyncFtpClient(host: _uriDirectorSalvari.Host, user: _user, pass: _parola, port: _uriDirectorSalvari.Port);
-					_ftp.Config.EncryptionMode = FtpEncryptionMode.Auto;
+					_ftp.Config.EncryptionMode = _uriDirectorSalvari.Scheme == Uri.UriSchemeFtps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.Auto;
 					_ftp.Config.ValidateAnyCertificate = false;
 					_ftp.Config.SslProtocols = SslProtocols.None;
 					_ftp.Logger = new FtpLogAdapter(new Serilog.Extensions.Logging.SerilogLoggerFactory(_log).CreateLogger("FTP"));
@@ -148,23 +148,23 @@ namespace PelreRex
 
 					var denumireFisierBakCuExt = CreareDenumireFisierSalvareCuExt(societate);
 					var caleSiDenumireFisierBak = await BackupSocietate(societate, denumireFisierBakCuExt);
-					_fisiereCreate.Add(denumireFisierBakCuExt);
 					// Only network and FTP targets need a copy step; for a local folder the backup
 					// was already written in place.
 					if (_uriDirectorSalvari.Scheme != Uri.UriSchemeFile || _isNetworkPath)
 					{
 						await CopiereFisier(caleSiDenumireFisierBak, denumireFisierBakCuExt);
 					}
+					_fisiereCreate.Add(denumireFisierBakCuExt);
 
 					if (_salvareXARHIVA)
 					{
 						var denumireFisierZipCuExt = Path.ChangeExtension(denumireFisierBakCuExt, ".zip");
 						var caleSiDenumireFisierZip = await CreareZipXArhiva(societate, denumireFisierZipCuExt!);
-						_fisiereCreate.Add(denumireFisierZipCuExt);
 						if (_uriDirectorSalvari.Scheme != Uri.UriSchemeFile || _isNetworkPath)
 						{
 							await CopiereFisier(caleSiDenumireFisierZip, denumireFisierZipCuExt!);
 						}
+						_fisiereCreate.Add(denumireFisierZipCuExt);
 					}
 
 
@@ -371,7 +371,7 @@ namespace PelreRex
 			if (toateFisierele == null) return;
 
 			//verificare nr max de salvari full
-			var regex = new Regex(@$"{denumireSocietate.Replace("(", "\\(").Replace(")", "\\)")}_backup_\d{{4}}_\d{{2}}_\d{{2}}_\d{{4}}.bak");
+			var regex = new Regex(@$"^{denumireSocietate.Replace("(", "\\(").Replace(")", "\\)")}_backup_\d{{4}}_\d{{2}}_\d{{2}}_\d{{4}}\.bak$");
 			// The timestamp is zero-padded from year down to minute, so an ordinal string sort
 			// puts the oldest backups first; the loop below relies on this order.
 			var salvariFull = toateFisierele.Where(i => regex.IsMatch(i)).OrderBy(i => i).ToArray();
@@ -414,7 +414,7 @@ namespace PelreRex
 				// A differential is named from its full backup's name without extension, for
 				// example "ACME_backup_2024_01_05_2300_dif_2024_01_06_2300.bak", so this pattern
 				// finds only the differentials that belong to the full backup just deleted.
-				regex = new Regex(@$"{Path.GetFileNameWithoutExtension(salvariFull.ElementAt(i)).Replace("(", "\\(").Replace(")", "\\)")}_dif_\d{{4}}_\d{{2}}_\d{{2}}_\d{{4}}.bak");
+				regex = new Regex(@$"^{Path.GetFileNameWithoutExtension(salvariFull.ElementAt(i)).Replace("(", "\\(").Replace(")", "\\)")}_dif_\d{{4}}_\d{{2}}_\d{{2}}_\d{{4}}\.bak$");
 				var salvariDiferentialeDerivate = toateFisierele.Where(i => regex.IsMatch(i));
 				foreach (var fisier in salvariDiferentialeDerivate)
 				{
@@ -473,7 +473,7 @@ namespace PelreRex
 				{
 					using (var ftp = new AsyncFtpClient(host: uriDest.Host, user: user, pass: parola, port: uriDest.Port))
 					{
-						ftp.Config.EncryptionMode = FtpEncryptionMode.Auto;
+						ftp.Config.EncryptionMode = uriDest.Scheme == Uri.UriSchemeFtps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.Auto;
 						ftp.Config.ValidateAnyCertificate = false;
 						ftp.Config.SslProtocols = SslProtocols.None;
 						ftp.Logger = new FtpLogAdapter(new Serilog.Extensions.Logging.SerilogLoggerFactory(_log).CreateLogger("FTP"));
