@@ -183,11 +183,12 @@ namespace PelreRex
                     try
                     {
                         process.Start();
-                        // Stdout is read to the end before stderr, and both before waiting for
+                        // Stderr is read concurrently with stdout, and both before waiting for
                         // exit, so the process cannot block on a full output pipe while nothing
                         // reads it.
+                        var stderrTask = process.StandardError.ReadToEndAsync();
                         _log.Information("{V}", process.StandardOutput.ReadToEnd());
-                        stderr = await process.StandardError.ReadToEndAsync();
+                        stderr = await stderrTask;
                         _log.Error("{V}", stderr);
                         process.WaitForExit();
                     }
@@ -200,7 +201,11 @@ namespace PelreRex
                 // Any other stderr output counts as failure. The file is then not reported, not
                 // uploaded, and older copies are not pruned.
                 if (!String.IsNullOrWhiteSpace(stderr) && !stderr.StartsWith("Qt: Untested Windows version"))
+                {
+                    if (_uriDirectorSalvari.Scheme == Uri.UriSchemeFtp && Directory.Exists(directorSalvare))
+                        Directory.Delete(directorSalvare, true);
                     return;
+                }
 
                 // The tool writes the image into a subfolder named after the backup, so the path
                 // is directory\name\name.adi.
@@ -241,11 +246,17 @@ namespace PelreRex
             if (_uriDirectorSalvari.Scheme == Uri.UriSchemeFtp)
             {
                 _log.Information("Copiere pe ftp: {caleSiDenumireFisierSalvareCuExt} -> {denumireFisierSalvareFaraExt}.adi", caleSiDenumireFisierSalvareCuExt, denumireFisierSalvareFaraExt);
-                await _ftp.UploadFile(caleSiDenumireFisierSalvareCuExt, denumireFisierSalvareFaraExt + "/" + denumireFisierSalvareFaraExt + ".adi", FtpRemoteExists.Overwrite, createRemoteDir: true, verifyOptions: FtpVerify.None);
                 // Two levels up from the image is the temporary GUID folder, which is removed once
-                // the upload has finished.
+                // the upload has finished or failed.
                 var dir = Path.GetDirectoryName(Path.GetDirectoryName(caleSiDenumireFisierSalvareCuExt))!;
-                Directory.Delete(dir, true);
+                try
+                {
+                    await _ftp.UploadFile(caleSiDenumireFisierSalvareCuExt, denumireFisierSalvareFaraExt + "/" + denumireFisierSalvareFaraExt + ".adi", FtpRemoteExists.Overwrite, createRemoteDir: true, verifyOptions: FtpVerify.None);
+                }
+                finally
+                {
+                    Directory.Delete(dir, true);
+                }
                 _log.Information("A fost copiat pe ftp: {caleSiDenumireFisierSalvareCuExt} -> {denumireFisierSalvareFaraExt}.adi", caleSiDenumireFisierSalvareCuExt, denumireFisierSalvareFaraExt);
             }
         }
