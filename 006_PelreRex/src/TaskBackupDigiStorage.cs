@@ -247,7 +247,7 @@ ORDER BY denumire
         }
         log.Information("Am finalizat upload-ul pentru '{fisCriptName}' cu statusul '{status}'", fisCript, upload.Status);
 
-        if (!upload.IsCompletedSuccessfully)
+        if (!upload.IsCompletedSuccessfully || !upload.Result.IsSuccessStatusCode)
         {
             //ii refac fisierele pe care le-am sters
             if (fisiereSterse.Count > 0)
@@ -271,6 +271,10 @@ ORDER BY denumire
             else if (upload.IsCanceled)
             {
                 throw new Exception($"Uploadul fisierului '{fisCript}' a fost intrerupt. {upload.Exception?.Message}");
+            }
+            else
+            {
+                throw new Exception($"Uploadul fisierului '{fisCript}' s-a terminat cu erori: {(int)upload.Result.StatusCode} {await upload.Result.Content.ReadAsStringAsync()}");
             }
         }
 
