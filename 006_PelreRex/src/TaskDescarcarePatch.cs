@@ -11,6 +11,7 @@ namespace PelreRex
     {
         bool _mesajLicenteNeactivate;
         long _startingTimeStamp = 0;
+        bool _resetTratat;
 
         protected override async Task Run()
         {
@@ -37,13 +38,17 @@ namespace PelreRex
         {
             try
             {
-                // Runs when the tasks row was reset (null or 1900-01-01 last_run_date) or one hour
-                // has passed since the last attempt. The timestamp is reset even when
+                // Runs once when the tasks row was reset (null or 1900-01-01 last_run_date) or one
+                // hour has passed since the last attempt. The timestamp is reset even when
                 // GetPatchVersion failed, because it logs its own errors instead of throwing.
-                if (ExecutaAcum() || Stopwatch.GetElapsedTime(_startingTimeStamp).TotalHours >= 1)
+                bool executaAcum = ExecutaAcum();
+                if (!executaAcum)
+                    _resetTratat = false;
+                if ((executaAcum && !_resetTratat) || Stopwatch.GetElapsedTime(_startingTimeStamp).TotalHours >= 1)
                 {
                     await GetPatchVersion();
                     _startingTimeStamp = Stopwatch.GetTimestamp();
+                    _resetTratat = executaAcum;
                 }
 
             }
