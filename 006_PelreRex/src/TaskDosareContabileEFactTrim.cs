@@ -272,9 +272,15 @@ namespace PelreRex
                 var client = Program.HttpClientFactory.CreateClient("efact-trim");
 
                 string token = row["spv_token_refresh_efact"].ToString();
-                string requestBody = $"grant_type=refresh_token&refresh_token={token}&client_id={clientId}&client_secret={clientSecret}";
+                using FormUrlEncodedContent requestBody = new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["grant_type"] = "refresh_token",
+                    ["refresh_token"] = token,
+                    ["client_id"] = clientId,
+                    ["client_secret"] = clientSecret
+                });
 
-                using HttpResponseMessage response = await client.PostAsync(url, new StringContent(requestBody));
+                using HttpResponseMessage response = await client.PostAsync(url, requestBody);
                 string jsonResult = await response.Content.ReadAsStringAsync();
 
                 // Any response without an access token, including an error body, leaves the stored
