@@ -18,8 +18,3 @@ CREATE TABLE dbo.utilizatori (
     spv_token_date_etransp DATETIME NULL
 )
 GO
-
--- the accounting files by their id, as DET updates them
-CREATE OR ALTER VIEW dbo.dosar_contabil AS
-SELECT * FROM dbo.dosare_contabile
-GO

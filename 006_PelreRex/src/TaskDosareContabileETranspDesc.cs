@@ -163,7 +163,7 @@ namespace PelreRex
                         [
                             new SqlParameter("@id", id_dosar)
                         ];
-                        Sql.ExecuteQuery(@"UPDATE XECUTIVE.dbo.dosar_contabil SET ult_desc_etransp = GETDATE() WHERE id = @id", arrParams);
+                        Sql.ExecuteQuery(@"UPDATE XECUTIVE.dbo.dosare_contabile SET ult_desc_etransp = GETDATE() WHERE id = @id", arrParams);
                     }
                     else
                         throw new Exception(fisierXML);
@@ -202,8 +202,9 @@ namespace PelreRex
 
                                 DataTable dt = Sql.ExecuteQuery("[" + societate.Replace("]", "]]") + "].dbo.dosar_contabil_salvare_mesaj_anaf_in_arhiva_etransp", arrParams2, CommandType.StoredProcedure);
                             }
-                            catch (Exception)
+                            catch (Exception exMesaj)
                             {
+                                _log.ForContext(propertyName: "Societate", societate).Error(exMesaj, "{V}", exMesaj.Message);
                             }
                     }
 
