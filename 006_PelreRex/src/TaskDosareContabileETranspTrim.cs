@@ -415,12 +415,16 @@ namespace PelreRex
 
                 var refreshToken = row["spv_token_refresh_etransp"].ToString();
 
-                // The values are not URL-encoded, so a refresh token containing '&' or '=' would
-                // corrupt the form body.
-                var formContent = $"grant_type=refresh_token&refresh_token={refreshToken}&client_id={clientId}&client_secret={clientSecret}";
+                using var formContent = new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["grant_type"] = "refresh_token",
+                    ["refresh_token"] = refreshToken,
+                    ["client_id"] = clientId,
+                    ["client_secret"] = clientSecret
+                });
 
                 // Use the new HTTP client
-                var response = await httpClient.PostAsync(tokenUrl, new StringContent(formContent));
+                var response = await httpClient.PostAsync(tokenUrl, formContent);
                 var responseContent = await response.Content.ReadAsStringAsync();
 
                 // A reply without access_token is ignored silently. The user stays in the 7-day
