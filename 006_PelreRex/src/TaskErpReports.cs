@@ -145,11 +145,14 @@ namespace PelreRex
                             if (string.IsNullOrEmpty(extensie)) extensie = "PDF";
                             string extensieFisier = extensie.Replace("-DATA", "").ToLower();
 
-                            // Skips the report while the company is updating or not updated; since
-                            // idTaskErpReports is already set, the finally block still deletes the
-                            // queue row.
+                            // Skips the report while the company is updating or not updated; the
+                            // id is cleared so the finally block keeps the queue row for a later
+                            // pass.
                             if (Utile.IsUpdatingOrNotUpdated(societate, log2))
+                            {
+                                idTaskErpReports = 0;
                                 continue;
+                            }
 
                             // anluna si lunalax va prelua anul si luna lucru la care se adauga parametrii keyvals
                             DateTime dtAcum = DateTime.Now;
@@ -317,7 +320,7 @@ namespace PelreRex
                         }
                         finally
                         {
-                            // Every queue row whose id was read is deleted, whether it succeeded,
+                            // Every queue row whose id is still set is deleted, whether it succeeded,
                             // was skipped or failed, so a failed report is not retried.
                             if (idTaskErpReports != 0)
                             {
