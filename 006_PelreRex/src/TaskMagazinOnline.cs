@@ -365,9 +365,10 @@ namespace PelreRex
             string fileContent = null;
             try
             {
-                // The file name is resolved against the server address. Without a trailing slash,
-                // the last segment (for example the shop id) is replaced instead of extended.
-                var uriDownload = new Uri(new Uri(serverInfo.Server), fileName);
+                // The file name is resolved against the server address. A trailing slash is added
+                // so the last segment (for example the shop id) is extended instead of replaced.
+                var serverBase = serverInfo.Server.EndsWith("/") ? serverInfo.Server : serverInfo.Server + "/";
+                var uriDownload = new Uri(new Uri(serverBase), fileName);
                 log.Information("Download fisier {uriDownload.AbsoluteUri}", uriDownload.AbsoluteUri);
 
                 using var ftp = new AsyncFtpClient(uriDownload.Host, serverInfo.User, serverInfo.Parola, uriDownload.Port);
