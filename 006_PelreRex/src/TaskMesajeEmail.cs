@@ -150,7 +150,10 @@ transmiterea unui răspuns şi să ştergeţi mesajul fără să-l copiaţi sau 
                         {
                             _log.Information("Conectare la serverul '{serverInfo.Server}:{serverInfo.Port}'",
                                 serverInfo.Server, serverInfo.Port);
-                            await client.ConnectAsync(serverInfo.Server, serverInfo.Port, MailKit.Security.SecureSocketOptions.Auto);
+                            await client.ConnectAsync(serverInfo.Server, serverInfo.Port,
+                                serverInfo.Ssl
+                                    ? (serverInfo.Port == 465 ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTls)
+                                    : MailKit.Security.SecureSocketOptions.Auto);
                         }
                         if (serverInfo.Auth)
                         {
@@ -196,9 +199,16 @@ transmiterea unui răspuns şi să ştergeţi mesajul fără să-l copiaţi sau 
                             // The insert and the cleanup keep a short rolling history of recipient
                             // counts. DATEDIFF counts hour boundaries crossed, so a row is removed
                             // once two boundaries have passed since data.
-                            Sql.ExecuteNonQuery(@"INSERT INTO xecutive.dbo.tasks_emailuri_trimise (data, nr_destinatari) VALUES (@data, @nr_destinatari)", cmdParams);
-                            // Stergerea mesajelor mai vechi de 2 ore
-                            Sql.ExecuteNonQuery(@"DELETE FROM xecutive.dbo.tasks_emailuri_trimise WHERE DATEDIFF(hour, data, GETDATE()) > 1");
+                            try
+                            {
+                                Sql.ExecuteNonQuery(@"INSERT INTO xecutive.dbo.tasks_emailuri_trimise (data, nr_destinatari) VALUES (@data, @nr_destinatari)", cmdParams);
+                                // Stergerea mesajelor mai vechi de 2 ore
+                                Sql.ExecuteNonQuery(@"DELETE FROM xecutive.dbo.tasks_emailuri_trimise WHERE DATEDIFF(hour, data, GETDATE()) > 1");
+                            }
+                            catch (Exception exStat)
+                            {
+                                _log.Error(exStat, "{V}", exStat.Message);
+                            }
 
                             cmdParams = [ new SqlParameter("@id_mesaj", dr["id"]) ];
                             // The message leaves the queue only after a successful send.
@@ -307,10 +317,11 @@ transmiterea unui răspuns şi să ştergeţi mesajul fără să-l copiaţi sau 
         if (!string.IsNullOrWhiteSpace(headers))
         {
             // Each header line is expected as "Name: value". A line without ':' makes headear[1]
-            // throw. A value containing ':' keeps only the text before its second colon.
+            // throw. A value containing ':' is kept whole; only the first colon separates name and
+            // value.
             foreach (var header in headers.Split([Environment.NewLine], StringSplitOptions.RemoveEmptyEntries))
             {
-                var headear = header.Split([':'], StringSplitOptions.RemoveEmptyEntries);
+                var headear = header.Split([':'], 2, StringSplitOptions.RemoveEmptyEntries);
                 var adr = headear[0].Trim();
                 var alc = headear[1].Trim().Replace(Environment.NewLine, "");
                 message.Headers[adr] = alc;
