@@ -51,10 +51,20 @@ internal class TaskMesajeHttp : TaskMain
                     using var content = new ByteArrayContent(Encoding.UTF8.GetBytes(corpCerere));
 
                     // Header-ul HTTP
+                    var reqHeaders = new List<KeyValuePair<string, string>>();
                     if (docMesaj.TryGetProperty("header", out var hProp))
                     {
                         foreach (var header in hProp.EnumerateObject())
-                            content.Headers.Add(header.Name, header.Value.GetString());
+                        {
+                            try
+                            {
+                                content.Headers.Add(header.Name, header.Value.GetString());
+                            }
+                            catch (InvalidOperationException)
+                            {
+                                reqHeaders.Add(new KeyValuePair<string, string>(header.Name, header.Value.GetString()));
+                            }
+                        }
                     }
 
                     var httpClient = Program.HttpClientFactory.CreateClient("mesaje-http");
@@ -62,6 +72,8 @@ internal class TaskMesajeHttp : TaskMain
                     // A missing verb leaves an empty string, and new HttpMethod("") throws.
                     using var req = new HttpRequestMessage(new HttpMethod(verb), server);
                     req.Content = content;
+                    foreach (var h in reqHeaders)
+                        req.Headers.Add(h.Key, h.Value);
 
                     var headers = string.Join("; ", content.Headers.Select(h => h.Key + ": " + string.Join(", ", h.Value)));
                     _log.Information("Trimitere mesaj HTTP {Verb} la {Url}: ({headers}) {Body}",
