@@ -90,7 +90,7 @@ internal class TaskMesajeSms : TaskMain
                     if (server.StartsWith("https://secure.smslink.ro"))
                     {
                         var mesajCodat = HttpUtility.UrlEncode(mesaj);
-                        url = new Uri($"{server}/?connection_id={user}&password={parola}&to={numar}&message={mesajCodat}");
+                        url = new Uri($"{server}/?connection_id={HttpUtility.UrlEncode(user)}&password={HttpUtility.UrlEncode(parola)}&to={numar}&message={mesajCodat}");
                         raspuns = await Program.HttpClientFactory.CreateClient("sms").GetStringAsync(url);
                         _log.Information("A fost trimis un SMS prin {uri} catre {numar}. Raspuns: {raspuns}",
                             server, numar, raspuns);
@@ -98,7 +98,7 @@ internal class TaskMesajeSms : TaskMain
                     else if (server.StartsWith("https://www.3sms.ro"))
                     {
                         var content = new FormUrlEncodedContent([new(numar, mesaj)]);
-                        url = new Uri($"{server}/?user={user}&pass={parola}&showstatus=yes");
+                        url = new Uri($"{server}/?user={HttpUtility.UrlEncode(user)}&pass={HttpUtility.UrlEncode(parola)}&showstatus=yes");
                         HttpResponseMessage response = await Program.HttpClientFactory.CreateClient("mesaje-sms").PostAsync(url, content);
                         // A non-success status leaves raspuns empty and is still logged as sent.
                         if (response.IsSuccessStatusCode)
@@ -109,7 +109,7 @@ internal class TaskMesajeSms : TaskMain
                     else if (server.StartsWith("https://ro.sopranodesign.com/cgphttp"))
                     {
                         var mesajCodat = HttpUtility.UrlEncode(mesaj);
-                        url = new Uri($"{server}/servlet/sendmsg?username={user}&password={parola}&destination={numar}&text={mesajCodat}&registered=1");
+                        url = new Uri($"{server}/servlet/sendmsg?username={HttpUtility.UrlEncode(user)}&password={HttpUtility.UrlEncode(parola)}&destination={numar}&text={mesajCodat}&registered=1");
                         raspuns = await Program.HttpClientFactory.CreateClient("sms").GetStringAsync(url);
                         _log.Information("A fost trimis un SMS prin {uri} catre {numar}. Raspuns: {raspuns}",
                             server, numar, raspuns);
@@ -121,7 +121,7 @@ internal class TaskMesajeSms : TaskMain
                         // 407xxxxxxxx.
                         if (numar.Length == 10 && numar.StartsWith("0"))
                             numar = "4" + numar;
-                        url = new Uri($"{server}/json?action=message_send&username={user}&password={parola}&to={numar}&from={expeditor}&text={mesajCodat}&report_url=https://yourserver.com/receive_report.php?myMessageId=12345&status=%d");
+                        url = new Uri($"{server}/json?action=message_send&username={HttpUtility.UrlEncode(user)}&password={HttpUtility.UrlEncode(parola)}&to={numar}&from={expeditor}&text={mesajCodat}&report_url=https://yourserver.com/receive_report.php?myMessageId=12345&status=%d");
                         raspuns = await Program.HttpClientFactory.CreateClient("sms").GetStringAsync(url);
                         _log.Information("A fost trimis un SMS prin {uri} catre {numar}. Raspuns: {raspuns}",
                             server, numar, raspuns);
