@@ -69,20 +69,13 @@ partial class TaskMesajeUpload : TaskMain
                 item["parola"] = "<FTP_PASSWORD>";
             }
 
-            // The four transports run concurrently on the same DataTable, and each one writes only
-            // its own rows' "eroare" column. The prefixes "ftp", "sftp", "http" and "file" do not
-            // overlap, so no row is sent twice.
-            Task fileTask = SelectMesajeFILE(tableMesaje);
-            Task ftpTask = SelectMesajeFTP(tableMesaje);
-            Task sftpTask = SelectMesajeSFTP(tableMesaje);
-            Task httpTask = SelectMesajeHTTP(tableMesaje);
-
-            await Task.WhenAll(
-                ftpTask,
-                sftpTask,
-                httpTask,
-                fileTask
-            );
+            // The four transports run one after another on the same DataTable, and each one
+            // writes only its own rows' "eroare" column. The prefixes "ftp", "sftp", "http" and
+            // "file" do not overlap, so no row is sent twice.
+            await SelectMesajeFILE(tableMesaje);
+            await SelectMesajeFTP(tableMesaje);
+            await SelectMesajeSFTP(tableMesaje);
+            await SelectMesajeHTTP(tableMesaje);
         }
         catch (Exception ex)
         {
@@ -232,7 +225,7 @@ partial class TaskMesajeUpload : TaskMain
             await config.AutoConnect();
             // Every file in the group goes to the path part of the server URI, so that directory
             // must already exist on the server.
-            await config.SetWorkingDirectory(uriFtp.AbsolutePath);
+            await config.SetWorkingDirectory(Uri.UnescapeDataString(uriFtp.AbsolutePath));
             _log.Information("Director de lucru: {path}", await config.GetWorkingDirectory());
 
             string numeAtasament = "";
@@ -338,14 +331,13 @@ partial class TaskMesajeUpload : TaskMain
         IEnumerable<DataRow> grupMesaje;
         try
         {
-            // Unlike the FTP selector, user, password and key path are compared untrimmed here, so
-            // values with surrounding whitespace will not match their group key and those rows are
-            // never sent.
+            // As in the FTP selector, user, password and key path are trimmed before they are
+            // compared with their group key.
             grupMesaje = from r in tableMesaje.AsEnumerable()
                          where r.Field<string>("server")!.Trim() == serverInfo.Server
-                                && r.Field<string>("user") == serverInfo.User
-                                && r.Field<string>("parola") == serverInfo.Parola
-                                && r.Field<string>("cale_cheie_privata") == serverInfo.CaleCheiePrivata
+                                && r.Field<string>("user")!.Trim() == serverInfo.User
+                                && r.Field<string>("parola")!.Trim() == serverInfo.Parola
+                                && r.Field<string>("cale_cheie_privata")!.Trim() == serverInfo.CaleCheiePrivata
                          orderby r.Field<decimal>("id")
                          select r;
 
@@ -488,10 +480,10 @@ partial class TaskMesajeUpload : TaskMain
 
             var grupMesaje = from row in tableMesaje.AsEnumerable()
                              where
-                                    row.Field<string>("server") == serverInfo.Server
+                                    row.Field<string>("server")!.Trim() == serverInfo.Server
                                     && (row.Field<string>("server")!.Trim().StartsWith("https") || row.Field<bool>("ssl") == serverInfo.Ssl)
-                                    && row.Field<string>("user") == serverInfo.User
-                                    && row.Field<string>("parola") == serverInfo.Parola
+                                    && row.Field<string>("user")!.Trim() == serverInfo.User
+                                    && row.Field<string>("parola")!.Trim() == serverInfo.Parola
                              orderby row.Field<decimal>("id")
                              select row;
 
@@ -523,11 +515,17 @@ partial class TaskMesajeUpload : TaskMain
                     // The file name comes from the view row, not from the mesaje table. A null
                     // blob throws inside the try and is reported for this row only.
                     var resp = await client.PostAsync($"{serverInfo.Server}/{rowMesaj["numeAtasament"]}", new ByteArrayContent(bytesAtasament!));
-                    // A non-success status is neither logged nor marked in "eroare", so that row
-                    // is still deleted as if it had been delivered.
+                    // A non-success status is logged, notified and marked in "eroare".
                     if (resp.IsSuccessStatusCode)
                     {
                         _log.Information("A fost creat fisierul: {uri}", uf8AuthorisationHeader);
+                    }
+                    else
+                    {
+                        string message = $"Incarcare esuata '{rowMesaj["numeAtasament"]}' -> {serverInfo.Server}: {(int)resp.StatusCode} {resp.ReasonPhrase}";
+                        _log.Error("{V}", message);
+                        Utile.Notificare(_taskInfo, "Upload neefectuat", message, TipLog.Error, "", "", true);
+                        rowMesaj["eroare"] = message;
                     }
                 }
                 catch (Exception ex)
@@ -658,14 +656,14 @@ partial class TaskMesajeUpload : TaskMain
         {
             string sizeAsString = "";
             // Any subject that does not start with "max" is treated as a "size:" prefix; the
-            // prefix check is case-sensitive, even though the regex ignores case.
-            if (tipPrelucrare.StartsWith("max"))
+            // prefix check ignores case, like the regex.
+            if (tipPrelucrare.StartsWith("max", StringComparison.OrdinalIgnoreCase))
             {
-                sizeAsString = tipPrelucrare.Replace("max:", "");
+                sizeAsString = tipPrelucrare.Replace("max:", "", StringComparison.OrdinalIgnoreCase);
             }
             else
             {
-                sizeAsString = tipPrelucrare.Replace("size:", "");
+                sizeAsString = tipPrelucrare.Replace("size:", "", StringComparison.OrdinalIgnoreCase);
             }
 
             string[] size = sizeAsString.ToLower().Split('x');
