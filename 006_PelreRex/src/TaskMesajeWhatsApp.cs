@@ -80,15 +80,14 @@ namespace PelreRex
                         };
                         string json = JsonSerializer.Serialize(requestBody);
                         // The whole serialized request must stay within 1024 characters. The
-                        // allowance subtracts the other field lengths, including the attachment
-                        // name, plus 3 for the "...".
+                        // text is shortened by the excess of the serialized request, plus 3 for
+                        // the "...".
                         if (json.Length > 1024)
                         {
                             // Limita de 1024 de caractere a fost depasita. Vom estima lungimea alertei si vom sterge coada.
-                            int lungimeMaxApel = 1024 - requestBody.PhoneNumber.Length - requestBody.CustomerCode.Length - requestBody.VerificationKey.Length - rowMesaje["numeAtasament"].ToString().Trim().Length - 3;
-                            // Example: with a 12-char phone, 6-char code, 20-char key and no
-                            // attachment name, the text keeps at most 1024-12-6-20-0-3 = 983 chars
-                            // before "...".
+                            int lungimeMaxApel = requestBody.AlertText.Length - (json.Length - 1024) - 3;
+                            // Example: a request of 1100 characters with a 1000-char text keeps at
+                            // most 1000-76-3 = 921 chars before "...".
                             requestBody.AlertText = requestBody.AlertText[..Math.Min(lungimeMaxApel, requestBody.AlertText.Length)] + "...";
                             json = JsonSerializer.Serialize(requestBody);
                         }
