@@ -108,7 +108,7 @@ namespace PelreRex
                             continue;
                         }
 
-                        timpAsteptare = 0;
+                        timpAsteptare = 1000;
 
                         // Kept as an object so it goes back into the UPDATE parameter unchanged.
                         object id = dtMesaj.Rows[0]["id"];
@@ -155,6 +155,7 @@ namespace PelreRex
                             log.Information("Primit mesaj={raspuns}, IP={ipClient}, port={portClient}", raspuns, ipClient, portClient.ToString().Trim());
                             SqlParameter[] parameters = [new SqlParameter("@raspuns", raspuns), new SqlParameter("@id", id)];
                             Sql.ExecuteNonQuery(@"UPDATE dbo.ht_online_msg SET raspuns = @raspuns WHERE id = @id", parameters, CommandType.Text, taskConnection);
+                            timpAsteptare = 0;
                         }
                     }
                     catch (Exception ex)
@@ -299,14 +300,16 @@ namespace PelreRex
                 // buffer is full. Once 500 bytes are in, the next read asks for 0 bytes and gets
                 // 0, so the reply is cut at 500.
                 networkStream.ReadTimeout = 3000;
+                using CancellationTokenSource ctsCitire = new(3000);
 
                 byte[] bufferCitire = new byte[500]; //500 ar fi max
                 int citireChunk = 0, pozitieBuffer = 0;
 
                 try
                 {
-                    while ((citireChunk = await networkStream.ReadAsync(bufferCitire, pozitieBuffer, bufferCitire.Length - pozitieBuffer)) > 0)
+                    while ((citireChunk = await networkStream.ReadAsync(bufferCitire, pozitieBuffer, bufferCitire.Length - pozitieBuffer, ctsCitire.Token)) > 0)
                     {
+                        ctsCitire.CancelAfter(3000);
                         pozitieBuffer += citireChunk;
                         if (bufferCitire[pozitieBuffer - 1] == 3) break;
                     }
@@ -318,6 +321,10 @@ namespace PelreRex
                     // and the method returns null.
                     if (ex.InnerException is not SocketException || ((SocketException)ex.InnerException).ErrorCode != 10060)
                         throw;
+                }
+                catch (OperationCanceledException) when (ctsCitire.IsCancellationRequested)
+                {
+                    // The read timed out; whatever arrived is kept.
                 }
 
                 // Returns null when nothing was received.
