@@ -94,7 +94,8 @@ namespace PelreRex
 
                     // Keeps one connection per terminal IP address. A new connection from a known
                     // address closes the old one, which ends that address's receive loop.
-                    var clientIndex = clienti.FindIndex(c => (c.Client.RemoteEndPoint as IPEndPoint).Address.Equals(clientRemoteAdress));
+                    clienti.RemoveAll(c => AdresaClient(c) == null);
+                    var clientIndex = clienti.FindIndex(c => clientRemoteAdress.Equals(AdresaClient(c)));
                     if (clientIndex == -1)
                     {
                         clienti.Add(tcpClient);
@@ -136,6 +137,16 @@ namespace PelreRex
                     }
                 }
             }
+        }
+
+        private static IPAddress? AdresaClient(TcpClient c)
+        {
+            try
+            {
+                return (c.Client?.RemoteEndPoint as IPEndPoint)?.Address;
+            }
+            catch (ObjectDisposedException) { return null; }
+            catch (SocketException) { return null; }
         }
 
         async Task HandleClientAsync(TcpClient client)
