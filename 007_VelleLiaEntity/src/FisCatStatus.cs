@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.ComponentModel;
+using System.Linq;
 
 namespace VelleLia.Entity
 {
@@ -229,7 +230,10 @@ namespace VelleLia.Entity
         {
             LoadData(data);
 
-            // The other two extra-data flags are not copied by LoadData, so they stay false here.
+            // The extra-data flags are not copied by LoadData, so they are copied here.
+            ExtraDataIsVoidRefundOpen = data.ExtraDataIsVoidRefundOpen;
+            ExtraDataCanUseDiscount = data.ExtraDataCanUseDiscount;
+            ExtraDataCanUsePFT = data.ExtraDataCanUsePFT;
             if (!IsFiscalReceiptOpened) { ExtraDataIsVoidRefundOpen = false; }
         }
 
@@ -365,9 +369,13 @@ namespace VelleLia.Entity
                     }
                 }
 
-                // This is reference equality, and newObj is always a new instance, so this branch
-                // never returns false and every valid reply reports a change.
-                if (newObj == this)
+                // The extra-data flags are not part of the reply, so they are taken from this
+                // instance and only the six status bytes decide whether anything changed.
+                newObj.ExtraDataIsVoidRefundOpen = ExtraDataIsVoidRefundOpen;
+                newObj.ExtraDataCanUseDiscount = ExtraDataCanUseDiscount;
+                newObj.ExtraDataCanUsePFT = ExtraDataCanUsePFT;
+                var diff = Diffs(newObj);
+                if (!TypeDescriptor.GetProperties(diff).Cast<PropertyDescriptor>().Any(p => (bool)p.GetValue(diff)))
                 {
                     return false;
                 }
