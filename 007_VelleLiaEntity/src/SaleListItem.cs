@@ -31,8 +31,8 @@ namespace VelleLia.Entity
             Suffix = input.Suffix;
             TotalValue = ConverterHelp.TryDecimal(input.TotalValue, nameof(TotalValue));
             VatCode = input.VatCode;
-            // Throws if the register sent no RM list, because ToList does not accept null.
-            RM = input.RM.ToList<string>();
+            // An absent RM list from the register becomes an empty list.
+            RM = input.RM?.ToList<string>() ?? new List<string>();
         }
     }
 }
