@@ -240,7 +240,7 @@ namespace VelleLia.Calls
                 // That makes 7 separators and 8 fields in total.
                 writeablestring = string.Join($"{delimitator}", names);
 
-                for (int i = names.Count; i < maxlines; i++)
+                for (int i = Math.Max(names.Count, 1); i < maxlines; i++)
                 {
                     writeablestring += delimitator.ToString();
                 }
