@@ -27,11 +27,11 @@ namespace VelleLia
         internal static decimal TryDecimal(string value, string exceptionvaluename)
         {
             double result;
-            // Dots become commas, and the text is then parsed as a double with the current culture
+            // Commas become dots, and the text is then parsed as a double with the invariant culture
             // before the cast to decimal.
-            string s = value.Replace(" ", "").Replace(".", ",");
+            string s = value.Replace(" ", "").Replace(",", ".");
 
-            if (!double.TryParse(s, out result))
+            if (!double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out result))
             {
                 throw new FisCatConversionException(exceptionvaluename,s);
             }
