@@ -23,9 +23,8 @@ namespace VelleLia.Entity
             OSF = input.OSF;
             NET = input.NET;
             PRV = input.PRV;
-            // The OCC value is passed on as it is; a null input.OCC depends on how XMLOCC's
-            // constructor handles it.
-            OCC = new XMLOCC(input.OCC);
+            // The OCC value is passed on as it is; a null input.OCC leaves OCC null.
+            OCC = input.OCC == null ? null : new XMLOCC(input.OCC);
         }
     }
 }
