@@ -97,7 +97,7 @@ namespace PelreRex
 					// disposed in finally.
 					await _ftp.AutoConnect();
 					// Uploads and deletes then use bare file names relative to this folder.
-					await _ftp.SetWorkingDirectory(_uriDirectorSalvari.AbsolutePath);
+					await _ftp.SetWorkingDirectory(_uriDirectorSalvari.LocalPath);
 				}
 
 				_fisiereCreate = new List<string>();
@@ -481,7 +481,7 @@ namespace PelreRex
 						var fisSrcTest = Path.GetTempFileName();
 						// A full remote path is used because this separate client has no working
 						// directory set.
-						var fisDstTest = $"{Path.TrimEndingDirectorySeparator(_uriDirectorSalvari.AbsolutePath)}/{Path.GetFileName(fisSrcTest)}";
+						var fisDstTest = $"{Path.TrimEndingDirectorySeparator(_uriDirectorSalvari.LocalPath)}/{Path.GetFileName(fisSrcTest)}";
 						await ftp.UploadFile(fisSrcTest, fisDstTest);
 						await ftp.DeleteFile(fisDstTest);
 						File.Delete(fisSrcTest);

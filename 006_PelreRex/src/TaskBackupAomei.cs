@@ -86,7 +86,7 @@ namespace PelreRex
                     _ftp.Logger = new FtpLogAdapter(log.CreateLogger("FTP"));
                     await _ftp.AutoConnect();
                     // Later upload, listing and delete calls use names relative to this directory.
-                    await _ftp.SetWorkingDirectory(_uriDirectorSalvari.AbsolutePath);
+                    await _ftp.SetWorkingDirectory(_uriDirectorSalvari.LocalPath);
                 }
 
                 _fisiereCreate = new List<string>();

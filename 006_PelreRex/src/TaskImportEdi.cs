@@ -775,7 +775,7 @@ namespace PelreRex
 				_log.Information("Verific directorul " + neimpDir);
 				System.IO.Directory.CreateDirectory(neimpDir);
 				using var ftp = new FluentFTP.AsyncFtpClient(uri.Host, utilizator, parola, uri.Port);
-				ftp.Config.EncryptionMode = FluentFTP.FtpEncryptionMode.Auto;
+				ftp.Config.EncryptionMode = uri.Scheme == Uri.UriSchemeFtps ? FluentFTP.FtpEncryptionMode.Explicit : FluentFTP.FtpEncryptionMode.Auto;
 				ftp.Config.ValidateAnyCertificate = false;
 				ftp.Config.SslProtocols = System.Security.Authentication.SslProtocols.None;
 				ftp.Logger = new FluentFTP.Logging.FtpLogAdapter(new SerilogLoggerFactory(_log).CreateLogger("FTP"));
@@ -799,7 +799,7 @@ namespace PelreRex
 					// only the folder's own files, as the import reads them: any folder name past the folder's path excludes
 					new FluentFTP.Rules.FtpFolderRegexRule(false, new List<string>(1) { ".+" }, uri.Segments.Length)
 				};
-				var dirSyncResults = await ftp.DownloadDirectory(caleDownload, uri.AbsolutePath,
+				var dirSyncResults = await ftp.DownloadDirectory(caleDownload, uri.LocalPath,
 					FluentFTP.FtpFolderSyncMode.Update,
 					FluentFTP.FtpLocalExists.Skip,
 					FluentFTP.FtpVerify.None,
@@ -2363,12 +2363,12 @@ namespace PelreRex
 			try
 			{
 				using var ftp = new FluentFTP.AsyncFtpClient(uri.Host, utilizator, parola, uri.Port);
-				ftp.Config.EncryptionMode = FluentFTP.FtpEncryptionMode.Auto;
+				ftp.Config.EncryptionMode = uri.Scheme == Uri.UriSchemeFtps ? FluentFTP.FtpEncryptionMode.Explicit : FluentFTP.FtpEncryptionMode.Auto;
 				ftp.Config.ValidateAnyCertificate = false;
 				ftp.Config.SslProtocols = System.Security.Authentication.SslProtocols.None;
 				ftp.Logger = new FluentFTP.Logging.FtpLogAdapter(new SerilogLoggerFactory(_log).CreateLogger("FTP"));
 				await ftp.AutoConnect();
-				var list = await ftp.GetListing(uri.AbsolutePath);
+				var list = await ftp.GetListing(uri.LocalPath);
 				fileList = list.Select(x => x.Name).ToArray();
 			}
 			catch (Exception ex)
@@ -2387,13 +2387,13 @@ namespace PelreRex
 			try
 			{
 				using var ftp = new FluentFTP.AsyncFtpClient(uri.Host, utilizator, parola, uri.Port);
-				ftp.Config.EncryptionMode = FluentFTP.FtpEncryptionMode.Auto;
+				ftp.Config.EncryptionMode = uri.Scheme == Uri.UriSchemeFtps ? FluentFTP.FtpEncryptionMode.Explicit : FluentFTP.FtpEncryptionMode.Auto;
 				ftp.Config.ValidateAnyCertificate = false;
 				ftp.Config.SslProtocols = System.Security.Authentication.SslProtocols.None;
 				ftp.Logger = new FluentFTP.Logging.FtpLogAdapter(new SerilogLoggerFactory(_log).CreateLogger("FTP"));
 				await ftp.AutoConnect();
 
-				await ftp.DownloadStream(result, uri.AbsolutePath);
+				await ftp.DownloadStream(result, uri.LocalPath);
 				result.Position = 0;
 			}
 			catch (Exception ex)
@@ -2410,16 +2410,16 @@ namespace PelreRex
 			try
 			{
 				using var ftp = new FluentFTP.AsyncFtpClient(uri.Host, utilizator, parola, uri.Port);
-				ftp.Config.EncryptionMode = FluentFTP.FtpEncryptionMode.Auto;
+				ftp.Config.EncryptionMode = uri.Scheme == Uri.UriSchemeFtps ? FluentFTP.FtpEncryptionMode.Explicit : FluentFTP.FtpEncryptionMode.Auto;
 				ftp.Config.ValidateAnyCertificate = false;
 				ftp.Config.SslProtocols = System.Security.Authentication.SslProtocols.None;
 				ftp.Logger = new FluentFTP.Logging.FtpLogAdapter(new SerilogLoggerFactory(_log).CreateLogger("FTP"));
 				await ftp.AutoConnect();
 
-				var isDirExist = await ftp.DirectoryExists(uri.AbsolutePath);
+				var isDirExist = await ftp.DirectoryExists(uri.LocalPath);
 				if (!isDirExist)
 				{
-					await ftp.CreateDirectory(uri.AbsolutePath);
+					await ftp.CreateDirectory(uri.LocalPath);
 				}
 			}
 			catch (Exception ex)
@@ -2434,13 +2434,13 @@ namespace PelreRex
 			try
 			{
 				using var ftp = new FluentFTP.AsyncFtpClient(uriSrc.Host, utilizator, parola, uriSrc.Port);
-				ftp.Config.EncryptionMode = FluentFTP.FtpEncryptionMode.Auto;
+				ftp.Config.EncryptionMode = uriSrc.Scheme == Uri.UriSchemeFtps ? FluentFTP.FtpEncryptionMode.Explicit : FluentFTP.FtpEncryptionMode.Auto;
 				ftp.Config.ValidateAnyCertificate = false;
 				ftp.Config.SslProtocols = System.Security.Authentication.SslProtocols.None;
 				ftp.Logger = new FluentFTP.Logging.FtpLogAdapter(new SerilogLoggerFactory(_log).CreateLogger("FTP"));
 				await ftp.AutoConnect();
 
-				await ftp.MoveFile(uriSrc.LocalPath, uriDest.AbsolutePath, FluentFTP.FtpRemoteExists.Overwrite);
+				await ftp.MoveFile(uriSrc.LocalPath, uriDest.LocalPath, FluentFTP.FtpRemoteExists.Overwrite);
 			}
 			catch (Exception ex)
 			{

@@ -344,12 +344,12 @@ namespace PelreRex
             {
                 var uriFtp = new Uri(serverInfo.Server);
                 using var ftp = new AsyncFtpClient(uriFtp.Host, serverInfo.User, serverInfo.Parola, uriFtp.Port);
-                ftp.Config.EncryptionMode = FtpEncryptionMode.Auto;
+                ftp.Config.EncryptionMode = uriFtp.Scheme == Uri.UriSchemeFtps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.Auto;
                 ftp.Config.ValidateAnyCertificate = false;
                 ftp.Config.SslProtocols = SslProtocols.None;
                 ftp.Logger = new FtpLogAdapter(new SerilogLoggerFactory(_log).CreateLogger("FTP"));
                 await ftp.AutoConnect();
-                var ftpFilesInfo = await ftp.GetListing(uriFtp.AbsolutePath);
+                var ftpFilesInfo = await ftp.GetListing(uriFtp.LocalPath);
                 return ftpFilesInfo.Select(x => x.Name).ToArray();
             }
             catch (Exception ex)
@@ -372,12 +372,12 @@ namespace PelreRex
                 log.Information("Download fisier {uriDownload.AbsoluteUri}", uriDownload.AbsoluteUri);
 
                 using var ftp = new AsyncFtpClient(uriDownload.Host, serverInfo.User, serverInfo.Parola, uriDownload.Port);
-                ftp.Config.EncryptionMode = FtpEncryptionMode.Auto;
+                ftp.Config.EncryptionMode = uriDownload.Scheme == Uri.UriSchemeFtps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.Auto;
                 ftp.Config.ValidateAnyCertificate = false;
                 ftp.Config.SslProtocols = SslProtocols.None;
                 ftp.Logger = new FtpLogAdapter(new SerilogLoggerFactory(_log).CreateLogger("FTP"));
                 await ftp.AutoConnect();
-                byte[] filePawn = await ftp.DownloadBytes(uriDownload.AbsolutePath, _token);
+                byte[] filePawn = await ftp.DownloadBytes(uriDownload.LocalPath, _token);
                 // The content is decoded as UTF-8 whatever encoding the file declares.
                 fileContent = System.Text.Encoding.UTF8.GetString(filePawn);
             }

@@ -212,8 +212,8 @@ partial class TaskMesajeUpload : TaskMain
             using var config = new AsyncFtpClient(uriFtp.Host, serverInfo.User, serverInfo.Parola, uriFtp.Port);
 
             // With Auto, FluentFTP tries an encrypted connection and falls back to plain FTP if
-            // the server refuses it.
-            config.Config.EncryptionMode = FtpEncryptionMode.Auto;
+            // the server refuses it; an ftps address must be encrypted.
+            config.Config.EncryptionMode = uriFtp.Scheme == Uri.UriSchemeFtps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.Auto;
             config.Config.ValidateAnyCertificate = false;
             // SslProtocols.None lets the operating system choose the TLS version.
             config.Config.SslProtocols = SslProtocols.None;
