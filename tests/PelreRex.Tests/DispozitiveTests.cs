@@ -166,13 +166,19 @@ INSERT INTO xecutive.dbo.tasks_societati (id_task, id_soc) SELECT t.id, s.id FRO
         var run = TaskMain.Run<TaskScanareCodBare>(info, CancellationToken.None);
         try
         {
-            using var checker = await Retry(() => PriceChecker.ConnectAsync("127.0.0.1", info.NrSalvari));
+            var checker = await Retry(() => PriceChecker.ConnectAsync("127.0.0.1", info.NrSalvari));
             string price(decimal p) => $"{p:F2} LEI";
             Assert.Equal(["Apa minerala 0.5L", price(4.5m)], await checker.ScanAsync("5941234567890"));
             // the product's 'Cod origine' in nomen4; another nomen4 code is not a barcode
             Assert.Equal(["Apa minerala 0.5L", price(4.5m)], await checker.ScanAsync("4001234567894"));
             Assert.Equal(["Produs negasit", price(0)], await checker.ScanAsync("4009999999999"));
             Assert.Equal(["Produs negasit", price(0)], await checker.ScanAsync("123"));
+
+            // a terminal that went away does not stop the next one from being served
+            checker.Dispose();
+            await Task.Delay(500);
+            using var next = await PriceChecker.ConnectAsync("127.0.0.1", info.NrSalvari);
+            Assert.Equal(["Apa minerala 0.5L", price(4.5m)], await next.ScanAsync("5941234567890"));
         }
         finally { await StopAsync(info, run); }
     }

@@ -162,7 +162,7 @@ public class MesajeTests : IClassFixture<Mesagerie>
     public async Task HttpCallReachesItsUrlWithVerbHeadersAndBody()
     {
         Mesaj("tip, server, mesaj", "HTP", "https://receiver.local/api/comenzi?sursa=pelrerex",
-            """{"verb": "PUT", "header": {"Content-Type": "application/json", "X-Firma": "A1"}, "body": {"comanda": 17, "produse": ["paine"]}}""");
+            """{"verb": "PUT", "header": {"Content-Type": "application/json", "X-Firma": "A1", "Authorization": "Bearer t1"}, "body": {"comanda": 17, "produse": ["paine"]}}""");
         Mesaj("tip, server, mesaj", "HTP", "https://serviciu.inexistent.example/api", """{"verb": "POST", "body": {"a": 1}}""");
 
         await Ruleaza<TaskMesajeHttp>("HTP", () => Ramase("HTP") == 0);
@@ -171,6 +171,7 @@ public class MesajeTests : IClassFixture<Mesagerie>
         Assert.Equal("PUT", primit.GetProperty("method").GetString());
         Assert.Equal("sursa=pelrerex", primit.GetProperty("query").GetString());
         Assert.Equal("A1", primit.GetProperty("headers").GetProperty("X-Firma").GetString());
+        Assert.Equal("Bearer t1", primit.GetProperty("headers").GetProperty("Authorization").GetString());
         Assert.Equal("application/json", primit.GetProperty("headers").GetProperty("Content-Type").GetString());
         Assert.Equal("""{"comanda": 17, "produse": ["paine"]}""", primit.GetProperty("body").GetString());
         Assert.Contains(_standIn.Messages("HTP test"), m => m.Contains("404"));

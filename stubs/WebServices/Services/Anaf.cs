@@ -1,6 +1,6 @@
 // Stand-in for the tax authority's web services that PelreRex's DOS, TRA, DEF and DET workers call.
-// logincert.anaf.ro: the OAuth token endpoint, a plain stand-in (a refresh token it has not seen used
-// before gets a new access and refresh token; a used one is refused). api.anaf.ro, /test and /prod
+// logincert.anaf.ro: the OAuth token endpoint, a plain stand-in (a form-encoded refresh token it has not seen
+// used before gets a new access and refresh token; a used one is refused). api.anaf.ro, /test and /prod
 // alike, each call with a Bearer token: e-Factura (FCTEL/rest: upload, uploadb2c,
 // listaMesajePaginatieFactura, descarcare) and e-Transport (ETRANSPORT/ws/v1: upload, stareMesaj, lista).
 // Each upload is kept (also under the data folder), gets an index and a message in its CIF's list (an
@@ -55,7 +55,7 @@ public sealed class Anaf : IService
     Response Token(Request q)
     {
         var f = q.Form();
-        if (q.Method != "POST" || f.GetValueOrDefault("grant_type") != "refresh_token" || string.IsNullOrEmpty(f.GetValueOrDefault("client_id"))
+        if (q.Method != "POST" || q.Header("Content-Type")?.StartsWith("application/x-www-form-urlencoded") != true || f.GetValueOrDefault("grant_type") != "refresh_token" || string.IsNullOrEmpty(f.GetValueOrDefault("client_id"))
             || string.IsNullOrEmpty(f.GetValueOrDefault("client_secret")) || string.IsNullOrEmpty(f.GetValueOrDefault("refresh_token")))
             return Response.Json(new { error = "invalid_request" }, 400);
         if (!_refreshFolosite.Add(f["refresh_token"]))
