@@ -87,5 +87,7 @@ public class LibraryChecksTests
         Assert.Throws<FisCatConversionException>(() => ConverterHelp.TryDateTime("2024-03-05", "t", "dd-MM-yy HH:mm:ss"));
         Assert.Equal(VatEnum.C, ConverterHelp.TryEnum<VatEnum>("3"));
         Assert.Throws<FisCatValueException>(() => ConverterHelp.TryEnum<VatEnum>("9"));
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");   // a dot culture reads the same
+        Assert.Equal(1234.5m, ConverterHelp.TryDecimal("1234.5", "n"));
     }
 }
