@@ -131,7 +131,7 @@ namespace LoggerrStandard
                             logFileName = GetLogFileName(FileCounter);
                             deleteOldLogs(LogUrl, LogDaysToLive);
                         }
-                        bool bDELatTheBegining = false;
+                        bool fitsMaxSize = false;
 
                         switch (Mode)
                         {
@@ -143,13 +143,13 @@ namespace LoggerrStandard
                                 // Drops ten lines at a time and re-checks the size until the file
                                 // fits under MaxFileSize; each pass rereads and rewrites the whole
                                 // file.
-                                while (!bDELatTheBegining)
+                                while (!fitsMaxSize)
                                 {
-                                    FileInfo fileInfo1 = new FileInfo(logFileName);
-                                    if (fileInfo1.Length > MaxFileSize)
+                                    FileInfo fileInfo = new FileInfo(logFileName);
+                                    if (fileInfo.Length > MaxFileSize)
                                         DeleteFromTheBeginning(logFileName);
                                     else
-                                        bDELatTheBegining = true;
+                                        fitsMaxSize = true;
                                 }
                                 break;
                             case 3: //stop by maxFileSize
