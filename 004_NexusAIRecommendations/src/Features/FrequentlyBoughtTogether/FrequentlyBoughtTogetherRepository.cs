@@ -23,21 +23,21 @@ public class FrequentlyBoughtTogetherRepository
 
     public async Task<List<Order>> GetOrdersWithProductsAsync()
     {
-        var query = from Bonuri_Vanzare in _context.BonuriVanzare
-                    join Linii_Bonuri in _context.LiniiBonuri
-                          on new { Bonuri_Vanzare.BonId, Bonuri_Vanzare.PunctLucruGestiune } equals new { Linii_Bonuri.BonId, Linii_Bonuri.PunctLucruGestiune }
-                    join Produse in _context.Produse
-                          on new { Linii_Bonuri.ProdusId, Linii_Bonuri.PunctLucruGestiune } equals new { Produse.ProdusId, Produse.PunctLucruGestiune }
-                    where Bonuri_Vanzare.TipBon != 5 && Bonuri_Vanzare.GestId != 5116
+        var query = from bon in _context.BonuriVanzare
+                    join linie in _context.LiniiBonuri
+                          on new { bon.BonId, bon.PunctLucruGestiune } equals new { linie.BonId, linie.PunctLucruGestiune }
+                    join produs in _context.Produse
+                          on new { linie.ProdusId, linie.PunctLucruGestiune } equals new { produs.ProdusId, produs.PunctLucruGestiune }
+                    where bon.TipBon != 5 && bon.GestId != 5116
                     select new
                     {
-                        Bonuri_Vanzare.BonId,
-                        Bonuri_Vanzare.GestId,
-                        GestPunctLucru = Bonuri_Vanzare.PunctLucruGestiune,
-                        Linii_Bonuri.ProdusId,
-                        PunctLucru = Linii_Bonuri.PunctLucruGestiune,
-                        Produse.Denumire,
-                        OrderTime = Bonuri_Vanzare.DataOraEmitere
+                        bon.BonId,
+                        bon.GestId,
+                        GestPunctLucru = bon.PunctLucruGestiune,
+                        linie.ProdusId,
+                        PunctLucru = linie.PunctLucruGestiune,
+                        produs.Denumire,
+                        OrderTime = bon.DataOraEmitere
                     };
 
         var rows = await query.ToListAsync();

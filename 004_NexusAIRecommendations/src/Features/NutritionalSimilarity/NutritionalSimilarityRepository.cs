@@ -101,12 +101,10 @@ namespace Nexus.AI.Recommendations.Features.NutritionalSimilarity
             // The whole nutrition table is loaded into memory and filtered there, because matching
             // on a list of composite keys does not translate to SQL; cost grows with the table,
             // not with the number of requested products.
-            var nutritionalInfo = (await _context.KioskMetriciNutriInfoProdus
+            return (await _context.KioskMetriciNutriInfoProdus
                 .ToListAsync())
                 .Where(k => validProductIdsList.Any(v => v.PunctLucru == k.Nomen3PunctLucru && v.Id == k.Nomen3Id))
                 .ToList();
-
-            return nutritionalInfo;
         }
 
 

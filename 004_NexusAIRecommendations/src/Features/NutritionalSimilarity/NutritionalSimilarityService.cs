@@ -44,7 +44,7 @@ namespace Nexus.AI.Recommendations.Features.NutritionalSimilarity
 
             // (e) Preia numele produselor din C01_Nomen3
             var productNames = await _repository.GetProductNamesAsync(validProductIdsList);
-            var productIdCheckCount = await _repository.CheckProductIdMatchAsync();
+            var productIdsMatch = await _repository.CheckProductIdMatchAsync();
 
             // Facem grupări, calcule etc.
             foreach (var productGroup in products.GroupBy(p => new { p.GestId, p.GestPunctLucru }))

@@ -61,16 +61,16 @@ public class PopularityService
             });
         }
 
-        // Despite its name this is the total sales of all products in each hour, so scores within
+        // This is the total sales of all products in each hour, so scores within
         // an hour sum to 1; e.g. 3 of 12 sales gives 0.25.
-        var maxSalesPerHour = hourlyData
+        var totalSalesPerHour = hourlyData
             .GroupBy(p => p.HourInterval)
             .ToDictionary(g => g.Key, g => g.Sum(p => p.SalesCount));
 
         foreach (var product in hourlyData)
         {
             // The divisor is never zero because each hour present has at least one sale.
-            product.PopularityScore = (float)((double)product.SalesCount / maxSalesPerHour[product.HourInterval]);
+            product.PopularityScore = (float)((double)product.SalesCount / totalSalesPerHour[product.HourInterval]);
         }
 
         return hourlyData;

@@ -25,7 +25,7 @@ public class SemanticSimilarityRepository
                 GestId = pg.GestId,
                 GestPunctLucru = pg.GestPunctLucru,
                 ProductId = pg.ProductId,
-                ProductPunctLucru = (short)pg.ProductPunctLucru,
+                ProductPunctLucru = pg.ProductPunctLucru,
                 ProductName = n.Denumire
             }).ToListAsync();
 
@@ -171,7 +171,7 @@ public class SemanticSimilarityRepository
     {
         // Take runs before Distinct, so fewer than topCount ids come back when a similar id
         // appears under several stock locations; rows are not filtered by stock location.
-        var similarProducts = await _context.SemanticSimilarities
+        return await _context.SemanticSimilarities
                 .Where(s => s.MainId == productId && s.MainPunctLucru == punctLucru &&
                             s.SimilarId != productId)
                 .OrderByDescending(s => s.Score)
@@ -179,9 +179,6 @@ public class SemanticSimilarityRepository
                 .Select(s => s.SimilarId)
                 .Distinct()
                 .ToListAsync();
-
-
-        return similarProducts;
     }
 
     public async Task SaveTopSimilaritiesAsync(Dictionary<(short, decimal), List<SemanticSimilarity>> topSimilarities)
