@@ -92,8 +92,7 @@ namespace Nexus.Retail.Shared.Extensions
             {
                 string json = JsonConvert.SerializeObject(source, _settings);
                 
-                var result = JsonConvert.DeserializeObject<T>(json, _settings);
-                return result;
+                return JsonConvert.DeserializeObject<T>(json, _settings);
             }
             catch (Exception ex)
             {

@@ -122,13 +122,11 @@ public partial class OptionCategory
     {
         // Unlike the Name property, this has no null-conditional, so a null OptionCategoryTexts is
         // passed straight to GetLocalizedValue.
-        var localized = OptionCategoryTexts.GetLocalizedValue(
+        return OptionCategoryTexts.GetLocalizedValue(
             cultureCode,
             countryCodeSelector: t => t.CountryCode,
             valueSelector: t => t.Name,
             nameof(CultureTypes.RO));
-
-        return localized;
     }
 
     /// <summary>
@@ -139,12 +137,10 @@ public partial class OptionCategory
         )
     {
         // OptionCategoryTexts is used without a null check here, matching GetLocalizedName.
-        var localized = OptionCategoryTexts.GetLocalizedValue(
+        return OptionCategoryTexts.GetLocalizedValue(
             cultureCode,
             countryCodeSelector: t => t.CountryCode,
             valueSelector: t => t.Description,
             nameof(CultureTypes.RO));
-
-        return localized;
     }
 }

@@ -17,7 +17,7 @@ namespace Nexus.Retail.Shared.Utils
         /// </summary>
         public static Product CloneProduct(Product originalProduct)
         {
-            var product = new Product
+            return new Product
             {
                 Id = originalProduct.Id,
                 WorkplaceId = originalProduct.WorkplaceId,
@@ -59,8 +59,6 @@ namespace Nexus.Retail.Shared.Utils
                     })
                     .ToList() ?? new List<ProductOptionCategory>()
             };
-
-            return product;
         }
 
         /// <summary>
@@ -73,7 +71,7 @@ namespace Nexus.Retail.Shared.Utils
             if (originalCategory == null)
                 return null;
 
-            var category = new ProductCategory
+            return new ProductCategory
             {
                 Id = originalCategory.Id,
                 WorkplaceId = originalCategory.WorkplaceId,
@@ -110,8 +108,6 @@ namespace Nexus.Retail.Shared.Utils
                     .Select(p => CloneProduct(p))
                     .ToList() ?? new List<Product>()
             };
-
-            return category;
         }
 
         /// <summary>
@@ -363,7 +359,7 @@ namespace Nexus.Retail.Shared.Utils
             if (op == null)
                 return null;
 
-            var product = new Option
+            var option = new Option
             {
                 Id = op.Id,
                 WorkplaceId = op.WorkplaceId,
@@ -398,13 +394,13 @@ namespace Nexus.Retail.Shared.Utils
                     .ToList() ?? new List<BundleOptionText>()
             };
 
-            product.OrderIndex = op.OrderIndex;
-            product.CodeNomenclature = op.CodeNomenclature;
-            product.Price = op.Price;
+            option.OrderIndex = op.OrderIndex;
+            option.CodeNomenclature = op.CodeNomenclature;
+            option.Price = op.Price;
             // The article is copied through CloneArticleView, so the copy does not share the
             // article object with the source.
-            product.article = CloneArticleView(op.article);
-            return product;
+            option.article = CloneArticleView(op.article);
+            return option;
         }
         /// <summary>
         /// Aligns the ProductOptionCategories collection to match the provided OptionCategories.

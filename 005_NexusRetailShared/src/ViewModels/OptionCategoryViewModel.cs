@@ -41,7 +41,7 @@ public partial class OptionCategoryViewModel : ObservableObject
     /// </summary>
     public event EventHandler? OptionsChanged;
 
-    private void Option_QuantityChanged(object? sender, EventArgs e)
+    private void Option_PropertyChanged(object? sender, EventArgs e)
     {
         OptionsChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -52,8 +52,8 @@ public partial class OptionCategoryViewModel : ObservableObject
         {
             // Removing before adding keeps one handler per option when this runs again on the same
             // instances.
-            optionViewModel.PropertyChanged -= Option_QuantityChanged;
-            optionViewModel.PropertyChanged += Option_QuantityChanged;
+            optionViewModel.PropertyChanged -= Option_PropertyChanged;
+            optionViewModel.PropertyChanged += Option_PropertyChanged;
         }
     }
 

@@ -99,7 +99,7 @@ public partial class OptionViewModel : ObservableObject
 
         // Line total is unit display price times quantity, rounded to cents half away from zero,
         // e.g. 2.345 * 3 = 7.035 -> 7.04. A null display price counts as zero.
-        TotalPrice = Math.Round((decimal)(DisplayPrice ?? 0) * Quantity, 2, MidpointRounding.AwayFromZero);
+        TotalPrice = Math.Round((DisplayPrice ?? 0) * Quantity, 2, MidpointRounding.AwayFromZero);
         // Runs after rounding, so a fixed discount is subtracted once from the whole line, not per
         // unit: 5.00 * 3 - 1.50 = 13.50. Percentage discounts are already in DisplayPrice and are
         // not applied here.
@@ -168,8 +168,9 @@ public partial class OptionViewModel : ObservableObject
         FullPrice = option.Price;
         DiscountIsFixed = isFixed;
         // Runs before Discount is assigned, so for a percentage discount UpdateTotalPrice sees the
-        // old Discount; for a fixed one CalculateDisplayPrice has already set it. Line 154 then
-        // replaces the rounded fixed value with the raw argument.
+        // old Discount; for a fixed one CalculateDisplayPrice has already set it. The
+        // "Discount = discount" assignment below then replaces the rounded fixed value with the
+        // raw argument.
         CalculateDisplayPrice(discount);
         Discount = discount;
         // Set Name from OptionTexts based on cultureCode, with fallback to Option.Name if localized name not available

@@ -147,7 +147,8 @@ namespace Nexus.Retail.Shared.ViewModels
                     catch (Exception ex)
                     {
                         // One failing product is logged and returned as null rather than failing
-                        // the whole category; line 138 then drops it.
+                        // the whole category; the "is not null" filter after Task.WhenAll then
+                        // drops it.
                         Log.Error(ex, "Error initializing product view model for product {ProductId} in category {ProductCategoryId}.", product?.Id, id);
                         return null;
                     }

@@ -18,7 +18,7 @@ namespace Nexus.Retail.Shared.ViewModels;
 [MemoryPackable]
 public partial class ProductViewModel : ObservableObject // Specialized ViewModel for product handling
 {
-    private decimal _productDiscount;
+    private decimal _customDiscount;
     private decimal? _weightValue;
     private decimal _fixedDiscount;
     private decimal _valoricDiscount;
@@ -140,7 +140,7 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
 
     public decimal CustomDiscount
     {
-        get => _productDiscount;
+        get => _customDiscount;
         set
         {
             // A value of 0 or less restores the catalogue discount captured at initialisation
@@ -159,7 +159,7 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
 
             UpdateDisplayPriceWithOption();
             UpdateTotalPrice();
-            _productDiscount = value;
+            _customDiscount = value;
         }
     }
 
@@ -615,8 +615,7 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
         }
 
         // — refresh combo/article data from DB —
-        var p = await RefreshProductComboOptionArticlesAsync(Product, ProductService, pos.ManagementView).ConfigureAwait(false);
-        Product = p;
+        Product = await RefreshProductComboOptionArticlesAsync(Product, ProductService, pos.ManagementView).ConfigureAwait(false);
 
         UpdateFullPriceWithOption();
         UpdateDisplayPriceWithOption();
@@ -704,8 +703,7 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
 
         if (Product != null)
         {
-            var p = await RefreshCurrentProductComboOptionArticlesAsync().ConfigureAwait(false);
-            Product = p ?? Product;
+            Product = await RefreshCurrentProductComboOptionArticlesAsync().ConfigureAwait(false) ?? Product;
 
             CalculateOptionsPrice(Product);
             // Default options are picked before the prices are set, so the price lookup can match
@@ -754,8 +752,7 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
 
         if (Product != null)
         {
-            var p = await RefreshProductComboOptionArticlesAsync(Product, ProductService, PointOfSale.ManagementView).ConfigureAwait(false);
-            Product = p;
+            Product = await RefreshProductComboOptionArticlesAsync(Product, ProductService, PointOfSale.ManagementView).ConfigureAwait(false);
         }
 
         return Product;
@@ -953,7 +950,7 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
             {
                 // With calculateDiscountWeight false, each option gets the raw discount value as
                 // it is.
-                var optDiscount = (decimal)discount;
+                var optDiscount = discount;
 
                 if (calculateDiscountWeight)
                 {
@@ -1094,12 +1091,12 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
         }
     }
 
-    private async Task<Models.Product?> RefreshProductComboOptionArticlesAsync(Models.Product product, IProductService _productService, ManagementView management)
+    private async Task<Models.Product?> RefreshProductComboOptionArticlesAsync(Models.Product product, IProductService productService, ManagementView management)
     {
         List<ArticleView> articles;
         try
         {
-            articles = await _productService.GetArticlesForProductId(product.Id, management).ConfigureAwait(false);
+            articles = await productService.GetArticlesForProductId(product.Id, management).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -1275,13 +1272,13 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
         if (product?.ComboOptionItems == null)
             return;
 
-        var fundamentalCategories = GetFundamentalOptions();
-        if (!fundamentalCategories.Any())
+        var fundamentalOptions = GetFundamentalOptions();
+        if (!fundamentalOptions.Any())
             return;
 
         var basePrice = initialBasePrice ?? GetProductPrice(product);
         var optionPriceDifferences = BuildOptionPriceDifferences(product.ComboOptionItems, basePrice);
-        UpdateOptionDisplayPrices(fundamentalCategories, optionPriceDifferences, product.Discount);
+        UpdateOptionDisplayPrices(fundamentalOptions, optionPriceDifferences, product.Discount);
     }
 
     private List<OptionViewModel> GetFundamentalOptions()
@@ -1650,9 +1647,9 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
                 .GetOptionCategoriesByProductAndClassificationAsync(Product.Id, CategoryClassification.BundleProduct);
             var options = bundleCategories?.SelectMany(oc => oc.Options ?? Enumerable.Empty<Option>())
                 .Where(o => o.IsActive && (o.IsBundledProduct ?? false)) ?? Enumerable.Empty<Option>();
-            foreach (var option in options.Select(option => option.Id).ToList())
+            foreach (var optionId in options.Select(option => option.Id).ToList())
             {
-                result.Add(option);
+                result.Add(optionId);
             }
         }
         catch (Exception ex)
