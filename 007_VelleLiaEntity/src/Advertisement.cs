@@ -25,17 +25,17 @@ namespace VelleLia.Entity
         /// </summary>
         internal Advertisement(Results.FAdvertisement input)
         {
-            var str = input.FisCatValue.Split('\n');
-            int tmpint;
+            var lines = input.FisCatValue.Split('\n');
+            int displayMode;
 
             // A non-numeric first line is reported as a conversion error for DisplayMode.
-            if (!int.TryParse(str[0], out tmpint)) throw new FisCatConversionException("DisplayMode", input.FisCatValue);
+            if (!int.TryParse(lines[0], out displayMode)) throw new FisCatConversionException("DisplayMode", input.FisCatValue);
 
-            Helper.EnumCheck<DisplayEnum>(tmpint);
+            Helper.EnumCheck<DisplayEnum>(displayMode);
 
-            Display = (DisplayEnum)tmpint;
+            Display = (DisplayEnum)displayMode;
             // With only one line this joins zero elements, giving an empty message.
-            AdvertismentMessage = string.Join("\n",str, 1, str.Length - 1);
+            AdvertismentMessage = string.Join("\n",lines, 1, lines.Length - 1);
         }
     }
 }

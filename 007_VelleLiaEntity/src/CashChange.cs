@@ -47,7 +47,7 @@ namespace VelleLia.Entity
 
             // The payment types listed here take whole amounts only. Every other type may have
             // decimals.
-            PaymentEnum[] paymentEnums = new PaymentEnum[] {
+            PaymentEnum[] wholeAmountOnlyPayments = new PaymentEnum[] {
             PaymentEnum.Coupon,
             PaymentEnum.CustomPayment1,
             PaymentEnum.CustomPayment2,
@@ -65,7 +65,7 @@ namespace VelleLia.Entity
             PaymentEnum.SmartCard,
             PaymentEnum.SzechenyiCard
             };
-            if (paymentEnums.Contains(this.Currency))
+            if (wholeAmountOnlyPayments.Contains(this.Currency))
             {
                 return false;
             }

@@ -492,11 +492,11 @@ namespace VelleLia.Entity
                 // Find with ignoreCase false matches by exact name, which works because all three
                 // objects are the same type.
                 var thisValue = fisCatStatusPropertyDescriptorData.Find(name, false).GetValue(this);
-                PropertyDescriptor newDoperPropertyDescriptor = fisCatStatusOutputPropertyDescriptor.Find(name, false);
+                PropertyDescriptor outputPropertyDescriptor = fisCatStatusOutputPropertyDescriptor.Find(name, false);
                 
-                bool tmpValue = (bool)thisValue != (bool)inputValue ? DiffExists : !DiffExists;
+                bool isDifferent = (bool)thisValue != (bool)inputValue ? DiffExists : !DiffExists;
 
-                newDoperPropertyDescriptor.SetValue(outputDifference, tmpValue);
+                outputPropertyDescriptor.SetValue(outputDifference, isDifferent);
 
             }
             return outputDifference;

@@ -35,7 +35,7 @@ namespace VelleLia.Entity
         {
             // Throws a NullReferenceException when Data is null; a plain object instance counts as
             // no value, any other type counts as a value.
-            var innerTypeName = this.Data.GetType().Name.ToString();
+            var innerTypeName = this.Data.GetType().Name;
             if (innerTypeName.ToLower() == "object") return false;
             return true;
         }

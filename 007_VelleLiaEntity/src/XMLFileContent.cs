@@ -13,8 +13,7 @@ namespace VelleLia.Entity
         /// </summary>
         internal XMLFileContent(FXMLFileContent input)
         {
-            FXMLRows content = input.GetContentAsClass();
-            Content = new XMLRows(content);
+            Content = new XMLRows(input.GetContentAsClass());
         }
     }
 }

@@ -50,13 +50,13 @@ namespace VelleLia.Entity.Results
         /// </summary>
         public FXMLRows GetContentAsClass()
         {
-            string result = "";
+            string flatContent = "";
             // Newlines are removed before slicing, so the offsets apply to the content without
             // line breaks. A null Content throws here.
-            result = Content.Replace("\n", "");
+            flatContent = Content.Replace("\n", "");
             // Keeps the first 45 characters, drops characters 45 to 228 and keeps the rest.
             // Content shorter than 229 characters after newline removal makes Substring throw.
-            return XMLMethods.InnerXMLString_to_Class<FXMLRows>(result.Substring(0, 45) + result.Substring(229, result.Length - 229));
+            return XMLMethods.InnerXMLString_to_Class<FXMLRows>(flatContent.Substring(0, 45) + flatContent.Substring(229, flatContent.Length - 229));
         }
     }
     /// <summary>

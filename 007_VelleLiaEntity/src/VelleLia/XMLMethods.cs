@@ -173,20 +173,20 @@ namespace VelleLia
         {
             string returnstring = "";
 
-            int startindex = 0;
-            int endindex = 0;
+            int closeIndex = 0;
+            int segmentLength = 0;
             int searchindex = 0;
 
             while (true)
             {
-                startindex = input.IndexOf(">", searchindex);
-                if (startindex < 0)
+                closeIndex = input.IndexOf(">", searchindex);
+                if (closeIndex < 0)
                 {
                     break;
                 }
-                endindex = startindex - searchindex;
-                returnstring = returnstring + CorrectString(input.Substring(searchindex, endindex)) + ">";
-                searchindex = startindex + 1;
+                segmentLength = closeIndex - searchindex;
+                returnstring = returnstring + CorrectString(input.Substring(searchindex, segmentLength)) + ">";
+                searchindex = closeIndex + 1;
             }
 
             returnstring = returnstring + input.Substring(searchindex, input.Length - searchindex);

@@ -164,9 +164,7 @@ namespace VelleLia.Calls
         {
             Helper.MinMaxCheck(1, 9, density, "PrintDensity");
 
-            string command = $"wpd\t{density}";
-
-            await CommandAsync(command);
+            await CommandAsync($"wpd\t{density}");
         }
 
         //SubtotalLimit
@@ -783,11 +781,7 @@ namespace VelleLia.Calls
 
             // A void is sent as an ordinary sale line built from the item's void version, with no
             // discount.
-            SaleItem item_tocall = item.GetVoidVersion();
-
-            
-
-            await SaleItem(item_tocall, quantity, 0,uniqid);
+            await SaleItem(item.GetVoidVersion(), quantity, 0,uniqid);
         }
 
         public async Task RefundSaleItem(SaleItem item, decimal quantity, string uniqid = "")
@@ -1173,24 +1167,22 @@ namespace VelleLia.Calls
 
             ReceiptModeEnum receiptMode = ReceiptModeEnum.Sale;
 
-            FReadReceiptResult o = await CommandAsync<FReadReceiptResult>($"rfr\t{receiptMode.GetHashCode()}\t{zcount}\t{receiptnum}");
+            FReadReceiptResult result = await CommandAsync<FReadReceiptResult>($"rfr\t{receiptMode.GetHashCode()}\t{zcount}\t{receiptnum}");
 
-            ReadReceiptResult o2 = new ReadReceiptResult(o);
+            ReadReceiptSaleAny saleReceipt = null;
 
-            ReadReceiptSaleAny o3 = null;
-
-            // The invoice content is preferred when both are present. The result is null when the
-            // receipt has neither invoice nor fiscal content.
-            if (o.Content.Invoice!= null)
+            // The invoice content is preferred when both are present. saleReceipt stays null when
+            // the receipt has neither invoice nor fiscal content.
+            if (result.Content.Invoice!= null)
             {
-                o3 = new ReadReceiptSaleAny(o.Content.Invoice);
+                saleReceipt = new ReadReceiptSaleAny(result.Content.Invoice);
             }
-            else if(o.Content.Fiscal!=null)
+            else if(result.Content.Fiscal!=null)
             {
-                o3 = new ReadReceiptSaleAny(o.Content.Fiscal);
+                saleReceipt = new ReadReceiptSaleAny(result.Content.Fiscal);
             }
 
-            return o3;
+            return saleReceipt;
 
         }
 
