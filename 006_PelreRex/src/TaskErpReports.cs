@@ -30,7 +30,7 @@ namespace PelreRex
                 // least 3 seconds apart; a long generation simply delays the next pass.
                 await Task.WhenAll(
                     GenereazaRapoarte(),
-                    Task.Delay(3000, _token)
+                    Task.Delay(TaskManager.IntervalWorkerPermanent, _token)
                 );
             }
         }
@@ -55,7 +55,7 @@ namespace PelreRex
                     SqlParameter[] parametri = null;
 
                     //init email
-                    List<(string denumireFisier, byte[] fisier, string dupa)> listaAtasamente = [];
+                    List<(string denumireFisier, byte[] fisier, string cale)> listaAtasamente = [];
                     List<string> rapAtasamente = [];
                     // Recipients, body text, company and WhatsApp settings are taken only from the
                     // first row of the group; the other rows in the group only add attachments and
@@ -112,7 +112,7 @@ namespace PelreRex
                         string utilizator = rowErpReports["user_cr"].ToString().Trim();
                         string sursa = "";
                         decimal? id_leg = null;
-                        var log2 = log.ForContext("Utilizator", utilizator);
+                        var logUtilizator = log.ForContext("Utilizator", utilizator);
 
                         try
                         {
@@ -148,7 +148,7 @@ namespace PelreRex
                             // Skips the report while the company is updating or not updated; the
                             // id is cleared so the finally block keeps the queue row for a later
                             // pass.
-                            if (Utile.IsUpdatingOrNotUpdated(societate, log2))
+                            if (Utile.IsUpdatingOrNotUpdated(societate, logUtilizator))
                             {
                                 idTaskErpReports = 0;
                                 continue;
@@ -178,7 +178,7 @@ namespace PelreRex
                             byte[] bytes = null; string email_rap = ""; string email_cc = ""; string email_bcc = "";
                             // The report is archived only when a source (sursa) is given.
                             RapPrm dateApel = new RapPrm { den_soc = societate, user = utilizator, id_rap = idRaport, id_rap_sup = idRaportSup, an = an, luna = luna, keyvals = keyvals, format = extensie, ret_rap_gol = ret_rap_gol, setari_xml = setari_xml, id_tasks_erpreports = idTaskErpReports, arh_salvare = !string.IsNullOrWhiteSpace(sursa), arh_tip_leg = arh_tip_leg, arh_al_leg = arh_al_leg, arh_pl_leg = arh_pl_leg, arh_id_leg = id_leg, arh_sursa = sursa, checksum = checksum };
-                            (bytes, email_rap, email_cc, email_bcc) = await RapGen.Genereaza(dateApel, log2, _ambient: Sql.Server);
+                            (bytes, email_rap, email_cc, email_bcc) = await RapGen.Genereaza(dateApel, logUtilizator, _ambient: Sql.Server);
 
                             // For accounting-folder sources, the journal is updated after
                             // generation even when the report comes back empty.
@@ -190,7 +190,7 @@ namespace PelreRex
                                 Sql.ExecuteNonQuery($"[{societate.Replace("]", "]]")}].[dbo].[dosar_contabil_actualizeaza_jurnal_raport_auto]", parametri, CommandType.StoredProcedure);
                             }
 
-                            log2.Information("Adrese email din raport: email={emailRap}; cc={emailCcRap}; bcc={emailBccRap}", email_rap, email_cc, email_bcc);
+                            logUtilizator.Information("Adrese email din raport: email={emailRap}; cc={emailCcRap}; bcc={emailBccRap}", email_rap, email_cc, email_bcc);
 
                             // A null report and an empty report both stop here without an
                             // attachment; both are reported as errors, and the queue row is still
@@ -203,7 +203,7 @@ namespace PelreRex
                                 else if (bytes.Length == 0)
                                     msg = $"Raportul nu contine inregistrari si nu va fi trimis {denumireRaport}({idRaport},{idRaportSup}), keyvals:{keyvals}";
 
-                                log2.Information("{V}", msg);
+                                logUtilizator.Information("{V}", msg);
                                 Utile.Notificare(_taskInfo, _taskInfo.Name, msg, TipLog.Error, "");
 
                                 continue;
@@ -242,7 +242,7 @@ namespace PelreRex
                                 SqlParameter[] paramsPrint = [new SqlParameter("@id_print", id_print)];
                                 var dt = Sql.ExecuteQuery($"SELECT * FROM [{societate.Replace("]", "]]")}].[dbo].ecr_disp_print WHERE id = @id_print", paramsPrint);
                                 if (dt.Rows.Count == 0)
-                                    log2.Information("Nu exista imprimanta cu id-ul {id_print} in ecr_disp_print", id_print);
+                                    logUtilizator.Information("Nu exista imprimanta cu id-ul {id_print} in ecr_disp_print", id_print);
                                 // The device number selects the config key, e.g. nr_disp 2 reads
                                 // url-serviciu-device2.
                                 int nr_disp = Convert.ToInt32(dt.Rows[0]["nr_disp"]);
@@ -250,7 +250,7 @@ namespace PelreRex
                                 if (string.IsNullOrWhiteSpace(urlDispozitive))
                                     throw new Exception($"Lipseste 'url-serviciu-device{nr_disp}' in fisierul ini");
 
-                                log2.Information("Tiparesc la imprimanta '{id}-{den}' prin NexusDeviceService (url-serviciu-device{nr_disp}={urlDispozitive})",
+                                logUtilizator.Information("Tiparesc la imprimanta '{id}-{den}' prin NexusDeviceService (url-serviciu-device{nr_disp}={urlDispozitive})",
                                     id_print,
                                     dt.Rows[0]["denumire"].ToString().Trim(),
                                     nr_disp,
@@ -258,7 +258,7 @@ namespace PelreRex
                                 );
 
                                 var resultList = dt.Rows.OfType<DataRow>().Select(row => dt.Columns.OfType<DataColumn>().ToDictionary(col => col.ColumnName, c => row[c])).ToList();
-                                log2.Information("Parametri pentru NexusDeviceService: {V}", JsonSerializer.Serialize(resultList));
+                                logUtilizator.Information("Parametri pentru NexusDeviceService: {V}", JsonSerializer.Serialize(resultList));
 
                                 var optiuniImprimare = dt.Rows[0];
                                 using var multipartContent = new MultipartFormDataContent
@@ -297,13 +297,13 @@ namespace PelreRex
                                     var resp = await response.Content.ReadAsStringAsync();
                                     throw new Exception("Eroare NexusDeviceService: " + resp);
                                 }
-                                log2.Information("Am tiparit raportul {denumireRaport} ({idRaport}, {idRaportSup}), keyvals:{keyvals}", denumireRaport, idRaport, idRaportSup, keyvals);
+                                logUtilizator.Information("Am tiparit raportul {denumireRaport} ({idRaport}, {idRaportSup}), keyvals:{keyvals}", denumireRaport, idRaport, idRaportSup, keyvals);
                                 continue;
                             }
                         }
                         catch (Exception ex)
                         {
-                            log2.Error(ex, "{V}", ex.Message);
+                            logUtilizator.Error(ex, "{V}", ex.Message);
                             Utile.Notificare(_taskInfo, _taskInfo.Name, ex.ToString(), TipLog.Error, societate);
 
                             // For accounting-folder sources the journal procedure is called again
@@ -324,7 +324,7 @@ namespace PelreRex
                             // was skipped or failed, so a failed report is not retried.
                             if (idTaskErpReports != 0)
                             {
-                                log2.Information("Stergere inregistrare din erpreports pentru raportul {denumireRaport}({idRaport},{idRaportSup})", denumireRaport, idRaport, idRaportSup);
+                                logUtilizator.Information("Stergere inregistrare din erpreports pentru raportul {denumireRaport}({idRaport},{idRaportSup})", denumireRaport, idRaport, idRaportSup);
                                 parametri =                                [
                                     new SqlParameter("@id", idTaskErpReports),
                                 ];

@@ -377,9 +377,9 @@ namespace PelreRex
                 ftp.Config.SslProtocols = SslProtocols.None;
                 ftp.Logger = new FtpLogAdapter(new SerilogLoggerFactory(_log).CreateLogger("FTP"));
                 await ftp.AutoConnect();
-                byte[] filePawn = await ftp.DownloadBytes(uriDownload.LocalPath, _token);
+                byte[] fileBytes = await ftp.DownloadBytes(uriDownload.LocalPath, _token);
                 // The content is decoded as UTF-8 whatever encoding the file declares.
-                fileContent = System.Text.Encoding.UTF8.GetString(filePawn);
+                fileContent = System.Text.Encoding.UTF8.GetString(fileBytes);
             }
             catch (Exception ex)
             {

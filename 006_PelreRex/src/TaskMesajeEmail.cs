@@ -51,7 +51,7 @@ transmiterea unui răspuns şi să ştergeţi mesajul fără să-l copiaţi sau 
         // every 3 seconds and never overlap. Cancelling the token makes Task.Delay throw, which
         // ends the loop with an exception.
         while (!_token.IsCancellationRequested)
-            await Task.WhenAll(MesajeEmail(), Task.Delay(3000, _token));
+            await Task.WhenAll(MesajeEmail(), Task.Delay(TaskManager.IntervalWorkerPermanent, _token));
     }
 
     private async Task MesajeEmail()
@@ -322,9 +322,9 @@ transmiterea unui răspuns şi să ştergeţi mesajul fără să-l copiaţi sau 
             foreach (var header in headers.Split([Environment.NewLine], StringSplitOptions.RemoveEmptyEntries))
             {
                 var headear = header.Split([':'], 2, StringSplitOptions.RemoveEmptyEntries);
-                var adr = headear[0].Trim();
-                var alc = headear[1].Trim().Replace(Environment.NewLine, "");
-                message.Headers[adr] = alc;
+                var numeHeader = headear[0].Trim();
+                var valoareHeader = headear[1].Trim().Replace(Environment.NewLine, "");
+                message.Headers[numeHeader] = valoareHeader;
             }
         }
 

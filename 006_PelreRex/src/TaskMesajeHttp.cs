@@ -15,7 +15,7 @@ internal class TaskMesajeHttp : TaskMain
     protected override async Task Run()
     {
         while (!_token.IsCancellationRequested)
-            await Task.WhenAll(MesajeHttp(), Task.Delay(3000, _token));
+            await Task.WhenAll(MesajeHttp(), Task.Delay(TaskManager.IntervalWorkerPermanent, _token));
     }
 
     private async Task MesajeHttp()

@@ -13,7 +13,7 @@ internal class TaskMesajeSms : TaskMain
     protected override async Task Run()
     {
         while (!_token.IsCancellationRequested)
-            await Task.WhenAll(MesajeSMS(), Task.Delay(3000, _token));
+            await Task.WhenAll(MesajeSMS(), Task.Delay(TaskManager.IntervalWorkerPermanent, _token));
     }
 
     private async Task MesajeSMS()

@@ -31,7 +31,7 @@ partial class TaskMesajeUpload : TaskMain
         {
             // Waiting on both tasks makes each cycle last at least three seconds, or longer if
             // MesajeUPL takes longer; a slow cycle is never overlapped by the next one.
-            await Task.WhenAll(MesajeUPL(), Task.Delay(3000, _token));
+            await Task.WhenAll(MesajeUPL(), Task.Delay(TaskManager.IntervalWorkerPermanent, _token));
         }
     }
 
@@ -145,9 +145,9 @@ partial class TaskMesajeUpload : TaskMain
                                                        CaleCheiePrivata = rowMesaj.Field<string>("cale_cheie_privata")!.Trim(),
                                                    }).Distinct();
 
-        foreach (ServerInfo serverFtp in distinctServers)
+        foreach (ServerInfo serverSftp in distinctServers)
         {
-            await MesajeSFTP(serverFtp, tableMesaje);
+            await MesajeSFTP(serverSftp, tableMesaje);
         }
     }
 
@@ -163,9 +163,9 @@ partial class TaskMesajeUpload : TaskMain
                                                        Parola = rowMesaj.Field<string>("parola")!.Trim()
                                                    }).Distinct();
 
-        foreach (ServerInfo serverFtp in distinctServers)
+        foreach (ServerInfo serverHttp in distinctServers)
         {
-            await MesajeHTTP(serverFtp, tableMesaje);
+            await MesajeHTTP(serverHttp, tableMesaje);
         }
     }
 
@@ -209,24 +209,24 @@ partial class TaskMesajeUpload : TaskMain
 
             var uriFtp = new Uri(serverInfo.Server);
             // If the URI has no port, Uri.Port gives the default FTP port, 21.
-            using var config = new AsyncFtpClient(uriFtp.Host, serverInfo.User, serverInfo.Parola, uriFtp.Port);
+            using var ftpClient = new AsyncFtpClient(uriFtp.Host, serverInfo.User, serverInfo.Parola, uriFtp.Port);
 
             // With Auto, FluentFTP tries an encrypted connection and falls back to plain FTP if
             // the server refuses it; an ftps address must be encrypted.
-            config.Config.EncryptionMode = uriFtp.Scheme == Uri.UriSchemeFtps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.Auto;
-            config.Config.ValidateAnyCertificate = false;
+            ftpClient.Config.EncryptionMode = uriFtp.Scheme == Uri.UriSchemeFtps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.Auto;
+            ftpClient.Config.ValidateAnyCertificate = false;
             // SslProtocols.None lets the operating system choose the TLS version.
-            config.Config.SslProtocols = SslProtocols.None;
+            ftpClient.Config.SslProtocols = SslProtocols.None;
 
             var serilogLogger = new SerilogLoggerFactory(_log).CreateLogger("FTP");
-            config.Logger = new FtpLogAdapter(serilogLogger);
+            ftpClient.Logger = new FtpLogAdapter(serilogLogger);
 
             _log.Information("Conectare la: {host}", uriFtp.Host);
-            await config.AutoConnect();
+            await ftpClient.AutoConnect();
             // Every file in the group goes to the path part of the server URI, so that directory
             // must already exist on the server.
-            await config.SetWorkingDirectory(Uri.UnescapeDataString(uriFtp.AbsolutePath));
-            _log.Information("Director de lucru: {path}", await config.GetWorkingDirectory());
+            await ftpClient.SetWorkingDirectory(uriFtp.LocalPath);
+            _log.Information("Director de lucru: {path}", await ftpClient.GetWorkingDirectory());
 
             string numeAtasament = "";
             string caleAtasament = "";
@@ -297,7 +297,7 @@ partial class TaskMesajeUpload : TaskMain
 
                     // Only errors from the upload itself are caught here; the row is marked and
                     // the loop goes on to the next file.
-                    await config.UploadBytes(bytesAtasament, numeAtasament);
+                    await ftpClient.UploadBytes(bytesAtasament, numeAtasament);
 
                     _log.Information("Incarcare completa '{numeAtasament}' -> '{uriFtp.AbsoluteUri}' OK", numeAtasament, uriFtp.AbsoluteUri);
                 }
@@ -505,7 +505,7 @@ partial class TaskMesajeUpload : TaskMain
 
                     byte[]? bytesAtasament = tabResult.Rows[0]["atasament"] as byte[];
 
-                    string uf8AuthorisationHeader = $"{serverInfo.Server}/{rowMesaj["numeAtasament"]}";
+                    string urlFisier = $"{serverInfo.Server}/{rowMesaj["numeAtasament"]}";
 
                     // Setting DefaultRequestHeaders is per client; a new client from the factory
                     // is created for every file, so headers from one server never reach another.
@@ -518,7 +518,7 @@ partial class TaskMesajeUpload : TaskMain
                     // A non-success status is logged, notified and marked in "eroare".
                     if (resp.IsSuccessStatusCode)
                     {
-                        _log.Information("A fost creat fisierul: {uri}", uf8AuthorisationHeader);
+                        _log.Information("A fost creat fisierul: {uri}", urlFisier);
                     }
                     else
                     {
@@ -611,11 +611,11 @@ partial class TaskMesajeUpload : TaskMain
                 string domeniu = System.Environment.UserDomainName;
                 // A user written as DOMAIN\name overrides the process domain; any other form keeps
                 // UserDomainName.
-                string[] user1 = user.Split('\\');
-                if (user1.Length == 2)
+                string[] userDomeniu = user.Split('\\');
+                if (userDomeniu.Length == 2)
                 {
-                    domeniu = user1[0];
-                    user = user1[1];
+                    domeniu = userDomeniu[0];
+                    user = userDomeniu[1];
                 }
                 // The folder is created and the file written under the given account, so the share
                 // permissions apply to that user and not to the service account.

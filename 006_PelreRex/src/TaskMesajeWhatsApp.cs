@@ -168,8 +168,7 @@ namespace PelreRex
                         for (int i = 0; i < 2; i++)
                         {
                             using HttpResponseMessage response = await http.PostAsync(url, content);
-                            string rs = await response.Content.ReadAsStringAsync();
-                            string reply = rs;
+                            string reply = await response.Content.ReadAsStringAsync();
                             _log.Information("S-a trimis catre {tel} mesajul: {json}", numar, jsonLog);
                             _log.Information("S-a primit de la {tel} raspunsul: {raspuns}", numar, reply);
 

@@ -107,15 +107,15 @@ namespace PelreRex
                             new SqlParameter("@codEmailPortalList", codPortal),
                             new SqlParameter("@emailSalariat", mail.From.Mailboxes.First().Address)
                         };
-                        var atat = Sql.ExecuteQuery("emailportal_fluturasi", parameters, System.Data.CommandType.StoredProcedure, loopConnection);
-                        var emailRaspuns = atat.Rows[0]["raspuns"].ToString()!.Trim();
-                        var cod_err = Convert.ToInt32(atat.Rows[0]["cod_err"]);
-                        var pl_pers = Convert.ToInt32(atat.Rows[0]["pl_pers"]);
-                        var id_pers = Convert.ToInt32(atat.Rows[0]["id_pers"]);
-                        var anluna = atat.Rows[0]["anluna"].ToString()!.Trim();
-                        var chenzina = Convert.ToInt32(atat.Rows[0]["chenzina"]);
-                        var id_rap = (decimal)atat.Rows[0]["id_rap"];
-                        var id_rap_sup = (decimal?)atat.Rows[0]["id_rap_sup"];
+                        var dtRaspuns = Sql.ExecuteQuery("emailportal_fluturasi", parameters, System.Data.CommandType.StoredProcedure, loopConnection);
+                        var emailRaspuns = dtRaspuns.Rows[0]["raspuns"].ToString()!.Trim();
+                        var cod_err = Convert.ToInt32(dtRaspuns.Rows[0]["cod_err"]);
+                        var pl_pers = Convert.ToInt32(dtRaspuns.Rows[0]["pl_pers"]);
+                        var id_pers = Convert.ToInt32(dtRaspuns.Rows[0]["id_pers"]);
+                        var anluna = dtRaspuns.Rows[0]["anluna"].ToString()!.Trim();
+                        var chenzina = Convert.ToInt32(dtRaspuns.Rows[0]["chenzina"]);
+                        var id_rap = (decimal)dtRaspuns.Rows[0]["id_rap"];
+                        var id_rap_sup = (decimal?)dtRaspuns.Rows[0]["id_rap_sup"];
 
                         var denumireAtasament = "Fluturasi salarii.pdf";
                         byte[] atasament = null!;
@@ -140,12 +140,11 @@ namespace PelreRex
                                 format = "pdf",
                                 ret_rap_gol = false
                             };
-                            var (result, mime, ext, msg) = await RapGen.Genereaza(rapPrm, _log, Sql.Server);
-                            atasament = result;
+                            (atasament, _, _, _) = await RapGen.Genereaza(rapPrm, _log, Sql.Server);
                         }
 
                         Utile.InregistrareEmail(_taskInfo, "Fluturasi salarii - EmailPortal.NexusERP", emailDeInterogat,
-                            mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string mime)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
+                            mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string cale)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
 
                         await client.DeleteMessageAsync(i);
                     }
@@ -180,10 +179,10 @@ namespace PelreRex
                             new SqlParameter("@idSesizare", idSesizare),
                             new SqlParameter("@emailText", mail.GetTextBody(MimeKit.Text.TextFormat.Plain).TrimEnd())
                         };
-                        var atat = Sql.ExecuteQuery("emailportal_service_CRM", parameters, System.Data.CommandType.StoredProcedure, loopConnection);
-                        var emailRaspuns = atat.Rows[0]["raspuns"].ToString()!.Trim();
-                        var cod_err = Convert.ToInt32(atat.Rows[0]["cod_err"]);
-                        atat = null;
+                        var dtRaspuns = Sql.ExecuteQuery("emailportal_service_CRM", parameters, System.Data.CommandType.StoredProcedure, loopConnection);
+                        var emailRaspuns = dtRaspuns.Rows[0]["raspuns"].ToString()!.Trim();
+                        var cod_err = Convert.ToInt32(dtRaspuns.Rows[0]["cod_err"]);
+                        dtRaspuns = null;
 
                         if (cod_err > 0)
                         {
@@ -223,14 +222,14 @@ namespace PelreRex
                             new SqlParameter("@codEmailPortalList", codPortal),
                             new SqlParameter("@emailPartener", mail.From.Mailboxes.First().Address)
                         };
-                        var atat = Sql.ExecuteQuery("emailportal_fisa_client", parameters, System.Data.CommandType.StoredProcedure, loopConnection);
-                        var emailRaspuns = atat.Rows[0]["raspuns"].ToString()!.Trim();
-                        var cod_err = Convert.ToInt32(atat.Rows[0]["cod_err"]);
-                        var pl_part = Convert.ToInt32(atat.Rows[0]["pl_part"]);
-                        var id_part = Convert.ToInt32(atat.Rows[0]["id_part"]);
-                        var anluna = atat.Rows[0]["anluna"].ToString()!.Trim();
-                        var id_rap = (decimal)atat.Rows[0]["id_rap"];
-                        var id_rap_sup = (decimal?)atat.Rows[0]["id_rap_sup"];
+                        var dtRaspuns = Sql.ExecuteQuery("emailportal_fisa_client", parameters, System.Data.CommandType.StoredProcedure, loopConnection);
+                        var emailRaspuns = dtRaspuns.Rows[0]["raspuns"].ToString()!.Trim();
+                        var cod_err = Convert.ToInt32(dtRaspuns.Rows[0]["cod_err"]);
+                        var pl_part = Convert.ToInt32(dtRaspuns.Rows[0]["pl_part"]);
+                        var id_part = Convert.ToInt32(dtRaspuns.Rows[0]["id_part"]);
+                        var anluna = dtRaspuns.Rows[0]["anluna"].ToString()!.Trim();
+                        var id_rap = (decimal)dtRaspuns.Rows[0]["id_rap"];
+                        var id_rap_sup = (decimal?)dtRaspuns.Rows[0]["id_rap_sup"];
 
                         var denumireAtasament = "Fisa Client.pdf";
                         byte[] atasament = null!;
@@ -255,12 +254,11 @@ namespace PelreRex
                                 format = "pdf",
                                 ret_rap_gol = false
                             };
-                            var (result, mime, ext, msg) = await RapGen.Genereaza(rapPrm, _log, Sql.Server);
-                            atasament = result;
+                            (atasament, _, _, _) = await RapGen.Genereaza(rapPrm, _log, Sql.Server);
                         }
 
                         Utile.InregistrareEmail(_taskInfo, "Fisa Client - EmailPortal.NexusERP", emailDeInterogat,
-                            mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string mime)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
+                            mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string cale)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
 
                         await client.DeleteMessageAsync(i);
                     }
@@ -293,14 +291,14 @@ namespace PelreRex
                             new SqlParameter("@codEmailPortalList", codPortal),
                             new SqlParameter("@emailPartener", mail.From.Mailboxes.First().Address)
                         };
-                        var atat = Sql.ExecuteQuery("emailportal_fisa_furnizor", parameters, System.Data.CommandType.StoredProcedure, loopConnection);
-                        var emailRaspuns = atat.Rows[0]["raspuns"].ToString()!.Trim();
-                        var cod_err = Convert.ToInt32(atat.Rows[0]["cod_err"]);
-                        var pl_part = Convert.ToInt32(atat.Rows[0]["pl_part"]);
-                        var id_part = Convert.ToInt32(atat.Rows[0]["id_part"]);
-                        var anluna = atat.Rows[0]["anluna"].ToString()!.Trim();
-                        var id_rap = (decimal)atat.Rows[0]["id_rap"];
-                        var id_rap_sup = (decimal?)atat.Rows[0]["id_rap_sup"];
+                        var dtRaspuns = Sql.ExecuteQuery("emailportal_fisa_furnizor", parameters, System.Data.CommandType.StoredProcedure, loopConnection);
+                        var emailRaspuns = dtRaspuns.Rows[0]["raspuns"].ToString()!.Trim();
+                        var cod_err = Convert.ToInt32(dtRaspuns.Rows[0]["cod_err"]);
+                        var pl_part = Convert.ToInt32(dtRaspuns.Rows[0]["pl_part"]);
+                        var id_part = Convert.ToInt32(dtRaspuns.Rows[0]["id_part"]);
+                        var anluna = dtRaspuns.Rows[0]["anluna"].ToString()!.Trim();
+                        var id_rap = (decimal)dtRaspuns.Rows[0]["id_rap"];
+                        var id_rap_sup = (decimal?)dtRaspuns.Rows[0]["id_rap_sup"];
 
                         var denumireAtasament = "Fisa Furnizor.pdf";
                         byte[] atasament = null!;
@@ -326,12 +324,11 @@ namespace PelreRex
                                 format = "pdf",
                                 ret_rap_gol = false
                             };
-                            var (result, mime, ext, msg) = await RapGen.Genereaza(rapPrm, _log, Sql.Server);
-                            atasament = result;
+                            (atasament, _, _, _) = await RapGen.Genereaza(rapPrm, _log, Sql.Server);
                         }
 
                         Utile.InregistrareEmail(_taskInfo, "Fisa Furnizor - EmailPortal.NexusERP", emailDeInterogat,
-                            mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string mime)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
+                            mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string cale)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
 
                         await client.DeleteMessageAsync(i);
                     }
@@ -416,12 +413,11 @@ namespace PelreRex
                                         format = "pdf",
                                         ret_rap_gol = false
                                     };
-                                    var (result, mime, ext, msg) = await RapGen.Genereaza(rapPrm, _log, Sql.Server);
-                                    atasament = result;
+                                    (atasament, _, _, _) = await RapGen.Genereaza(rapPrm, _log, Sql.Server);
                                 }
 
                                 Utile.InregistrareEmail(_taskInfo, "EmailPortal NexusERP", mail.From.Mailboxes.First().Address,
-                                    mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string mime)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
+                                    mail.From.Mailboxes.First().Address, "", "", emailRaspuns, new List<(string fileName, byte[] bytes, string cale)> { new(denumireAtasament, atasament, null!) }, "", null, 0L, _log);
                             }
 
                             await client.DeleteMessageAsync(i);
