@@ -50,15 +50,15 @@ namespace PelreRex
 	                                                    INNER JOIN [XECUTIVE].dbo.utilizatori u WITH (NOLOCK) ON d.utilizator_e_factura = u.nume AND u.spv_token_efact IS NOT NULL
 	                                                    WHERE d.valid = 1 AND d.activ = 1 AND d.desc_auto_efact = 1";
 
-                DataTable rgsfDataTable = Sql.ExecuteQuery(sqlQuery);
-                if (rgsfDataTable.Columns.Count > 0 && rgsfDataTable.Rows.Count > 0)
+                DataTable dtDosare = Sql.ExecuteQuery(sqlQuery);
+                if (dtDosare.Columns.Count > 0 && dtDosare.Rows.Count > 0)
                 {
-                    _log.Information("Au fost gasite {V} dosare aferente e-Factura!", rgsfDataTable.Rows.Count);
+                    _log.Information("Au fost gasite {V} dosare aferente e-Factura!", dtDosare.Rows.Count);
                     List<Task> taskList = [];
                     // One long-running task is started per file. WhenAll waits until all of them
                     // stop, and each stops only on cancellation, so the outer 5 minute loop finds
                     // and starts files only once per service run.
-                    foreach (DataRow row in rgsfDataTable.Rows)
+                    foreach (DataRow row in dtDosare.Rows)
                     {
                         taskList.Add(Dosar_Contabil_EFact_Desc(row["id"].ToString()
                                                                 , row["societate"].ToString()
@@ -221,13 +221,13 @@ namespace PelreRex
                             }
                             else
                             {
-                                RaspunsPagini? lstRasp = null;
+                                RaspunsPagini? raspunsPagini = null;
                                 // Any JSON error field is checked first; on the main code, "Nu
                                 // exista mesaje" counts as success and moves the saved date
                                 // forward, and every other error is thrown.
                                 if (json.Contains("\"eroare\":\""))
                                 {
-                                    RaspunsEroare lstRaspEroare = JsonSerializer.Deserialize<RaspunsEroare>(json);
+                                    RaspunsEroare raspunsEroare = JsonSerializer.Deserialize<RaspunsEroare>(json);
 
                                     //daca returneaza datele daca mai sunt date de preluat din ANAF
                                     //primim succes = false si mesajul "Nu exista mesaje" => facem actualizarea cu data + 5min pentru ultima descarcare
@@ -247,11 +247,11 @@ namespace PelreRex
                                         }
                                     }
                                     else
-                                        throw new Exception(lstRaspEroare.eroare);
+                                        throw new Exception(raspunsEroare.eroare);
                                 }
                                 else
                                 {
-                                    lstRasp = JsonSerializer.Deserialize<RaspunsPagini>(json);
+                                    raspunsPagini = JsonSerializer.Deserialize<RaspunsPagini>(json);
 
                                     SqlParameter[] sqlParameters = [new SqlParameter("@json_mesaje", json), new SqlParameter("@cif", cui)];
                                     // The stored procedure receives the whole page and returns the
@@ -269,7 +269,7 @@ namespace PelreRex
                                         foreach (DataRow mesajRow in mesajeDT.Rows)
                                         {
                                             urlToGo = "";
-                                            byte[] pdfByte = null;
+                                            byte[] bytesZip = null;
 
                                             if (e_fact_testare)
                                             {
@@ -280,9 +280,7 @@ namespace PelreRex
                                                 urlToGo = @"https://api.anaf.ro/prod/FCTEL/rest/descarcare?id=";
                                             }
 
-                                            var (pdfByde, eroarePdf) = await DescarcaMesajToken(urlToGo + mesajRow["id"]?.ToString(), spv_token_efant);
-                                            pdfByte = pdfByde;
-                                            eroare = eroarePdf;
+                                            (bytesZip, eroare) = await DescarcaMesajToken(urlToGo + mesajRow["id"]?.ToString(), spv_token_efant);
                                             // A failed message is logged and the loop goes on, but
                                             // areErori keeps the saved date from moving so the
                                             // window is tried again.
@@ -293,9 +291,9 @@ namespace PelreRex
                                             }
                                             else
                                             {
-                                                if (pdfByte is not null)
+                                                if (bytesZip is not null)
                                                 {
-                                                    using (var streamZip = new MemoryStream(pdfByte))
+                                                    using (var streamZip = new MemoryStream(bytesZip))
                                                     {
                                                         using (var arhZip = new ZipArchive(streamZip))
                                                         {
@@ -322,14 +320,14 @@ namespace PelreRex
                                                                             new SqlParameter("@pdfByteSemnatura", xmlSemnaturaStream),
                                                                             new SqlParameter("@user", "sa")
                                                                             ];
-                                                                    DataTable pathStorage = Sql.ExecuteQuery($@"{NumeBazaDate(societate)}.dbo.dosar_contabil_salvare_mesaj_anaf_in_arhiva_efact", sqlParams, CommandType.StoredProcedure);
+                                                                    DataTable dtStorage = Sql.ExecuteQuery($@"{NumeBazaDate(societate)}.dbo.dosar_contabil_salvare_mesaj_anaf_in_arhiva_efact", sqlParams, CommandType.StoredProcedure);
 
                                                                     // A returned storage row with a rooted path copies
                                                                     // the original zip there. A failed copy is only
                                                                     // logged and does not mark the run as failed.
-                                                                    if (pathStorage.Rows.Count > 0)
+                                                                    if (dtStorage.Rows.Count > 0)
                                                                     {
-                                                                        DataRow row = pathStorage.Rows[0];
+                                                                        DataRow row = dtStorage.Rows[0];
                                                                         string storageTip = row["storage_tip"].ToString();
                                                                         string storageUser = row["storage_user"].ToString();
                                                                         string storagePass = row["storage_pass"].ToString();
@@ -365,12 +363,12 @@ namespace PelreRex
                                     }
 
                                     //preluam datele ramase din pagini
-                                    lstRasp = JsonSerializer.Deserialize<RaspunsPagini>(json);
+                                    raspunsPagini = JsonSerializer.Deserialize<RaspunsPagini>(json);
                                     // Later pages are fetched recursively with the same window.
                                     // The nested call does its own wait and returns "", then this
                                     // call returns at once, so a run of N pages waits N times, and
                                     // only the last page saves the dates.
-                                    if (lstRasp.numar_total_pagini > 1 && pagina < lstRasp.numar_total_pagini)
+                                    if (raspunsPagini.numar_total_pagini > 1 && pagina < raspunsPagini.numar_total_pagini)
                                     {
                                         pagina += 1;
                                         await DescarcaEFactura(id_dosar, cui, cui_tva, societate, e_fact_testare, pagina, areErori, spv_token_efant,
@@ -463,8 +461,7 @@ namespace PelreRex
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 string raspuns = "";
                 HttpResponseMessage result = await client.GetAsync(urlToGo);
-                string text = await result.Content.ReadAsStringAsync();
-                raspuns = text;
+                raspuns = await result.Content.ReadAsStringAsync();
                 if (result.StatusCode != HttpStatusCode.OK)
                 {
                     eroare = "Raspuns site eronat (" + result.ReasonPhrase + ")";

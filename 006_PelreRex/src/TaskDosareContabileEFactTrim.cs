@@ -41,13 +41,13 @@ namespace PelreRex
                 // Selects users whose token is within the last 7 days of its validity window.
                 // 129600 minutes is 90 days, so a token dated on day 0 is picked from day 83 until
                 // day 90 and not after that.
-                DataTable refreshToken = Sql.ExecuteQuery(@"SELECT id, nume, spv_token_refresh_efact = CAST(DecryptByPassPhrase('PASSPHRASE_PLACEHOLDER', spv_token_refresh_efact) AS VARCHAR(4000)) 
+                DataTable dtUtilizatoriRefresh = Sql.ExecuteQuery(@"SELECT id, nume, spv_token_refresh_efact = CAST(DecryptByPassPhrase('PASSPHRASE_PLACEHOLDER', spv_token_refresh_efact) AS VARCHAR(4000)) 
                                                                     FROM xecutive..utilizatori
                                                                     WHERE spv_token_efact IS NOT NULL AND GETDATE() BETWEEN DATEADD(DAY, -7, DATEADD(MINUTE, 129600, spv_token_date_efact)) AND DATEADD(MINUTE, 129600, spv_token_date_efact)");
 
                 // Tokens are renewed before any upload so the access tokens read by the next query
                 // are the fresh ones.
-                foreach (DataRow row in refreshToken.Rows)
+                foreach (DataRow row in dtUtilizatoriRefresh.Rows)
                 {
                     await RefreshToken_eFactura(row);
                 }
@@ -56,14 +56,14 @@ namespace PelreRex
                 // Files are joined to their company only while the company is not updating, and to
                 // the user named for e-Factura only when that user has a token; files without
                 // either are skipped this pass.
-                DataTable actualizDosare = Sql.ExecuteQuery(@"IF EXISTS(SELECT 1 FROM [XECUTIVE].dbo.dosare_contabile WITH (NOLOCK) WHERE valid = 1 AND activ = 1 AND trim_auto_efact = 1/* AND detrimis_efact = 1*/)
+                DataTable dtDosare = Sql.ExecuteQuery(@"IF EXISTS(SELECT 1 FROM [XECUTIVE].dbo.dosare_contabile WITH (NOLOCK) WHERE valid = 1 AND activ = 1 AND trim_auto_efact = 1/* AND detrimis_efact = 1*/)
                                                                 SELECT d.id AS id_dosar, TRIM(s.denumire) AS societate, d.cif, d.e_fact_testare, 
 		                                                                CAST(DecryptByPassPhrase('PASSPHRASE_PLACEHOLDER', u.spv_token_efact) AS VARCHAR(4000)) AS spv_token_efact        
                                                                     FROM [XECUTIVE].dbo.dosare_contabile d
 	                                                                INNER JOIN [XECUTIVE].dbo.societati s WITH (NOLOCK) ON d.db_guid = s.db_guid AND s.updating = 0
 	                                                                INNER JOIN [XECUTIVE].dbo.utilizatori u WITH (NOLOCK) ON d.utilizator_e_factura = u.nume AND u.spv_token_efact IS NOT NULL
 	                                                                WHERE d.valid = 1 AND d.activ = 1 AND d.trim_auto_efact = 1/* AND d.detrimis_efact = 1*/");
-                foreach (DataRow row in actualizDosare.Rows)
+                foreach (DataRow row in dtDosare.Rows)
                 {
                     string societate = row["societate"].ToString();
                     var log = _log.ForContext("Societate", societate);
@@ -177,9 +177,7 @@ namespace PelreRex
                                             urlToGo = "https://api.anaf.ro/prod/FCTEL/rest/uploadb2c?standard=" + tipEfact + "&cif=" + codFisc + @extern + autofactura;
                                     }
 
-                                    var (si, er) = await MyWebRequestFacturaTokenAsync(urlToGo, row["spv_token_efact"].ToString(), fisierXML);
-                                    idSolicitare = si;
-                                    eroare = er;
+                                    (idSolicitare, eroare) = await MyWebRequestFacturaTokenAsync(urlToGo, row["spv_token_efact"].ToString(), fisierXML);
 
                                 }
                             }
@@ -204,9 +202,7 @@ namespace PelreRex
                                     adr = "https://api.anaf.ro/prod/FCTEL/rest/upload?standard=RASP&cif=" + cif;
                                 }
 
-                                var (si, er) = await MyWebRequestFacturaTokenAsync(adr, row["spv_token_efact"].ToString(), fisierXML);
-                                idSolicitare = si;
-                                eroare = er;
+                                (idSolicitare, eroare) = await MyWebRequestFacturaTokenAsync(adr, row["spv_token_efact"].ToString(), fisierXML);
                             }
 
                             // A returned upload index wins over any error text; when both are
@@ -289,15 +285,15 @@ namespace PelreRex
                 if (jsonResult.Contains("access_token"))
                 {
                     using JsonDocument responseJson = JsonDocument.Parse(jsonResult);
-                    var accessCode = responseJson.RootElement.GetProperty("access_token").ToString();
-                    var refreshCode = responseJson.RootElement.GetProperty("refresh_token").ToString();
+                    var accessToken = responseJson.RootElement.GetProperty("access_token").ToString();
+                    var refreshToken = responseJson.RootElement.GetProperty("refresh_token").ToString();
 
                     SqlParameter[] arrParams =
                         [
                          new SqlParameter("@id_user", row["id"]),
-                            new SqlParameter("@token", accessCode),
+                            new SqlParameter("@token", accessToken),
                             new SqlParameter("@spv_token_date", DateTime.Now),
-                            new SqlParameter("@refreshToken", refreshCode)
+                            new SqlParameter("@refreshToken", refreshToken)
                             ];
                     Sql.ExecuteNonQuery("UPDATE xecutive..utilizatori SET spv_token_efact = EncryptByPassPhrase('PASSPHRASE_PLACEHOLDER', @token), \r\n                                                                                spv_token_date_efact = @spv_token_date,\r\n                                                                                spv_token_refresh_efact = EncryptByPassPhrase('PASSPHRASE_PLACEHOLDER', @refreshToken)\r\n                                                WHERE id = @id_user", arrParams);
 
@@ -327,29 +323,28 @@ namespace PelreRex
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
                 using StringContent httpContent = new StringContent(xml);
-                using HttpResponseMessage httpWebResponse = await client.PostAsync(urlToGo, httpContent);
+                using HttpResponseMessage response = await client.PostAsync(urlToGo, httpContent);
 
-                string htmlResult = "";
+                string raspuns = "";
 
-                string ret = await httpWebResponse.Content.ReadAsStringAsync();
-                htmlResult = ret;
+                raspuns = await response.Content.ReadAsStringAsync();
 
                 // Any status other than 200 returns only the reason phrase; the body is not kept.
-                if (httpWebResponse.StatusCode != System.Net.HttpStatusCode.OK)
+                if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 {
-                    eroare = "Raspuns site eronat (" + httpWebResponse.ReasonPhrase + ")";
+                    eroare = "Raspuns site eronat (" + response.ReasonPhrase + ")";
                     return (idSolicitare, eroare);
                 }
 
                 idSolicitare = "";
 
-                if (htmlResult.Contains("Mentenanta sistem"))
+                if (raspuns.Contains("Mentenanta sistem"))
                 {
                     eroare = "Raspuns site eronat (Site ANAF in mentenanta)";
                     return (idSolicitare, eroare);
                 }
 
-                StringReader theReader = new StringReader(htmlResult);
+                StringReader theReader = new StringReader(raspuns);
                 DataSet theDataSet = new DataSet();
                 // The service answers with XML; the upload index is taken as the index_incarcare
                 // attribute of the first row of the first table.
@@ -358,7 +353,7 @@ namespace PelreRex
                     idSolicitare = theDataSet.Tables[0].Rows[0]["index_incarcare"].ToString();
 
                 if (idSolicitare == "")
-                    eroare = htmlResult;
+                    eroare = raspuns;
             }
             catch (Exception ex)
             {

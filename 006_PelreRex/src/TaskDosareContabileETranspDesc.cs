@@ -59,12 +59,12 @@ namespace PelreRex
                     // can store refreshed values.
                     dosareTable.Columns["min_desc_etransp"].ReadOnly = false;   // ca sa pot actualiza ul
                     dosareTable.Columns["nr_zile"].ReadOnly = false;   // ca sa pot actualiza ul
-                    List<Task> lstactualizDosareTasks = [];
+                    List<Task> taskuriDosare = [];
                     foreach (DataRow row in dosareTable.Rows)
                     {
-                        lstactualizDosareTasks.Add(Dosar_Contabil_ETransp_Desc(row));
+                        taskuriDosare.Add(Dosar_Contabil_ETransp_Desc(row));
                     }
-                    await Task.WhenAll(lstactualizDosareTasks);
+                    await Task.WhenAll(taskuriDosare);
                 }
             }
             catch (Exception exception)
@@ -111,53 +111,53 @@ namespace PelreRex
             }
         }
 
-        private async Task<string> DescarcaETransport(DataRow rd, string id_dosar, string cui, string societate, bool e_fact_testare)
+        private async Task<string> DescarcaETransport(DataRow rowDosar, string id_dosar, string cui, string societate, bool e_transp_testare)
         {
             string result = "";
             _log.ForContext(propertyName: "Societate", societate).Information("Descarcare mesaje aferente e-Transport pentru CUI {cui}!", cui);
 
             try
             {
-                var tokenANAF = rd["spv_token_etransp"].ToString();
+                var tokenANAF = rowDosar["spv_token_etransp"].ToString();
 
                 // Days requested are capped at 60 and at least 1; for example 180 becomes 60 and 0
                 // becomes 1.
-                int nrZile = Convert.ToInt32(rd["nr_zile"]);   //90 zilele maxime dar fac max 60
+                int nrZile = Convert.ToInt32(rowDosar["nr_zile"]);   //90 zilele maxime dar fac max 60
                 nrZile = Math.Min(60, nrZile);
 
                 if (nrZile == 0)
                     nrZile = 1;
 
                 string url = "";
-                if (e_fact_testare)
+                if (e_transp_testare)
                     url = "https://api.anaf.ro/test/ETRANSPORT/ws/v1/lista/";  // test
                 else
                     url = "https://api.anaf.ro/prod/ETRANSPORT/ws/v1/lista/";  //productie
 
                 url = url + nrZile.ToString() + "/" + cui;
 
-                (string fisierXML, string eroare) = await TaskDosareContabileEFactDesc.DescarcaMesajeToken(url, tokenANAF);
+                (string raspunsJson, string eroare) = await TaskDosareContabileEFactDesc.DescarcaMesajeToken(url, tokenANAF);
 
                 if (eroare != "")
                 {
                     throw new Exception(eroare);
                 }
 
-                if (string.IsNullOrWhiteSpace(fisierXML))
+                if (string.IsNullOrWhiteSpace(raspunsJson))
                 {
                     throw new Exception("A aparut o problema la citirea listei de facturi din Spațiu Privat Virtual al ANAF! Va rugam incercati mai tarziu!");
                 }
-                else if (fisierXML.Contains("Utilizator neautorizat"))
+                else if (raspunsJson.Contains("Utilizator neautorizat"))
                 {
                     throw new Exception("A aparut o problema la autentificarea in Spațiu Privat Virtual al ANAF! Utilizator neautorizat! Va rugam sa verificati ca certificatul are rolurile corecte.");
                 }
-                else if (fisierXML.Contains("\"errorMessage\":\""))
+                else if (raspunsJson.Contains("\"errorMessage\":\""))
                 {
-                    var jsonERR = System.Text.Json.JsonSerializer.Deserialize<TaskDosareContabileEFactDesc.RaspunsEroare>(fisierXML);
+                    var jsonERR = System.Text.Json.JsonSerializer.Deserialize<TaskDosareContabileEFactDesc.RaspunsEroare>(raspunsJson);
 
                     // A "no messages" error still counts as a successful check and moves the last
                     // download date forward.
-                    if (fisierXML.Contains("Nu exista mesaje")) //nu exista mesaje noi
+                    if (raspunsJson.Contains("Nu exista mesaje")) //nu exista mesaje noi
                     {
                         SqlParameter[] arrParams =
                         [
@@ -166,13 +166,13 @@ namespace PelreRex
                         Sql.ExecuteQuery(@"UPDATE XECUTIVE.dbo.dosare_contabile SET ult_desc_etransp = GETDATE() WHERE id = @id", arrParams);
                     }
                     else
-                        throw new Exception(fisierXML);
+                        throw new Exception(raspunsJson);
                 }
                 else
                 {
                     SqlParameter[] arrParams1 =
                     [
-                        new SqlParameter("@json_mesaje", fisierXML),
+                        new SqlParameter("@json_mesaje", raspunsJson),
                         new SqlParameter("@cif", cui)
                     ];
                     // The procedure receives the whole message list and returns only the messages
@@ -219,7 +219,7 @@ namespace PelreRex
 
             // The wait runs after both success and failure, so a failing file is retried only
             // after its interval; cancellation ends it by throwing.
-            await Task.Delay(TimeSpan.FromMinutes(Convert.ToInt16(rd["min_desc_etransp"])), _token);
+            await Task.Delay(TimeSpan.FromMinutes(Convert.ToInt16(rowDosar["min_desc_etransp"])), _token);
 
             return result;
         }

@@ -151,25 +151,25 @@ namespace PelreRex
                                 // The reply is assumed to be JSON with either stare or an Errors
                                 // array. A body that is not JSON throws and is logged by the
                                 // per-request catch.
-                                var dserCorrectionResponse = JsonSerializer.Deserialize<RaspunsStare>(raspunsSite);
+                                var raspunsStare = JsonSerializer.Deserialize<RaspunsStare>(raspunsSite);
 
-                                dateResponse = dserCorrectionResponse.dateResponse;
+                                dateResponse = raspunsStare.dateResponse;
 
 
                                 // A plain substring test. Errors[0] is assumed present whenever
                                 // the text "errorMessage" appears anywhere in the reply.
                                 if (raspunsSite.Contains("errorMessage"))
                                 {
-                                    stareStr = dserCorrectionResponse.Errors[0].errorMessage;
+                                    stareStr = raspunsStare.Errors[0].errorMessage;
                                 }
                                 else
                                 {
-                                    stareStr = dserCorrectionResponse.stare;
+                                    stareStr = raspunsStare.stare;
                                 }
 
                                 _log.Information("Solicitare trimisa cu succes {tip}, Societatea {societate}, Detalii document: {detalii}, Id solicitare: {id_solicitare}, Stare: {detalii}", drSol["tip"], societate, drSol["detalii"], drSol["id_solicitare"], stareStr);
 
-                                byte[]? arrayBytesXmlFactura = null;
+                                byte[]? bytesRaspuns = null;
                                 var encoding = Encoding.UTF8;
                                 // Turns the raw reply into UTF-8 bytes to archive it. This is the
                                 // same result as Encoding.UTF8.GetBytes, since the writer was
@@ -181,7 +181,7 @@ namespace PelreRex
                                         sw.Write(raspunsSite);
                                         sw.Flush();
                                         ms.Position = 0;
-                                        arrayBytesXmlFactura = ms.ToArray();
+                                        bytesRaspuns = ms.ToArray();
                                     }
                                 }
 
@@ -192,7 +192,7 @@ namespace PelreRex
                                     new SqlParameter("@data_creare", dateResponse),
                                     new SqlParameter("@id_solicitare", drSol["id_solicitare"]),
                                     new SqlParameter("@tip", "VERIFICARE STARE"),
-                                    new SqlParameter("@pdfByte", arrayBytesXmlFactura),
+                                    new SqlParameter("@pdfByte", bytesRaspuns),
                                     new SqlParameter("@user", "sa"),
                                 };
 
@@ -299,7 +299,7 @@ namespace PelreRex
 
                                 var xmlDoc = "";
                                 var idSolicitare = "";
-                                var unique = "";
+                                var uit = "";
 
                                 var exportXmlMesaj = Sql.ExecuteQuery("[" + societateSql + "].[dbo]." + nume_proc, listParamsProcSale.ToArray(), CommandType.StoredProcedure);
 
@@ -336,7 +336,7 @@ namespace PelreRex
                                         urlToGo = "https://api.anaf.ro/prod/ETRANSPORT/ws/v1/upload/ETRANSP/" + cif + "/2";
 
                                     // Creare notificare SPV
-                                    (idSolicitare, unique, tempInsert) = await MyWebRequestTransportTokenAsync(urlToGo,
+                                    (idSolicitare, uit, tempInsert) = await MyWebRequestTransportTokenAsync(urlToGo,
                                                                                         dr["spv_token_etransp"].ToString(),
                                                                                         xmlDoc);
                                 }
@@ -349,11 +349,11 @@ namespace PelreRex
                                     new SqlParameter("@id", drSol["id"]),
                                     new SqlParameter("@id_solicitare", idSolicitare),
                                     new SqlParameter("@tip", drSol["tip"]),
-                                    new SqlParameter("@UIT", unique) };
+                                    new SqlParameter("@UIT", uit) };
 
                                     Sql.ExecuteQuery("[" + societateSql + "].[dbo].dosar_contabil_actualizez_solicitare_etransp", sqlParamsUpdSolicitare, CommandType.StoredProcedure);
 
-                                    _log.Information("Solicitare trimisa cu succes {tip}, Societatea {societate}, Detalii document: {detalii}, Id solicitare: {idSolicitare}, UIT: {UIT}", drSol["tip"], societate, drSol["detalii"], idSolicitare, unique);
+                                    _log.Information("Solicitare trimisa cu succes {tip}, Societatea {societate}, Detalii document: {detalii}, Id solicitare: {idSolicitare}, UIT: {UIT}", drSol["tip"], societate, drSol["detalii"], idSolicitare, uit);
                                 }
                                 else
                                 {
@@ -479,13 +479,13 @@ namespace PelreRex
 
                 using var httpContent = new StringContent(xml, Encoding.UTF8, "application/xml");
 
-                using var httpWebResponse = await httpClient.PostAsync(urlToGo, httpContent);
+                using var response = await httpClient.PostAsync(urlToGo, httpContent);
 
                 string raspunsSite = "";
-                raspunsSite = await httpWebResponse.Content.ReadAsStringAsync();
+                raspunsSite = await response.Content.ReadAsStringAsync();
                 // A 200 reply is treated as success only if it does not contain "Errors". An empty
                 // index_incarcare turns the whole reply into the error text.
-                if (httpWebResponse.StatusCode == HttpStatusCode.OK && !raspunsSite.Contains("Errors"))
+                if (response.StatusCode == HttpStatusCode.OK && !raspunsSite.Contains("Errors"))
                 {
                     idSolicitare = "";
 
@@ -516,7 +516,7 @@ namespace PelreRex
                         eroare = "Eroare: " + erroriConcatenate;
                     }
                     else
-                        eroare = "Raspuns site eronat (" + httpWebResponse.ReasonPhrase + ")";
+                        eroare = "Raspuns site eronat (" + response.ReasonPhrase + ")";
                 }
             }
             catch (Exception ex)

@@ -17,7 +17,7 @@ namespace PelreRex
                 // companies, since WhenAll waits for every task.
                 await Task.WhenAll(
                     DosareContabileProcesare(),
-                    Task.Delay(3000, _token)
+                    Task.Delay(TaskManager.IntervalWorkerPermanent, _token)
                 );
             }
         }
