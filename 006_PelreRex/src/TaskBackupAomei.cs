@@ -82,8 +82,8 @@ namespace PelreRex
                     _ftp = new AsyncFtpClient(_uriDirectorSalvari.Host, _user, _parola, _uriDirectorSalvari.Port);
                     _ftp.Config.EncryptionMode = FtpEncryptionMode.Auto;
                     _ftp.Config.SslProtocols = SslProtocols.None;
-                    var log = new SerilogLoggerFactory(_log);
-                    _ftp.Logger = new FtpLogAdapter(log.CreateLogger("FTP"));
+                    var loggerFactory = new SerilogLoggerFactory(_log);
+                    _ftp.Logger = new FtpLogAdapter(loggerFactory.CreateLogger("FTP"));
                     await _ftp.AutoConnect();
                     // Later upload, listing and delete calls use names relative to this directory.
                     await _ftp.SetWorkingDirectory(_uriDirectorSalvari.LocalPath);
@@ -159,8 +159,7 @@ namespace PelreRex
                 if (directorSalvare.EndsWith("\\"))
                     directorSalvare = directorSalvare.Substring(0, directorSalvare.Length - 1);
 
-                var litera_partitie = partitie[0];
-                var drive = litera_partitie.ToString();
+                var drive = partitie[0].ToString();
                 string? stderr = null;
 
                 _log.Information("Salvare {denumireFisierSalvareFaraExt}\\{denumireFisierSalvareFaraExt}.adi...", denumireFisierSalvareFaraExt, denumireFisierSalvareFaraExt);

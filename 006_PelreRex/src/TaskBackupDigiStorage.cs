@@ -31,9 +31,9 @@ internal class TaskBackupDigiStorage: TaskMain
             };
             DataTable dtTask = Sql.ExecuteQuery(@"SELECT login, parola, parola_zip, nr_salvari, replicare_email FROM xecutive.dbo.tasks WHERE id = @id", parameters);
 
-            bool replicaPtTodt = dtTask.Rows[0].Field<bool>("replicare_email");
+            bool toateSocietatile = dtTask.Rows[0].Field<bool>("replicare_email");
             DataTable tbSocietati = new DataTable("societati");
-            if (replicaPtTodt)
+            if (toateSocietatile)
             {
                 _log.Information("Salvez toate bazele de date");
                 tbSocietati = Sql.ExecuteQuery(@"
@@ -302,9 +302,9 @@ ORDER BY denumire
         string dirTmp = Path.GetDirectoryName(fisBak)!;
         string fisZip = Path.Combine(dirTmp, soc + "_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".zip");
         using FileStream zipStream = File.Open(fisZip, FileMode.Create);
-        using ZipArchive zarh = await ZipArchive.CreateAsync(zipStream, ZipArchiveMode.Create, false, null);
+        using ZipArchive arhivaZip = await ZipArchive.CreateAsync(zipStream, ZipArchiveMode.Create, false, null);
         log.Information("Arhivez backup-ul: '{V1}' -> '{V2}'", fisBak, fisZip);
-        zarh.CreateEntryFromFile(fisBak, Path.GetFileName(fisBak), CompressionLevel.Optimal);
+        arhivaZip.CreateEntryFromFile(fisBak, Path.GetFileName(fisBak), CompressionLevel.Optimal);
         if (soc != "XECUTIVE" && Directory.Exists(arhDir))
         {
             log.Information("Arhivez directorul arhiva: '{dirArh}' -> '{fisZip}'", arhDir, fisZip);
@@ -312,7 +312,7 @@ ORDER BY denumire
             foreach (FileInfo fi in di.EnumerateFiles("*", SearchOption.AllDirectories))
             {
                 string entryPath = Path.GetRelativePath(Path.Combine(arhDir, ".."), fi.FullName);
-                zarh.CreateEntryFromFile(fi.FullName, entryPath, CompressionLevel.Optimal);
+                arhivaZip.CreateEntryFromFile(fi.FullName, entryPath, CompressionLevel.Optimal);
             }
         }
         return fisZip;
@@ -383,8 +383,8 @@ ORDER BY denumire
                     .Where(d => d.IsReady && d.DriveType == DriveType.Fixed && d.TotalFreeSpace > 0)
                     .OrderByDescending(d => d.TotalFreeSpace)
                     .FirstOrDefault();
-        string base2 = Path.Combine(di.RootDirectory.FullName, Guid.NewGuid().ToString());
-        Directory.CreateDirectory(base2);
-        return base2;
+        string dirTemp = Path.Combine(di.RootDirectory.FullName, Guid.NewGuid().ToString());
+        Directory.CreateDirectory(dirTemp);
+        return dirTemp;
     }
 }

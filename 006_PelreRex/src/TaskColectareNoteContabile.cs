@@ -11,7 +11,7 @@ namespace PelreRex
             {
                 // Waiting on the 3-second delay together with the collection makes each round last
                 // at least 3 seconds. A slow collection pushes back the next round.
-                await Task.WhenAll(ColectareNoteContabile(), Task.Delay(3000, _token));
+                await Task.WhenAll(ColectareNoteContabile(), Task.Delay(TaskManager.IntervalWorkerPermanent, _token));
             }
         }
 
@@ -95,15 +95,15 @@ namespace PelreRex
             {
                 // Keeps only the text after the first "Message: ", for example "Error 50000,
                 // Message: X" becomes "X". A match at position 0 leaves the text unchanged.
-                string exMsgErly = ex.Message;
-                int indexMsg = exMsgErly.IndexOf("Message: ");
+                string eroare = ex.Message;
+                int indexMsg = eroare.IndexOf("Message: ");
                 if (indexMsg > 0)
                 {
                     int indexPlus = "Message: ".Length;
-                    exMsgErly = exMsgErly.Substring(indexMsg + indexPlus);
+                    eroare = eroare.Substring(indexMsg + indexPlus);
                 }
 
-                log.Error(ex, "([{denSoc}]) Eroare colectare: {str}", denSoc, exMsgErly);
+                log.Error(ex, "([{denSoc}]) Eroare colectare: {str}", denSoc, eroare);
             }
             catch (Exception ex)
             {

@@ -75,8 +75,7 @@ internal class TaskCursuriValutare : TaskMain
 
         if (tipSoc == "M")
         {
-            string html = await httpClient.GetStringAsync(@"http://bnm.md/md/official_exchange_rates?get_xml=1&date=" + data.ToString("dd.MM.yyyy"));
-            web = html;
+            web = await httpClient.GetStringAsync(@"http://bnm.md/md/official_exchange_rates?get_xml=1&date=" + data.ToString("dd.MM.yyyy"));
 
             if (web != string.Empty)
             {
@@ -95,8 +94,7 @@ internal class TaskCursuriValutare : TaskMain
         }
         else
         {
-            string html = await httpClient.GetStringAsync(@"http://rates.example/get-curs.php?z=" + data.ToString("dd.MM.yyyy") + "&d=" + cPresc);
-            web = html;
+            web = await httpClient.GetStringAsync(@"http://rates.example/get-curs.php?z=" + data.ToString("dd.MM.yyyy") + "&d=" + cPresc);
 
             if (!string.Equals(web, string.Empty))
             {

@@ -28,7 +28,7 @@ namespace PelreRex
                 // Cancellation makes the delay throw, which ends the loop by leaving Run.
                 await Task.WhenAll(
                     VerificaPatch(),
-                    Task.Delay(3000, _token)
+                    Task.Delay(TaskManager.IntervalWorkerPermanent, _token)
                     );
 
             }
@@ -116,8 +116,8 @@ namespace PelreRex
                         throw new Exception(respDoc.RootElement.GetRawText());
                 }
 
-                var customer = JsonDocument.Parse(textRasp).RootElement;
-                if (customer.TryGetProperty("Patch", out JsonElement patchuri))
+                var radacinaRaspuns = JsonDocument.Parse(textRasp).RootElement;
+                if (radacinaRaspuns.TryGetProperty("Patch", out JsonElement patchuri))
                 {
                     StringBuilder listaPatchuri = new();
                     listaPatchuri.AppendLine("Am descarcat noutatile pentru patch-urile:");
@@ -127,12 +127,12 @@ namespace PelreRex
                         string patchData = patch.GetProperty("Data_publicare").GetDateTime().ToString("dd.MM.yyyy HH:mm.ss");
 
                         // Versiune packs year, version and patch into decimal groups of three
-                        // digits. For 25012003: year 25, lunaPatch 25012, version 25012 - 25000 =
-                        // 12, patch 25012003 - 25012000 = 3, logged as 25.12.3.
+                        // digits. For 25012003: year 25, anVersiunePatch 25012, version 25012 -
+                        // 25000 = 12, patch 25012003 - 25012000 = 3, logged as 25.12.3.
                         int anPatch = patchVersiune / 1000000;
-                        int lunaPatch = patchVersiune / 1000;
-                        int versiunePatch = lunaPatch - (anPatch * 1000);
-                        int patchPatch = patchVersiune - (lunaPatch * 1000);
+                        int anVersiunePatch = patchVersiune / 1000;
+                        int versiunePatch = anVersiunePatch - (anPatch * 1000);
+                        int patchPatch = patchVersiune - (anVersiunePatch * 1000);
 
                         listaPatchuri.AppendLine($"{anPatch}.{versiunePatch}.{patchPatch} ({patchData})");
 

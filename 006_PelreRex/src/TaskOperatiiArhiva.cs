@@ -20,7 +20,7 @@ namespace PelreRex
             {
                 // A new batch starts at most every 3 seconds. Cancelling the token ends the loop
                 // by making the delay throw.
-                await Task.WhenAll(ProceseazaOperatii(), Task.Delay(3000, _token));
+                await Task.WhenAll(ProceseazaOperatii(), Task.Delay(TaskManager.IntervalWorkerPermanent, _token));
             }
         }
 

@@ -71,8 +71,8 @@ namespace PelreRex
 
                 // E-mail mode applies only to type "TRI". Any other type always takes the online
                 // branch.
-                bool raspunsReplicareEmail = _taskInfo.ReplicareEmail && _taskInfo.Type == "TRI";
-                if (raspunsReplicareEmail)
+                bool replicarePrinEmail = _taskInfo.ReplicareEmail && _taskInfo.Type == "TRI";
+                if (replicarePrinEmail)
                 {
                     // Returns the e-mail of the plucru row with id 1, but only when the company's
                     // working point has replicare_email = 1. Otherwise there is no row, the result
