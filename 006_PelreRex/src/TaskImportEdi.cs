@@ -99,7 +99,7 @@ namespace PelreRex
 					string cui = dtEdiRow["cui_part"].ToString().Trim();
 					string gln = dtEdiRow["gln_part"].ToString().Trim();
 					short perioada = Convert.ToInt16(dtEdiRow["per_disp"]);
-					decimal idEslDragonGuard = (dtEdiRow["id_esl"] == DBNull.Value ? 0 : (decimal)dtEdiRow["id_esl"]);
+					decimal idEsl = (dtEdiRow["id_esl"] == DBNull.Value ? 0 : (decimal)dtEdiRow["id_esl"]);
 					string caleCheiePrivata = dtEdiRow["cale_cheie_privata"].ToString().Trim();
 					object startDate = dtEdiRow["data_start"];
 					object access_token = dtEdiRow["access_token"];
@@ -183,17 +183,17 @@ namespace PelreRex
 							{
 								await Export_GitsAPI_EQC(cale, utilizator, parola, proceduraImport, idEdi);
 							}
-							else if (formatEdi == "ESL-Dragon-Guard" && idEslDragonGuard != 0)
+							else if (formatEdi == "ESL-Dragon-Guard" && idEsl != 0)
 							{
-								await Export_ESL_Dragon_Guard(idEslDragonGuard);
+								await Export_ESL_Dragon_Guard(idEsl);
 							}
-							else if (formatEdi == "ESL-YalaTech" && idEslDragonGuard != 0)
+							else if (formatEdi == "ESL-YalaTech" && idEsl != 0)
 							{
-								await Export_ESL_YalaTech(idEslDragonGuard);
+								await Export_ESL_YalaTech(idEsl);
 							}
-							else if (formatEdi == "ESL-Pricer" && idEslDragonGuard != 0)
+							else if (formatEdi == "ESL-Pricer" && idEsl != 0)
 							{
-								await Export_ESL_Pricer(idEslDragonGuard);
+								await Export_ESL_Pricer(idEsl);
 							}
 							else if (formatEdi == "ChannelManager-Rezervari")
 							{
@@ -253,7 +253,7 @@ namespace PelreRex
                 #region login
                 HttpResponseMessage response;
                 string responseStr;
-                JsonElement responseRoot, responseSuccess;
+                JsonElement responseRoot, proprietate;
 
                 //Get RSA PublicKey
                 http.DefaultRequestHeaders.Add("Language", "en");
@@ -261,32 +261,32 @@ namespace PelreRex
                 response.EnsureSuccessStatusCode();
                 responseStr = await response.Content.ReadAsStringAsync();
                 responseRoot = JsonDocument.Parse(responseStr).RootElement;
-                responseSuccess = responseRoot.GetProperty("success");
-                if (!responseSuccess.GetBoolean() || !(responseSuccess = responseRoot.GetProperty("code")).GetInt32().Equals(10000))
+                proprietate = responseRoot.GetProperty("success");
+                if (!proprietate.GetBoolean() || !(proprietate = responseRoot.GetProperty("code")).GetInt32().Equals(10000))
                 {
-                    responseSuccess = responseRoot.GetProperty("message");
-                    throw new Exception(responseSuccess.GetString());
+                    proprietate = responseRoot.GetProperty("message");
+                    throw new Exception(proprietate.GetString());
                 }
 
                 // Encrypt password with RSA public key
-                responseSuccess = responseRoot.GetProperty("data");
-                string publicKey = responseSuccess.GetString();
-                var login = JsonContent.Create(new { erpCode = utilizator, loginType = 3, password = md(publicKey, parola) });
+                proprietate = responseRoot.GetProperty("data");
+                string publicKey = proprietate.GetString();
+                var login = JsonContent.Create(new { erpCode = utilizator, loginType = 3, password = CriptareRsa(publicKey, parola) });
 
                 //Login
                 response = await http.PostAsync("user/login", login);
                 response.EnsureSuccessStatusCode();
                 responseStr = await response.Content.ReadAsStringAsync();
                 responseRoot = JsonDocument.Parse(responseStr).RootElement;
-                responseSuccess = responseRoot.GetProperty("success");
-                if (!responseSuccess.GetBoolean() || !((responseSuccess = responseRoot.GetProperty("code")).GetInt32() == 10000 || responseSuccess.GetInt32() == 14014))
+                proprietate = responseRoot.GetProperty("success");
+                if (!proprietate.GetBoolean() || !((proprietate = responseRoot.GetProperty("code")).GetInt32() == 10000 || proprietate.GetInt32() == 14014))
                 {
-                    responseSuccess = responseRoot.GetProperty("message");
-                    throw new Exception(responseSuccess.GetString());
+                    proprietate = responseRoot.GetProperty("message");
+                    throw new Exception(proprietate.GetString());
                 }
-                responseSuccess = responseRoot.GetProperty("data");
-                responseSuccess = responseSuccess.GetProperty("token");
-                string token = responseSuccess.GetString();
+                proprietate = responseRoot.GetProperty("data");
+                proprietate = proprietate.GetProperty("token");
+                string token = proprietate.GetString();
 
                 http.DefaultRequestHeaders.Add("Authorization", token);
                 #endregion
@@ -344,13 +344,12 @@ namespace PelreRex
                 response.EnsureSuccessStatusCode();
                 responseStr = await response.Content.ReadAsStringAsync();
                 responseRoot = JsonDocument.Parse(responseStr).RootElement;
-                if (!(responseSuccess = responseRoot.GetProperty("success")).GetBoolean())
+                if (!(proprietate = responseRoot.GetProperty("success")).GetBoolean())
                 {
-                    responseSuccess = responseRoot.GetProperty("message");
-                    string message = responseSuccess.GetString();
-                    string newLine = Environment.NewLine;
-                    responseSuccess = responseRoot.GetProperty("data");
-                    throw new Exception(message + newLine + responseSuccess.GetRawText());
+                    proprietate = responseRoot.GetProperty("message");
+                    string message = proprietate.GetString();
+                    proprietate = responseRoot.GetProperty("data");
+                    throw new Exception(message + Environment.NewLine + proprietate.GetRawText());
                 }
 
                 _log.Information("Au fost trimise cu succes etichete electronice Dragon Guard pentru documentul '{denumire}'", tbEsl.Rows[0]["denumire"]);
@@ -689,16 +688,16 @@ namespace PelreRex
 				using var requestContent = new StringContent(xmlContent, Encoding.UTF8, "text/xml");
 				using var response = await http.PostAsync(postUrl, requestContent);
 
-				string jsonPayload = await response.Content.ReadAsStringAsync();
+				string xmlRaspuns = await response.Content.ReadAsStringAsync();
 				if (!response.IsSuccessStatusCode)
 				{
-					throw new Exception(jsonPayload);
+					throw new Exception(xmlRaspuns);
 				}
 
 				sqlParameters = new SqlParameter[]
 				{
 					new SqlParameter("@numeFisier", Path.GetFileName(cale)),
-					new SqlParameter("@continutFisier", jsonPayload),
+					new SqlParameter("@continutFisier", xmlRaspuns),
 					new SqlParameter("@id_EdiProvider", idEdi),
 				};
 
@@ -709,10 +708,10 @@ namespace PelreRex
 				using var contentConf = new StringContent(xmlContent, Encoding.UTF8, "text/xml");
 				using var responseConf = await http.PostAsync(postUrl, contentConf);
 
-				string jsonContentConf = await responseConf.Content.ReadAsStringAsync();
+				string xmlRaspunsConf = await responseConf.Content.ReadAsStringAsync();
 				if (!responseConf.IsSuccessStatusCode)
 				{
-					throw new Exception(jsonContentConf);
+					throw new Exception(xmlRaspunsConf);
 				}
 
 				#region trimitere disponibilitate dupa rezervari
@@ -1541,16 +1540,16 @@ namespace PelreRex
 
 								foreach (var file in filesToImport)
 								{
-									string fi = Path.GetFileName(file);
+									string numeFisier = Path.GetFileName(file);
 									if (succes)
 									{
-										string importDestFile = Path.Combine(subdirProcesate, fi);
+										string importDestFile = Path.Combine(subdirProcesate, numeFisier);
 										System.IO.File.Delete(importDestFile);
 										System.IO.File.Move(file, importDestFile); //muta fisierul
 									}
 									else
 									{
-										string neimportDestFile = Path.Combine(subdirNeprocesate, fi);
+										string neimportDestFile = Path.Combine(subdirNeprocesate, numeFisier);
 										System.IO.File.Delete(neimportDestFile);
 										System.IO.File.Move(file, neimportDestFile); //muta fisierul
 									}
@@ -1581,8 +1580,7 @@ namespace PelreRex
 
 				if (fisierCentralizator.Any())
 				{
-					var primElem = await GetXmlFromPkcs7(fisierCentralizator.First());
-					var mregXml = primElem;
+					var mregXml = await GetXmlFromPkcs7(fisierCentralizator.First());
 
 					if (mregXml.Contains("mReg"))
 					{
@@ -1591,22 +1589,22 @@ namespace PelreRex
 						datset.ReadXml(xmlSR);
 
 						var dt = datset.Tables[0];
-						string idmacara = dt.Rows[0]["idM"].ToString();
+						string idAmef = dt.Rows[0]["idM"].ToString();
 
-						codNUI = idmacara.Substring(0, 10);
+						codNUI = idAmef.Substring(0, 10);
 
 						SqlParameter[] sqlParams = new SqlParameter[]
 						{
 							new SqlParameter("@nui", codNUI)
 						};
 
-						var nr_disp = Sql.ExecuteQuery("SELECT nr_disp FROM [" + societate + "].dbo.ecr_disp_fisc WHERE nui = @nui", sqlParams);
+						var tbNrDisp = Sql.ExecuteQuery("SELECT nr_disp FROM [" + societate + "].dbo.ecr_disp_fisc WHERE nui = @nui", sqlParams);
 
 						int Ecr_disp_fisc_id = 0;
 
-						if (nr_disp.Rows.Count > 0 && nr_disp.Rows[0]["nr_disp"] != DBNull.Value)
+						if (tbNrDisp.Rows.Count > 0 && tbNrDisp.Rows[0]["nr_disp"] != DBNull.Value)
 						{
-							Ecr_disp_fisc_id = System.Convert.ToInt32(nr_disp.Rows[0]["nr_disp"]);
+							Ecr_disp_fisc_id = System.Convert.ToInt32(tbNrDisp.Rows[0]["nr_disp"]);
 						}
 						else
 						{
@@ -2017,9 +2015,9 @@ namespace PelreRex
                                                            ISNULL(TRY_CAST([{societate}].dbo.cit_set('METRO_PRODAT_VER', '0', 0, 1) AS INT), 0) AS catalogver 
                                                            FROM [{societate}].[dbo].date_soc_view");
 
-				DataRow dtSoc = tableSoc.Rows[0];
-				catalogver = Convert.ToInt32(dtSoc["catalogver"]);
-				string location = dtSoc["location"].ToString().Trim();
+				DataRow rowSoc = tableSoc.Rows[0];
+				catalogver = Convert.ToInt32(rowSoc["catalogver"]);
+				string location = rowSoc["location"].ToString().Trim();
 
 				Uri uriLink;
 				string SERVER_CREDENTIALS_B64;
@@ -2455,8 +2453,6 @@ namespace PelreRex
 		{
 			try
 			{
-				string token = "";
-
 				var url = "https://integrations-authentication-service.wolt.com/oauth2/token";
 
 				var base64Authorization = Convert.ToBase64String(Encoding.UTF8.GetBytes(utilizator + ":" + parola));
@@ -2472,14 +2468,12 @@ namespace PelreRex
 					return;
 				}
 
-				token = refreshToken;
-
 				using HttpClient client = new HttpClient();
 				var content = new FormUrlEncodedContent(new[]
 				{
 					new KeyValuePair<string,string>("Content-Type", "application/x-www-form-urlencoded"),
 					new KeyValuePair<string,string>("grant_type", "refresh_token"),
-					new KeyValuePair<string,string>("refresh_token", token)
+					new KeyValuePair<string,string>("refresh_token", refreshToken)
 				});
 				client.DefaultRequestHeaders.Add("Authorization", $"Basic {base64Authorization}");
 				var response = await client.PostAsync(url, content);
@@ -2507,7 +2501,7 @@ namespace PelreRex
 			}
 		}
 
-		internal static string md(string publicKey, string password)
+		internal static string CriptareRsa(string publicKey, string password)
 		{
 			byte[] keyBytes = Convert.FromBase64String(publicKey);
 			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
