@@ -133,6 +133,7 @@ namespace PelreRex
 
         private async Task AomeiBackupAsync(string partitie)
         {
+            var directorSalvare = string.Empty;
             try
             {
                 // Minute resolution, so two runs in the same minute for one drive produce the same
@@ -141,7 +142,6 @@ namespace PelreRex
 
                 var sbError = new StringBuilder();
 
-                var directorSalvare = string.Empty;
                 if (_uriDirectorSalvari.Scheme == Uri.UriSchemeFtp)
                 {
                     // FTP backups are first written to a fresh GUID folder on the fixed drive with
@@ -200,11 +200,7 @@ namespace PelreRex
                 // Any other stderr output counts as failure. The file is then not reported, not
                 // uploaded, and older copies are not pruned.
                 if (!String.IsNullOrWhiteSpace(stderr) && !stderr.StartsWith("Qt: Untested Windows version"))
-                {
-                    if (_uriDirectorSalvari.Scheme == Uri.UriSchemeFtp && Directory.Exists(directorSalvare))
-                        Directory.Delete(directorSalvare, true);
                     return;
-                }
 
                 // The tool writes the image into a subfolder named after the backup, so the path
                 // is directory\name\name.adi.
@@ -237,6 +233,10 @@ namespace PelreRex
                     var processBackupper = backouppers.FirstOrDefault();
                     processBackupper?.Kill();
                 }
+                // The temporary GUID folder of an FTP target is removed whether the image was
+                // uploaded or not.
+                if (_uriDirectorSalvari.Scheme == Uri.UriSchemeFtp && Directory.Exists(directorSalvare))
+                    Directory.Delete(directorSalvare, true);
             }
         }
 
@@ -245,17 +245,7 @@ namespace PelreRex
             if (_uriDirectorSalvari.Scheme == Uri.UriSchemeFtp)
             {
                 _log.Information("Copiere pe ftp: {caleSiDenumireFisierSalvareCuExt} -> {denumireFisierSalvareFaraExt}.adi", caleSiDenumireFisierSalvareCuExt, denumireFisierSalvareFaraExt);
-                // Two levels up from the image is the temporary GUID folder, which is removed once
-                // the upload has finished or failed.
-                var dir = Path.GetDirectoryName(Path.GetDirectoryName(caleSiDenumireFisierSalvareCuExt))!;
-                try
-                {
-                    await _ftp.UploadFile(caleSiDenumireFisierSalvareCuExt, denumireFisierSalvareFaraExt + "/" + denumireFisierSalvareFaraExt + ".adi", FtpRemoteExists.Overwrite, createRemoteDir: true, verifyOptions: FtpVerify.None);
-                }
-                finally
-                {
-                    Directory.Delete(dir, true);
-                }
+                await _ftp.UploadFile(caleSiDenumireFisierSalvareCuExt, denumireFisierSalvareFaraExt + "/" + denumireFisierSalvareFaraExt + ".adi", FtpRemoteExists.Overwrite, createRemoteDir: true, verifyOptions: FtpVerify.None);
                 _log.Information("A fost copiat pe ftp: {caleSiDenumireFisierSalvareCuExt} -> {denumireFisierSalvareFaraExt}.adi", caleSiDenumireFisierSalvareCuExt, denumireFisierSalvareFaraExt);
             }
         }
