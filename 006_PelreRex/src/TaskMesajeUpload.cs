@@ -514,19 +514,11 @@ partial class TaskMesajeUpload : TaskMain
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authorizationBytes));
                     // The file name comes from the view row, not from the mesaje table. A null
                     // blob throws inside the try and is reported for this row only.
-                    var resp = await client.PostAsync($"{serverInfo.Server}/{rowMesaj["numeAtasament"]}", new ByteArrayContent(bytesAtasament!));
-                    // A non-success status is logged, notified and marked in "eroare".
-                    if (resp.IsSuccessStatusCode)
-                    {
-                        _log.Information("A fost creat fisierul: {uri}", urlFisier);
-                    }
-                    else
-                    {
-                        string message = $"Incarcare esuata '{rowMesaj["numeAtasament"]}' -> {serverInfo.Server}: {(int)resp.StatusCode} {resp.ReasonPhrase}";
-                        _log.Error("{V}", message);
-                        Utile.Notificare(_taskInfo, "Upload neefectuat", message, TipLog.Error, "", "", true);
-                        rowMesaj["eroare"] = message;
-                    }
+                    var resp = await client.PostAsync(urlFisier, new ByteArrayContent(bytesAtasament!));
+                    // A non-success status throws, so the catch below logs, notifies and marks it
+                    // in "eroare".
+                    resp.EnsureSuccessStatusCode();
+                    _log.Information("A fost creat fisierul: {uri}", urlFisier);
                 }
                 catch (Exception ex)
                 {
