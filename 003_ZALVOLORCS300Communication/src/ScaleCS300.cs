@@ -119,16 +119,14 @@ namespace ZALVOLOR.CS300Communication
                 if(licenseCheck.IsLicenseValid() == true)
                 {
                     string tmpUnitPrice = Convert.ToInt32(unitPrice * 100).ToString().PadLeft(6, '0');
-                    // This overload pads with '0', not spaces, so for example "Apple" is sent as
-                    // "00000000Apple".
-                    string tmpItemName = itemName.PadLeft(13, '0').Substring(0, 13);
+                    string tmpItemName = itemName.PadLeft(13, ' ').Substring(0, 13);
 
                     return Record01(tmpUnitPrice, null, tmpItemName) / 1000;
                 }
                 else
                 {
                     string tmpUnitPrice = Convert.ToInt32(rnd.Next(0, 999) * 100).ToString().PadLeft(6, '0');
-                    string tmpItemName = itemName.PadLeft(13, '0').Substring(0, 13);
+                    string tmpItemName = itemName.PadLeft(13, ' ').Substring(0, 13);
 
                     return Record01(tmpUnitPrice, null, tmpItemName) / 1000;
 
@@ -180,9 +178,9 @@ namespace ZALVOLOR.CS300Communication
                             string sPrefix = ((char)receive[5]).ToString();
                             string sSuffix = ((char)receive[6]).ToString();
 
-                            // Only the checksum is needed here. The price arguments are
-                            // placeholders, and the value returned is discarded.
-                            CheckSum((sPrefix + sSuffix), "0", "0", null);
+                            // Only the checksum is needed here: with no price record, CheckSum
+                            // returns once it is sent, and the command is sent again.
+                            CheckSum((sPrefix + sSuffix), null, null, null);
 
                             return VersionNumberOn();
                         }
@@ -236,7 +234,7 @@ namespace ZALVOLOR.CS300Communication
                             string sPrefix = ((char)receive[5]).ToString();
                             string sSuffix = ((char)receive[6]).ToString();
 
-                            CheckSum((sPrefix + sSuffix), "0", "0", null);
+                            CheckSum((sPrefix + sSuffix), null, null, null);
 
                             return VersionNumberOff();
                         }
@@ -747,6 +745,8 @@ namespace ZALVOLOR.CS300Communication
 
 
             byte[] receive = SendCheckSum(rotateLeft(lString, left) + rotateRight(rString, right));
+            if (quantity == null)
+                return 0;
 
             switch (receive[0])
             {
@@ -766,7 +766,7 @@ namespace ZALVOLOR.CS300Communication
                         {
                             //Bcc sum okay
 
-                            return Record01(quantity, null, null);
+                            return Record01(quantity, tareValue, itemName);
 
                         }
                         else if (((char)receive[4]).ToString() == "2")

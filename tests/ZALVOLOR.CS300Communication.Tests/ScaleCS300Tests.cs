@@ -26,6 +26,14 @@ sealed class ScaleLine : IDisposable
         Scale = new ScaleCS300 { SerialPort1 = port };
     }
 
+    /// <summary>The next record of this number that the stand-in got, as it prints it (fields between spaces).</summary>
+    public string Received(string record)
+    {
+        string line;
+        while (!(line = scale.StandardOutput.ReadLine()!).StartsWith($"record {record} ")) { }
+        return line;
+    }
+
     public void Dispose()
     {
         Scale.SerialPort1.Dispose();
@@ -44,6 +52,14 @@ public class ScaleCS300Tests
         Assert.Equal(1.25m, line.Scale.ReceiveQuantity(12.34m, 0.15m));
         Assert.Equal(1.25m, line.Scale.ReceiveQuantity(12.34m, 0.15m, "Apples"));
         Assert.Equal(1.25m, line.Scale.ReceiveQuantity(12.34m, "Apples"));
+    }
+
+    [Fact]
+    public void A_short_item_name_goes_to_the_scale_right_aligned_with_spaces()
+    {
+        using var line = new ScaleLine(1250);
+        line.Scale.ReceiveQuantity(12.34m, "Apples");
+        Assert.EndsWith(" " + "Apples".PadLeft(13), line.Received("04"));
     }
 
     [Fact]
