@@ -25,6 +25,10 @@ namespace PelreRex;
 
 partial class TaskMesajeUpload : TaskMain
 {
+    // The rows of this cycle that were sent or tried; when the task is stopped, the others stay
+    // queued for its next start.
+    private readonly HashSet<DataRow> _mesajeIncercate = [];
+
     protected override async Task Run()
     {
         while (!_token.IsCancellationRequested)
@@ -84,8 +88,8 @@ partial class TaskMesajeUpload : TaskMain
         finally
         {
             // The finally block runs even when a delivery failed or threw, so every row that was
-            // read is deleted from mesaje; a failure leaves only the "eroare" value in the logged
-            // JSON, never a retry.
+            // read is deleted from mesaje, except the rows not yet tried when the task is stopped;
+            // a failure leaves only the "eroare" value in the logged JSON, never a retry.
             if (tableMesaje != null && tableMesaje.Rows.Count > 0)
             {
                 // AcceptChanges commits the "eroare" values written by the delivery methods so the
@@ -94,6 +98,10 @@ partial class TaskMesajeUpload : TaskMain
                 // sterg mesajele care au fost inserate in baza de date pentru upload
                 foreach (DataRow rowMesaj in tableMesaje.Rows)
                 {
+                    if (_token.IsCancellationRequested && !_mesajeIncercate.Contains(rowMesaj))
+                    {
+                        continue;
+                    }
                     SqlParameter[] sqlParams1 = [new SqlParameter("@id", rowMesaj["id"])];
                     Sql.ExecuteNonQuery("DELETE FROM xecutive.dbo.mesaje WHERE id = @id", sqlParams1);
 
@@ -107,6 +115,7 @@ partial class TaskMesajeUpload : TaskMain
                     // Serialize to JSON
                     _log.Information("Am sters mesajul {M}", JsonSerializer.Serialize(rowData));
                 }
+                _mesajeIncercate.Clear();
             }
         }
     }
@@ -232,12 +241,13 @@ partial class TaskMesajeUpload : TaskMain
             string caleAtasament = "";
             foreach (DataRow rowMesaj in grupMesaje)
             {
-                // When cancellation stops the loop, the rows not yet sent are still deleted by the
-                // finally block in MesajeUPL.
+                // When cancellation stops the loop, the rows not yet sent stay queued: the finally
+                // block in MesajeUPL deletes only the rows that were tried.
                 if (_token.IsCancellationRequested)
                 {
                     break;
                 }
+                _mesajeIncercate.Add(rowMesaj);
 
                 SqlParameter[] sqlParams = [new SqlParameter("@id", rowMesaj["id"])];
                 // The attachment bytes are fetched one row at a time, because the view rows carry
@@ -398,6 +408,7 @@ partial class TaskMesajeUpload : TaskMain
                 {
                     break;
                 }
+                _mesajeIncercate.Add(rowMesaj);
 
                 SqlParameter[] sqlParams = [new SqlParameter("@id", rowMesaj["id"])];
                 // The row goes out of scope at the end of each pass through the loop, so disposing
@@ -495,6 +506,7 @@ partial class TaskMesajeUpload : TaskMain
                     {
                         break;
                     }
+                    _mesajeIncercate.Add(rowMesaj);
                     SqlParameter[] sqlParams = [new SqlParameter("@id", rowMesaj["id"])];
                     // The HTTP path uploads the raw blob only: it has no fallback to
                     // caleAtasament, no re-encoding and no resizing.
@@ -543,6 +555,7 @@ partial class TaskMesajeUpload : TaskMain
             {
                 return;
             }
+            _mesajeIncercate.Add(rowMesaj);
 
             string rawServer = rowMesaj.Field<string>("server")!.Trim();
             if (!Uri.TryCreate(rawServer, UriKind.Absolute, out Uri? uri))
