@@ -115,7 +115,7 @@ namespace PelreRex
                         var anluna = dtRaspuns.Rows[0]["anluna"].ToString()!.Trim();
                         var chenzina = Convert.ToInt32(dtRaspuns.Rows[0]["chenzina"]);
                         var id_rap = (decimal)dtRaspuns.Rows[0]["id_rap"];
-                        var id_rap_sup = (decimal?)dtRaspuns.Rows[0]["id_rap_sup"];
+                        var id_rap_sup = dtRaspuns.Rows[0].Field<decimal?>("id_rap_sup");
 
                         var denumireAtasament = "Fluturasi salarii.pdf";
                         byte[] atasament = null!;
@@ -172,12 +172,12 @@ namespace PelreRex
                     {
                         var mail = await client.GetMessageAsync(i);
 
-                        int.TryParse(mail.Subject[4..], out var idSesizare);
+                        int.TryParse(mail.Subject?[Math.Min(4, mail.Subject.Length)..], out var idSesizare);
                         var parameters = new[]
                         {
                             new SqlParameter("@emailSalariat", mail.From.Mailboxes.First().Address),
                             new SqlParameter("@idSesizare", idSesizare),
-                            new SqlParameter("@emailText", mail.GetTextBody(MimeKit.Text.TextFormat.Plain).TrimEnd())
+                            new SqlParameter("@emailText", mail.GetTextBody(MimeKit.Text.TextFormat.Plain)?.TrimEnd() ?? mail.HtmlBody ?? "")
                         };
                         var dtRaspuns = Sql.ExecuteQuery("emailportal_service_CRM", parameters, System.Data.CommandType.StoredProcedure, loopConnection);
                         var emailRaspuns = dtRaspuns.Rows[0]["raspuns"].ToString()!.Trim();
@@ -229,7 +229,7 @@ namespace PelreRex
                         var id_part = Convert.ToInt32(dtRaspuns.Rows[0]["id_part"]);
                         var anluna = dtRaspuns.Rows[0]["anluna"].ToString()!.Trim();
                         var id_rap = (decimal)dtRaspuns.Rows[0]["id_rap"];
-                        var id_rap_sup = (decimal?)dtRaspuns.Rows[0]["id_rap_sup"];
+                        var id_rap_sup = dtRaspuns.Rows[0].Field<decimal?>("id_rap_sup");
 
                         var denumireAtasament = "Fisa Client.pdf";
                         byte[] atasament = null!;
@@ -298,7 +298,7 @@ namespace PelreRex
                         var id_part = Convert.ToInt32(dtRaspuns.Rows[0]["id_part"]);
                         var anluna = dtRaspuns.Rows[0]["anluna"].ToString()!.Trim();
                         var id_rap = (decimal)dtRaspuns.Rows[0]["id_rap"];
-                        var id_rap_sup = (decimal?)dtRaspuns.Rows[0]["id_rap_sup"];
+                        var id_rap_sup = dtRaspuns.Rows[0].Field<decimal?>("id_rap_sup");
 
                         var denumireAtasament = "Fisa Furnizor.pdf";
                         byte[] atasament = null!;

@@ -49,7 +49,7 @@ CREATE TABLE dbo.emailportallist (
     pop_ssl BIT NOT NULL DEFAULT 0,
     activ BIT NOT NULL DEFAULT 1,
     id_rap NUMERIC(18,0) NOT NULL DEFAULT 0,
-    id_rap_sup NUMERIC(18,0) NOT NULL DEFAULT 0
+    id_rap_sup NUMERIC(18,0) NULL
 )
 GO
 
