@@ -369,7 +369,7 @@ namespace PelreRex
                             cmd.CommandText = "emailportal_rapoarte_salariati";
                             cmd.Parameters.AddWithValue("@codEmailPortalList", codPortal);
                             cmd.Parameters.AddWithValue("@emailPersoanaDesemnata", mail.From.Mailboxes.First().Address);
-                            cmd.Parameters.AddWithValue("@emailSubiect", mail.Subject.Trim());
+                            cmd.Parameters.AddWithValue("@emailSubiect", mail.Subject?.Trim() ?? "");
 
                             using (var da = new SqlDataAdapter(cmd))
                             {

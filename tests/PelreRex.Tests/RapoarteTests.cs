@@ -220,9 +220,10 @@ INSERT INTO dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'
             Assert.Equal("Am schimbat cartusul.", Sql.ExecuteScalar<string>($"SELECT mesaj FROM {Soc}.dbo.crm_sesizari_mesaje WHERE id_sesizare = 1"));
     }
 
-    /// <summary>ServiceCRM: a subject too short for a request number gets the answer that there is no such request; an HTML-only mail is added as it came.</summary>
+    /// <summary>ServiceCRM: a subject too short for a request number gets the answer that there is no such request; an HTML-only mail is added as it came.
+    /// DesRapSal: a mail with no subject is answered that it names no report.</summary>
     [Fact]
-    public async Task MpoServiceCrmAnswersAShortSubjectAndAnHtmlOnlyMail()
+    public async Task MpoAnswersAShortOrMissingSubjectAndAnHtmlOnlyMail()
     {
         Sql.ExecuteNonQuery($"UPDATE {Soc}.dbo.emailportallist SET activ = IIF(cod = 'ServiceCRM', 1, 0)");
         _servere.Goleste();
@@ -234,6 +235,12 @@ INSERT INTO dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'
         Assert.Equal(0, _servere.Necitite());
         Assert.Equal(["Mesajul a fost adaugat la sesizarea nr. 1.", "Sesizarea nr. 0 nu exista."], Mesaje().Select(m => m.mesaj).Order());
         Assert.Contains("<p>Am schimbat cartusul.</p>", Sql.ExecuteScalar<string>($"SELECT mesaj FROM {Soc}.dbo.crm_sesizari_mesaje WHERE id_sesizare = 1"));
+
+        Sql.ExecuteNonQuery($"UPDATE {Soc}.dbo.emailportallist SET activ = IIF(cod = 'DesRapSal', 1, 0)");
+        _servere.Cerere("ion@exemplu.ro", null, "Raportul?");
+        await TaskMain.Run<TaskPortalEmail>(new TaskInfo { Type = "MPO", Name = "Portal", Uid = Guid.NewGuid(), NivelLog = TipLog.Info, StartTime = DateTime.Now }, CancellationToken.None);
+        Assert.Equal(0, _servere.Necitite());
+        Assert.Contains(Mesaje(), m => m.mesaj == "Subiectul '' nu numeste niciun raport.");
     }
 
     /// <summary>stubs/servers.sh on free ports (its POP3 mailbox is the portal's), stopped at the end.</summary>
@@ -242,7 +249,7 @@ INSERT INTO dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'
         /// <summary>A request e-mail delivered to the portal mailbox.</summary>
         public void Cerere(string de, string subiect, string text, string tip = "text/plain") =>
             File.WriteAllText(Path.Combine(Mailbox, "new", $"{Guid.NewGuid():N}.rapoarte"),
-                $"From: {de}\r\nTo: pelrerex@firma.ro\r\nSubject: {subiect}\r\nMessage-ID: <{Guid.NewGuid():N}@exemplu.ro>\r\nDate: {DateTime.Now:R}\r\nContent-Type: {tip}; charset=utf-8\r\n\r\n{text}\r\n");
+                $"From: {de}\r\nTo: pelrerex@firma.ro\r\n{(subiect == null ? "" : $"Subject: {subiect}\r\n")}Message-ID: <{Guid.NewGuid():N}@exemplu.ro>\r\nDate: {DateTime.Now:R}\r\nContent-Type: {tip}; charset=utf-8\r\n\r\n{text}\r\n");
 
         public int Necitite() => Directory.GetFiles(Path.Combine(Mailbox, "new")).Length + Directory.GetFiles(Path.Combine(Mailbox, "cur")).Length;
 
