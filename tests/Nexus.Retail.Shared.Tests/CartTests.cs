@@ -153,6 +153,37 @@ public class CartTests
         Assert.Equal((22.41m, 44.82m, ProductType.Product), (line.DisplayPrice, line.TotalPrice, line.ProductType));
     }
 
+    [Theory]
+    [InlineData(0.75, true, 0, 1, 9.38)]
+    [InlineData(0.75, true, 1, 1, 8.38)]
+    [InlineData(2, false, 3, 2, 22.00)]
+    public async Task An_order_line_is_restored_priced_by_its_weight_less_its_fixed_discount(double ordered, bool weighed, double discount, int quantity, double total)
+    {
+        var article = Shop.Article(101, 12.50m, weighed, weighed ? "KG" : "BUC");
+        var product = Shop.Product(1, Shop.Combo(101));
+        product.ComboOptionItems[0].Article = article;
+        var services = Shop.Services([product], [article]);
+        var orderProduct = new OrderProduct { ProductId = 1, Quantity = (decimal)ordered, Price = 12.50m, Discount = (decimal)discount, FixedDiscount = discount > 0 };
+        var line = new ProductViewModel(services);
+
+        await line.InitializeOrderProductAsync(1, orderProduct, services, Shop.Pos, "ro");
+
+        Assert.Equal((quantity, (decimal)total), (line.Quantity, line.TotalPrice));
+    }
+
+    [Theory]
+    [InlineData(null, ProductType.Product)]
+    [InlineData("s12", ProductType.Service)]
+    public async Task An_order_line_of_a_deleted_product_takes_its_type_from_the_code(string? code, ProductType type)
+    {
+        var services = Shop.Services([], []);
+        var line = new ProductViewModel(services);
+
+        await line.InitializeOrderProductAsync(3, new OrderProduct { ProductId = 3, Quantity = 1, Price = 5m, CodeNomenclature = code! }, services, Shop.Pos, "ro");
+
+        Assert.Equal((type, type, 5m), (line.ProductType, line.Product!.ProductType, line.TotalPrice));
+    }
+
     [Fact]
     public async Task An_order_option_without_its_category_gets_a_default_one()
     {

@@ -502,10 +502,9 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
                 discountToUse = orderProduct.Discount;
             }
 
-            // Codes starting with "S" are services. This throws if CodeNomenclature is null, while
-            // the same test further down guards against null.
+            // Codes starting with "S" are services; a null code counts as a product.
             var productType =
-                orderProduct.CodeNomenclature.StartsWith("S", StringComparison.OrdinalIgnoreCase)
+                orderProduct.CodeNomenclature?.StartsWith("S", StringComparison.OrdinalIgnoreCase) == true
                     ? ProductType.Service
                     : ProductType.Product;
 
@@ -548,11 +547,11 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
 
         // — basic props —
         Id = Product.Id;
-        // The order quantity is cut to an int for the count but kept whole as the weight. For 0.75
-        // kg, Quantity is 0 and WeightValue is 0.75.
-        Quantity = (int)orderProduct!.Quantity;
+        // The order quantity is rounded up to an int for the count but kept whole as the weight.
+        // For 0.75 kg, Quantity is 1 and WeightValue is 0.75.
+        Quantity = (int)Math.Ceiling(orderProduct!.Quantity);
         WeightValue = orderProduct.Quantity;
-        InitialQuantity = (int)orderProduct!.Quantity;
+        InitialQuantity = (int)Math.Ceiling(orderProduct!.Quantity);
         FullPrice = orderProduct.Price;
         DisplayPrice = FullPrice - discountToUse;
         CatalogDisplayPrice = FullPrice - discountToUse;
@@ -618,7 +617,9 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
         Product = await RefreshProductComboOptionArticlesAsync(Product, ProductService, pos.ManagementView).ConfigureAwait(false);
 
         UpdateFullPriceWithOption();
+        // Total is computed after DisplayPriceWithOption, so the weighed, rounded value is kept.
         UpdateDisplayPriceWithOption();
+        UpdateTotalPrice();
 
         InitializeImageSrcSets();
         SubscribeToCategoryEvents();
