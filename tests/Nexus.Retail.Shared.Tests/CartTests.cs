@@ -122,6 +122,33 @@ public class CartTests
         Assert.Equal((102m, 12m, 12m), (line.SelectedArticle!.ArticleId!.Value, line.FullPrice, line.TotalPrice));
     }
 
+    [Fact]
+    public async Task An_unpriced_combo_article_does_not_make_the_price_negative()
+    {
+        var unpriced = Shop.Article(102, 0m);
+        unpriced.SalePriceWithVAT = null;
+        var line = await Shop.Line(Shop.Services([Shop.Product(1, Shop.Combo(101, 11), Shop.Combo(102, 12))], [Shop.Article(101, 10m), unpriced]), 1);
+
+        Assert.Equal((10m, 10m), (line.FullPrice, line.TotalPrice));
+    }
+
+    [Fact]
+    public async Task A_bundle_names_its_components_by_article()
+    {
+        var article = Shop.Article(101, 20m);
+        var product = Shop.Product(1, Shop.Combo(101));
+        product.ComboOptionItems[0].Article = article;
+        product.ProductType = ProductType.BundleProduct;
+        var services = Shop.Services([product], [article]);
+        var water = Shop.Option(11);
+        water.IsBundledProduct = true;
+        services.GetOptionCategoryService().GetOptionCategoriesByProductAndClassificationAsync(1, CategoryClassification.BundleProduct)
+            .Returns(new ValueTask<List<OptionCategory>>([new() { Options = [water, Shop.Option(12)] }]));
+        var line = new ProductViewModel(services) { Product = product };
+
+        Assert.Equal([110m], await line.GetBundledComponentArticleIdsAsync());
+    }
+
     [Theory]
     [InlineData(2, 0.50, 1.00)]
     [InlineData(0, 0.50, null)]

@@ -1259,9 +1259,8 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
         var validCombos = combos.Where(c => c.Article != null).ToList();
         if (validCombos.Any())
         {
-            // Combos whose article has no sale price count as -1 here, so one such combo makes the
-            // minimum negative and it wins over every real price.
-            return Math.Round(validCombos.Min(c => c.Article!.SalePriceWithVAT ?? -1), 2);
+            // Combos whose article has no sale price are skipped; with none priced the price is 0.
+            return Math.Round(validCombos.Min(c => c.Article!.SalePriceWithVAT) ?? 0, 2);
         }
         else
         {
@@ -1648,9 +1647,9 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
                 .GetOptionCategoriesByProductAndClassificationAsync(Product.Id, CategoryClassification.BundleProduct);
             var options = bundleCategories?.SelectMany(oc => oc.Options ?? Enumerable.Empty<Option>())
                 .Where(o => o.IsActive && (o.IsBundledProduct ?? false)) ?? Enumerable.Empty<Option>();
-            foreach (var optionId in options.Select(option => option.Id).ToList())
+            foreach (var articleId in options.Where(option => option.NomenclatureId.HasValue).Select(option => option.NomenclatureId!.Value).ToList())
             {
-                result.Add(optionId);
+                result.Add(articleId);
             }
         }
         catch (Exception ex)
