@@ -547,11 +547,11 @@ public partial class ProductViewModel : ObservableObject // Specialized ViewMode
 
         // — basic props —
         Id = Product.Id;
-        // The order quantity is rounded up to an int for the count but kept whole as the weight.
-        // For 0.75 kg, Quantity is 1 and WeightValue is 0.75.
-        Quantity = (int)Math.Ceiling(orderProduct!.Quantity);
+        // The order quantity is cut to an int for the count, at least 1, but kept whole as the
+        // weight. For 0.75 kg, Quantity is 1 and WeightValue is 0.75.
+        Quantity = Math.Max(1, (int)orderProduct!.Quantity);
         WeightValue = orderProduct.Quantity;
-        InitialQuantity = (int)Math.Ceiling(orderProduct!.Quantity);
+        InitialQuantity = Math.Max(1, (int)orderProduct!.Quantity);
         FullPrice = orderProduct.Price;
         DisplayPrice = FullPrice - discountToUse;
         CatalogDisplayPrice = FullPrice - discountToUse;
