@@ -75,7 +75,7 @@ namespace PelreRex
 					else
 					{
 						_log.Information("Mesajul EDI '{denumire}' (id={id_edi}) din Activitati programate nu a fost gasit in Mesaje EDI", rowTaskEDI["denumire"].ToString().Trim(), idEdi);
-						return;
+						continue;
 					}
 
 					DataRow dtEdiRow = dtEdi.Rows[0];
@@ -87,7 +87,7 @@ namespace PelreRex
 					if (proceduraImport == "" && proceduraExport == "")
 					{
 						_log.Information("Formatul {formatEdi} nu este implementat", format);
-						return;
+						continue;
 					}
 
 					string protocol = dtEdiRow.Field<string>("protocol").Trim();

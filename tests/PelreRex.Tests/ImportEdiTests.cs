@@ -408,24 +408,25 @@ VALUES (@id, 'L-1', 'P100', 'T1,T2', 'Ulei 1L', 'buc', 9.5, 11, 9, 40, 3, 'Alime
     }
 
     [Fact]
-    public async Task Dispatch_StopsAtAMissingOrInactiveProviderOrAFormatWithoutProcedures_AndRunsAnSqlProvider()
+    public async Task Dispatch_SkipsAMissingOrInactiveProviderOrAFormatWithoutProcedures_RunsTheNextOnes_AndRunsAnSqlProvider()
     {
         var dir = Path.Combine(_dir, "in");
         Scrie(Path.Combine(dir, "D1.xml"), "<d1/>");
         Furnizor(("denumire", "inactiv"), ("format", "XML"), ("protocol", "file"), ("cale", dir), ("procedura_import", "EDI_Import_Fisier"), ("activ_prog", false));
         Furnizor(("denumire", "folder"), ("format", "XML"), ("protocol", "file"), ("cale", dir), ("procedura_import", "EDI_Import_Fisier"));
         await Ruleaza();
-        Assert.Empty(Importate());
+        Assert.Equal(["D1.xml=<d1/>"], Importate());
         Assert.Contains(Log(), m => m.Contains("\"inactiv\"") && m.Contains("nu a fost gasit in Mesaje EDI"));
 
+        Scrie(Path.Combine(dir, "D2.xml"), "<d2/>");
         Sql.ExecuteNonQuery($"UPDATE {Firma}.dbo.EdiProviders SET activ_prog = 1, format = 'Necunoscut', procedura_import = '' WHERE denumire = 'inactiv'");
         await Ruleaza();
-        Assert.Empty(Importate());
+        Assert.Equal(["D1.xml=<d1/>", "D2.xml=<d2/>"], Importate());
         Assert.Contains(Log(), m => m.Contains("\"Necunoscut\" nu este implementat"));
 
         // an mssql provider hands its procedure no content: it reads what it needs itself
         Sql.ExecuteNonQuery($"UPDATE {Firma}.dbo.EdiProviders SET protocol = 'mssql', procedura_import = 'EDI_Import_Fisier' WHERE denumire = 'inactiv'");
         await Ruleaza();
-        Assert.Equal(["mssql=", "D1.xml=<d1/>"], Importate());
+        Assert.Equal(["D1.xml=<d1/>", "D2.xml=<d2/>", "mssql="], Importate());
     }
 }
