@@ -1853,7 +1853,7 @@ namespace PelreRex
 
 		async Task<bool> ImportaAtasamentele(MimeKit.MimeMessage mail, MailboxAddress emailFromSearch, System.Text.RegularExpressions.Regex mascaRegex, string proceduraImport, int idEdi)
 		{
-			bool delete = false;
+			bool delete = false, importat = true;
 
 			if (emailFromSearch == null || mail.From.Cast<MailboxAddress>().Any(adr => adr.Address == emailFromSearch.Address))
 			{
@@ -1883,11 +1883,11 @@ namespace PelreRex
 					_log.Information("Import fisier '{mime.FileName}' din mail {mailText}", item.FileName, mailText);
 					if (item.MimeEntity.ContentType.MediaType.Equals("text", StringComparison.OrdinalIgnoreCase))
 					{
-						this.ImportaContinutStream<string>(memoryStream, proceduraImport, item.FileName, idEdi);
+						importat &= this.ImportaContinutStream<string>(memoryStream, proceduraImport, item.FileName, idEdi);
 					}
 					else
 					{
-						this.ImportaContinutStream<byte[]>(memoryStream, proceduraImport, item.FileName, idEdi);
+						importat &= this.ImportaContinutStream<byte[]>(memoryStream, proceduraImport, item.FileName, idEdi);
 					}
 
 					delete = true;
@@ -1899,7 +1899,7 @@ namespace PelreRex
 				}
 			}
 
-			return delete;
+			return delete && importat;
 		}
 
 		#region Patria Bank

@@ -255,19 +255,21 @@ INSERT INTO tasks (name, type) VALUES ('Import EDI', 'DOC')");
     }
 
     [Fact]
-    public async Task Mail_ImportsTheAttachmentsOfTheSenderOverPop3AndImapAndDeletesTheirMessages()
+    public async Task Mail_ImportsTheAttachmentsOfTheSenderOverPop3AndImapAndDeletesTheirMessages_NotOneTheProcedureRefuses()
     {
         foreach (var f in Directory.GetFiles(_srv.Mailbox, "*", SearchOption.AllDirectories).Where(f => f.Contains("/new/") || f.Contains("/cur/"))) File.Delete(f);
         Mail("comenzi@furnizor.ro", "Comanda 101", "Comanda101.XML");
         Mail("comenzi@furnizor.ro", "Fara atasament");
         Mail("x@altul.ro", "Alta", "alta.xml");
         Mail("extras@banca.ro", "Extras", "extras.xml", "application/xml");
-        (string, object)[] Cont(string server, int port, string from) =>
-            [("format", "XML"), ("protocol", "mail"), ("masca", "*.xml"), ("procedura_import", "EDI_Import_Fisier"), ("email_cont", "edi@firma.ro"), ("user_server", _srv.User),
+        (string, object)[] Cont(string server, int port, string from, string procedura = "EDI_Import_Fisier") =>
+            [("format", "XML"), ("protocol", "mail"), ("masca", "*.xml"), ("procedura_import", procedura), ("email_cont", "edi@firma.ro"), ("user_server", _srv.User),
              ("parola_server", "parola123"), ("email_server", server), ("port", port), ("email_primire", from)];
         // a server named pop… is read over POP3 (pop.localhost: 127.0.0.1 in /etc/hosts), any other over IMAP
         Furnizor([("denumire", "pop3"), .. Cont("pop.localhost", _srv.Pop3, "comenzi@furnizor.ro")]);
         Furnizor([("denumire", "imap"), .. Cont("127.0.0.1", _srv.Imap, "extras@banca.ro")]);
+        // an attachment its procedure refuses: the message stays on the server
+        Furnizor([("denumire", "refuz"), .. Cont("pop.localhost", _srv.Pop3, "x@altul.ro", "EDI_Import_Lipsa")]);
 
         await Ruleaza();
 
