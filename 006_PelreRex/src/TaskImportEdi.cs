@@ -2112,7 +2112,7 @@ namespace PelreRex
 				}
 				else
 				{
-					baseUri = new Uri($"{cale}/invoices/country/RO/apiKey/clientId/{location}/apiKey/{utilizator}");
+					baseUri = new Uri($"{cale}/invoices/country/RO/clientId/{location}/apiKey/{utilizator}");
 
 					if (cale.Contains("sandbox-wormhole"))
 						SERVER_CREDENTIALS_B64 = "METRO_SANDBOX_CREDENTIALS";
@@ -2159,7 +2159,7 @@ namespace PelreRex
 					}
 
 					root = JsonDocument.Parse(resp).RootElement;
-					if (root.TryGetProperty("error", out JsonElement error))
+					if (root.TryGetProperty("error", out JsonElement error) && error.GetBoolean())
 					{
 						throw new Exception(root.GetProperty("errorMessage").GetString());
 					}
@@ -2172,6 +2172,7 @@ namespace PelreRex
 				}
 
 				DataTable tabDoc = Sql.ExecuteQuery("SELECT documentId FROM [" + societate + "].[dbo].metro_documente WHERE documentType = 'INVOIC'");
+				bool toateImportate = true;
 
 				foreach (var docElem in root.GetProperty("documents").EnumerateArray())
 				{
@@ -2198,12 +2199,13 @@ namespace PelreRex
 								}
 							}
 
-							ImportaContinutString(resp, proceduraImport, documentId, idEdi);
+							toateImportate &= ImportaContinutString(resp, proceduraImport, documentId, idEdi);
 						}
 					}
 				}
 
-				Sql.ExecuteNonQuery($"UPDATE [{societate}].[dbo].EdiProviders SET data_start = '{endDate}' WHERE id = {idEdi}");
+				if (toateImportate)
+					Sql.ExecuteNonQuery($"UPDATE [{societate}].[dbo].EdiProviders SET data_start = '{endDate}' WHERE id = {idEdi}");
 			}
 			catch (Exception ex)
 			{

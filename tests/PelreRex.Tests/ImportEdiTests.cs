@@ -307,6 +307,26 @@ INSERT INTO tasks (name, type) VALUES ('Import EDI', 'DOC')");
     }
 
     [Fact]
+    public async Task MetroInvoices_AtACustomAddress_MoveTheStartDateOnlyOnceAllAreImported()
+    {
+        Web("api.sbx.metronom.dev/invoices/LOC1/INV-2.xml", "<Invoice nr='2'/>");
+        var start = DateTime.Today.AddDays(-10);
+        int id = Furnizor(("denumire", "facturi"), ("format", "Metro-API-INVOIC"), ("protocol", "https"), ("cale", "https://api.sbx.metronom.dev/epos-trader-invoice"),
+            ("utilizator", "KEY1"), ("procedura_import", "EDI_Import_Lipsa"), ("data_start", start));
+        DateTime Start() => Sql.ExecuteScalar<DateTime>($"SELECT data_start FROM {Firma}.dbo.EdiProviders WHERE id = {id}");
+
+        // a document the procedure refuses is asked for again next time
+        await Ruleaza();
+        Assert.Empty(Importate());
+        Assert.Equal(start, Start());
+
+        Sql.ExecuteNonQuery($"UPDATE {Firma}.dbo.EdiProviders SET procedura_import = 'EDI_Import_Metro_INVOIC' WHERE id = {id}");
+        await Ruleaza();
+        Assert.Equal(["INV-2.xml=<Invoice nr='2'/>"], Importate());
+        Assert.Equal(DateTime.Today, Start());
+    }
+
+    [Fact]
     public async Task YieldPlanet_BookingsAreImportedAndConfirmed_ThenTheAvailabilityIsSent()
     {
         Web("secure.yieldplanet.com/orders/hotel1/YP-1.xml", "<Order><OrderId>YP-1</OrderId><RoomId>R100</RoomId></Order>");

@@ -6,9 +6,9 @@
 // Catalog: GET …/clientId/{c}/catalogVersion/{v} answers {catalogVersion, products} with the products of
 // every version after v (catalogVersion the newest held); POST …/catalogVersion/{n}/confirm keeps n as
 // the client's confirmed version (<clientId>/confirmed) or answers an error for a version it does not hold.
-// Invoices: GET …/clientId/{c}/apiKey/{k}?startDate&endDate&includeDownloaded lists the documents issued
-// in those dates ({count, documents}); GET …/documentId/{id} answers one and marks it downloaded
-// (<clientId>/downloaded). Every call needs Basic credentials.
+// Invoices: GET …/invoices/country/{cc}/clientId/{c}/apiKey/{k}?startDate&endDate&includeDownloaded lists the
+// documents issued in those dates ({error: false, count, documents}); GET …/documentId/{id} answers one and
+// marks it downloaded (<clientId>/downloaded). Every call needs Basic credentials.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -53,7 +53,7 @@ sealed class EdiMetro : IService
             return Response.Json(new { catalogVersion = held.Count > 0 ? Math.Max(held[^1].v, version) : version, products });
         }
 
-        if (seg.Contains("invoices"))
+        if (seg.Contains("invoices") && Array.IndexOf(seg, "clientId") == Array.IndexOf(seg, "invoices") + 3)
         {
             var folder = Path.Combine(root, "invoices", client);
             var downloadedFile = Path.Combine(folder, "downloaded");
@@ -76,7 +76,7 @@ sealed class EdiMetro : IService
                 .OrderBy(d => d.date).ThenBy(d => d.id)
                 .Select(d => new { documentId = d.id, documentType = "INVOIC", documentDate = d.date.ToString("yyyy-MM-dd"), downloaded = downloaded.Contains(d.id) })
                 .ToList();
-            return Response.Json(new { count = documents.Count, documents });
+            return Response.Json(new { error = false, count = documents.Count, documents });
         }
         return Response.Json(new { error = true, errorMessage = "Unknown resource " + q.Path }, 404);
     }
