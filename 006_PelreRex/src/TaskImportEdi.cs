@@ -803,7 +803,7 @@ namespace PelreRex
 					FluentFTP.FtpLocalExists.Skip,
 					FluentFTP.FtpVerify.None,
 					rules);
-				var downloadedFiles = dirSyncResults.Where(f => f.IsDownload && !f.IsSkippedByRule).ToArray();
+				var downloadedFiles = dirSyncResults.Where(f => f.IsDownload && !f.IsSkippedByRule && !f.IsFailed).ToArray();
 				_log.Information("Am descarcat {count} fisiere de pe '{AbsolutePath}' cu masca '{masca}' in directorul '{caleDownload}'", downloadedFiles.Length, uri.AbsolutePath, masca, caleDownload);
 
 				foreach (var file in downloadedFiles)

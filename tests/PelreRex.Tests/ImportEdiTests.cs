@@ -111,6 +111,21 @@ INSERT INTO tasks (name, type) VALUES ('Import EDI', 'DOC')");
     }
 
     [Fact]
+    public async Task Ftp_AFileThatCouldNotBeDownloadedStaysOnTheServer()
+    {
+        string ftp = Path.Combine(_srv.Dir, "ftp", "nedescarcat"), dl = Path.Combine(_dir, "ftp");
+        Scrie(Path.Combine(ftp, "N1.xml"), "<n1/>");
+        Directory.CreateDirectory(Path.Combine(dl, "N1.xml"));  // a folder where the file would be written
+        Furnizor(("denumire", "ftp"), ("format", "XML"), ("protocol", "ftp"), ("cale", $"ftp://127.0.0.1:{_srv.Ftp}/nedescarcat"), ("utilizator", _srv.User), ("parola", "parola123"),
+            ("procedura_import", "EDI_Import_Fisier"), ("cale_download", dl));
+
+        await Ruleaza();
+
+        Assert.Empty(Importate());
+        Assert.Equal(["N1.xml"], Fisiere(ftp));
+    }
+
+    [Fact]
     public async Task Sftp_WithAKeyAndItsPassphrase_DownloadsDeletesOnTheServerAndMovesLocally()
     {
         string sftp = _srv.SftpDir("in"), dl = Path.Combine(_dir, "sftp");
