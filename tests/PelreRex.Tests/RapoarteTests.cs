@@ -92,6 +92,10 @@ INSERT INTO dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'
         await run;
     }
 
+    /// <summary>The scheduled task MPO, one run over the active portal mailboxes.</summary>
+    static Task RuleazaMpo() =>
+        TaskMain.Run<TaskPortalEmail>(new TaskInfo { Type = "MPO", Name = "Portal", Uid = Guid.NewGuid(), NivelLog = TipLog.Info, StartTime = DateTime.Now }, CancellationToken.None);
+
     /// <summary>The queued e-mails: recipient, sender, subject, and the text of each attachment by name.</summary>
     static List<(string destinatar, string expeditor, string subiect, string mesaj, Dictionary<string, string> atasamente)> Mesaje() =>
         [.. Sql.ExecuteQuery("SELECT id, destinatar, expeditor, subiect, mesaj FROM xecutive.dbo.mesaje WHERE tip = 'EML' ORDER BY id").AsEnumerable().Select(r => (
@@ -197,7 +201,7 @@ INSERT INTO dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'
         _servere.Cerere(solicitant, subiect, "Am schimbat cartusul.");
         _servere.Cerere("necunoscut@exemplu.ro", subiect, "?");
 
-        await TaskMain.Run<TaskPortalEmail>(new TaskInfo { Type = "MPO", Name = "Portal", Uid = Guid.NewGuid(), NivelLog = TipLog.Info, StartTime = DateTime.Now }, CancellationToken.None);
+        await RuleazaMpo();
 
         var mesaje = Mesaje();
         if (raspuns == null)
@@ -230,7 +234,7 @@ INSERT INTO dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'
         _servere.Cerere("ion@exemplu.ro", "Re", "?");
         _servere.Cerere("ion@exemplu.ro", "Re: 1", "<p>Am schimbat cartusul.</p>", "text/html");
 
-        await TaskMain.Run<TaskPortalEmail>(new TaskInfo { Type = "MPO", Name = "Portal", Uid = Guid.NewGuid(), NivelLog = TipLog.Info, StartTime = DateTime.Now }, CancellationToken.None);
+        await RuleazaMpo();
 
         Assert.Equal(0, _servere.Necitite());
         Assert.Equal(["Mesajul a fost adaugat la sesizarea nr. 1.", "Sesizarea nr. 0 nu exista."], Mesaje().Select(m => m.mesaj).Order());
@@ -238,7 +242,7 @@ INSERT INTO dbo.setari (usr_id, par, [set]) VALUES (0, 'MailServer', '127.0.0.1'
 
         Sql.ExecuteNonQuery($"UPDATE {Soc}.dbo.emailportallist SET activ = IIF(cod = 'DesRapSal', 1, 0)");
         _servere.Cerere("ion@exemplu.ro", null, "Raportul?");
-        await TaskMain.Run<TaskPortalEmail>(new TaskInfo { Type = "MPO", Name = "Portal", Uid = Guid.NewGuid(), NivelLog = TipLog.Info, StartTime = DateTime.Now }, CancellationToken.None);
+        await RuleazaMpo();
         Assert.Equal(0, _servere.Necitite());
         Assert.Contains(Mesaje(), m => m.mesaj == "Subiectul '' nu numeste niciun raport.");
     }
